@@ -1,0 +1,819 @@
+using System;
+using System.Collections.Generic;
+using ZalraRia.Cyribex.Crucible.Core;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace ZalraRia.Cyribex.Crucible.UI;
+
+public static partial class KitNativeMenus
+{
+	private static bool ReservesDropdowns(Image image)
+	{
+		if ((UnityEngine.Object)image == (UnityEngine.Object)null)
+		{
+			return false;
+		}
+		foreach (SettingsDropdown value in settingsDropdowns.Values)
+		{
+			if (((UnityEngine.Object)value.Template != (UnityEngine.Object)null && image.transform.IsChildOf(value.Template) && Native(image.transform, value.Root)) || ((UnityEngine.Object)value.Popup != (UnityEngine.Object)null && image.transform.IsChildOf(value.Popup.transform) && Native(image.transform, value.Root)))
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	internal static object DropdownStatus
+	{
+		get
+		{
+			List<object> list = new List<object>();
+			foreach (SettingsDropdown value in settingsDropdowns.Values)
+			{
+				list.Add(value.Status);
+			}
+			return new { Count = list.Count, Rows = list.ToArray() };
+		}
+	}
+
+	private static bool NativeFont(TMP_Text label, out TMP_FontAsset font, out Material material)
+	{
+		font = null;
+		material = null;
+		if ((UnityEngine.Object)label == (UnityEngine.Object)null)
+		{
+			return false;
+		}
+		foreach (Surface value in surfaces.Values)
+		{
+			if (value.NativeFont(label, out font, out material))
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	private static Feedback NativeFeedback()
+	{
+		Feedback feedback = (CyribexHeadless.AllowsUi ? (feedbackInstance?.GetValue(null) as Feedback) : null);
+		FejdStartup instance = FejdStartup.instance;
+		if ((UnityEngine.Object)feedback == (UnityEngine.Object)null || (UnityEngine.Object)instance == (UnityEngine.Object)null || (UnityEngine.Object)instance.m_feedbackPrefab == (UnityEngine.Object)null || (UnityEngine.Object)instance.m_feedbackPrefab.GetComponent<Feedback>() == (UnityEngine.Object)null || (UnityEngine.Object)feedback.transform.parent != (UnityEngine.Object)instance.transform || !Native(feedback.transform, feedback.gameObject))
+		{
+			return null;
+		}
+		return feedback;
+	}
+
+	private static Image FeedbackBody(Feedback host)
+	{
+		if ((UnityEngine.Object)host == (UnityEngine.Object)null)
+		{
+			return null;
+		}
+		Transform transform = null;
+		foreach (Transform item in host.transform)
+		{
+			// Exactly one child named panel must exist. A second one makes the body ambiguous, so
+			// null is returned.
+			if (item.name == "panel")
+			{
+				if ((UnityEngine.Object)transform != (UnityEngine.Object)null)
+				{
+					return null;
+				}
+				transform = item;
+			}
+		}
+		if (!((UnityEngine.Object)transform != (UnityEngine.Object)null))
+		{
+			return null;
+		}
+		return transform.GetComponent<Image>();
+	}
+
+	private static bool FeedbackBindings(Feedback host)
+	{
+		GameObject gameObject = host.gameObject;
+		Image image = FeedbackBody(host);
+		if ((UnityEngine.Object)image == (UnityEngine.Object)null || !Native(image.transform, gameObject) || (UnityEngine.Object)host.m_subject == (UnityEngine.Object)null || (UnityEngine.Object)host.m_text == (UnityEngine.Object)null || (UnityEngine.Object)host.m_sendButton == (UnityEngine.Object)null || (UnityEngine.Object)host.m_catBug == (UnityEngine.Object)null || (UnityEngine.Object)host.m_catFeedback == (UnityEngine.Object)null || (UnityEngine.Object)host.m_catIdea == (UnityEngine.Object)null)
+		{
+			return false;
+		}
+		// All six controls must sit under the panel and match the prefab by type and by path. The
+		// two arrays are compared by index, so their order must stay the same.
+		Selectable[] array = new Selectable[6] { host.m_subject, host.m_text, host.m_sendButton, host.m_catBug, host.m_catFeedback, host.m_catIdea };
+		foreach (Selectable selectable in array)
+		{
+			if (!selectable.transform.IsChildOf(image.transform) || !Native(selectable.transform, gameObject))
+			{
+				return false;
+			}
+		}
+		Feedback component = FejdStartup.instance.m_feedbackPrefab.GetComponent<Feedback>();
+		Selectable[] array2 = new Selectable[6] { component.m_subject, component.m_text, component.m_sendButton, component.m_catBug, component.m_catFeedback, component.m_catIdea };
+		Selectable[] array3 = array;
+		for (int j = 0; j < array3.Length; j++)
+		{
+			if ((UnityEngine.Object)array2[j] == (UnityEngine.Object)null || array3[j].GetType() != array2[j].GetType() || FeedbackPath(array3[j].transform, host.transform) != FeedbackPath(array2[j].transform, component.transform))
+			{
+				return false;
+			}
+		}
+		return true;
+	}
+
+	private static string FeedbackPath(Transform at, Transform root)
+	{
+		string text = "";
+		int num = 0;
+		// Walks up at most 16 levels. Null is returned when the root is not reached, and an empty
+		// path means the transform is the root.
+		while ((UnityEngine.Object)at != (UnityEngine.Object)null && (UnityEngine.Object)at != (UnityEngine.Object)root && num < 16)
+		{
+			text = at.name + "/" + text;
+			at = at.parent;
+			num++;
+		}
+		if (!((UnityEngine.Object)at == (UnityEngine.Object)root))
+		{
+			return null;
+		}
+		return text;
+	}
+
+	private static void TickFeedback()
+	{
+		Feedback feedback = NativeFeedback();
+		// The surface is disposed as soon as the native feedback object changes or goes away, so
+		// it never holds on to a stale host.
+		if (KitNativeMenus.feedback != null && (UnityEngine.Object)KitNativeMenus.feedback.Host != (UnityEngine.Object)feedback)
+		{
+			KitNativeMenus.feedback.Dispose();
+			KitNativeMenus.feedback = null;
+		}
+		if (KitNativeMenus.feedback == null && (UnityEngine.Object)feedback != (UnityEngine.Object)null && feedback.gameObject.activeInHierarchy && FeedbackBindings(feedback))
+		{
+			Image image = FeedbackBody(feedback);
+			// The body is taken only when it is visibly drawn and not already claimed by this or
+			// another skin. TryRelease comes last, so it is only called once every other check has
+			// passed.
+			if (image.enabled && image.gameObject.activeInHierarchy && (UnityEngine.Object)image.sprite != (UnityEngine.Object)null && image.fillCenter && image.color.a > 0f && image.canvasRenderer.GetAlpha() > 0f && !owned.Contains(image) && !KitSkin.Owns(image) && !KitNativeDialogs.Owns(image) && GamePanelTheme.TryRelease(image))
+			{
+				KitNativeMenus.feedback = new FeedbackSurface(feedback, image);
+			}
+		}
+		KitNativeMenus.feedback?.Apply(On);
+	}
+
+	private static void ShutdownFeedback()
+	{
+		KitNativeMenus.feedback?.Dispose();
+		KitNativeMenus.feedback = null;
+	}
+
+	private static bool ReservesFeedback(Image image)
+	{
+		Feedback feedback = NativeFeedback();
+		return (UnityEngine.Object)feedback != (UnityEngine.Object)null && (UnityEngine.Object)image != (UnityEngine.Object)null && Native(image.transform, feedback.gameObject);
+	}
+
+	internal static object FeedbackStatus => KitNativeMenus.feedback?.Status;
+
+	private static void TickInventory()
+	{
+		if (!CyribexHeadless.AllowsUi)
+		{
+			ShutdownInventory();
+			return;
+		}
+		InventoryGui instance = InventoryGui.instance;
+		if ((UnityEngine.Object)instance == (UnityEngine.Object)null)
+		{
+			ShutdownInventory();
+			return;
+		}
+		// A new InventoryGui instance disposes the actions bound to the old one before they
+		// refresh against the new one.
+		if ((object)instance != inventoryHost)
+		{
+			ShutdownInventory();
+			inventoryHost = instance;
+		}
+		InventoryAction[] array = inventoryActions;
+		foreach (InventoryAction inventoryAction in array)
+		{
+			inventoryAction.Refresh(instance, On);
+		}
+	}
+
+	private static void ShutdownInventory()
+	{
+		InventoryAction[] array = inventoryActions;
+		foreach (InventoryAction inventoryAction in array)
+		{
+			inventoryAction.Dispose();
+		}
+		inventoryHost = null;
+	}
+
+	internal static object InventoryStatus
+	{
+		get
+		{
+			object[] obj = new object[inventoryActions.Length];
+			for (int i = 0; i < obj.Length; i++)
+			{
+				InventoryAction inventoryAction = inventoryActions[i];
+				obj[i] = new
+				{
+					Id = inventoryAction.Id,
+					Button = ((UnityEngine.Object)inventoryAction.Button != (UnityEngine.Object)null) ? inventoryAction.Button.name : "",
+					Captured = inventoryAction.Captured,
+					Yielded = inventoryAction.Yielded,
+					LabelCandidates = inventoryAction.LabelCandidates
+				};
+			}
+			return new
+			{
+				Bound = ((UnityEngine.Object)inventoryHost != (UnityEngine.Object)null),
+				On = On,
+				Rows = obj
+			};
+		}
+	}
+
+	private static void MarkMapChanged()
+	{
+		mapGeneration++;
+	}
+
+	internal static object MapStatus => mapControls?.Status;
+
+	private static bool ReservesMap(Image image)
+	{
+		Minimap instance = Minimap.instance;
+		Toggle toggle = (((UnityEngine.Object)instance != (UnityEngine.Object)null) ? instance.m_publicPosition : null);
+		if ((UnityEngine.Object)image != (UnityEngine.Object)null && (UnityEngine.Object)toggle != (UnityEngine.Object)null && MapNative(toggle.transform, instance.m_largeRoot) && ((UnityEngine.Object)image == (UnityEngine.Object)toggle.targetGraphic || (UnityEngine.Object)image == (UnityEngine.Object)toggle.graphic))
+		{
+			return Native(image.transform, toggle.gameObject);
+		}
+		return false;
+	}
+
+	private static void TickMap()
+	{
+		if (!CyribexHeadless.AllowsUi)
+		{
+			ShutdownMap();
+			return;
+		}
+		Minimap instance = Minimap.instance;
+		// A map control set that no longer matches the current Minimap is disposed. A new one is
+		// built only while the small or large map root is active.
+		if (mapControls != null && !mapControls.Matches(instance))
+		{
+			mapControls.Dispose();
+			mapControls = null;
+		}
+		if (mapControls == null && (UnityEngine.Object)instance != (UnityEngine.Object)null && (((UnityEngine.Object)instance.m_smallRoot != (UnityEngine.Object)null && instance.m_smallRoot.activeInHierarchy) || ((UnityEngine.Object)instance.m_largeRoot != (UnityEngine.Object)null && instance.m_largeRoot.activeInHierarchy)))
+		{
+			mapControls = new MapControls(instance);
+		}
+		mapControls?.Apply(On);
+	}
+
+	private static void ShutdownMap()
+	{
+		mapControls?.Dispose();
+		mapControls = null;
+	}
+
+	private static bool MapNative(Transform at, GameObject root)
+	{
+		if ((UnityEngine.Object)at == (UnityEngine.Object)null || (UnityEngine.Object)root == (UnityEngine.Object)null || !at.IsChildOf(root.transform))
+		{
+			return false;
+		}
+		for (Transform transform = at; (UnityEngine.Object)transform != (UnityEngine.Object)null; transform = transform.parent)
+		{
+			// Any ancestor up to the root whose name starts with Cairn_ makes the transform count
+			// as not native.
+			if (transform.name.StartsWith("Cairn_", StringComparison.Ordinal))
+			{
+				return false;
+			}
+			if ((UnityEngine.Object)transform == (UnityEngine.Object)root.transform)
+			{
+				return Native(at, root);
+			}
+		}
+		return false;
+	}
+
+	public static bool OwnsNoticeLayout(RectTransform rect)
+	{
+		if ((UnityEngine.Object)rect == (UnityEngine.Object)null)
+		{
+			return false;
+		}
+		// The row text and icon always belong to this layout while a row exists.
+		if ((UnityEngine.Object)rowText != (UnityEngine.Object)null && ((UnityEngine.Object)rect == (UnityEngine.Object)rowText || (UnityEngine.Object)rect == (UnityEngine.Object)rowIcon))
+		{
+			return true;
+		}
+		for (int i = 0; i < movedNotices.Count; i++)
+		{
+			if ((UnityEngine.Object)movedNotices[i].Rect == (UnityEngine.Object)rect)
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	internal static bool NoticePlate(TMP_Text text, out float left, out RectTransform icon)
+	{
+		left = rowLeft;
+		icon = rowIcon;
+		if ((UnityEngine.Object)rowText != (UnityEngine.Object)null && (UnityEngine.Object)text != (UnityEngine.Object)null)
+		{
+			// The out values are filled even when false is returned, so callers must check the
+			// result first.
+			return (UnityEngine.Object)text.rectTransform == (UnityEngine.Object)rowText;
+		}
+		return false;
+	}
+
+	internal static object NoticeLayoutStatus => new
+	{
+		Live = livePopups.Count,
+		Moved = movedNotices.Count,
+		Row = ((UnityEngine.Object)rowText != (UnityEngine.Object)null),
+		Held = heldPopups.Count
+	};
+
+	public static bool PopupQueued(AchievementUnlockPopup popup)
+	{
+		return heldPopups.Contains(popup);
+	}
+
+	private static void ShowHeldPopup(AchievementUnlockPopup popup)
+	{
+		heldSince.Remove(popup);
+		if ((UnityEngine.Object)popup == (UnityEngine.Object)null)
+		{
+			return;
+		}
+		popup.m_root.gameObject.SetActive(value: true);
+		popup.enabled = true;
+		// Marks the popup being started, so that its start routine can tell this replayed start
+		// from a fresh one. The finally block clears the mark even if the invoke throws.
+		startingPopup = popup;
+		try
+		{
+			popupStartMethod.Invoke(popup, null);
+		}
+		finally
+		{
+			startingPopup = null;
+		}
+	}
+
+	private static bool PlaceHeldPopup(AchievementUnlockPopup popup, bool force)
+	{
+		// A popup that was held back gets at least two frames before it is placed, so its root has
+		// a layout to measure; until then it stays held.
+		if (heldSince.TryGetValue(popup, out var value) && Time.frameCount - value < 2)
+		{
+			return false;
+		}
+		// With the compass hidden there is nothing to keep clear of, so the popup is released with
+		// no reserved place, and PlacePopup then leaves it where it is.
+		if (!KitHudLayout.ShownScreenRect(CompassPanel, out var rect))
+		{
+			return true;
+		}
+		if (!KitHudLayout.ScreenRect(popup.m_root as RectTransform, out var rect2))
+		{
+			// When the popup's screen rect cannot be measured, it is released only on a forced
+			// pass.
+			return force;
+		}
+		// The popup's top edge sits 6 px below the compass's lower edge. All gaps in this layout
+		// use the same 6 px.
+		float position = rect.yMin - 6f;
+		Rect rect3 = PopupSlot(popup, rect2, position, out var free);
+		if (!free && !force)
+		{
+			return false;
+		}
+		// The slot is reserved here and used by PlacePopup on its next pass, which also clears the
+		// reservation.
+		popupPlaces[popup] = rect3;
+		return true;
+	}
+
+	private static bool AnyPopupShown()
+	{
+		for (int i = 0; i < livePopups.Count; i++)
+		{
+			if ((UnityEngine.Object)livePopups[i] != (UnityEngine.Object)null && !heldPopups.Contains(livePopups[i]))
+			{
+				return true;
+			}
+		}
+		return false;
+	}
+
+	private static void TickNoticeLayout()
+	{
+		// Destroyed popups and notices are dropped before anything is placed, so that every later
+		// pass compares against live objects only.
+		livePopups.RemoveAll((AchievementUnlockPopup p) => (UnityEngine.Object)p == (UnityEngine.Object)null);
+		heldPopups.Prune((AchievementUnlockPopup p) => (UnityEngine.Object)p == (UnityEngine.Object)null);
+		if (popupPlaces.Count > 0 || heldSince.Count > 0)
+		{
+			PruneDead();
+		}
+		for (int num = movedNotices.Count - 1; num >= 0; num--)
+		{
+			if ((UnityEngine.Object)movedNotices[num].Rect == (UnityEngine.Object)null)
+			{
+				movedNotices.RemoveAt(num);
+			}
+		}
+		MessageHud instance = MessageHud.instance;
+		Vector2Int screen = new Vector2Int(Screen.width, Screen.height);
+		// When turned off, popups are restored and every held popup is shown at once, so none stay
+		// stuck hidden.
+		if (!On)
+		{
+			RestorePopups();
+			heldPopups.ReleaseAll(ShowHeldPopup);
+		}
+		else
+		{
+			for (int num2 = 0; num2 < livePopups.Count; num2++)
+			{
+				PlacePopup(livePopups[num2]);
+			}
+			// Held popups are released one at a time by PlaceHeldPopup. The release is tied to
+			// whether any popup is on screen, and a released popup is started through
+			// ShowHeldPopup.
+			heldPopups.Release(PlaceHeldPopup, AnyPopupShown, ShowHeldPopup);
+		}
+		bool wanted = On;
+		// The message row is rebuilt whenever the HUD instance, its text rect or the screen size
+		// has changed, because all row positions were measured in world space for one screen.
+		if (!wanted || ((UnityEngine.Object)rowText != (UnityEngine.Object)null && ((UnityEngine.Object)instance == (UnityEngine.Object)null || (UnityEngine.Object)rowText != (UnityEngine.Object)instance.m_messageText.rectTransform || screen != rowFor)))
+		{
+			RestoreColumn();
+		}
+		// PlaceRow is only tried while no row exists. If it fails, nothing is placed this frame.
+		if (wanted && !((UnityEngine.Object)instance == (UnityEngine.Object)null) && !((UnityEngine.Object)rowText == (UnityEngine.Object)null && !PlaceRow(instance, screen)))
+		{
+			FollowIcon(instance);
+			List<GameObject> list = unlockRoots(instance);
+			for (int num3 = 0; num3 < list.Count; num3++)
+			{
+				if ((UnityEngine.Object)list[num3] != (UnityEngine.Object)null)
+				{
+					PlaceUnlock(list[num3].transform as RectTransform, num3, instance.m_maxUnlockMsgSpace);
+				}
+			}
+		}
+	}
+
+	private static void PlacePopup(AchievementUnlockPopup popup)
+	{
+		RectTransform rectTransform = popup.m_root as RectTransform;
+		if ((UnityEngine.Object)rectTransform == (UnityEngine.Object)null || OwnsNoticeLayout(rectTransform) || heldPopups.Contains(popup))
+		{
+			return;
+		}
+		if (popupStart(popup) == Vector3.zero)
+		{
+			return;
+		}
+		if (!KitHudLayout.ScreenRect(rectTransform, out var rect))
+		{
+			return;
+		}
+		bool placed = popupPlaces.TryGetValue(popup, out var value);
+		bool compassShown = KitHudLayout.ShownScreenRect(CompassPanel, out var rect2);
+		// An unreserved popup is left alone when the compass is hidden, unless it is hiding, so
+		// that its exit movement is still shifted.
+		if (!placed && !compassShown && !popupHiding(popup))
+		{
+			return;
+		}
+		if (!placed)
+		{
+			value = (compassShown ? PopupSlot(popup, rect, rect2.yMin - 6f, out _) : rect);
+		}
+		popupPlaces.Remove(popup);
+		// The shift is worked out in screen pixels and turned into a world offset on the popup's
+		// own canvas. For example, a slot 40 px above the current rect gives the world vector that
+		// covers those 40 px.
+		Vector2 vector = value.position - rect.position;
+		Vector3 vector2 = WorldOffset(rectTransform, vector);
+		Shift(new Moved
+		{
+			Rect = rectTransform,
+			Popup = popup,
+			Offset = vector2
+		}, 1f);
+	}
+
+	private static Rect PopupSlot(AchievementUnlockPopup popup, Rect at, float top, out bool free)
+	{
+		popupBlocks.Clear();
+		KitHudLayout.ShownScreenRects(popupBlocks);
+		bool badgeShown = KitHudLayout.ShownScreenRect(BadgePanel, out var badge);
+		// The popup being placed is left out of the blocks so that its own current or reserved
+		// spot does not block it.
+		for (int i = 0; i < movedNotices.Count; i++)
+		{
+			AchievementUnlockPopup other = movedNotices[i].Popup;
+			if ((UnityEngine.Object)other != (UnityEngine.Object)null && (UnityEngine.Object)other != (UnityEngine.Object)popup && KitHudLayout.ScreenRect(movedNotices[i].Rect, out var rect))
+			{
+				popupBlocks.Add(rect);
+			}
+		}
+		foreach (KeyValuePair<AchievementUnlockPopup, Rect> place in popupPlaces)
+		{
+			if ((UnityEngine.Object)place.Key != (UnityEngine.Object)null && (UnityEngine.Object)place.Key != (UnityEngine.Object)popup)
+			{
+				popupBlocks.Add(place.Value);
+			}
+		}
+		// Used when no column is free: directly under the given top line, and moved below the
+		// badge if the two overlap.
+		Rect fallback = new Rect(at.x, top - at.height, at.width, at.height);
+		if (badgeShown && badge.Overlaps(fallback))
+		{
+			fallback.y = badge.yMin - 6f - at.height;
+		}
+		// Searches columns outward from the popup's own x: step 0 gives column 0, then +1, -1, +2,
+		// -2 and so on. With a 300 px wide popup the slots start at x, x+306, x-306, x+612. The
+		// loop only ends by returning or breaking, so a zero-width popup skips it and gets the
+		// fallback.
+		for (int step = 0; at.width > 0f; step++)
+		{
+			int column = (step + 1) / 2 * ((step % 2 == 1) ? 1 : (-1));
+			Rect slot = new Rect(at.x + (float)column * (at.width + 6f), top - at.height, at.width, at.height);
+			// A slot past the right edge (odd step) is skipped so the left side can still be
+			// tried, while a slot past the left edge (even step) stops the search. Odd steps
+			// always lie further right than the even step before them, so once the left side runs
+			// out nothing further is tried.
+			if (slot.xMin < 0f || slot.xMax > (float)Screen.width)
+			{
+				if (step % 2 != 0)
+				{
+					continue;
+				}
+				break;
+			}
+			if (badgeShown && badge.Overlaps(slot))
+			{
+				slot.y = badge.yMin - 6f - at.height;
+			}
+			// The slot counts as free only if it overlaps none of the blocks gathered above, which
+			// are the shown HUD rects, the other moved popups and the places already reserved this
+			// frame.
+			free = true;
+			for (int j = 0; j < popupBlocks.Count && free; j++)
+			{
+				if (popupBlocks[j].Overlaps(slot))
+				{
+					free = false;
+				}
+			}
+			if (free)
+			{
+				return slot;
+			}
+		}
+		free = false;
+		return fallback;
+	}
+
+	private static void PruneDead()
+	{
+		deadPopups.Clear();
+		foreach (AchievementUnlockPopup key in popupPlaces.Keys)
+		{
+			if ((UnityEngine.Object)key == (UnityEngine.Object)null)
+			{
+				deadPopups.Add(key);
+			}
+		}
+		foreach (AchievementUnlockPopup key2 in heldSince.Keys)
+		{
+			if ((UnityEngine.Object)key2 == (UnityEngine.Object)null)
+			{
+				deadPopups.Add(key2);
+			}
+		}
+		foreach (AchievementUnlockPopup deadPopup in deadPopups)
+		{
+			popupPlaces.Remove(deadPopup);
+			heldSince.Remove(deadPopup);
+		}
+	}
+
+	/// <summary>
+	/// Turns a screen-pixel shift into a world shift by projecting the rect's position and the
+	/// position plus the shift onto the rect's plane. Returns zero for a zero shift or when either
+	/// projection fails. The camera is null for overlay canvases, as RectTransformUtility expects.
+	/// </summary>
+	private static Vector3 WorldOffset(RectTransform rect, Vector2 pixels)
+	{
+		if (pixels == Vector2.zero)
+		{
+			return Vector3.zero;
+		}
+		Canvas componentInParent = ((Component)rect).GetComponentInParent<Canvas>();
+		Camera worldCamera = (((UnityEngine.Object)componentInParent != (UnityEngine.Object)null && componentInParent.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) ? componentInParent.rootCanvas.worldCamera : null);
+		Vector2 vector = RectTransformUtility.WorldToScreenPoint(worldCamera, rect.position);
+		if (!RectTransformUtility.ScreenPointToWorldPointInRectangle(rect, vector, worldCamera, out var worldPoint))
+		{
+			return Vector3.zero;
+		}
+		if (RectTransformUtility.ScreenPointToWorldPointInRectangle(rect, vector + pixels, worldCamera, out var worldPoint2))
+		{
+			return worldPoint2 - worldPoint;
+		}
+		return Vector3.zero;
+	}
+
+	private static bool Columns(MessageHud hud)
+	{
+		Transform transform = ((UnityEngine.Object)hud.m_unlockMsgPrefab != (UnityEngine.Object)null) ? hud.m_unlockMsgPrefab.transform : null;
+		RectTransform rectTransform = (((UnityEngine.Object)transform != (UnityEngine.Object)null) ? (transform.Find("UnlockMessage") as RectTransform) : null);
+		RectTransform rectTransform2 = (((UnityEngine.Object)transform != (UnityEngine.Object)null) ? (transform.Find("UnlockMessage/icon_bkg") as RectTransform) : null);
+		RectTransform rectTransform3 = (((UnityEngine.Object)transform != (UnityEngine.Object)null) ? (transform.Find("UnlockMessage/UnlockDescription") as RectTransform) : null);
+		if (rectTransform == null || rectTransform2 == null || rectTransform3 == null)
+		{
+			return false;
+		}
+		// The prefab card is measured from its left edge. Half the card width turns the
+		// centre-based anchoredPosition into a distance from the left. textFromLeft also subtracts
+		// the pivot share of the description width, which gives its left edge.
+		float num = rectTransform.sizeDelta.x * 0.5f;
+		cardWidth = rectTransform.sizeDelta.x;
+		iconFromLeft = num + rectTransform2.anchoredPosition.x;
+		textFromLeft = num + rectTransform3.anchoredPosition.x - rectTransform3.sizeDelta.x * rectTransform3.pivot.x;
+		return true;
+	}
+
+	private static bool PlaceRow(MessageHud hud, Vector2Int screen)
+	{
+		if ((UnityEngine.Object)hud.m_messageText == (UnityEngine.Object)null || (UnityEngine.Object)hud.m_messageIcon == (UnityEngine.Object)null || !Columns(hud))
+		{
+			return false;
+		}
+		RectTransform rectTransform = hud.m_messageText.rectTransform;
+		RectTransform rectTransform2 = hud.m_messageIcon.rectTransform;
+		float x = rectTransform.lossyScale.x;
+		Vector3[] array = new Vector3[4];
+		rectTransform.GetWorldCorners(array);
+		float num = array[0].x;
+		float num2 = (array[0].y + array[1].y) * 0.5f;
+		rowText = rectTransform;
+		rowIcon = rectTransform2;
+		rowFor = screen;
+		rowTextNative = rectTransform.anchoredPosition;
+		rowIconNative = rectTransform2.anchoredPosition;
+		// The row's left edge is the text's left world corner minus the plate padding, scaled to
+		// world units.
+		rowLeft = num - PlatePadX * x;
+		// Half-height of the row is the larger of the icon and the text, and an 8-unit margin is
+		// added above and below before checking for blockers.
+		float num3 = Mathf.Max(rectTransform2.rect.height * rectTransform2.lossyScale.y, array[1].y - array[0].y) * 0.5f;
+		float num4 = 8f * rectTransform.lossyScale.y;
+		// RowDrop returns zero or a downward world shift that moves the row under anything shown
+		// over it.
+		float num5 = RowDrop(rectTransform, rowLeft, rowLeft + cardWidth * x, num2 + num3 + num4, num2 - num3 - num4);
+		rectTransform.position += new Vector3(rowLeft + textFromLeft * x - num, num5, 0f);
+		num2 += num5;
+		rectTransform2.position = new Vector3(rowLeft + iconFromLeft * x, num2, rectTransform2.position.z);
+		rowBottom = num2 - num3 - num4;
+		rowTextIcon = rectTransform.anchoredPosition;
+		// The text position used when there is no icon moves the text left by the icon column,
+		// keeping only the plate padding.
+		rowTextBare = rowTextIcon - new Vector2((textFromLeft - PlatePadX) * rectTransform.localScale.x, 0f);
+		rowSeen = null;
+		rowBare = false;
+		return true;
+	}
+
+	private static void FollowIcon(MessageHud hud)
+	{
+		Image icon = hud.m_messageIcon;
+		bool flag = (UnityEngine.Object)icon != (UnityEngine.Object)null && (UnityEngine.Object)icon.sprite != (UnityEngine.Object)null && icon.gameObject.activeInHierarchy && icon.canvasRenderer.GetAlpha() > 0.01f;
+		string text = hud.m_messageText.text;
+		// The icon-less layout is chosen again only when the text changes. An icon that appears
+		// later switches the row back, but an icon that disappears alone does not.
+		if (text != rowSeen || (rowBare && flag))
+		{
+			rowSeen = text;
+			rowBare = !flag;
+		}
+		Vector2 vector = (rowBare ? rowTextBare : rowTextIcon);
+		if (rowText.anchoredPosition != vector)
+		{
+			rowText.anchoredPosition = vector;
+		}
+	}
+
+	private static float RowDrop(RectTransform text, float left, float right, float top, float bottom)
+	{
+		Canvas componentInParent = ((Component)text).GetComponentInParent<Canvas>();
+		Camera worldCamera = (((UnityEngine.Object)componentInParent != (UnityEngine.Object)null && componentInParent.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) ? componentInParent.rootCanvas.worldCamera : null);
+		Vector2 vector = RectTransformUtility.WorldToScreenPoint(worldCamera, new Vector3(left, top, text.position.z));
+		Vector2 vector2 = RectTransformUtility.WorldToScreenPoint(worldCamera, new Vector3(right, bottom, text.position.z));
+		Rect rectangle = Rect.MinMaxRect(Mathf.Min(vector.x, vector2.x), Mathf.Min(vector.y, vector2.y), Mathf.Max(vector.x, vector2.x), Mathf.Max(vector.y, vector2.y));
+		rowBlocks.Clear();
+		KitHudLayout.ShownScreenRects(rowBlocks);
+		if ((UnityEngine.Object)Hud.instance != (UnityEngine.Object)null)
+		{
+			HotkeyBar[] componentsInChildren = Hud.instance.GetComponentsInChildren<HotkeyBar>();
+			foreach (HotkeyBar hotkeyBar in componentsInChildren)
+			{
+				foreach (Transform item in hotkeyBar.transform)
+				{
+					if (item.gameObject.activeInHierarchy && item is RectTransform rectTransform2 && KitHudLayout.ScreenRect(rectTransform2, out var rect2))
+					{
+						rowBlocks.Add(rect2);
+					}
+				}
+			}
+		}
+		float yMax = rectangle.yMax;
+		foreach (Rect rowBlock in rowBlocks)
+		{
+			// Only blockers that overlap horizontally and have their centre above the row's centre
+			// count. The lowest such bottom, less 6 px, becomes the row's new top.
+			if (!(rowBlock.xMin >= rectangle.xMax) && !(rowBlock.xMax <= rectangle.xMin) && !(rowBlock.center.y <= rectangle.center.y) && !((rowBlock.yMin - 6f) >= yMax))
+			{
+				yMax = rowBlock.yMin - 6f;
+			}
+		}
+		if (yMax >= rectangle.yMax)
+		{
+			return 0f;
+		}
+		return WorldOffset(text, new Vector2(0f, yMax - rectangle.yMax)).y;
+	}
+
+	private static void PlaceUnlock(RectTransform root, int slot, float space)
+	{
+		if ((UnityEngine.Object)root == (UnityEngine.Object)null || OwnsNoticeLayout(root))
+		{
+			return;
+		}
+		RectTransform rectTransform = root.Find("UnlockMessage") as RectTransform;
+		RectTransform rectTransform2 = root.Find("UnlockMessage/UnlockTitle") as RectTransform;
+		RectTransform rectTransform3 = root.Find("UnlockMessage/UnlockDescription") as RectTransform;
+		if (rectTransform == null || rectTransform2 == null || rectTransform3 == null)
+		{
+			return;
+		}
+		float y = root.lossyScale.y;
+		float x = root.rect.xMin + Mathf.Lerp(0f, root.rect.width, rectTransform.anchorMin.x) + UnlockHoldX - rectTransform.rect.width * rectTransform.pivot.x;
+		float y2 = root.rect.yMin + Mathf.Lerp(0f, root.rect.height, rectTransform.anchorMin.y) + UnlockHoldY + rectTransform.rect.height * (1f - rectTransform.pivot.y);
+		Vector3 vector = root.TransformPoint(new Vector3(x, y2, 0f));
+		// Each stacked unlock message sits one message space higher per slot, scaled to world
+		// units.
+		float y3 = vector.y + space * (float)slot * y;
+		// Moves the message to line up with the row's left edge, and moves it down only so that
+		// its top stays 6 px below the row. It never moves up.
+		Vector2 vector2 = new Vector2(rowLeft - vector.x, Mathf.Min(0f, rowBottom - 6f * y - y3));
+		Moved messageRow = new Moved
+		{
+			Rect = root,
+			Offset = new Vector3(vector2.x, vector2.y, 0f)
+		};
+		TMP_Text component = rectTransform2.GetComponent<TMP_Text>();
+		// The title is widened to end at the plate padding and made left-aligned only when it
+		// shares its horizontal anchors with the description. Its first state is stored in the
+		// Moved entry beforehand.
+		if ((UnityEngine.Object)component != (UnityEngine.Object)null && Mathf.Approximately(rectTransform2.anchorMin.x, rectTransform3.anchorMin.x) && Mathf.Approximately(rectTransform2.anchorMax.x, rectTransform3.anchorMax.x))
+		{
+			messageRow.Title = component;
+			messageRow.TitleAlignment = component.alignment;
+			messageRow.TitlePosition = rectTransform2.anchoredPosition;
+			messageRow.TitleSize = rectTransform2.sizeDelta;
+			float num = rectTransform3.anchoredPosition.x - rectTransform3.rect.width * rectTransform3.pivot.x;
+			float num2 = rectTransform.rect.width * (1f - rectTransform2.anchorMin.x) - PlatePadX - num;
+			rectTransform2.sizeDelta = new Vector2(num2 - rectTransform.rect.width * (rectTransform2.anchorMax.x - rectTransform2.anchorMin.x), rectTransform2.sizeDelta.y);
+			rectTransform2.anchoredPosition = new Vector2(num + num2 * rectTransform2.pivot.x, rectTransform2.anchoredPosition.y);
+			component.alignment = TextAlignmentOptions.MidlineLeft;
+		}
+		Shift(messageRow, 1f);
+	}
+}

@@ -54,9 +54,9 @@ namespace ZalraRia.Cyribex.Crucible
                 // block before this observation counts.
                 if (!started || session != sessionGeneration) { shown.Clear(); session = sessionGeneration; started = true; }
                 var key = (product, option);
-                // None clears an option's record. It reports Allowed only when a block was
+                // None clears an option's record. It reports Cleared only when a block was
                 // remembered, so a clearance is announced once.
-                if (reason == ConfigBlockReason.None) return shown.Remove(key) ? NoticeOutcome.Allowed : NoticeOutcome.Quiet;
+                if (reason == ConfigBlockReason.None) return shown.Remove(key) ? NoticeOutcome.Cleared : NoticeOutcome.Idle;
                 if (shown.TryGetValue(key, out var previous))
                 {
                     if (previous == reason) return NoticeOutcome.Suppressed;

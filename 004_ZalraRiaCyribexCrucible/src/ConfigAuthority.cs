@@ -69,11 +69,11 @@ public sealed class ServerPresenceTimer
 
 	/// <summary>
 	/// Only a remote client that is not yet authority-ready relies on the timer; every other role
-	/// is Present, except None, which is Unknown.
+	/// is Present, except Menu, which is Unknown.
 	/// </summary>
 	public static ServerCrucible For(SessionRole role, ServerCrucible timerState, bool authorityReady)
 	{
-		if (role == SessionRole.None) return ServerCrucible.Unknown;
+		if (role == SessionRole.Menu) return ServerCrucible.Unknown;
 		return role == SessionRole.RemoteClient && !authorityReady
 			? timerState
 			: ServerCrucible.Present;

@@ -59,7 +59,7 @@ namespace ZalraRia.Cyribex.Crucible
             // An administrator may edit, but the value comes from the server, so it takes an
             // amendment.
             if (facts.IsAdmin) return ConfigEditDecision.Edit(ConfigValueSource.Server, true);
-            return ConfigEditDecision.Block(cheat ? ConfigBlockReason.CheatAdminOnly : ConfigBlockReason.ServerAuthoritative, ConfigValueSource.Server);
+            return ConfigEditDecision.Block(cheat ? ConfigBlockReason.NotAdmin : ConfigBlockReason.ServerLocked, ConfigValueSource.Server);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace ZalraRia.Cyribex.Crucible
             // Undefined enum values are reported as not allowed rather than thrown. Require is the
             // throwing variant.
             if (!Enum.IsDefined(typeof(ConfigScope), scope) || !Enum.IsDefined(typeof(ConfigVisibility), visibility)) return false;
-            return visibility == ConfigVisibility.Visible || scope != ConfigScope.Cheat;
+            return visibility == ConfigVisibility.Shown || scope != ConfigScope.Cheat;
         }
         public static void Require(ConfigScope scope, ConfigVisibility visibility)
         {

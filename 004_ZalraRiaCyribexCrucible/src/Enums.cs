@@ -137,6 +137,7 @@ public enum InputContext
     Gameplay,
     Window,
     Global,
+    MirroredKey,
 }
 
 public enum InstanceIdentityStatus
@@ -244,14 +245,6 @@ public enum KitMapFrameKind
 {
     Small,
     Large,
-}
-
-public enum KitPadAction
-{
-    None,
-    Move,
-    Activate,
-    Close,
 }
 
 public enum KitRegion

@@ -63,7 +63,7 @@ namespace ZalraRia.Cyribex.Crucible
             // Missing and unparseable values report different statuses when the store is
             // read-only.
             if (!store.CanWrite)
-                return new InstanceIdentityResult(nonEmpty ? InstanceIdentityStatus.RepairUnavailable : InstanceIdentityStatus.Unavailable, null);
+                return new InstanceIdentityResult(nonEmpty ? InstanceIdentityStatus.Invalid : InstanceIdentityStatus.NotOwner, null);
 
             Func<Guid> source = generator ?? Guid.NewGuid;
             // A generator returning Guid.Empty makes From throw before anything is written.

@@ -128,7 +128,7 @@ public static class KitBuildTabRules
         }
         // Hidden or blocked while chosen: with the menu open and a tool held the player is
         // restored, otherwise the choice reverts; unchosen tabs stay.
-        var leave = !selected ? KitBuildTabLeave.Stay : menuOpen && hasTool ? KitBuildTabLeave.RestorePlayer : KitBuildTabLeave.Revert;
+        var leave = !selected ? KitBuildTabLeave.Stay : menuOpen && hasTool ? KitBuildTabLeave.SelectFirst : KitBuildTabLeave.ResetIndex;
         // Keys never reach a tab that is not shown; the button stays active only for Blocked, so a
         // refusal can still be presented.
         return new KitBuildTabPlan(view.State == KitBuildTabState.Blocked, false, false, leave);

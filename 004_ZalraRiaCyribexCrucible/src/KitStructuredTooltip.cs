@@ -23,8 +23,8 @@ namespace ZalraRia.Cyribex.Crucible {
             return new KitTipRow(KitTipKind.Comparison, label, after, before, delta, tone, "");
         }
         public static KitTipRow Cost(string label, string required, bool enough) {
-            // A cost the player cannot meet is shown with the BadRoll tone.
-            return new KitTipRow(KitTipKind.Cost, label, required, "", "", enough ? KitTipTone.Normal : KitTipTone.BadRoll, "");
+            // A cost the player cannot meet is shown with the Bad tone.
+            return new KitTipRow(KitTipKind.Cost, label, required, "", "", enough ? KitTipTone.Normal : KitTipTone.Bad, "");
         }
         public static KitTipRow Status(string text, KitTipTone tone = KitTipTone.Muted) {
             // A status line keeps its text in Label and has no value.

@@ -51,17 +51,17 @@ namespace ZalraRia.Cyribex.Crucible
         }
 
         /// <summary>
-        /// The category a tag was made with, or <see cref="MischiefCategory.Integrity"/> for a
+        /// The category a tag was made with, or <see cref="MischiefCategory.World"/> for a
         /// carrier that was tagged with no category (or is not a live carrier at all). Callers
         /// should still ask <see cref="Contains"/> first; this never throws for a missing carrier.
         /// </summary>
         public MischiefCategory CategoryOf(string owner, string key)
         {
-            // A carrier tagged with null and a carrier never tagged both read as Integrity, so
+            // A carrier tagged with null and a carrier never tagged both read as World, so
             // only Contains tells them apart.
             lock (gate)
                 return tags.TryGetValue((owner ?? "", key ?? ""), out var c) && c.HasValue
-                    ? c.Value : MischiefCategory.Integrity;
+                    ? c.Value : MischiefCategory.World;
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace ZalraRia.Cyribex.Crucible
             // Ordinal sorting keeps the review list identical across runs and cultures.
             lock (gate)
                 return tags.Where(t => t.Value == null)
-                    .Select(t => CheatDefaults.ReviewCategory(t.Key.Owner + " " + t.Key.Key))
+                    .Select(t => CheatDefaults.ReviewCategory(t.Key.Owner + " " + t.Key.Key, null))
                     .OrderBy(x => x, StringComparer.Ordinal)
                     .ToArray();
         }

@@ -119,7 +119,7 @@ namespace ZalraRia.Cyribex.Crucible
                     // A frame without a poll ends polling. Set still applies any recovery rules.
                     if(frame!=null){item.Poll=frame.Poll;Set(item,frame.State,frame.Code,frame.Reply);}
                 }
-                catch{ Set(item,item.Context.DecisionMade?OperationState.RecoveryRequired:OperationState.Failed,"HandlerFailed"); }
+                catch{ Set(item,item.Context.DecisionMade?OperationState.RecoveryRequired:OperationState.Rejected,"HandlerFailed"); }
             }
         }
 
@@ -156,7 +156,7 @@ namespace ZalraRia.Cyribex.Crucible
             if(!work.TryGetValue(id,out var item))return new OperationResult(id,OperationState.Rejected,"UnknownRequest");
             // The state is computed here and not stored. A succeeded request whose owner has gone
             // reports RecoveryRequired.
-            if(!item.Entry.Active)return new OperationResult(id,item.Context.DecisionMade||item.Result.State==OperationState.Succeeded?OperationState.RecoveryRequired:OperationState.Failed,"OwnerUnavailable");
+            if(!item.Entry.Active)return new OperationResult(id,item.Context.DecisionMade||item.Result.State==OperationState.Succeeded?OperationState.RecoveryRequired:OperationState.Rejected,"OwnerUnavailable");
             return item.Result;
         }
 

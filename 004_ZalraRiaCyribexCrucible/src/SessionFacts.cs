@@ -60,7 +60,7 @@ namespace ZalraRia.Cyribex.Crucible
             // Not ready, or world 0, means menu. Otherwise: not a server means client; dedicated
             // means dedicated server; hosted or with remote peers means host; anything else is
             // single player.
-            var role=!facts.WorldReady||!facts.NetworkReady||facts.WorldId==0?SessionRole.Menu:!facts.IsServer?SessionRole.Client:facts.IsDedicated?SessionRole.DedicatedServer:facts.Hosted||facts.RemotePeerCount>0?SessionRole.Host:SessionRole.SinglePlayer;
+            var role=!facts.WorldReady||!facts.NetworkReady||facts.WorldId==0?SessionRole.Menu:!facts.IsServer?SessionRole.RemoteClient:facts.IsDedicated?SessionRole.DedicatedServer:facts.Hosted||facts.RemotePeerCount>0?SessionRole.Host:SessionRole.SinglePlayer;
             var authority=role==SessionRole.SinglePlayer||role==SessionRole.Host||role==SessionRole.DedicatedServer;
             // A lifecycle change is a change of world, entering or leaving the menu, or a change
             // of authority.

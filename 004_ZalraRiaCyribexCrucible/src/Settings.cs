@@ -1,10 +1,4 @@
 namespace ZalraRia.Cyribex.Crucible;
-public enum SettingTier
-{
-	Essential,
-	Advanced,
-	FileOnly
-}
 /// <summary>
 /// The out parameter must be assigned even when the delegate returns false.
 /// </summary>

@@ -5,14 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
-/// <summary>What a modifier does; the values multiply through Crucible, and Level adds.</summary>
-public enum SkillModifierKind
-{
-    Experience,
-    DeathLoss,
-    Level,
-}
-
 /// <summary>One product's modifier on a skill: disposing it takes it off.</summary>
 public sealed class SkillModifier : IDisposable
 {

@@ -12,6 +12,6 @@ namespace ZalraRia.Cyribex.Crucible
   public static class SkillEditPolicy
   { public const ConfigScope Scope=ConfigScope.Cheat;
     public static SkillEditDecision Decide(AuthorityFacts facts)
-    { if(facts==null) throw new ArgumentNullException("facts"); if(facts.Role==SessionRole.Unknown || facts.Role==SessionRole.DedicatedServer) return new SkillEditDecision(false,ConfigBlockReason.None,true); var decision=AuthorityGate.Decide(Scope,facts,true); return new SkillEditDecision(decision.Allowed,decision.Reason,false); }
+    { if(facts==null) throw new ArgumentNullException("facts"); if(facts.Role==SessionRole.Menu || facts.Role==SessionRole.DedicatedServer) return new SkillEditDecision(false,ConfigBlockReason.None,true); var decision=AuthorityGate.Decide(Scope,facts,true); return new SkillEditDecision(decision.Allowed,decision.Reason,false); }
   }
 }

@@ -164,7 +164,7 @@ namespace ZalraRia.Cyribex.Crucible
             {
                 throw new ArgumentNullException("facts");
             }
-            if (worldId == 0 || !storageReady || facts.Role == SessionRole.Unknown || !facts.AuthorityReady)
+            if (worldId == 0 || !storageReady || facts.Role == SessionRole.Menu || !facts.AuthorityReady)
             {
                 return AuthorityGate.Decide(ConfigScope.ServerAuthoritative, new AuthorityFacts(SessionRole.RemoteClient, false, false, ServerCrucible.Unknown, PeerClass.RequiredOnAllPeers, ServerProduct.Unknown), true);
             }

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
-using ExplorersCrucible;
+using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
 
 namespace ZalraRia.Cyribex.Crucible;
@@ -32,14 +32,14 @@ public static class CyribexAuthority
     {
         get
         {
-            if (!Plugin.IsReady) return ServerCrucible.NotServer;
+            if (!Plugin.IsReady) return ServerCrucible.Unknown;
             return ServerPresenceTimer.For(Plugin.Session.Role, Plugin.ServerPresence.State, Plugin.Session.AuthorityReady);
         }
     }
 
     /// <summary>Installation-wide class of a peer, according to the correlated handshake and beacons.</summary>
     public static PeerClass PeerClassOf(string productId) =>
-        Plugin.IsReady ? Memo.PeerClassOf(productId) : PeerClass.Unknown;
+        Plugin.IsReady ? Memo.PeerClassOf(productId) : PeerClass.RequiredOnAllPeers;
 
     /// <summary>The generation-scoped classification of a registered server product, or Unknown.</summary>
     public static ServerProduct ServerProductOf(string productId) =>
@@ -48,7 +48,7 @@ public static class CyribexAuthority
     /// <summary>The complete observation a product becomes eligible for once its capability resolves.</summary>
     public static AuthorityFacts Facts(string productId) => Plugin.IsReady
         ? Memo.Facts(Plugin.Session, Server, productId, ServerProductOf(productId))
-        : new AuthorityFacts(SessionRole.Unknown, false, false, ServerCrucible.NotServer, PeerClass.Unknown, ServerProduct.Unknown);
+        : new AuthorityFacts(SessionRole.Menu, false, false, ServerCrucible.Unknown, PeerClass.RequiredOnAllPeers, ServerProduct.Unknown);
 
     /// <summary>Decides mutability from current observations; presentation is not an authority input.</summary>
     public static AuthorityDecision Decide(string productId, ConfigScope scope, bool serverLocked = true) =>
@@ -93,9 +93,9 @@ public static class CyribexBlockedOptions
     public static BlockedOption Query(string productId, string option, ConfigScope scope, bool serverLocked = true)
     {
         AuthorityDecision decision = CyribexAuthority.Decide(productId, scope, serverLocked);
-        // Player-scope options that CyribexMischief lets players use are judged for use; every
+        // Cheat-scope options that CyribexMischief lets players use are judged for use; every
         // other option is judged for editing.
-        return scope == ConfigScope.Player && CyribexMischief.PlayersMay(productId, option)
+        return scope == ConfigScope.Cheat && CyribexMischief.PlayersMay(productId, option)
             ? BlockedOption.ForUse(productId, option, decision)
             : BlockedOption.From(productId, option, decision);
     }
@@ -134,7 +134,7 @@ public static class CyribexBlockedOptions
         long generation = Plugin.IsReady ? Plugin.Session.Generation : 0;
         // Only the first observation of a generation, product, option and reason emits; repeats
         // return silently.
-        if (notices.Observe(generation, status.Product, status.Option, status.Reason) != NoticeOutcome.Emit) return;
+        if (notices.Observe(generation, status.Product, status.Option, status.Reason) != NoticeOutcome.Show) return;
 
         // A blank or whitespace label falls back to the raw option key.
         string text = status.Message(string.IsNullOrWhiteSpace(label) ? status.Option : label, Language, null);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using BepInEx.Configuration;
-using ExplorersCrucible;
+using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Managers;
@@ -28,7 +28,7 @@ public sealed class ConfigClauseRegistration
         object system, object clause)
     {
         ProductId = product;
-        Scope = local ? ConfigScope.Local : ConfigScope.Server;
+        Scope = local ? ConfigScope.Local : ConfigScope.ServerAuthoritative;
         OwnValue = own;
         IsBound = bound;
         MayAmend = mayAmend;
@@ -93,7 +93,7 @@ public sealed class ConfigEntryMetadata
     public AuthorityDecision Decision => CyribexAuthority.Decide(ProductId, Scope, ServerLocked);
 
     internal ConfigEntryMetadata(string product, ConfigScope scope, object? safe, bool locked,
-        ConfigVisibility visibility = ConfigVisibility.Any)
+        ConfigVisibility visibility = ConfigVisibility.Shown)
     {
         ProductId = product;
         Scope = scope;
@@ -205,7 +205,7 @@ internal static class SyncedConfigGuard
         catch (Exception error)
         {
             // Any patch failure undoes all patches and leaves the guard inactive.
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
             active = false;
             Plugin.Log?.LogWarning($"[Cyribex:Crucible] Server-value guard is off: {error.GetType().Name}: {error.Message}");
         }
@@ -218,7 +218,7 @@ internal static class SyncedConfigGuard
         Files.Clear();
         Forget();
         active = false;
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
         harmony = null;
     }
 
@@ -280,10 +280,10 @@ internal static class SyncedConfigGuard
         bool serverBound = CyribexConfig.ServerBound(entry, out string? owner);
         // Writes while Jotunn applies a package count as synchronized for server-bound rows; local
         // edits by a client are classed by admin status.
-        SyncedWriter writer = !remote ? SyncedWriter.Local
-            : applying > 0 ? (serverBound ? SyncedWriter.Synchronized : SyncedWriter.Local)
-            : !serverBound ? SyncedWriter.Local
-            : SynchronizationManager.Instance.PlayerIsAdmin ? SyncedWriter.Administrator : SyncedWriter.Standard;
+        SyncedWriter writer = !remote ? SyncedWriter.Inactive
+            : applying > 0 ? (serverBound ? SyncedWriter.Server : SyncedWriter.Inactive)
+            : !serverBound ? SyncedWriter.Inactive
+            : SynchronizationManager.Instance.PlayerIsAdmin ? SyncedWriter.Administrator : SyncedWriter.Player;
 
         if (Ledger.Observe(entry, entry.BoxedValue, writer, out object? restore) != SyncedChange.Restore) return;
         ConfigFile file = entry.ConfigFile;

@@ -88,10 +88,10 @@ public sealed class ConfigPresetPreview
     public static ConfigPresetPreview Capture(string productId, ConfigScope scope, ConfigFile file,
         IReadOnlyDictionary<ConfigDefinition, object> values)
     {
-        // Only Local or Host scope is accepted, with 1 to 32 values; an empty or larger set is
-        // Invalid.
+        // Only Local or ServerAuthoritative scope is accepted, with 1 to 32 values; an empty or
+        // larger set is Invalid.
         if (applying || !Plugin.IsReady || file == null || string.IsNullOrWhiteSpace(productId) || values == null ||
-            values.Count == 0 || values.Count > 32 || (scope != ConfigScope.Local && scope != ConfigScope.Host))
+            values.Count == 0 || values.Count > 32 || (scope != ConfigScope.Local && scope != ConfigScope.ServerAuthoritative))
             throw Fault(ConfigPresetFailure.Invalid, "A preset needs one active owner, one scope and 1–32 exact values.");
         var validated = new List<ConfigPresetRow>();
         foreach (var kvp in values)
@@ -137,7 +137,7 @@ public sealed class ConfigPresetPreview
         if (consumed || System.Threading.Thread.CurrentThread.ManagedThreadId != thread || !Plugin.IsReady ||
             Plugin.Session.Generation != generation || Plugin.Session.Role != role)
             throw Fault(ConfigPresetFailure.Stale, "Preset preview no longer belongs to this session.");
-        if (Scope == ConfigScope.Host && (!Plugin.Session.IsAuthority || !Plugin.Session.AuthorityReady))
+        if (Scope == ConfigScope.ServerAuthoritative && (!Plugin.Session.IsAuthority || !Plugin.Session.AuthorityReady))
             throw Fault(ConfigPresetFailure.HostOnly, "Host presets must execute on their authoritative host.");
         foreach (var row in rows)
         {
@@ -149,12 +149,12 @@ public sealed class ConfigPresetPreview
                 throw Fault(ConfigPresetFailure.Stale, "A previewed entry was replaced.");
             ConfigEntryMetadata metadata;
             if (!CyribexConfig.TryGetMetadata(entry, out metadata) || metadata.ProductId != ProductId ||
-                metadata.Scope != Scope || metadata.Visibility != ConfigVisibility.User)
+                metadata.Scope != Scope || metadata.Visibility != ConfigVisibility.Shown)
                 throw Fault(ConfigPresetFailure.Invalid, "Preset entry owner, visibility or scope changed.");
             var decision = metadata.Decision;
             // Only entries whose value comes from the local file, with no server amendment
             // required, may be published.
-            if (!decision.Allowed || decision.RequiresServerAmendment || decision.Source != ConfigValueSource.LocalFile)
+            if (!decision.Allowed || decision.RequiresServerAmendment || decision.Source != ConfigValueSource.Own)
                 throw Fault(ConfigPresetFailure.Locked, "Preset entry is locked or carries a server overlay.");
             ValidateValue(entry, row.Value);
             // Before the write this checks that nothing changed since capture (Before); after the

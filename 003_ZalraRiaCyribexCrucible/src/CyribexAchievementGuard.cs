@@ -59,7 +59,7 @@ public static class CyribexAchievementGuard
     public static void MarkCheatOutput(ItemDrop.ItemData item)
     {
         if (item == null) throw new ArgumentNullException(nameof(item));
-        item.m_cheated = CheatMarks.Result(GuardAction.CheatTransfer, item.m_cheated);
+        item.m_cheated = CheatMarks.Result(GuardAction.Cheat, item.m_cheated);
     }
 
     /// <summary>
@@ -114,16 +114,16 @@ public static class CyribexAchievementGuard
         {
             var message = ResyncStats(out var note) ? "Achievement stats resynced: " + note : note;
             Log?.Info(message);
-            // The on-screen message is shown only for the ClientLog notice channel; the log line
+            // The on-screen message is shown only for the Hud notice channel; the log line
             // is always written.
-            if (CyribexHeadless.Channel == NoticeChannel.ClientLog)
+            if (CyribexHeadless.Channel == NoticeChannel.Hud)
                 MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, message);
         }
     }
 
     internal static void Uninstall()
     {
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
         harmony = null;
         // Clearing scopes and the mark stack lets a later Install start with no stale state.
         Scopes.Reset();
@@ -180,7 +180,7 @@ public static class CyribexAchievementGuard
         var scope = Scopes.Current;
         // The game's answer is overridden only for crafting, and only once a consumed mark was
         // reported.
-        if (scope != null && scope.Action == GuardAction.Crafting && scope.ConsumedMarked.HasValue) __result = scope.ConsumedMarked.Value;
+        if (scope != null && scope.Action == GuardAction.StorageCraft && scope.ConsumedMarked.HasValue) __result = scope.ConsumedMarked.Value;
     }
 
     // ---- statistics resync ----

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using BepInEx.Configuration;
-using ExplorersCrucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Cyribex.Crucible;
 
@@ -19,7 +19,7 @@ internal static class CyribexAdmission
         lastSummary = null;
         mode = CyribexConfig.BindHidden(config, "Network", "AdmissionMode", AdmissionMode.Strict,
             "Retained legacy preference. Strict always applies: every client must run Cyribex. " +
-            "AllowVanilla is no longer supported; its saved value is preserved.", ConfigScope.Server, null);
+            "AllowVanilla is no longer supported; its saved value is preserved.", ConfigScope.ServerAuthoritative, null);
         // A failing report is logged by exception type only, so a setting change is never
         // interrupted.
         mode.SettingChanged += (_, _) =>

@@ -19,7 +19,7 @@ using UnityEngine;
 namespace ZalraRia.Cyribex.Crucible
 {
     /// <summary>Applies effective assignment policy to a product's configuration entry.</summary>
-    public static class CyribexConfig
+    public static partial class CyribexConfig
     {
         [ThreadStatic] private static EditTimingData activeEditTiming;
         [ThreadStatic] private static OwnValueStagingConstruction ownValueStagingConstruction;
@@ -189,7 +189,7 @@ namespace ZalraRia.Cyribex.Crucible
             }
 
             // Before the plugin is ready the session counts as offline.
-            var role = Plugin.IsReady ? Plugin.Session.Role : SessionRole.Offline;
+            var role = Plugin.IsReady ? Plugin.Session.Role : SessionRole.Menu;
             var route = ConfigAmendment.BatchRoute(role, decisions);
             // On refusal, the first entry that is refused on its own is reported and returned, and
             // apply never runs.
@@ -338,8 +338,8 @@ namespace ZalraRia.Cyribex.Crucible
         public static bool CanAmendRegisteredClause(ConfigEntryBase entry)
         {
             if (!TryGetRegisteredClause(entry, out var owner)) return false;
-            // Own-scope clauses are always editable locally.
-            if (owner.Scope == ConfigScope.Own) return true;
+            // Local-scope clauses are always editable locally.
+            if (owner.Scope == ConfigScope.Local) return true;
             if (!owner.MayAmend) return false;
             var communication = ZNet.instance;
             // Without a network session, or on the server itself, the peer edits directly.
@@ -375,9 +375,9 @@ namespace ZalraRia.Cyribex.Crucible
                                                  || entry.Description.AcceptableValues is { } acceptableValues
                                                  && !acceptableValues.IsValid(value)) return false;
             var communication = ZNet.instance;
-            // Server, offline, own-scope or unbound clauses are written locally; only a bound
+            // Server, offline, local-scope or unbound clauses are written locally; only a bound
             // remote clause is sent to the server.
-            if (communication == null || communication.IsServer() || owner.Scope == ConfigScope.Own || !owner.IsBound)
+            if (communication == null || communication.IsServer() || owner.Scope == ConfigScope.Local || !owner.IsBound)
             {
                 var original = entry.BoxedValue;
                 var saveOnSet = entry.ConfigFile.SaveOnConfigSet;
@@ -443,24 +443,24 @@ namespace ZalraRia.Cyribex.Crucible
 
         /// <summary>BindConfig with explicit ownership of synchronized and private settings.</summary>
         public static ConfigEntry<T> Bind<T>(ConfigFile config, string section, string key, T defaultValue,
-            string description, ConfigScope scope = ConfigScope.Own, AcceptableValueBase acceptableValues = null)
+            string description, ConfigScope scope = ConfigScope.Local, AcceptableValueBase acceptableValues = null)
         {
             // Casts to ConfigScope can carry undefined values, and those are refused.
             if (!Enum.IsDefined(typeof(ConfigScope), scope))
                 throw new ArgumentException("Unknown configuration scope.");
-            // Any scope other than Own is registered as synced with Jotunn.
+            // Any scope other than Local is registered as synced with Jotunn.
             var entry = config.BindConfig(section, key, defaultValue, description,
-                synced: scope != ConfigScope.Own, acceptableValues: acceptableValues);
+                synced: scope != ConfigScope.Local, acceptableValues: acceptableValues);
             RecordBinding(entry, CyribexMischief.OwnerOf(config), scope, defaultValue);
             return entry;
         }
 
         public static ConfigEntry<T> BindHidden<T>(ConfigFile config, string section, string key, T defaultValue,
-            string description, ConfigScope scope = ConfigScope.Own, AcceptableValueBase acceptableValues = null)
+            string description, ConfigScope scope = ConfigScope.Local, AcceptableValueBase acceptableValues = null)
         {
             // Hidden settings are always read-only and hidden; Require checks that the scope
             // allows that.
-            const ConfigVisibility visibility = ConfigVisibility.ReadOnlyHidden;
+            const ConfigVisibility visibility = ConfigVisibility.Hidden;
             ConfigVisibilityRules.Require(scope, visibility);
             var attribute = new ConfigurationManagerAttributes
             {
@@ -468,7 +468,7 @@ namespace ZalraRia.Cyribex.Crucible
                 ReadOnly = ConfigVisibilityRules.ReadOnly(visibility)
             };
             var entry = config.BindConfig(section, key, defaultValue, description,
-                scope != ConfigScope.Own, null, acceptableValues, null, attribute);
+                scope != ConfigScope.Local, null, acceptableValues, null, attribute);
             RecordBinding(entry, CyribexMischief.OwnerOf(config), scope, defaultValue, visibility);
             return entry;
         }
@@ -477,10 +477,10 @@ namespace ZalraRia.Cyribex.Crucible
         public static ConfigEntry<T> BindCheat<T>(ConfigFile config, string section, string key, T safeValue,
             string description, AcceptableValueBase acceptableValues = null)
         {
-            // Cheat switches are always server-scoped, and their default is the safe value.
-            var entry = Bind(config, section, key, safeValue, description, ConfigScope.Server,
+            // Cheat switches are always Cheat-scoped, and their default is the safe value.
+            var entry = Bind(config, section, key, safeValue, description, ConfigScope.Cheat,
                 acceptableValues);
-            CyribexMischief.Cheats.Tag(CyribexMischief.OwnerOf(config), section + "." + key);
+            CyribexMischief.Cheats.Tag(CyribexMischief.OwnerOf(config), section + "." + key, null);
             return entry;
         }
 
@@ -488,7 +488,7 @@ namespace ZalraRia.Cyribex.Crucible
         public static ConfigEntry<T> BindCheat<T>(ConfigFile config, string section, string key, T safeValue,
             string description, MischiefCategory category, AcceptableValueBase acceptableValues = null)
         {
-            var entry = Bind(config, section, key, safeValue, description, ConfigScope.Server,
+            var entry = Bind(config, section, key, safeValue, description, ConfigScope.Cheat,
                 acceptableValues);
             CyribexMischief.Cheats.Tag(CyribexMischief.OwnerOf(config), section + "." + key, category);
             return entry;
@@ -504,7 +504,7 @@ namespace ZalraRia.Cyribex.Crucible
             // Before the plugin is ready, the decision uses unknown role and server facts.
             if (!Plugin.IsReady)
                 return ConfigEditPolicy.Decide(scope,
-                    new ConfigAuthorityFacts(SessionRole.Unknown, false, false, ServerCrucible.Unknown),
+                    new ConfigAuthorityFacts(SessionRole.Menu, false, false, ServerCrucible.Unknown),
                     serverLocked);
             return ConfigEditPolicy.Decide(scope,
                 ConfigAuthorityFacts.From(Plugin.Session, server ?? CyribexAuthority.Server), serverLocked);
@@ -531,7 +531,7 @@ namespace ZalraRia.Cyribex.Crucible
             using (var authority = timing.Step(EditStep.Authority))
             {
                 decision = CyribexAuthority.Decide(productId, scope, serverLocked);
-                route = ConfigAmendment.Route(Plugin.IsReady ? Plugin.Session.Role : SessionRole.Offline, decision);
+                route = ConfigAmendment.Route(Plugin.IsReady ? Plugin.Session.Role : SessionRole.Menu, decision);
             }
             timing.Describe(productId, route);
             if (route == AmendRoute.Refused)
@@ -547,10 +547,10 @@ namespace ZalraRia.Cyribex.Crucible
                 timing.Success();
                 return new ConfigAmendResult(route, decision, true);
             }
-            // An agreed-server route also writes the file locally; other routes only set the value
+            // A publish route also writes the file locally; other routes only set the value
             // that Jotunn then publishes.
             var result = new ConfigAmendResult(route, decision,
-                route == AmendRoute.AgreedServer
+                route == AmendRoute.Publish
                     ? JotunnConfigBridge.Publish(() => AssignOwn(entry, value))
                     : JotunnConfigBridge.Publish(() => entry.Value = value));
             timing.Success();
@@ -559,7 +559,7 @@ namespace ZalraRia.Cyribex.Crucible
 
         public static ConfigEntry<T> Bind<T>(ConfigFile config, string section, string key, T defaultValue,
             ConfigDescription description)
-            => Bind(config, section, key, defaultValue, description, ConfigScope.Own);
+            => Bind(config, section, key, defaultValue, description, ConfigScope.Local);
 
         public static ConfigEntry<T> Bind<T>(ConfigFile config, string section, string key, T defaultValue,
             ConfigDescription description, ConfigScope scope)
@@ -567,7 +567,7 @@ namespace ZalraRia.Cyribex.Crucible
             if (description == null) throw new ArgumentNullException(nameof(description));
             if (!Enum.IsDefined(typeof(ConfigScope), scope))
                 throw new ArgumentException("Unknown configuration scope.", nameof(scope));
-            var synced = scope != ConfigScope.Own;
+            var synced = scope != ConfigScope.Local;
             // Existing tags are kept after a new ConfigurationManager attribute placed at index 0.
             var existing = description.Tags ?? Array.Empty<object>();
             var tags = new object[existing.Length + 1];
@@ -584,7 +584,7 @@ namespace ZalraRia.Cyribex.Crucible
 
         /// <summary>Records an amending product or standalone library as authority for its setting.</summary>
         internal static void RecordBinding(ConfigEntryBase entry, string product, ConfigScope scope, object safe,
-            ConfigVisibility visibility = ConfigVisibility.Standard)
+            ConfigVisibility visibility = ConfigVisibility.Shown)
         {
             // The metadata is tied to the entry's lifetime through a weak table, so nothing here
             // keeps entries alive.
@@ -605,8 +605,8 @@ namespace ZalraRia.Cyribex.Crucible
                 metadata.ServerLocked = true;
             }
 
-            // Only non-own scopes need watching for synced changes.
-            if (scope != ConfigScope.Own)
+            // Only non-local scopes need watching for synced changes.
+            if (scope != ConfigScope.Local)
                 SyncedConfigGuard.Watch(entry);
         }
 
@@ -653,12 +653,12 @@ namespace ZalraRia.Cyribex.Crucible
                 return true;
             }
 
-            // A clause owner is reported only for own scope; its safe value is the default, and it
+            // A clause owner is reported only for local scope; its safe value is the default, and it
             // is server-locked.
             if (TryGetRegisteredClause(entry, out var clause)
-                && clause.Scope == ConfigScope.Own)
+                && clause.Scope == ConfigScope.Local)
             {
-                var visibility = ConfigVisibility.Standard;
+                var visibility = ConfigVisibility.Shown;
                 try
                 {
                     foreach (var tag in entry.Description.Tags)
@@ -666,7 +666,7 @@ namespace ZalraRia.Cyribex.Crucible
                         if (tag == null
                             || !(ClauseMember(tag, "Browsable") is bool browsable)) continue;
                         // Any tag reporting Browsable false hides the setting.
-                        if (!browsable) visibility = ConfigVisibility.ReadOnlyHidden;
+                        if (!browsable) visibility = ConfigVisibility.Hidden;
                     }
                 }
                 catch
@@ -675,7 +675,7 @@ namespace ZalraRia.Cyribex.Crucible
                     return false;
                 }
 
-                metadata = new ConfigEntryMetadata(clause.ProductId, ConfigScope.Own,
+                metadata = new ConfigEntryMetadata(clause.ProductId, ConfigScope.Local,
                     entry.DefaultValue, true, visibility);
                 return true;
             }
@@ -1195,8 +1195,8 @@ namespace ZalraRia.Cyribex.Crucible
             if (entry == null || !managedEntries.TryGetValue(entry, out var metadata)
                               || !metadata.Bound) return false;
             product = metadata.Product;
-            return metadata.Scope == ConfigScope.Server
-                   || (metadata.Scope == ConfigScope.Synced && metadata.ServerLocked);
+            return metadata.Scope == ConfigScope.ServerAuthoritative
+                   || (metadata.Scope == ConfigScope.Cheat && metadata.ServerLocked);
         }
     }
 }

@@ -78,7 +78,7 @@ namespace ZalraRia.Cyribex.Crucible
                         }
                     }
                     break;
-                case FontKind.System:
+                case FontKind.OperatingSystem:
                     return Font.CreateDynamicFontFromOSFont(choice.Name, size);
             }
             // The built-in font is also the result for any choice kind not handled above.

@@ -268,7 +268,7 @@ namespace ZalraRia.Cyribex.Crucible
             if ((level & LogLevel.Fatal) != 0) return NoiseSeverity.Fatal;
             if ((level & LogLevel.Error) != 0) return NoiseSeverity.Error;
             if ((level & LogLevel.Warning) != 0) return NoiseSeverity.Warning;
-            return NoiseSeverity.Information;
+            return NoiseSeverity.Info;
         }
 
         private sealed class NoiseListener : ILogListener

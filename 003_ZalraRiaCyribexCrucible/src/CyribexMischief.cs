@@ -53,7 +53,7 @@ namespace ZalraRia.Cyribex.Crucible {
                     "Who may use " + category + " cheats on this server: Nobody, Admins, Listed (admins and Listed Players) or Everyone. " +
                         "Single player and the host always may. " + Describe(category) + " " +
                         "Crucible owns this server setting; its value applies to joining clients.",
-                    ConfigScope.Server);
+                    ConfigScope.ServerAuthoritative);
                 // Any change to a category, or to the listed IDs, rebuilds the whole cached policy
                 // rather than patching one category.
                 entry.SettingChanged += Changed;
@@ -63,14 +63,14 @@ namespace ZalraRia.Cyribex.Crucible {
             listed = CyribexConfig.Bind(config, "Mischief", "ListedPlayers", "",
                 "Platform user IDs granted Listed cheat categories, separated by commas (for example Steam_76561198000000000; a bare number means a Steam ID, as in adminlist.txt). " +
                     "Crucible owns this server setting; its value applies to joining clients.",
-                ConfigScope.Server);
+                ConfigScope.ServerAuthoritative);
             listed.SettingChanged += Changed;
 
             // Hidden from the ordinary config UI; the menus write it through SetPlayersMay, which
             // keeps the list sorted and free of repeats.
             playerCheats = CyribexConfig.BindHidden(config, "Mischief", "Players May Use", "",
                 "Managed by the CyriBex menus: cheat settings the admin lets every player use (config|Section.Key, separated by commas). Cheats not listed stay admins only.",
-                ConfigScope.Server);
+                ConfigScope.ServerAuthoritative);
             // Builds the first policy now, so Policy never has to fall back to Default once Bind
             // has run.
             Changed(null, EventArgs.Empty);
@@ -237,7 +237,7 @@ namespace ZalraRia.Cyribex.Crucible {
         /// </summary>
         public static bool AllowsCheat(ConfigEntryBase entry, string productId, MischiefCategory category)
             => Decide(productId, category).Allowed ||
-                PlayersMay(entry) && CyribexAuthority.Decide(productId, ConfigScope.Player, true).MayUse;
+                PlayersMay(entry) && CyribexAuthority.Decide(productId, ConfigScope.Cheat, true).MayUse;
 
         /// <summary>
         /// Per-option gate for a measured cheat's own reference: the option's play
@@ -297,8 +297,8 @@ namespace ZalraRia.Cyribex.Crucible {
             // No identifiable peer: decide as an unknown client with no admin or listed standing.
             if (platform == null) {
                 return MischiefGate.Decide(category,
-                    new AuthorityFacts(SessionRole.Client, false, false,
-                        ServerCrucible.Unknown, PeerClass.Unknown, ServerProduct.Unknown),
+                    new AuthorityFacts(SessionRole.RemoteClient, false, false,
+                        ServerCrucible.Unknown, PeerClass.RequiredOnAllPeers, ServerProduct.Unknown),
                     Policy, null);
             }
             return MischiefGate.DecideForPeer(category, Policy, server, platform);

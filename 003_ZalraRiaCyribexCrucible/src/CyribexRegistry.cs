@@ -55,7 +55,7 @@ public static class CyribexStepAside
       log.LogInfo("[Cyribex:Crucible] " + text);
       // The centre message is shown only when the host has a UI and a MessageHud. The log line is
       // written on every host.
-      if (CyribexHeadless.Channel == NoticeChannel.Ui)
+      if (CyribexHeadless.Channel == NoticeChannel.Hud)
          MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, text, 0, null, false, true);
       if (shown != null) { shown.Value = notices.Format(); }
       return true;
@@ -83,7 +83,7 @@ public static class CyribexStepAside
          throw new ArgumentNullException(nameof(aside));
       ProductTranslations translations = null;
       if (!string.IsNullOrWhiteSpace(translationProduct))
-         CyribexTranslations.Registry.TryGet(translationProduct, ref translations);
+         CyribexTranslations.Registry.TryGet(translationProduct, out translations);
       var name = Plugin.Services.Snapshot().FirstOrDefault(p => p.Id == aside.ProductId)?.Name;
       return ModuleStepAsideText.Notice(aside, name, translations, CyribexTranslations.GameLanguage());
    }

@@ -184,7 +184,7 @@ namespace ZalraRia.Cyribex.Crucible
             // session.
             return Plugin.IsReady
                 ? SkillEditPolicy.Decide(CyribexAuthority.Facts(productId))
-                : SkillEditPolicy.Decide(new AuthorityFacts(SessionRole.StandaloneSingle, false, false,
+                : SkillEditPolicy.Decide(new AuthorityFacts(SessionRole.SinglePlayer, false, false,
                     default(ServerCrucible), default(PeerClass), default(ServerProduct)));
         }
 
@@ -237,7 +237,7 @@ namespace ZalraRia.Cyribex.Crucible
             experienceSetting = CyribexConfig.Bind(config,
                 "Skills", "ExperienceMultiplier", 1f,
                 "Multiplies experience in every CyriBex custom skill (products' own skills, not the game's). The server's value applies in multiplayer. Crucible owns this server setting; its value applies to joining clients.",
-                ConfigScope.ServerRule, new AcceptableValueRange<float>(0f, 10f));
+                ConfigScope.ServerAuthoritative, new AcceptableValueRange<float>(0f, 10f));
 
             harmony = new Harmony("com.cyribex.crucible.skills");
             Patch(typeof(Skills), "Awake", postfix: nameof(AfterSkillsAwake));
@@ -268,7 +268,7 @@ namespace ZalraRia.Cyribex.Crucible
 
         internal static void Uninstall()
         {
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
             harmony = null;
             // The publisher is reset and all extension registrations are dropped on uninstall.
             publisher.Reset();
@@ -425,7 +425,7 @@ namespace ZalraRia.Cyribex.Crucible
             // policy multiplier, but its global multiplier remains the vanilla skill's responsibility.
             float global = Registry.IsRegistered(id) && experienceSetting != null
                 ? CyribexConfig.Effective(experienceSetting, "com.cyribex.crucible",
-                    ConfigScope.ServerRule, 1f, true)
+                    ConfigScope.ServerAuthoritative, 1f, true)
                 : 1f;
             float local = Modifiers.ExperienceMultiplier(id);
             // This is skipped when both multipliers are exactly 1, so an unmodified raise keeps

@@ -326,8 +326,8 @@ namespace ZalraRia.Cyribex.Crucible
                 scan.Exists,
                 scan.Length,
                 () => bytes ?? Array.Empty<byte>());
-            if (observation.Outcome == OverrideOutcome.KeptPrevious
-                || observation.Outcome == OverrideOutcome.ActiveChanged)
+            if (observation.Outcome == OverrideOutcome.Rejected
+                || observation.Outcome == OverrideOutcome.TooLarge)
             {
                 log?.LogWarning($"[Cyribex:{translations.Product}] translation override {language}: {observation.Error}");
             }

@@ -26,7 +26,7 @@ public sealed class GuardedOperation : IDisposable
         if (Scope.Disposed) return;
         Scope.Dispose(); int after = CyribexAchievementGuard.LocalMarkedCount();
         // A count that escaped is only logged; it is never thrown.
-        if (CheatMarks.Audit(Scope.Action, before, after, incoming) == GuardAudit.Escaped)
+        if (CheatMarks.Audit(Scope.Action, before, after, incoming) == GuardAudit.Violation)
             CyribexAchievementGuard.Log?.Warning("Achievement guard: " + Scope + " raised the marked item count from " +
                 before + " to " + after + "; Cyribex QoL must not mark items as cheated.");
     }

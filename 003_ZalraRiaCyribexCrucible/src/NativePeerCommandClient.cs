@@ -16,14 +16,14 @@ public sealed class NativePeerCommandClient : IDisposable
         // Continuations run asynchronously so a caller awaiting this task never resumes inside
         // Finish, Receive or Update while the pending map is being changed.
         TaskCompletionSource<OperationResult<TReply>> completion = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        Task<OperationResult<TReply>> Reject(string code, OperationState state = OperationState.NotSent)
+        Task<OperationResult<TReply>> Reject(string code, OperationState state = OperationState.Rejected)
         { completion.SetResult(new OperationResult<TReply>(state, code, default!, null)); return completion.Task; }
         SessionSnapshot snapshot = services.Sessions.Current;
         // Only the authoritative server may send; a disposed client or a session whose authority
         // is not ready rejects before anything is recorded.
         if (disposed || !snapshot.AuthorityReady || !snapshot.IsAuthority || ZNet.instance == null || !ZNet.instance.IsServer())
             return Reject("AuthorityUnavailable");
-        if (cancellation.IsCancellationRequested) return Reject("Canceled", OperationState.Canceled);
+        if (cancellation.IsCancellationRequested) return Reject("Canceled", OperationState.Cancelled);
         RequestIdentity identity;
         try { identity = new(nativePeerId, snapshot.WorldId, snapshot.SessionId, correlationId); }
         catch { return Reject("InvalidIdentity"); }
@@ -58,11 +58,11 @@ public sealed class NativePeerCommandClient : IDisposable
         {
             // A reply that arrives after the owner's lease ended is reported as OwnerUnavailable
             // and never reaches the codec.
-            if (!item.Active()) { completion.TrySetResult(new(OperationState.Interrupted, "OwnerUnavailable", default!, identity)); return; }
+            if (!item.Active()) { completion.TrySetResult(new(OperationState.RecoveryRequired, "OwnerUnavailable", default!, identity)); return; }
             // Only a Succeeded reply is decoded; every other state carries a default value. A
             // decode exception becomes MalformedReply.
             try { completion.TrySetResult(new(raw.State, raw.Code, raw.State == OperationState.Succeeded ? codec.DecodeReply(raw.Reply) : default!, raw.Identity)); }
-            catch { completion.TrySetResult(new(OperationState.Interrupted, "MalformedReply", default!, raw.Identity)); }
+            catch { completion.TrySetResult(new(OperationState.RecoveryRequired, "MalformedReply", default!, raw.Identity)); }
         };
         // The entry is added before submitting or sending, so a synchronous completion inside
         // Submit or Send can find and remove it through Finish.
@@ -73,10 +73,10 @@ public sealed class NativePeerCommandClient : IDisposable
         {
             PeerCommandContext? context = transport.Context(binding);
             RequestAdmission? admission = context is null ? null : services.PeerCommandRequests.Submit(context, envelope);
-            if (admission is null || !admission.Accepted) Finish(item, new OperationResult(identity, OperationState.NotSent, admission?.Code ?? "SessionUnavailable"));
+            if (admission is null || !admission.Accepted) Finish(item, new OperationResult(identity, OperationState.Rejected, admission?.Code ?? "SessionUnavailable"));
         }
-        else if (!transport.Send(binding, Frame(item, PeerCommandFrameKind.Submit)))
-            Finish(item, new OperationResult(identity, OperationState.Interrupted, "OutcomeUnknown"));
+        else if (!transport.Send(binding, Frame(item, PeerCommandFrameKind.Request)))
+            Finish(item, new OperationResult(identity, OperationState.RecoveryRequired, "OutcomeUnknown"));
         return completion.Task;
     }
 
@@ -85,7 +85,7 @@ public sealed class NativePeerCommandClient : IDisposable
         if (disposed) return; disposed = true; transport.OnReply -= Receive;
         // Pending values are copied to an array because Finish removes entries while the loop
         // runs.
-        foreach (Pending item in pending.Values.ToArray()) Finish(item, new(item.Identity, OperationState.Interrupted, "Shutdown"));
+        foreach (Pending item in pending.Values.ToArray()) Finish(item, new(item.Identity, OperationState.RecoveryRequired, "Shutdown"));
     }
 
     private ProductRegistry services; private NativePeerCommandTransport transport; private bool disposed;
@@ -101,8 +101,8 @@ public sealed class NativePeerCommandClient : IDisposable
     }
     private static PeerCommandFrame Frame(Pending item, PeerCommandFrameKind kind) => new(kind,
         item.Envelope.WorldId, item.Envelope.SessionId, item.Identity.ActorId, item.Binding!.ConnectionId,
-        item.Envelope.RequestId, item.Envelope.OperationId, item.Envelope.Protocol, kind == PeerCommandFrameKind.Submit ? item.Envelope.Payload : Array.Empty<byte>());
-    private static bool CompleteState(OperationState state) => state is OperationState.Succeeded or OperationState.NotSent or OperationState.Canceled or OperationState.Interrupted;
+        item.Envelope.RequestId, item.Envelope.OperationId, item.Envelope.Protocol, kind == PeerCommandFrameKind.Request ? item.Envelope.Payload : Array.Empty<byte>());
+    private static bool CompleteState(OperationState state) => state is OperationState.Succeeded or OperationState.Rejected or OperationState.Cancelled or OperationState.RecoveryRequired;
     /// <summary>
     /// The entry is removed before the callback runs, so a caller reacting to the result can reuse
     /// the same identity.
@@ -116,11 +116,11 @@ public sealed class NativePeerCommandClient : IDisposable
         // silently.
         if (!pending.TryGetValue(identity, out Pending item) || !ReferenceEquals(item.Binding, binding) || !transport.Current(binding)
             || frame.ConnectionId != binding.ConnectionId || frame.CommandId != item.Envelope.OperationId || frame.Protocol != item.Envelope.Protocol) return;
-        if (!item.Active()) { Finish(item, new(identity, OperationState.Interrupted, "OwnerUnavailable")); return; }
+        if (!item.Active()) { Finish(item, new(identity, OperationState.RecoveryRequired, "OwnerUnavailable")); return; }
         // Non-final states such as a still-running command leave the request pending, and later
         // polls fetch the outcome.
         try { OperationResult result = frame.ReadReply(); if (CompleteState(result.State)) Finish(item, result); }
-        catch { Finish(item, new(identity, OperationState.Interrupted, "MalformedReply")); }
+        catch { Finish(item, new(identity, OperationState.RecoveryRequired, "MalformedReply")); }
     }
     internal void Update()
     {
@@ -129,7 +129,7 @@ public sealed class NativePeerCommandClient : IDisposable
         {
             // A lost lease or a stale connection ends the request before cancellation or timeout
             // are checked.
-            if (!item.Active() || !transport.Current(item.Binding!)) { Finish(item, new(item.Identity, OperationState.Interrupted, "ConnectionChanged")); continue; }
+            if (!item.Active() || !transport.Current(item.Binding!)) { Finish(item, new(item.Identity, OperationState.RecoveryRequired, "ConnectionChanged")); continue; }
             // Requests time out 10 seconds after Started, measured on the client's own stopwatch.
             if (item.Cancellation.IsCancellationRequested || clock.Elapsed.TotalSeconds - item.Started >= 10)
             {
@@ -145,7 +145,7 @@ public sealed class NativePeerCommandClient : IDisposable
                     transport.Send(item.Binding, Frame(item, PeerCommandFrameKind.Cancel));
                     // For a remote peer, the cancel frame is sent without waiting for an answer,
                     // so the result is always OutcomeUnknown.
-                    Finish(item, new(item.Identity, OperationState.Interrupted, "OutcomeUnknown"));
+                    Finish(item, new(item.Identity, OperationState.RecoveryRequired, "OutcomeUnknown"));
                 }
                 continue;
             }
@@ -159,7 +159,7 @@ public sealed class NativePeerCommandClient : IDisposable
                 // Remote polls go out at most every 0.25 seconds per request; local status is read
                 // on every Update.
                 item.NextPoll = clock.Elapsed.TotalSeconds + 0.25;
-                transport.Send(item.Binding, Frame(item, PeerCommandFrameKind.Poll));
+                transport.Send(item.Binding, Frame(item, PeerCommandFrameKind.Status));
             }
         }
     }

@@ -55,9 +55,9 @@ internal sealed class NativePeerCommandTransport : IDisposable
         if (state.ConnectionId.Length == 0) { state.ConnectionId = Guid.NewGuid().ToString("N"); state.PeerId = LocalPeerId; state.WorldId = session.WorldId; state.Epoch = session.SessionId; }
         if (!state.Bound && clock.Elapsed.TotalSeconds >= state.NextBind)
         {
-            // Bind requests are retried once a second until BindAccepted sets Bound.
+            // Bind requests are retried once a second until a Bound frame sets Bound.
             state.NextBind = clock.Elapsed.TotalSeconds + 1;
-            SendRaw(server, new(PeerCommandFrameKind.BindRequest, state.WorldId, state.Epoch, state.PeerId, state.ConnectionId, "", "", WireVersion, Array.Empty<byte>()));
+            SendRaw(server, new(PeerCommandFrameKind.Bind, state.WorldId, state.Epoch, state.PeerId, state.ConnectionId, "", "", WireVersion, Array.Empty<byte>()));
         }
     }
 
@@ -95,13 +95,13 @@ internal sealed class NativePeerCommandTransport : IDisposable
             // client cannot speak for another.
             if (peer is null || !peer.IsReady() || frame.TargetPeerId != peer.m_uid.ToString(System.Globalization.CultureInfo.InvariantCulture)
                 || !services.Sessions.Peers.Resolve(frame.TargetPeerId, "com.cyribex.crucible", WireVersion)) return;
-            if (frame.Kind == PeerCommandFrameKind.BindRequest)
+            if (frame.Kind == PeerCommandFrameKind.Bind)
             {
                 // Rebinding is allowed only with identical peer, connection, world and epoch
                 // values; a bound connection cannot be moved to a new connection id.
                 if (frame.Protocol != WireVersion || (state.Bound && !Matches(state, frame))) return;
                 state.PeerId = frame.TargetPeerId; state.ConnectionId = frame.ConnectionId; state.WorldId = frame.WorldId; state.Epoch = frame.Epoch; state.Bound = true;
-                SendRaw(rpc, new(PeerCommandFrameKind.BindAccepted, state.WorldId, state.Epoch, state.PeerId, state.ConnectionId, "", "", WireVersion, Array.Empty<byte>()));
+                SendRaw(rpc, new(PeerCommandFrameKind.Bound, state.WorldId, state.Epoch, state.PeerId, state.ConnectionId, "", "", WireVersion, Array.Empty<byte>()));
             }
             else if (state.Bound && Matches(state, frame) && frame.Kind == PeerCommandFrameKind.Reply) OnReply?.Invoke(state, frame);
             return;
@@ -109,24 +109,24 @@ internal sealed class NativePeerCommandTransport : IDisposable
         // A client accepts frames only from its server RPC and only when they are addressed to its
         // own uid.
         if (!ReferenceEquals(net.GetServerRPC(), rpc) || !Matches(state, frame) || frame.TargetPeerId != LocalPeerId) return;
-        if (frame.Kind == PeerCommandFrameKind.BindAccepted)
+        if (frame.Kind == PeerCommandFrameKind.Bound)
         {
             if (frame.Protocol == WireVersion) state.Bound = true;
             return;
         }
-        if (!state.Bound || frame.Kind is not (PeerCommandFrameKind.Submit or PeerCommandFrameKind.Poll or PeerCommandFrameKind.Cancel)) return;
+        if (!state.Bound || frame.Kind is not (PeerCommandFrameKind.Request or PeerCommandFrameKind.Status or PeerCommandFrameKind.Cancel)) return;
         PeerCommandContext? context = Context(state);
         if (context is null) return;
         // The identity uses this client's own peer id, because the server built the request
         // identity from the target peer id.
         RequestIdentity identity = new(context.LocalPeerId, frame.WorldId, frame.Epoch, frame.CorrelationId);
         OperationResult result;
-        if (frame.Kind == PeerCommandFrameKind.Submit)
+        if (frame.Kind == PeerCommandFrameKind.Request)
         {
             RequestAdmission admission = services.PeerCommandRequests.Submit(context,
                 new(frame.CommandId, frame.Protocol, frame.WorldId, frame.Epoch, frame.CorrelationId, frame.Payload));
             result = admission is { Accepted: true, Result: not null } ? admission.Result
-                : new(identity, OperationState.NotSent, admission.Code);
+                : new(identity, OperationState.Rejected, admission.Code);
         }
         else
         {

@@ -107,7 +107,7 @@ internal static class NativePeerJoin
             // active.
             peerInfoGate = false;
             // A failing unpatch is swallowed so the error line below still gets written.
-            try { gateHarmony?.UnpatchSelf(); } catch { }
+            try { gateHarmony?.UnpatchAll(gateHarmony.Id); } catch { }
             GateLine(LogLevel.Error,
                 "Peer-info gate error: patching the game's join failed (" + err.GetType().Name +
                 ": " + err.Message + "). " + GateFallback);
@@ -227,9 +227,9 @@ internal static class NativePeerJoin
     /// </summary>
     internal static void Uninstall()
     {
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
         harmony = null;
-        gateHarmony?.UnpatchSelf();
+        gateHarmony?.UnpatchAll(gateHarmony.Id);
         gateHarmony = null;
         peerInfoGate = false;
         verdicts.Clear();
@@ -432,7 +432,7 @@ internal static class NativePeerJoin
         var presence = CyribexAdmission.Peers;
         foreach (var peer in connected)
         {
-            if (peer == null || presence.KindOf(peer.m_uid) != PeerKind.NativePending)
+            if (peer == null || presence.KindOf(peer.m_uid) != PeerKind.Pending)
                 continue;
             int queue;
             // A peer with no socket counts as an empty queue. A read that throws skips this peer
@@ -471,7 +471,7 @@ internal static class NativePeerJoin
             // Packages over 65536 bytes are ignored unread, as are greetings that arrive on a
             // host.
             if (services == null || net == null || net.IsServer() || package == null || package.Size() > 65536) return;
-            var result = PeerJoin.Client(PeerProtocol.LocalProducts(services), package.GetArray(), admit: true);
+            var result = PeerJoin.Client(PeerProtocol.LocalProducts(services), package.GetArray(), handshakeOn: true);
             if (result.Problem != null) Log.Warning(result.Problem);
             if (result.Verdict != null)
             {

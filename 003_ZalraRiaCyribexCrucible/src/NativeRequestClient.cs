@@ -37,7 +37,7 @@ public sealed class NativeRequestClient:IDisposable
         var completion=new TaskCompletionSource<OperationResult<TReply>>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Used only before the request is registered, so SetResult cannot collide with a later
         // completion.
-        Task<OperationResult<TReply>> Fail(string code,OperationState state=OperationState.Failed)
+        Task<OperationResult<TReply>> Fail(string code,OperationState state=OperationState.Rejected)
         {
             completion.SetResult(new OperationResult<TReply>(state,code,default,null));
             return completion.Task;
@@ -45,7 +45,7 @@ public sealed class NativeRequestClient:IDisposable
         var session=services.Sessions.Current;
         var actor=NativeSessionAdapter.LocalActor();
         if(disposed||!session.AuthorityReady||actor is null)return Fail("SessionUnavailable");
-        if(cancellation.IsCancellationRequested)return Fail("Canceled",OperationState.Canceled);
+        if(cancellation.IsCancellationRequested)return Fail("Canceled",OperationState.Cancelled);
         // Callers beyond 32 outstanding requests are refused rather than queued.
         if(pending.Count>=32)return Fail("PendingCapacity");
         if(!services.Operations.TryGetCodec<TRequest,TReply>(operationId,out var descriptor,out var codec,out var owner))
@@ -69,7 +69,7 @@ public sealed class NativeRequestClient:IDisposable
                 // instead of faulting the task; TrySetResult ignores a second completion.
                 try{completion.TrySetResult(new OperationResult<TReply>(
                     result.State,result.Code,result.State==OperationState.Succeeded?codec.DecodeReply(result.Reply):default,result.Identity));}
-                catch{completion.TrySetResult(new OperationResult<TReply>(OperationState.Failed,"MalformedReply",default,result.Identity));}
+                catch{completion.TrySetResult(new OperationResult<TReply>(OperationState.Rejected,"MalformedReply",default,result.Identity));}
             }});
         // On the authority the envelope is submitted in-process with the local context; a null
         // context or a refused admission fails the request at once.
@@ -79,21 +79,21 @@ public sealed class NativeRequestClient:IDisposable
             var context=sessions.Context(null);
             var admission=context is null?null:services.Requests.Submit(context,envelope);
             if(admission is null||!admission.Accepted)
-                Finish(pending[requestId],new OperationResult(identity,OperationState.Failed,admission?.Code??"SessionUnavailable",null));
+                Finish(pending[requestId],new OperationResult(identity,OperationState.Rejected,admission?.Code??"SessionUnavailable",null));
         }
-        else if(!transport.SendServer(Frame(pending[requestId],FrameKind.RequestSubmit)))
-            Finish(pending[requestId],new OperationResult(identity,OperationState.Failed,"SessionUnavailable",null));
+        else if(!transport.SendServer(Frame(pending[requestId],FrameKind.Request)))
+            Finish(pending[requestId],new OperationResult(identity,OperationState.Rejected,"SessionUnavailable",null));
         return completion.Task;
     }
     /// <summary>
     /// Only submit frames carry the payload; status and cancel frames send an empty body.
     /// </summary>
-    private static ProtocolFrame Frame(Pending item,FrameKind kind)=>new(kind,item.Envelope.WorldId,item.Envelope.SessionId,item.Envelope.RequestId,item.Envelope.OperationId,kind==FrameKind.RequestSubmit?item.Envelope.Payload:[]);
+    private static ProtocolFrame Frame(Pending item,FrameKind kind)=>new(kind,item.Envelope.WorldId,item.Envelope.SessionId,item.Envelope.RequestId,item.Envelope.OperationId,kind==FrameKind.Request?item.Envelope.Payload:[]);
     /// <summary>
     /// Pending and other non-terminal states are ignored, so the request stays outstanding and
     /// keeps polling.
     /// </summary>
-    private static bool CompleteState(OperationState state)=>state is OperationState.Succeeded or OperationState.Failed or OperationState.Canceled or OperationState.Unavailable;
+    private static bool CompleteState(OperationState state)=>state is OperationState.Succeeded or OperationState.Rejected or OperationState.Cancelled or OperationState.RecoveryRequired;
     private void Finish(Pending item,OperationResult result)
     {
         pending.Remove(item.Envelope.RequestId);
@@ -109,7 +109,7 @@ public sealed class NativeRequestClient:IDisposable
             item.Generation!=services.Sessions.Current.Generation)return;
         if(!item.Owner.IsActive)
         {
-            Finish(item,new OperationResult(item.Identity,OperationState.Unavailable,"OwnerUnavailable",null));
+            Finish(item,new OperationResult(item.Identity,OperationState.RecoveryRequired,"OwnerUnavailable",null));
             return;
         }
         var result=PeerProtocol.ReadReply(frame,item.Identity.ActorId);
@@ -128,9 +128,9 @@ public sealed class NativeRequestClient:IDisposable
         foreach(var item in pending.Values.ToArray())
         {
             // Any owner deactivation, session generation change or loss of authority ends every
-            // outstanding request as Unavailable.
+            // outstanding request as RecoveryRequired.
             if(!item.Owner.IsActive||item.Generation!=session.Generation||!session.AuthorityReady)
-                Finish(item,new OperationResult(item.Identity,OperationState.Unavailable,"SessionChanged",null));
+                Finish(item,new OperationResult(item.Identity,OperationState.RecoveryRequired,"SessionChanged",null));
             else if(item.Cancellation.IsCancellationRequested||clock.Elapsed.TotalSeconds-item.Started>=10)
             {
                 if(session.IsAuthority)
@@ -142,10 +142,10 @@ public sealed class NativeRequestClient:IDisposable
                 }
                 else
                 {
-                    transport.SendServer(Frame(item,FrameKind.RequestCancel));
+                    transport.SendServer(Frame(item,FrameKind.Cancel));
                     // A remote cancel is not acknowledged before completion, so the caller gets
                     // OutcomeUnknown: the server may still have run it.
-                    Finish(item,new OperationResult(item.Identity,OperationState.Unavailable,"OutcomeUnknown",null));
+                    Finish(item,new OperationResult(item.Identity,OperationState.RecoveryRequired,"OutcomeUnknown",null));
                 }
             }
             else if(session.IsAuthority)
@@ -158,7 +158,7 @@ public sealed class NativeRequestClient:IDisposable
                 // Remote status is polled at most every 0.25 seconds per request; NextPoll starts
                 // at zero, so the first poll goes out on the first tick.
                 item.NextPoll=clock.Elapsed.TotalSeconds+0.25;
-                transport.SendServer(Frame(item,FrameKind.RequestStatus));
+                transport.SendServer(Frame(item,FrameKind.Status));
             }
         }
     }
@@ -172,7 +172,7 @@ public sealed class NativeRequestClient:IDisposable
         disposed=true;
         transport.OnReply-=Receive;
         foreach(var item in pending.Values.ToArray())
-            Finish(item,new OperationResult(item.Identity,OperationState.Unavailable,"Shutdown",null));
+            Finish(item,new OperationResult(item.Identity,OperationState.RecoveryRequired,"Shutdown",null));
     }
     private sealed class Pending
     {
@@ -262,7 +262,7 @@ internal sealed class NativeRequestTransport:IDisposable
             &&clock.Elapsed.TotalSeconds>=state.NextProbe)
         {
             state.NextProbe=clock.Elapsed.TotalSeconds+ProbeDelay(state.Probes++);
-            Send(peerRpc,new(FrameKind.HandshakeOffer,0,"",state.Handshake.Challenge,"",[]));
+            Send(peerRpc,new(FrameKind.Probe,0,"",state.Handshake.Challenge,"",[]));
         }
     }
     // Presence starts once the server's RPC is connected and is dropped on
@@ -270,7 +270,7 @@ internal sealed class NativeRequestTransport:IDisposable
     private void TrackPresence(ZNet? znet)
     {
         var serverRpc=znet!=null&&!znet.IsServer()
-            &&services.Sessions.Current.Role==SessionRole.Client?znet.GetServerRPC():null;
+            &&services.Sessions.Current.Role==SessionRole.RemoteClient?znet.GetServerRPC():null;
         if(serverRpc is null||!serverRpc.IsConnected())
         {
             if(presenceRpc is not null)
@@ -325,7 +325,7 @@ internal sealed class NativeRequestTransport:IDisposable
         if(!znet.IsServer())
         {
             if(znet.GetServerRPC()!=rpc)return;
-            if(frame.Kind==FrameKind.HandshakeReply)
+            if(frame.Kind==FrameKind.Hello)
             {
                 if(sessions.AcceptServer(rpc,state.Handshake,frame))
                 {
@@ -335,13 +335,13 @@ internal sealed class NativeRequestTransport:IDisposable
                     // Two-phase classification runs only when this side enables it and the
                     // server's reply carried a capability payload.
                     var twoPhase=PeerClassHandshake&&frame.Payload.Length>0;
-                    Send(rpc,new(FrameKind.CapabilityOffer,serverSession.WorldId,serverSession.SessionId,"","",twoPhase?
+                    Send(rpc,new(FrameKind.Capabilities,serverSession.WorldId,serverSession.SessionId,"","",twoPhase?
                         PeerProtocol.CapabilitiesV2(services):PeerProtocol.Capabilities(services)));
                     if(twoPhase&&NativePeerJoin.VerdictFor(rpc)is null)
                         EvaluateServer(frame.Payload);
                 }
             }
-            else if(frame.Kind==FrameKind.RequestReply&&session.AuthorityReady&&
+            else if(frame.Kind==FrameKind.Reply&&session.AuthorityReady&&
                     frame.WorldId==session.WorldId&&frame.Epoch==session.SessionId)
                 OnReply?.Invoke(frame);
             return;
@@ -352,9 +352,9 @@ internal sealed class NativeRequestTransport:IDisposable
         if(peer is null||!peer.IsReady())return;
         NativePeerJoin.MarkCrucible(peer);
         if(!session.AuthorityReady)return;
-        if(frame.Kind==FrameKind.HandshakeOffer)
+        if(frame.Kind==FrameKind.Probe)
         {
-            Send(rpc,new(FrameKind.HandshakeReply,session.WorldId,session.SessionId,frame.RequestId,"",
+            Send(rpc,new(FrameKind.Hello,session.WorldId,session.SessionId,frame.RequestId,"",
                 PeerClassHandshake?PeerProtocol.CapabilitiesV2(services):[]));
             return;
         }
@@ -363,12 +363,12 @@ internal sealed class NativeRequestTransport:IDisposable
         if(frame.WorldId!=session.WorldId||frame.Epoch!=session.SessionId)return;
         var sender=peer.m_uid.ToString(System.Globalization.CultureInfo.InvariantCulture);
         state.Sender=sender;
-        if(frame.Kind==FrameKind.CapabilityOffer)
+        if(frame.Kind==FrameKind.Capabilities)
         {
             if(!PeerClassHandshake)
             {
                 foreach(var capability in PeerProtocol.ReadCapabilities(frame.Payload))
-                    services.Sessions.Peers.RecordVerified(session,sender,capability.Name,capability.Version);
+                    services.Sessions.Peers.RecordVerified(session,sender,capability.Id,capability.Protocol);
             }
             else
             {
@@ -387,16 +387,16 @@ internal sealed class NativeRequestTransport:IDisposable
         var identity=new RequestIdentity(context.ActorId,frame.WorldId,frame.Epoch,frame.RequestId);
         switch(frame.Kind)
         {
-            case FrameKind.RequestSubmit:
+            case FrameKind.Request:
                 var admission=services.Requests.Submit(context,new(frame.OperationId,PeerProtocol.Version,
                     frame.WorldId,frame.Epoch,frame.RequestId,frame.Payload));
-                // If admission produces no result, a Failed reply carries the admission code
+                // If admission produces no result, a Rejected reply carries the admission code
                 // instead.
-                Reply(rpc,frame,admission.Result??new(identity,OperationState.Failed,admission.Code,null));
+                Reply(rpc,frame,admission.Result??new(identity,OperationState.Rejected,admission.Code,null));
                 break;
-            case FrameKind.RequestStatus:
+            case FrameKind.Status:
                 Reply(rpc,frame,services.Requests.Status(identity));break;
-            case FrameKind.RequestCancel:
+            case FrameKind.Cancel:
                 services.Requests.Cancel(identity);
                 Reply(rpc,frame,services.Requests.Status(identity));break;
         }
@@ -418,7 +418,7 @@ internal sealed class NativeRequestTransport:IDisposable
         CyribexRefusals.Record(verdict);
     }
     private void Reply(ZRpc rpc,ProtocolFrame request,OperationResult result)=>Send(rpc,new(
-        FrameKind.RequestReply,result.Identity.WorldId,result.Identity.SessionId,result.Identity.RequestId,
+        FrameKind.Reply,result.Identity.WorldId,result.Identity.SessionId,result.Identity.RequestId,
         request.OperationId,PeerProtocol.Reply(result)));
     internal bool SendServer(ProtocolFrame frame)
     {

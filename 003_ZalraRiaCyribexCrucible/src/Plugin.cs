@@ -60,10 +60,10 @@ namespace ZalraRia.Cyribex.Crucible
                 Guid,
                 Name,
                 new Version(Version),
-                apiMinimum: new Version(0, 1),
-                apiTestedThrough: new Version(0, 1),
-                multiplayer: MultiplayerPolicy.SharedAuthority,
-                lifecycleCategory: "Foundation"));
+                minimumApi: new Version(0, 1),
+                maximumApi: new Version(0, 1),
+                multiplayer: MultiplayerPolicy.RequiredOnAllPeers,
+                family: "Foundation"));
             var helloTimeout = CyribexConfig.Bind(
                 Config,
                 "Authority",
@@ -104,7 +104,7 @@ namespace ZalraRia.Cyribex.Crucible
             try
             {
                 // A failure leaves blockedText null; Update and OnDestroy use ?. for that case.
-                blockedText = CyribexTranslations.Register(Info.Metadata, BlockedOptionText.Default, logger: Logger);
+                blockedText = CyribexTranslations.Register(Info.Metadata, BlockedOptionText.Default, log: Logger);
             }
             catch (Exception ex)
             {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using BepInEx.Configuration;
-using Crucible.Core;
+using ZalraRia.Cyribex.Crucible;
 using HarmonyLib;
 using UnityEngine;
 
@@ -34,7 +34,7 @@ namespace ZalraRia.Cyribex.Crucible
         /// </summary>
         public WorldSettingSource Source
         {
-            get { return WorldText == null ? WorldSettingSource.Fallback : WorldSettingSource.World; }
+            get { return WorldText == null ? WorldSettingSource.Config : WorldSettingSource.World; }
         }
 
         /// <summary>Adapter canonical persisted text; null when absent or unadmitted.</summary>
@@ -238,8 +238,8 @@ namespace ZalraRia.Cyribex.Crucible
 
         internal static long LiveWorld
         {
-            // 0 stands for no live world: the plugin is not ready or the session has no role.
-            get { return Plugin.IsReady && Plugin.Session.Role != SessionRole.None ? Plugin.Session.WorldId : 0L; }
+            // 0 stands for no live world: the plugin is not ready or the session is in the menu.
+            get { return Plugin.IsReady && Plugin.Session.Role != SessionRole.Menu ? Plugin.Session.WorldId : 0L; }
         }
 
         internal static bool StorageReady
@@ -280,7 +280,7 @@ namespace ZalraRia.Cyribex.Crucible
             {
                 // A patch failure undoes every patch already applied, so no partial guard set
                 // stays active.
-                next.UnpatchSelf();
+                next.UnpatchAll(next.Id);
                 throw;
             }
         }
@@ -291,7 +291,7 @@ namespace ZalraRia.Cyribex.Crucible
         /// </summary>
         public static void Shutdown()
         {
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
             harmony = null;
             foreach (WorldSettingBinding binding in bindings.Values)
             {
@@ -416,7 +416,7 @@ namespace ZalraRia.Cyribex.Crucible
                 || !StorageReady)
             {
                 return new WorldSettingWriteResult(
-                    WorldSettingWriteStatus.Abandoned,
+                    WorldSettingWriteStatus.Unavailable,
                     decision);
             }
             // The expected generation is compared only when an expected world was supplied.
@@ -425,7 +425,7 @@ namespace ZalraRia.Cyribex.Crucible
                     || expectedGeneration != Plugin.Session.Generation))
             {
                 return new WorldSettingWriteResult(
-                    WorldSettingWriteStatus.Abandoned,
+                    WorldSettingWriteStatus.Unavailable,
                     decision);
             }
             string? canonical, key;
@@ -476,7 +476,7 @@ namespace ZalraRia.Cyribex.Crucible
                 ? !zone.GetGlobalKey(binding.Key)
                 : zone.GetGlobalKey(binding.Key, out observed) && observed == key;
             return new WorldSettingWriteResult(
-                applied ? WorldSettingWriteStatus.Applied : WorldSettingWriteStatus.NotApplied,
+                applied ? WorldSettingWriteStatus.Applied : WorldSettingWriteStatus.Queued,
                 decision);
         }
 

@@ -1,0 +1,52 @@
+using System;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace ZalraRia.Cyribex.Example;
+
+/// <summary>
+/// The start: does what the game and BepInEx do and no more. It hosts a world, loads the plugins as
+/// the chainloader would, runs frames, hands each line of standard input to the game console, and
+/// destroys the plugins at the end of input.
+/// </summary>
+public static class Program
+{
+    internal const float Frame = 0.02f;
+
+    public static int Main(string[] args)
+    {
+        bool headless = Array.IndexOf(args, "--headless") >= 0;
+        BepInEx.Logging.Logger.Listeners.Add(new BepInEx.Logging.ConsoleLogListener());
+        Host.Start(headless);
+        string line;
+        while ((line = System.Console.In.ReadLine()) != null)
+        {
+            if (line.Trim().Length == 0) continue;
+            global::Console.instance.TryRunCommand(line);
+            EngineLoop.RunFrames(5, Frame);
+        }
+        Host.Stop();
+        return 0;
+    }
+}
+
+/// <summary>The host's part, shared by the start and the tests.</summary>
+public static class Host
+{
+    /// <summary>Hosts a world (dedicated when headless), then loads Jotunn and the Crucible plugins in load order.</summary>
+    public static void Start(bool headless)
+    {
+        StandInWorld.Start(new StandInWorldOptions { Dedicated = headless });
+        Chainloader.LoadPlugin<Jotunn.Main>();
+        Chainloader.LoadPlugin<ZalraRia.Cyribex.Crucible.Plugin>();
+        EngineLoop.RunFrames(3, Program.Frame);
+    }
+
+    /// <summary>Destroys the plugins (OnDestroy, last loaded first) and the world.</summary>
+    public static void Stop()
+    {
+        Chainloader.UnloadAll();
+        StandInWorld.Stop();
+        EngineLoop.RunFrame(Program.Frame);
+    }
+}

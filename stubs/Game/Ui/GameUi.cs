@@ -1,0 +1,327 @@
+// Stand-in for the game's HUD messages, UI state queries and input wrapper (assembly_valheim): MessageHud keeps the messages it shows (and answers the routed "ShowMessage"), the menus report whether they are open, ZInput reads keys and named buttons from the engine's Input.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class MessageHud : MonoBehaviour
+{
+    public enum MessageType
+    {
+        TopLeft = 1,
+        Center = 2
+    }
+
+    public partial class MsgData
+    {
+        public Sprite m_icon;
+        public string m_text;
+        public int m_amount;
+    }
+
+    static MessageHud m_instance;
+
+    /// <summary>Top-left messages waiting to be shown, oldest first.</summary>
+    public readonly Queue<MsgData> m_msgQeue = new Queue<MsgData>();
+
+    /// <summary>The centre message on screen, and how long it stays.</summary>
+    public string m_messageCenterText = "";
+    public float m_messageCenterTimer;
+
+    /// <summary>Every message shown (type and localized text), oldest first.</summary>
+    public readonly List<KeyValuePair<MessageType, string>> m_shownMessages = new List<KeyValuePair<MessageType, string>>();
+
+    public static MessageHud instance => m_instance;
+
+    void Awake()
+    {
+        m_instance = this;
+    }
+
+    void Start()
+    {
+        ZRoutedRpc.instance?.Register<int, string>("ShowMessage", RPC_ShowMessage);
+    }
+
+    void OnDestroy()
+    {
+        if (m_instance == this)
+            m_instance = null;
+    }
+
+    void Update()
+    {
+        if (m_messageCenterTimer > 0f)
+        {
+            m_messageCenterTimer -= Time.deltaTime;
+            if (m_messageCenterTimer <= 0f)
+                m_messageCenterText = "";
+        }
+        if (m_msgQeue.Count > 0)
+            m_msgQeue.Dequeue();
+    }
+
+    void RPC_ShowMessage(long sender, int type, string text) => ShowMessage((MessageType)type, text);
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool hideIcon = false, bool forceShow = false)
+    {
+        if (!forceShow && Hud.IsUserHidden())
+            return;
+        string localized = Localization.instance.Localize(text);
+        m_shownMessages.Add(new KeyValuePair<MessageType, string>(type, localized));
+        if (type == MessageType.TopLeft)
+            m_msgQeue.Enqueue(new MsgData { m_icon = hideIcon ? null : icon, m_text = localized, m_amount = amount });
+        else
+        {
+            m_messageCenterText = localized;
+            m_messageCenterTimer = 4f;
+        }
+    }
+}
+
+public partial class Hud : MonoBehaviour
+{
+    static Hud m_instance;
+
+    bool m_pieceSelectionVisible;
+    bool m_userHidden;
+
+    public static Hud instance => m_instance;
+
+    void Awake() => m_instance = this;
+
+    void OnDestroy()
+    {
+        if (m_instance == this)
+            m_instance = null;
+    }
+
+    public static bool IsPieceSelectionVisible() => m_instance && m_instance.m_pieceSelectionVisible;
+
+    public static bool IsUserHidden() => m_instance && m_instance.m_userHidden;
+
+    public void TogglePieceSelection() => m_pieceSelectionVisible = !m_pieceSelectionVisible;
+
+    public void HidePieceSelection() => m_pieceSelectionVisible = false;
+
+    public void SetUserHidden(bool hidden) => m_userHidden = hidden;
+}
+
+public partial class Menu : MonoBehaviour
+{
+    static Menu m_instance;
+
+    bool m_visible;
+
+    public static Menu instance => m_instance;
+
+    void Awake() => m_instance = this;
+
+    void OnDestroy()
+    {
+        if (m_instance == this)
+            m_instance = null;
+    }
+
+    void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.Escape) && !Console.IsVisible() && !InventoryGui.IsVisible() && !TextInput.IsVisible())
+            m_visible = !m_visible;
+    }
+
+    public static bool IsVisible() => m_instance && m_instance.m_visible;
+
+    public void Show() => m_visible = true;
+
+    public void Hide() => m_visible = false;
+}
+
+public partial class InventoryGui : MonoBehaviour
+{
+    static InventoryGui m_instance;
+
+    bool m_visible;
+
+    public static InventoryGui instance => m_instance;
+
+    void Awake() => m_instance = this;
+
+    void OnDestroy()
+    {
+        if (m_instance == this)
+            m_instance = null;
+    }
+
+    void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.Tab) && Player.m_localPlayer && !Console.IsVisible() && !Menu.IsVisible())
+            m_visible = !m_visible;
+        else if (m_visible && Input.GetKeyDown(KeyCode.Escape))
+            m_visible = false;
+    }
+
+    public static bool IsVisible() => m_instance && m_instance.m_visible;
+
+    public void Show() => m_visible = true;
+
+    public void Hide() => m_visible = false;
+}
+
+public partial class StoreGui : MonoBehaviour
+{
+    static StoreGui m_instance;
+
+    bool m_visible;
+
+    public static StoreGui instance => m_instance;
+
+    void Awake() => m_instance = this;
+
+    void OnDestroy()
+    {
+        if (m_instance == this)
+            m_instance = null;
+    }
+
+    public static bool IsVisible() => m_instance && m_instance.m_visible;
+
+    public void Show() => m_visible = true;
+
+    public void Hide() => m_visible = false;
+}
+
+public partial class Minimap : MonoBehaviour
+{
+    public enum MapMode
+    {
+        None,
+        Small,
+        Large
+    }
+
+    static Minimap m_instance;
+
+    public MapMode m_mode = MapMode.Small;
+
+    public static Minimap instance => m_instance;
+
+    void Awake() => m_instance = this;
+
+    void OnDestroy()
+    {
+        if (m_instance == this)
+            m_instance = null;
+    }
+
+    void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.M) && !Console.IsVisible() && !Menu.IsVisible())
+            SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
+    }
+
+    public static bool IsOpen() => m_instance && m_instance.m_mode == MapMode.Large;
+
+    public void SetMapMode(MapMode mode) => m_mode = mode;
+}
+
+public partial class TextInput : MonoBehaviour
+{
+    static TextInput m_instance;
+
+    bool m_visible;
+
+    public string m_topic = "";
+
+    public static TextInput instance => m_instance;
+
+    void Awake() => m_instance = this;
+
+    void OnDestroy()
+    {
+        if (m_instance == this)
+            m_instance = null;
+    }
+
+    public static bool IsVisible() => m_instance && m_instance.m_visible;
+
+    public void RequestText(string topic) { m_topic = topic ?? ""; m_visible = true; }
+
+    public void Hide() => m_visible = false;
+}
+
+/// <summary>The game's input wrapper: keys from the engine's Input, named buttons mapped to keys or pad buttons.</summary>
+public partial class ZInput
+{
+    static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>(StringComparer.Ordinal)
+    {
+        ["JoyButtonA"] = KeyCode.JoystickButton0,
+        ["JoyButtonB"] = KeyCode.JoystickButton1,
+        ["JoyButtonX"] = KeyCode.JoystickButton2,
+        ["JoyButtonY"] = KeyCode.JoystickButton3,
+        ["JoyLBumper"] = KeyCode.JoystickButton4,
+        ["JoyRBumper"] = KeyCode.JoystickButton5,
+        ["JoyBack"] = KeyCode.JoystickButton6,
+        ["JoyStart"] = KeyCode.JoystickButton7,
+        ["JoyLStick"] = KeyCode.JoystickButton8,
+        ["JoyRStick"] = KeyCode.JoystickButton9,
+        ["Use"] = KeyCode.E,
+        ["Jump"] = KeyCode.Space,
+        ["Inventory"] = KeyCode.Tab,
+        ["Map"] = KeyCode.M,
+        ["Chat"] = KeyCode.Return,
+        ["Menu"] = KeyCode.Escape,
+    };
+
+    static readonly Dictionary<string, int> s_resetFrame = new Dictionary<string, int>(StringComparer.Ordinal);
+    static bool s_gamepadActive;
+
+    public static ZInput instance { get; } = new ZInput();
+
+    /// <summary>Whether the player is on a gamepad (the host says so).</summary>
+    public static bool IsGamepadActive() => s_gamepadActive;
+
+    public static void SetGamepadActive(bool active) => s_gamepadActive = active;
+
+    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
+
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
+
+    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
+
+    public static bool GetMouseButton(int button) => Input.GetMouseButton(button);
+
+    public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
+
+    static bool Reset(string name) => s_resetFrame.TryGetValue(name, out int frame) && frame == Time.frameCount;
+
+    public static bool GetButton(string name)
+    {
+        if (Reset(name))
+            return false;
+        if (s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key))
+            return true;
+        return Input.GetAxisRaw(name) > 0.5f;
+    }
+
+    public static bool GetButtonDown(string name)
+    {
+        if (Reset(name))
+            return false;
+        return s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
+    }
+
+    public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyUp(key);
+
+    /// <summary>Makes the button read as released for the rest of this frame.</summary>
+    public static void ResetButtonStatus(string name) => s_resetFrame[name] = Time.frameCount;
+
+    public static float GetJoyLeftStickX(bool smooth = false) => Input.GetAxis("JoyAxis 1");
+
+    public static float GetJoyLeftStickY(bool smooth = true) => Input.GetAxis("JoyAxis 2");
+
+    public static float GetJoyRightStickX(bool smooth = false) => Input.GetAxis("JoyAxis 4");
+
+    public static float GetJoyRightStickY(bool smooth = true) => Input.GetAxis("JoyAxis 5");
+
+    /// <summary>Binds a named button to a key.</summary>
+    public static void SetButton(string name, KeyCode key) => s_buttons[name] = key;
+}

@@ -1,0 +1,103 @@
+// Stand-in for Jotunn's console commands and logger (Jotunn mod library): a ConsoleCommand added to the CommandManager is registered in the game's Terminal command table, so a line typed in the game console runs it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Logging;
+
+namespace Jotunn.Entities
+{
+    /// <summary>A console command of a mod: its name, help line and what it runs (with the words after the name).</summary>
+    public abstract partial class ConsoleCommand
+    {
+        public abstract string Name { get; }
+
+        public abstract string Help { get; }
+
+        public virtual bool IsCheat => false;
+
+        public virtual bool IsNetwork => false;
+
+        public virtual bool OnlyServer => false;
+
+        public virtual bool IsSecret => false;
+
+        public abstract void Run(string[] args);
+
+        public virtual List<string> CommandOptionList() => null;
+
+        public override string ToString() => Name + " - " + Help;
+    }
+}
+
+namespace Jotunn.Managers
+{
+    using Jotunn.Entities;
+
+    public partial class CommandManager
+    {
+        static CommandManager _instance;
+
+        readonly List<ConsoleCommand> customCommands = new List<ConsoleCommand>();
+
+        public static CommandManager Instance => _instance ??= new CommandManager();
+
+        /// <summary>The commands mods have added, in order.</summary>
+        public IReadOnlyList<ConsoleCommand> CustomCommands => customCommands;
+
+        /// <summary>
+        /// Adds a command: it goes into the game's Terminal command table under its lower-case name, and a typed line
+        /// "name a b" runs <c>Run(new[] { "a", "b" })</c>. A name already taken (by the game or a mod) is refused.
+        /// </summary>
+        public void AddConsoleCommand(ConsoleCommand cmd)
+        {
+            if (cmd == null)
+                throw new ArgumentNullException(nameof(cmd));
+            string name = (cmd.Name ?? "").Trim();
+            if (name.Length == 0 || name.Contains(' '))
+            {
+                Logger.LogError("Cannot add a console command without a name, or with spaces in its name: '" + cmd.Name + "'");
+                return;
+            }
+            if (customCommands.Any(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)))
+            {
+                Logger.LogWarning("Console command '" + name + "' was already added by a mod; this one is skipped.");
+                return;
+            }
+            if (Terminal.commands.ContainsKey(name.ToLowerInvariant()))
+            {
+                Logger.LogWarning("Console command '" + name + "' is a game command; the mod's one is skipped.");
+                return;
+            }
+            customCommands.Add(cmd);
+            new Terminal.ConsoleCommand(name, cmd.Help, (Terminal.ConsoleEventFailable)(args => cmd.Run(args.Args.Skip(1).ToArray())),
+                isCheat: cmd.IsCheat, isNetwork: cmd.IsNetwork, onlyServer: cmd.OnlyServer, isSecret: cmd.IsSecret,
+                optionsFetcher: () => cmd.CommandOptionList());
+        }
+
+        /// <summary>Removes a mod's command from the game's table.</summary>
+        public void RemoveConsoleCommand(ConsoleCommand cmd)
+        {
+            if (cmd == null || !customCommands.Remove(cmd))
+                return;
+            Terminal.commands.Remove(cmd.Name.Trim().ToLowerInvariant());
+        }
+    }
+}
+
+namespace Jotunn
+{
+    /// <summary>Jotunn's own log source.</summary>
+    public static partial class Logger
+    {
+        static ManualLogSource source;
+
+        static ManualLogSource Source => source ??= BepInEx.Logging.Logger.CreateLogSource("Jotunn");
+
+        public static void LogFatal(object data) => Source.LogFatal(data);
+        public static void LogError(object data) => Source.LogError(data);
+        public static void LogWarning(object data) => Source.LogWarning(data);
+        public static void LogMessage(object data) => Source.LogMessage(data);
+        public static void LogInfo(object data) => Source.LogInfo(data);
+        public static void LogDebug(object data) => Source.LogDebug(data);
+    }
+}

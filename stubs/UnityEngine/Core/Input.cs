@@ -1,0 +1,340 @@
+// Stand-in for UnityEngine.Input and KeyCode (Unity engine core): key state is fed by the host (PressKey/ReleaseKey/TypeText) and latched per frame by EngineLoop.RunFrame.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None = 0,
+        Backspace = 8,
+        Tab = 9,
+        Clear = 12,
+        Return = 13,
+        Pause = 19,
+        Escape = 27,
+        Space = 32,
+        Exclaim = 33,
+        DoubleQuote = 34,
+        Hash = 35,
+        Dollar = 36,
+        Percent = 37,
+        Ampersand = 38,
+        Quote = 39,
+        LeftParen = 40,
+        RightParen = 41,
+        Asterisk = 42,
+        Plus = 43,
+        Comma = 44,
+        Minus = 45,
+        Period = 46,
+        Slash = 47,
+        Alpha0 = 48,
+        Alpha1 = 49,
+        Alpha2 = 50,
+        Alpha3 = 51,
+        Alpha4 = 52,
+        Alpha5 = 53,
+        Alpha6 = 54,
+        Alpha7 = 55,
+        Alpha8 = 56,
+        Alpha9 = 57,
+        Colon = 58,
+        Semicolon = 59,
+        Less = 60,
+        Equals = 61,
+        Greater = 62,
+        Question = 63,
+        At = 64,
+        LeftBracket = 91,
+        Backslash = 92,
+        RightBracket = 93,
+        Caret = 94,
+        Underscore = 95,
+        BackQuote = 96,
+        A = 97,
+        B = 98,
+        C = 99,
+        D = 100,
+        E = 101,
+        F = 102,
+        G = 103,
+        H = 104,
+        I = 105,
+        J = 106,
+        K = 107,
+        L = 108,
+        M = 109,
+        N = 110,
+        O = 111,
+        P = 112,
+        Q = 113,
+        R = 114,
+        S = 115,
+        T = 116,
+        U = 117,
+        V = 118,
+        W = 119,
+        X = 120,
+        Y = 121,
+        Z = 122,
+        LeftCurlyBracket = 123,
+        Pipe = 124,
+        RightCurlyBracket = 125,
+        Tilde = 126,
+        Delete = 127,
+        Keypad0 = 256,
+        Keypad1 = 257,
+        Keypad2 = 258,
+        Keypad3 = 259,
+        Keypad4 = 260,
+        Keypad5 = 261,
+        Keypad6 = 262,
+        Keypad7 = 263,
+        Keypad8 = 264,
+        Keypad9 = 265,
+        KeypadPeriod = 266,
+        KeypadDivide = 267,
+        KeypadMultiply = 268,
+        KeypadMinus = 269,
+        KeypadPlus = 270,
+        KeypadEnter = 271,
+        KeypadEquals = 272,
+        UpArrow = 273,
+        DownArrow = 274,
+        RightArrow = 275,
+        LeftArrow = 276,
+        Insert = 277,
+        Home = 278,
+        End = 279,
+        PageUp = 280,
+        PageDown = 281,
+        F1 = 282,
+        F2 = 283,
+        F3 = 284,
+        F4 = 285,
+        F5 = 286,
+        F6 = 287,
+        F7 = 288,
+        F8 = 289,
+        F9 = 290,
+        F10 = 291,
+        F11 = 292,
+        F12 = 293,
+        F13 = 294,
+        F14 = 295,
+        F15 = 296,
+        Numlock = 300,
+        CapsLock = 301,
+        ScrollLock = 302,
+        RightShift = 303,
+        LeftShift = 304,
+        RightControl = 305,
+        LeftControl = 306,
+        RightAlt = 307,
+        LeftAlt = 308,
+        RightMeta = 309,
+        RightCommand = 309,
+        RightApple = 309,
+        LeftMeta = 310,
+        LeftCommand = 310,
+        LeftApple = 310,
+        LeftWindows = 311,
+        RightWindows = 312,
+        AltGr = 313,
+        Help = 315,
+        Print = 316,
+        SysReq = 317,
+        Break = 318,
+        Menu = 319,
+        Mouse0 = 323,
+        Mouse1 = 324,
+        Mouse2 = 325,
+        Mouse3 = 326,
+        Mouse4 = 327,
+        Mouse5 = 328,
+        Mouse6 = 329,
+        JoystickButton0 = 330,
+        JoystickButton1 = 331,
+        JoystickButton2 = 332,
+        JoystickButton3 = 333,
+        JoystickButton4 = 334,
+        JoystickButton5 = 335,
+        JoystickButton6 = 336,
+        JoystickButton7 = 337,
+        JoystickButton8 = 338,
+        JoystickButton9 = 339,
+        JoystickButton10 = 340,
+        JoystickButton11 = 341,
+        JoystickButton12 = 342,
+        JoystickButton13 = 343,
+        JoystickButton14 = 344,
+        JoystickButton15 = 345,
+        JoystickButton16 = 346,
+        JoystickButton17 = 347,
+        JoystickButton18 = 348,
+        JoystickButton19 = 349
+    }
+
+    /// <summary>
+    /// The keyboard and mouse. The host feeds it: <see cref="PressKey"/> holds a key from the next frame on (GetKeyDown is
+    /// true during that one frame), <see cref="ReleaseKey"/> lets it go (GetKeyUp for one frame), <see cref="TypeText"/>
+    /// fills inputString for the next frame. Between frames the state does not change.
+    /// </summary>
+    public static partial class Input
+    {
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
+        static readonly List<(KeyCode key, bool press)> queued = new List<(KeyCode, bool)>();
+        static readonly Dictionary<string, float> axes = new Dictionary<string, float>(StringComparer.Ordinal);
+        static string typed = "";
+        static string queuedText = "";
+
+        public static Vector3 mousePosition { get; set; }
+
+        public static Vector2 mouseScrollDelta { get; set; }
+
+        public static bool mousePresent => true;
+
+        public static bool imeIsSelected => false;
+
+        public static string compositionString => "";
+
+        public static string inputString => typed;
+
+        public static bool anyKey => held.Count > 0;
+
+        public static bool anyKeyDown => down.Count > 0;
+
+        // ---- queries ---------------------------------------------------------------------
+
+        public static bool GetKey(KeyCode key) => held.Contains(key);
+
+        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+
+        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
+
+        public static bool GetKey(string name) => TryName(name, out KeyCode k) && GetKey(k);
+
+        public static bool GetKeyDown(string name) => TryName(name, out KeyCode k) && GetKeyDown(k);
+
+        public static bool GetKeyUp(string name) => TryName(name, out KeyCode k) && GetKeyUp(k);
+
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+
+        public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
+
+        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
+
+        public static bool GetButton(string buttonName) => GetAxis(buttonName) != 0f;
+
+        public static string[] GetJoystickNames() => Array.Empty<string>();
+
+        static bool TryName(string name, out KeyCode key)
+        {
+            key = KeyCode.None;
+            if (string.IsNullOrEmpty(name))
+                return false;
+            string n = name.Trim().ToLowerInvariant();
+            switch (n)
+            {
+                case "left shift": key = KeyCode.LeftShift; return true;
+                case "right shift": key = KeyCode.RightShift; return true;
+                case "left ctrl": key = KeyCode.LeftControl; return true;
+                case "right ctrl": key = KeyCode.RightControl; return true;
+                case "left alt": key = KeyCode.LeftAlt; return true;
+                case "right alt": key = KeyCode.RightAlt; return true;
+                case "return": case "enter": key = KeyCode.Return; return true;
+                case "escape": key = KeyCode.Escape; return true;
+                case "space": key = KeyCode.Space; return true;
+                case "up": key = KeyCode.UpArrow; return true;
+                case "down": key = KeyCode.DownArrow; return true;
+                case "left": key = KeyCode.LeftArrow; return true;
+                case "right": key = KeyCode.RightArrow; return true;
+            }
+            if (n.Length == 1 && n[0] >= '0' && n[0] <= '9')
+            {
+                key = KeyCode.Alpha0 + (n[0] - '0');
+                return true;
+            }
+            return Enum.TryParse(name, true, out key);
+        }
+
+        // ---- host feed -------------------------------------------------------------------
+
+        /// <summary>Presses a key: from the next frame it is held, and GetKeyDown is true for that frame.</summary>
+        public static void PressKey(KeyCode key)
+        {
+            lock (queued)
+                queued.Add((key, true));
+        }
+
+        /// <summary>Releases a key: from the next frame it is not held, and GetKeyUp is true for that frame.</summary>
+        public static void ReleaseKey(KeyCode key)
+        {
+            lock (queued)
+                queued.Add((key, false));
+        }
+
+        /// <summary>Characters typed before the next frame (inputString for that frame).</summary>
+        public static void TypeText(string text)
+        {
+            lock (queued)
+                queuedText += text ?? "";
+        }
+
+        /// <summary>Sets an axis or virtual button value (GetAxis/GetButton).</summary>
+        public static void SetAxis(string axisName, float value) => axes[axisName] = value;
+
+        internal static void BeginFrame()
+        {
+            lock (queued)
+            {
+                foreach ((KeyCode key, bool press) in queued)
+                {
+                    if (press)
+                    {
+                        if (held.Add(key))
+                            down.Add(key);
+                    }
+                    else if (held.Remove(key))
+                    {
+                        up.Add(key);
+                    }
+                }
+                queued.Clear();
+                typed = queuedText;
+                queuedText = "";
+            }
+        }
+
+        internal static void EndFrame()
+        {
+            down.Clear();
+            up.Clear();
+            typed = "";
+            mouseScrollDelta = Vector2.zero;
+        }
+
+        internal static void ResetAll()
+        {
+            lock (queued)
+            {
+                queued.Clear();
+                queuedText = "";
+            }
+            held.Clear();
+            down.Clear();
+            up.Clear();
+            axes.Clear();
+            typed = "";
+            mousePosition = Vector3.zero;
+            mouseScrollDelta = Vector2.zero;
+        }
+    }
+}

@@ -1,0 +1,199 @@
+// Stand-in for UnityEngine.EventSystems (Unity UI): the current EventSystem and its selection, event data, the handler interfaces and ExecuteEvents.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.EventSystems
+{
+    /// <summary>Base of the UI components: a MonoBehaviour that reports whether it is active.</summary>
+    public abstract partial class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive() => isActiveAndEnabled;
+    }
+
+    /// <summary>
+    /// The scene's event system. The one enabled last is <see cref="current"/>; it holds the selected object and
+    /// tells the old and new selection through <see cref="IDeselectHandler"/> and <see cref="ISelectHandler"/>.
+    /// </summary>
+    public partial class EventSystem : UIBehaviour
+    {
+        static readonly List<EventSystem> systems = new List<EventSystem>();
+        GameObject selected;
+        bool selecting;
+
+        public static EventSystem current
+        {
+            get => systems.Count > 0 ? systems[systems.Count - 1] : null;
+            set
+            {
+                if (value == null)
+                    return;
+                systems.Remove(value);
+                systems.Add(value);
+            }
+        }
+
+        public GameObject currentSelectedGameObject => selected;
+
+        public bool alreadySelecting => selecting;
+
+        protected virtual void OnEnable()
+        {
+            systems.Remove(this);
+            systems.Add(this);
+        }
+
+        protected virtual void OnDisable()
+        {
+            systems.Remove(this);
+        }
+
+        public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));
+
+        public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
+        {
+            if (selecting)
+            {
+                Debug.LogError("Attempting to select " + selected + " while already selecting an object.");
+                return;
+            }
+            selecting = true;
+            try
+            {
+                if (selected == this.selected)
+                    return;
+                ExecuteEvents.Execute(this.selected, pointer, ExecuteEvents.deselectHandler);
+                this.selected = selected;
+                ExecuteEvents.Execute(selected, pointer, ExecuteEvents.selectHandler);
+            }
+            finally
+            {
+                selecting = false;
+            }
+        }
+    }
+
+    public partial class BaseEventData
+    {
+        readonly EventSystem eventSystem;
+
+        public BaseEventData(EventSystem eventSystem)
+        {
+            this.eventSystem = eventSystem;
+        }
+    }
+
+    /// <summary>What a raycast hit: only the object is kept.</summary>
+    public partial struct RaycastResult
+    {
+        public GameObject gameObject { get; set; }
+
+        public bool isValid => gameObject != null;
+    }
+
+    public partial class PointerEventData : BaseEventData
+    {
+        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem)
+        {
+            eligibleForClick = false;
+            pointerId = -1;
+            useDragThreshold = true;
+        }
+
+        public int pointerId { get; set; }
+        public InputButton button { get; set; }
+        public Vector2 position { get; set; }
+        public Vector2 delta { get; set; }
+        public Vector2 pressPosition { get; set; }
+        public Vector2 scrollDelta { get; set; }
+        public bool dragging { get; set; }
+        public bool useDragThreshold { get; set; }
+        public bool eligibleForClick { get; set; }
+        public Camera pressEventCamera { get; set; }
+        public Camera enterEventCamera { get; set; }
+        public RaycastResult pointerCurrentRaycast { get; set; }
+    }
+
+    public interface IEventSystemHandler { }
+    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
+    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IInitializePotentialDragHandler : IEventSystemHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
+    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
+    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
+    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
+    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
+    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
+    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
+    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
+
+    /// <summary>Sends an event to the handlers on an object (or the first object up the hierarchy that has one).</summary>
+    public static partial class ExecuteEvents
+    {
+        public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
+
+        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IInitializePotentialDragHandler> initializePotentialDrag { get; } = (h, d) => h.OnInitializePotentialDrag(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, d) => h.OnBeginDrag(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IDragHandler> dragHandler { get; } = (h, d) => h.OnDrag(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, d) => h.OnEndDrag(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
+        public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
+        public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
+
+        public static T ValidateEventData<T>(BaseEventData data) where T : class
+        {
+            if (data is T typed)
+                return typed;
+            throw new ArgumentException("Invalid type: " + (data?.GetType().Name ?? "null") + " passed to event expecting " + typeof(T).Name);
+        }
+
+        static void Handlers<T>(GameObject target, List<T> results) where T : IEventSystemHandler
+        {
+            results.Clear();
+            if (target == null || !target.activeInHierarchy)
+                return;
+            foreach (Component c in target.GetComponents<Component>())
+                if (c is T handler && (!(c is Behaviour b) || b.isActiveAndEnabled))
+                    results.Add(handler);
+        }
+
+        /// <summary>Calls every enabled handler of the kind on the object; true when there was one.</summary>
+        public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
+        {
+            var handlers = new List<T>();
+            Handlers(target, handlers);
+            foreach (T handler in handlers)
+            {
+                try
+                {
+                    functor(handler, eventData);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
+            return handlers.Count > 0;
+        }
+
+        /// <summary>Walks up from the object to the first one that handles the event, runs it there and returns that object.</summary>
+        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
+        {
+            if (root == null)
+                return null;
+            for (Transform t = root.transform; t != null; t = t.parent)
+                if (Execute(t.gameObject, eventData, callbackFunction))
+                    return t.gameObject;
+            return null;
+        }
+    }
+}

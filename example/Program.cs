@@ -15,6 +15,7 @@ public static class Program
 
     public static int Main(string[] args)
     {
+        if (Peers.Requested(args)) return Peers.Run(args);
         bool headless = Array.IndexOf(args, "--headless") >= 0;
         BepInEx.Logging.Logger.Listeners.Add(new BepInEx.Logging.ConsoleLogListener());
         Host.Start(headless);
@@ -33,12 +34,16 @@ public static class Program
 /// <summary>The host's part, shared by the start and the tests.</summary>
 public static class Host
 {
-    /// <summary>Hosts a world (dedicated when headless), then loads Jotunn and the Crucible plugins in load order.</summary>
-    public static void Start(bool headless)
+    /// <summary>Hosts a world (dedicated when headless), then loads Jotunn, Crucible and Crucible UI in load order.</summary>
+    public static void Start(bool headless) => Start(new StandInWorldOptions { Dedicated = headless });
+
+    /// <summary>Starts the world as the options say (a host, or a client that joins later), then loads Jotunn, Crucible and Crucible UI in load order.</summary>
+    public static void Start(StandInWorldOptions options)
     {
-        StandInWorld.Start(new StandInWorldOptions { Dedicated = headless });
+        StandInWorld.Start(options);
         Chainloader.LoadPlugin<Jotunn.Main>();
         Chainloader.LoadPlugin<ZalraRia.Cyribex.Crucible.Plugin>();
+        Chainloader.LoadPlugin<ZalraRia.Cyribex.Crucible.UI.CrucibleUiPlugin>();
         EngineLoop.RunFrames(3, Program.Frame);
     }
 

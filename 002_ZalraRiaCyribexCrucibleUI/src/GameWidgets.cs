@@ -145,7 +145,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 KitButton.Apply(button, decision);
                 // Only a tab that is both shown and interactable is tinted as selected.
                 GameButtons.Tint(button, KitControls.Tab(tab.Id == shown, decision.Interactable)
-                    == KitTabVisual.Selected);
+                    == KitTabVisual.Lit);
                 made.Add(button);
             }
             return made;

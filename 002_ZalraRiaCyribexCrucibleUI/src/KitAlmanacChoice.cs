@@ -145,7 +145,7 @@ public static class KitAlmanacChoice
                 }
             }));
         }
-        list.SetRows(rows);
+        list.SetRows(rows, Time.frameCount);
 
         if (multiple)
         {

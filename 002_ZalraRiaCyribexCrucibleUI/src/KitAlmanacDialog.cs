@@ -183,14 +183,14 @@ namespace ZalraRia.Cyribex.Crucible.UI
                     var field = selected != null ? selected.GetComponent<GUIFramework.GuiInputField>() : null;
                     // Back while typing leaves the box instead of closing the dialog, and the
                     // press is consumed so it does not reach anything else.
-                    if (field != null && field.isFocused && KitPad.ActionOf(button) == KitPadAction.Back)
+                    if (field != null && field.isFocused && KitPad.ActionOf(button) == KitPadAction.Close)
                     {
                         CyribexInput.PadConsume(button);
                         field.DeactivateInputField();
                         return false;
                     }
                     // Apply opens the on-screen keyboard, or focuses the box where there is none to open.
-                    if (field != null && KitPad.ActionOf(button) == KitPadAction.Apply)
+                    if (field != null && KitPad.ActionOf(button) == KitPadAction.Activate)
                     {
                         CyribexInput.PadConsume(button);
                         if (field.readOnly || !field.OpenKeyboard()) field.ActivateInputField();
@@ -198,10 +198,10 @@ namespace ZalraRia.Cyribex.Crucible.UI
                     }
                     // The triggers step a selected slider.
                     var slider = selected != null ? selected.GetComponent<Slider>() : null;
-                    if (slider != null && (button == PadButton.ButtonLeftTrigger || button == PadButton.ButtonRightTrigger))
+                    if (slider != null && (button == PadButton.LeftTrigger || button == PadButton.RightTrigger))
                     {
                         CyribexInput.PadConsume(button);
-                        slider.GetComponent<KitAlmanacSliderRelease>()?.Step?.Invoke(button == PadButton.ButtonLeftTrigger ? -1 : 1);
+                        slider.GetComponent<KitAlmanacSliderRelease>()?.Step?.Invoke(button == PadButton.LeftTrigger ? -1 : 1);
                         return false;
                     }
                     return true;
@@ -210,7 +210,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 if (__instance.Panel == null || !active.Panel.IsChildOf(__instance.Panel)) return true;
                 // The parent swallows every button; only Back does anything, and it closes the
                 // dialog.
-                if (KitPad.ActionOf(button) == KitPadAction.Back) { CyribexInput.PadConsume(button); active.Dispose(); }
+                if (KitPad.ActionOf(button) == KitPadAction.Close) { CyribexInput.PadConsume(button); active.Dispose(); }
                 return false;
             }
         }

@@ -83,7 +83,7 @@ public static class KitAlmanacList
                                     text => item.Value = text, false), Vector2.zero, new Vector2(410f, 32f));
                         else
                         {
-                            var field = KitTextField.Create(rect, "Value", KitFieldMode.SingleLine, Vector2.zero, new Vector2(410f, 32f));
+                            var field = KitTextField.Create(rect, "Value", KitFieldMode.Text, Vector2.zero, new Vector2(410f, 32f));
                             field.Text = item.Value;
                             // validate returns an error message; null or empty means the value is
                             // valid.

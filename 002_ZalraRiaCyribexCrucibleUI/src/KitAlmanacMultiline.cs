@@ -37,7 +37,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             string value, Action<string> changed = null, bool lineNumbers = true)
         {
             // Clone only this module's own single-line input.
-            var template = KitTextField.Create(parent, name + "Template", KitFieldMode.Plain, at, size, null, null);
+            var template = KitTextField.Create(parent, name + "Template", KitFieldMode.Text, at, size, null, null);
             if (template == null) return null;
             // The clone keeps the template's look; the template is destroyed once the copy exists.
             GameObject go = UnityEngine.Object.Instantiate(template.Input.gameObject, parent, false);

@@ -46,7 +46,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             KitAlmanacNumber made = null;
             var less = KitButton.Create(parent, name + "Less", "−", () => made?.Step(-1), at, new Vector2(28f, 30f));
-            var field = KitTextField.Create(parent, name + "Field", KitFieldMode.Count, at + new Vector2(32f, 0f), new Vector2(size.x - 64f, 30f));
+            var field = KitTextField.Create(parent, name + "Field", KitFieldMode.Text, at + new Vector2(32f, 0f), new Vector2(size.x - 64f, 30f));
             var more = KitButton.Create(parent, name + "More", "+", () => made?.Step(1), at + new Vector2(size.x - 28f, 0f), new Vector2(28f, 30f));
             Slider slider = null;
             TMP_Text percentLabel = null;

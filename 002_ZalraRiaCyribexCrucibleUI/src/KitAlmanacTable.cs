@@ -90,7 +90,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                             // The loop variable is copied so each Changed handler writes its own
                             // column.
                             int captured = i;
-                            KitTextField field = KitTextField.Create(rect, "Cell" + i, KitFieldMode.Plain, new Vector2(x, 0f),
+                            KitTextField field = KitTextField.Create(rect, "Cell" + i, KitFieldMode.Text, new Vector2(x, 0f),
                                 new Vector2(cell, 32f), null, null);
                             field.Text = row.Cells[i]; field.Validator = value => string.IsNullOrEmpty(cellError?.Invoke(value));
                             field.Changed += valueChanged =>

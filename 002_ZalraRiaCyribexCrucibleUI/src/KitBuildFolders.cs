@@ -87,9 +87,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
             this.tab = tab;
         }
 
-        internal bool Showing => !disposed && tab.Showing && tab.State == KitBuildTabState.Open;
+        internal bool Showing => !disposed && tab.Showing && tab.State == KitBuildTabState.Shown;
 
-        private bool CanName => !disposed && tab.Installed && tab.State == KitBuildTabState.Open && Player.m_localPlayer != null;
+        private bool CanName => !disposed && tab.Installed && tab.State == KitBuildTabState.Shown && Player.m_localPlayer != null;
 
         /// <summary>One snapshot of folder rows and the current folder's breadcrumb chain.</summary>
         public void SetRows(IReadOnlyList<KitFolderLine> lines, IReadOnlyList<KitFolderLine> breadcrumbs, string currentFolder)

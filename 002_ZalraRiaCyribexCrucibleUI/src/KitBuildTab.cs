@@ -197,7 +197,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             if (disposed) return;
             // An action entry is not a selection; see PieceClicked.
-            if (KitBuildTabRules.Click(id, actionIds) == KitBuildTabClick.Activate) return;
+            if (KitBuildTabRules.Click(id, actionIds) == KitBuildTabClick.Act) return;
             selection.Choose(id);
         }
 
@@ -213,13 +213,13 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // therefore cannot change how this click ends.
             KitBuildTabClick rule = KitBuildTabRules.Click(id, tab.actionIds);
             // A press the folder panel claims belongs to the panel.
-            if (rule != KitBuildTabClick.Activate && tab.folders != null && tab.folders.BeforeClick(id))
+            if (rule != KitBuildTabClick.Act && tab.folders != null && tab.folders.BeforeClick(id))
                 return false;
             // EntryClicked fires for both plain and action entries, but not for a press the folder
             // panel claimed.
             tab.Raise(tab.EntryClicked, id, "click");
             // A plain entry lets the stock click go on, so the game selects the piece as usual.
-            if (rule != KitBuildTabClick.Activate) return true;
+            if (rule != KitBuildTabClick.Act) return true;
             // A click stock code ignores must still answer like a click: silence
             // there reads as a broken button.
             Player.m_localPlayer?.PlayButtonSound();
@@ -274,7 +274,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             // These are the same conditions the tab button's own click checks, so a programmatic
             // open cannot reach a blocked or hidden tab.
-            if (disposed || !Installed || State != KitBuildTabState.Normal
+            if (disposed || !Installed || State != KitBuildTabState.Shown
                 || !menu.gameObject.activeSelf || KitBuildMenuAccess.BuildTool(menu) == null) return false;
             // Selection goes through the menu's own method, as in Clicked.
             menu.SelectPieceList(index, false);
@@ -646,7 +646,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             try
             {
                 // A click on a hidden or blocked tab, or one with no build tool, is swallowed.
-                if (disposed || !Installed || State != KitBuildTabState.Normal
+                if (disposed || !Installed || State != KitBuildTabState.Shown
                     || KitBuildMenuAccess.BuildTool(menu) == null) return;
                 // Go through the menu's own selection path rather than setting the
                 // index by hand, so it behaves exactly as for its own tabs.
@@ -707,8 +707,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
             // Setup moves through the menu's selection path to list 0. From only moves the index,
             // for the case where there is no tool to select with.
-            if (decided.Leave == KitBuildTabLeave.Setup) menu.SelectPieceList(0, false);
-            else if (decided.Leave == KitBuildTabLeave.From) KitBuildMenuAccess.SetCurrentList(menu, 0);
+            if (decided.Leave == KitBuildTabLeave.SelectFirst) menu.SelectPieceList(0, false);
+            else if (decided.Leave == KitBuildTabLeave.ResetIndex) KitBuildMenuAccess.SetCurrentList(menu, 0);
         }
 
         // The blocked look is applied while blocked; the stock look is restored
@@ -717,7 +717,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             if (now.State == KitBuildTabState.Blocked)
             {
-                KitButton.Block(button, now.Blocked, accent: true);
+                KitButton.Block(button, now.Blocked);
                 blockedLook = true;
                 return;
             }

@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using ZalraRia.Cyribex.Crucible.UI.PlateColumn;
 
 namespace ZalraRia.Cyribex.Crucible.UI
@@ -302,14 +303,14 @@ namespace ZalraRia.Cyribex.Crucible.UI
             float single = y, left, right;
             if (document.Title.Length > 0)
             {
-                TMPro.TMP_Text topic = Text(content, "Topic", document.Title, 20f, KitTipTone.Value);
+                TMPro.TMP_Text topic = Text(content, "Topic", document.Title, 20f, KitTipTone.Accent);
                 float h = Measure(topic, width);
                 Place(topic.rectTransform, x, single, width, h);
                 single += h + Spacing;
             }
             if (document.Body.Length > 0)
             {
-                TMPro.TMP_Text body = Text(content, "Body", document.Body, TextSize, KitTipTone.Label);
+                TMPro.TMP_Text body = Text(content, "Body", document.Body, TextSize, KitTipTone.Normal);
                 float h = Measure(body, width);
                 Place(body.rectTransform, x, single, width, h);
                 single += h + Spacing;
@@ -338,7 +339,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             float inset = section.Card ? 8f : 0f, inner = width - inset * 2f, cy = inset;
             if (section.Title.Length > 0)
             {
-                TMPro.TMP_Text title = Text(holder, "Heading", section.Title, 16f, KitTipTone.Value);
+                TMPro.TMP_Text title = Text(holder, "Heading", section.Title, 16f, KitTipTone.Accent);
                 float h = Measure(title, inner);
                 Place(title.rectTransform, inset, cy, inner, h); cy += h + Spacing;
             }
@@ -353,13 +354,13 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             RectTransform holder = Node(parent, "Row");
             float cy = 0f;
-            if (row.Kind == KitTipKind.Delta)
+            if (row.Kind == KitTipKind.Comparison)
             {
                 // Delta rows give 40% of the width to the label and split the rest into three
                 // equal cells. For a width of 300, that is 120 for the label and 60 for each cell.
                 float value = width * .4f, each = (width - value) / 3f;
-                cy = Mathf.Max(cy, Cell(holder, "Label", row.Label, 0f, value - 6f, KitTipTone.Label));
-                cy = Mathf.Max(cy, Cell(holder, "Before", row.Before, value, each - 6f, KitTipTone.Secondary));
+                cy = Mathf.Max(cy, Cell(holder, "Label", row.Label, 0f, value - 6f, KitTipTone.Normal));
+                cy = Mathf.Max(cy, Cell(holder, "Before", row.Before, value, each - 6f, KitTipTone.Muted));
                 cy = Mathf.Max(cy, Cell(holder, "After", row.Value, value + each, each - 6f, row.Tone));
                 cy = Mathf.Max(cy, Cell(holder, "Delta", row.Delta, value + each * 2f, each, row.Tone));
             }
@@ -370,14 +371,14 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 float valueWidth = row.Value.Length > 0 ? width * .3f : 0f;
                 cy = Cell(holder, "Label", row.Label, 0f,
                     width - (valueWidth > 0f ? valueWidth + 6f : 0f),
-                    row.Kind == KitTipKind.Warning ? row.Tone : KitTipTone.Label);
+                    row.Kind == KitTipKind.Status ? row.Tone : KitTipTone.Normal);
                 if (valueWidth > 0f)
                     cy = Mathf.Max(cy, Cell(holder, "Value", row.Value, width - valueWidth, valueWidth,
                         row.Tone));
             }
             if (row.Note.Length > 0)
             {
-                TMPro.TMP_Text note = Text(holder, "Note", row.Note, 16f, KitTipTone.Secondary);
+                TMPro.TMP_Text note = Text(holder, "Note", row.Note, 16f, KitTipTone.Muted);
                 float h = Measure(note, width);
                 Place(note.rectTransform, 0f, cy + Spacing, width, h); cy += h + Spacing;
             }
@@ -409,12 +410,12 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             return KitAppearance.Color(tone switch
             {
-                KitTipTone.Danger => KitColorRole.Danger,
+                KitTipTone.Bad => KitColorRole.Bad,
                 KitTipTone.Warning => KitColorRole.Warning,
-                KitTipTone.Success => KitColorRole.Success,
-                KitTipTone.Value => KitColorRole.Value,
-                KitTipTone.Secondary => KitColorRole.Secondary,
-                _ => KitColorRole.Label
+                KitTipTone.Good => KitColorRole.Good,
+                KitTipTone.Accent => KitColorRole.Accent,
+                KitTipTone.Muted => KitColorRole.Muted,
+                _ => KitColorRole.Text
             });
         }
 

@@ -63,7 +63,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 // Skips this product's own entry, unreadable or invisible providers, and panels
                 // without horizontal overlap. Touching edges (x equal to right) do not count as
                 // overlap.
-                if (provider.Key == ownProductId || !Cyribex.Contracts.HudOccupiedContract.TryRead(provider.Value, ref visible, ref x, ref y, ref width, ref height)
+                if (provider.Key == ownProductId || !Cyribex.Contracts.HudOccupiedContract.TryRead(provider.Value, out visible, out x, out y, out width, out height)
                     || !visible || x >= right || x + width <= left) continue;
                 candidate = new HudLayoutRules.Rect(x, y, width, height);
                 // Keeps the lowest bottom edge. For example, y 10 with height 40 gives 50.

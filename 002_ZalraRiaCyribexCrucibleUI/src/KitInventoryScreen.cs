@@ -71,7 +71,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             if (Button == null) return;
             var state = KitClicks.Toggle(on, usable);
-            GameButtons.Tint(Button, state == KitTabVisual.Active);
+            GameButtons.Tint(Button, state == KitTabVisual.Lit);
             if (Glyph != null) Glyph.color = KitUnity.Colour(KitControls.TextColour(state));
         }
         static Image GlyphImage(Transform button, float size)
@@ -245,8 +245,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
             input.LeftMargin = left.x; input.TopMargin = root.rect.height - right.y;
             KitVector reported = default;
             // A size reported through the registry takes precedence over the panel's own rect.
-            if (!registry.TryReported(KitRegion.Crafting, ref reported) && crafting != null) input.Crafting = new KitVector(crafting.rect.width, crafting.rect.height);
-            if (!registry.TryReported(KitRegion.Header, ref reported) && info != null) input.HeaderHeight = info.rect.height;
+            if (!registry.TryReported(KitRegion.Crafting, out reported) && crafting != null) input.Crafting = new KitVector(crafting.rect.width, crafting.rect.height);
+            if (!registry.TryReported(KitRegion.Header, out reported) && info != null) input.HeaderHeight = info.rect.height;
             return input;
         }
         static Vector2 ToRoot(Vector3 world)

@@ -81,10 +81,10 @@ public static class KitMapFrames
                 // once.
                 Build(map, kind, root!, name);
                 break;
-            case KitMapFrameAction.Destroy:
+            case KitMapFrameAction.Remove:
                 UnityEngine.Object.Destroy(frame!.gameObject);
                 break;
-            case KitMapFrameAction.Fit:
+            case KitMapFrameAction.Keep:
                 Fit(map, kind, (RectTransform)frame!);
                 break;
             default:

@@ -426,7 +426,7 @@ public sealed class KitMapView : IDisposable
         image.raycastTarget = false;
 
         var label = KitCanvas.Text(pin, "Label", "", 13f, KitUnity.Colour(KitMapLayout.Label),
-            TextAlignmentOptions.Top, bold: false);
+            TextAlignmentOptions.Top, false);
         var labelRect = label.rectTransform;
         labelRect.anchorMin = labelRect.anchorMax = new Vector2(0.5f, 0.5f);
         labelRect.pivot = new Vector2(0.5f, 1f);

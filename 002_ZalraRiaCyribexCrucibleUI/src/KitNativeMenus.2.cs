@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ZalraRia.Cyribex.Crucible.Core;
+using ZalraRia.Cyribex.Crucible;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

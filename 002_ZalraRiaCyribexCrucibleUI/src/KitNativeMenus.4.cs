@@ -339,11 +339,11 @@ public static partial class KitNativeMenus
         readonly InventoryGui gui;
         readonly RectTransform detailRoot;
         readonly AchievementDetailUnlockCondition detailPrefab;
-        readonly List<FontLook> labels;
-        readonly List<BookButton> buttons;
-        readonly List<ImageLook> controls;
-        readonly Dictionary<GameObject, List<FontLook>> rows;
-        readonly Dictionary<GameObject, List<FontLook>> details;
+        readonly List<FontLook> labels = new();
+        readonly List<BookButton> buttons = new();
+        readonly List<ImageLook> controls = new();
+        readonly Dictionary<GameObject, List<FontLook>> rows = new();
+        readonly Dictionary<GameObject, List<FontLook>> details = new();
         internal int Revision, DetailRevision;
         int rejectedRows, rejectedDetails;
         AchievementBacking listBacking, detailsBacking;

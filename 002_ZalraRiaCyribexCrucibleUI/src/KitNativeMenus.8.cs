@@ -47,11 +47,11 @@ public static partial class KitNativeMenus
             var active = button.IsActive() && button.IsInteractable();
             // Priority is Disabled, then Pressed, then Selected (selection or hover), then Rest; a
             // non-interactable button never shows pressed.
-            var role = !active ? KitSurfaceRole.Disabled
-                : pointerDown(button) ? KitSurfaceRole.Pressed
+            var role = !active ? KitSurfaceRole.ButtonDisabled
+                : pointerDown(button) ? KitSurfaceRole.ButtonPressed
                 : selected(button) || pointerInside(button)
-                    ? KitSurfaceRole.Selected
-                    : KitSurfaceRole.Rest;
+                    ? KitSurfaceRole.ButtonHover
+                    : KitSurfaceRole.Button;
             var sprite = KitAppearance.Sprite(role);
             // With no sprite for the role the backing hides rather than showing a stale state.
             if (!sprite) { background.gameObject.SetActive(false); return; }
@@ -147,7 +147,7 @@ public static partial class KitNativeMenus
             this.gui = gui;
             Root = gui.m_trophiesPanel;
             background = body;
-            backing = new(body, KitSurfaceRole.Window, fillCenter: true);
+            backing = new(body, KitSurfaceRole.Window, protectOffState: true);
             // Labels and buttons inside the list root or the row prefab are left to row tracking,
             // so they are never styled twice.
             foreach (var text in Root.GetComponentsInChildren<TMP_Text>(true))
@@ -189,7 +189,7 @@ public static partial class KitNativeMenus
                     if (!row || row.transform.parent != gui.m_trophieListRoot
                         || !Native(row.transform, Root)
                         || !BookShape(row.transform,
-                            gui.m_trophieElementPrefab.transform))
+                            gui.m_trophieElementPrefab.transform, 0))
                     { rejected++; continue; }
                     present.Add(row);
                     // A row already tracked keeps its existing font looks, so a refresh never
@@ -309,7 +309,7 @@ public static partial class KitNativeMenus
                 && body.gameObject.activeInHierarchy
                 && body.rectTransform.rect.width > 0.0f
                 && body.rectTransform.rect.height > 0.0f)
-                backing = new(body, KitSurfaceRole.Window, fillCenter: true);
+                backing = new(body, KitSurfaceRole.Window, protectOffState: true);
             // A declined body leaves the surface working without a window backing; the reason is
             // reported in Status.
             backingReason = backing is null

@@ -65,7 +65,7 @@ public static partial class KitNativeMenus {
             assignedPpu = Image.pixelsPerUnitMultiplier; applied = true;
             // Only panels get an edge frame, drawn as the first child so it sits behind the
             // panel's other children.
-            Sprite edge = role == KitSurfaceRole.Panel ? KitAppearance.Sprite(KitSurfaceRole.Frame) : null;
+            Sprite edge = role == KitSurfaceRole.Window ? KitAppearance.Sprite(KitSurfaceRole.Frame) : null;
             if (frame != null) frame.gameObject.SetActive(edge != null);
             if (edge != null) {
                 if (frame == null) {
@@ -290,7 +290,7 @@ public static partial class KitNativeMenus {
             // whether it is on.
             float fade = toggle.IsInteractable() ? 1f : 0.4f;
             Color color = KitAppearance.Color(toggle.isOn
-                ? KitColorRole.Accent : KitColorRole.InputPanel);
+                ? KitColorRole.Accent : KitColorRole.Shade);
             color.a = fade;
             if (track.color != color) track.color = color;
             color = KitAppearance.Color(KitColorRole.Text);

@@ -306,6 +306,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
             if (movedRight != null) movedRight.anchoredPosition = nativeRight;
             movedRight = null; movedLeft = null; movedName = null;
         }
+        /// <summary>The theme switch for the game's own screens: the plugin is live and the look is on.</summary>
+        public static bool On => KitAppearance.Active;
         public static bool Owns(Image image) { return image != null && owned.Contains(image); }
         internal static bool Reserves(Image image)
         {

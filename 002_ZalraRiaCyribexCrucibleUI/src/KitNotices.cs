@@ -2,7 +2,7 @@ using System;
 using HarmonyLib;
 using UnityEngine;
 using ZalraRia.Cyribex.Crucible;
-using ZalraRia.Cyribex.Crucible.Contracts;
+using ZalraRia.Cyribex.Contracts;
 namespace ZalraRia.Cyribex.Crucible.UI {
     public static class KitNotices {
         public const string CapabilityId = "cyribex.ui.notices";

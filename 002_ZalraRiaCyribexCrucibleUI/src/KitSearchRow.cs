@@ -67,7 +67,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             row.sizeDelta = new Vector2(list.sizeDelta.x, 30f);
 
             int count = buttons != null ? buttons.Count : 0;
-            KitTextField field = KitTextField.Create(row, name + "_field", KitFieldMode.Free, Vector2.zero,
+            KitTextField field = KitTextField.Create(row, name + "_field", KitFieldMode.Search, Vector2.zero,
                 new Vector2(KitSearchLayout.FieldWidth(row.sizeDelta.x, count), 30f), placeholder);
             if (field == null)
             {
@@ -126,7 +126,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         // Focuses the box through the text field's own path.
         public KitKeyboardOutcome Focus()
         {
-            if (!Shown || Field == null) return KitKeyboardOutcome.Unsupported;
+            if (!Shown || Field == null) return KitKeyboardOutcome.Unavailable;
             return Field.Focus();
         }
 

@@ -68,7 +68,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 Vector2.zero, new Vector2(44f, height));
             Button more = KitButton.Create(root, "Crucible_step_more", "+", () => made?.Click(1),
                 new Vector2(118f, 0f), new Vector2(44f, height));
-            KitTextField field = KitTextField.Create(root, "Crucible_step_amount", KitFieldMode.StepValue,
+            KitTextField field = KitTextField.Create(root, "Crucible_step_amount", KitFieldMode.Numeric,
                 new Vector2(50f, 0f), new Vector2(62f, height));
             // If any part failed, the whole holder is retired and nothing is registered.
             if (less == null || more == null || field == null)
@@ -167,7 +167,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             {
                 heldDirection = direction;
                 nextRepeat = now + HoldDelay;
-                Step(direction, KitClickKind.Step, repeat.Next(direction, now, true));
+                Step(direction, KitClickKind.Plain, repeat.Next(direction, now, true));
                 return;
             }
             if (heldDirection == 0) return;
@@ -178,7 +178,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // Later repeats come every HoldInterval; a press at t gives steps at t, t+0.4, t+0.5
             // and so on.
             nextRepeat = now + HoldInterval;
-            Step(heldDirection, KitClickKind.Step, repeat.Next(heldDirection, now, true));
+            Step(heldDirection, KitClickKind.Plain, repeat.Next(heldDirection, now, true));
         }
 
         internal static void Tick()

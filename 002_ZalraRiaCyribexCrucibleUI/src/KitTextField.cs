@@ -76,7 +76,7 @@ public sealed class KitTextField
         fill.type = Image.Type.Sliced;
         fill.color = KitUnity.Colour(KitInputLayout.Fill);
         RectTransform view = TextArea(rect);
-        TextAlignmentOptions align = mode == KitFieldMode.Number
+        TextAlignmentOptions align = mode == KitFieldMode.Numeric
             ? TextAlignmentOptions.Center : TextAlignmentOptions.MidlineLeft;
         TMP_Text text = KitCanvas.Text(view, "Text", "", 16, KitUnity.Colour(KitInputLayout.Text),
             align, false);
@@ -111,7 +111,7 @@ public sealed class KitTextField
     public KitKeyboardOutcome Focus()
     {
         if (Input == null || !Input.interactable || !Input.gameObject.activeInHierarchy)
-            return KitKeyboardOutcome.Failed;
+            return KitKeyboardOutcome.Unavailable;
         bool opened = false;
         try { opened = Input.OpenKeyboard(); }
         catch (Exception error)
@@ -121,7 +121,7 @@ public sealed class KitTextField
             Input.ActivateInputField();
         }
         KitKeyboardOutcome outcome = KitKeyboard.Decide(CyribexInput.GamepadActive, opened);
-        if (outcome == KitKeyboardOutcome.PopupFallback && CyribexHeadless.Channel == NoticeChannel.Popup)
+        if (outcome == KitKeyboardOutcome.Unavailable && CyribexHeadless.Channel == NoticeChannel.Hud)
             MessageHud.instance.ShowMessage(MessageHud.MessageType.Center,
                 KitText.Text("keyboard_unavailable", CrucibleUiPlugin.Language));
         return outcome;
@@ -352,8 +352,8 @@ public sealed class KitTextField
 
     internal static bool BeforeInventoryUpdate()
     {
-        bool close = ZInput.GetButtonDown(GamepadMap.ZInputName(PadButton.Sprint));
-        bool apply = ZInput.GetButtonDown(GamepadMap.ZInputName(PadButton.Block));
+        bool close = ZInput.GetButtonDown(GamepadMap.ZInputName(PadButton.B));
+        bool apply = ZInput.GetButtonDown(GamepadMap.ZInputName(PadButton.Y));
         KitTypingVerdict verdict = KitTypingRules.Decide(
             AnyFocused, wasTyping, ZInput.GetKeyDown(KeyCode.Escape, true), close, apply);
         // Returning true lets the game's inventory update run as normal when no field is or was
@@ -374,8 +374,8 @@ public sealed class KitTextField
     {
         get
         {
-            foreach (KitTextField field in fields)
-                if (KitTypingRules.ReportsChat(field.Focused, field.ReportChat)) return true;
+            foreach (KitTextField @field in fields)
+                if (KitTypingRules.ReportsChat(@field.Focused, @field.ReportChat)) return true;
             return false;
         }
     }

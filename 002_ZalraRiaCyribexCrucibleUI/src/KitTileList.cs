@@ -105,7 +105,7 @@ public sealed class KitTileList
         var mark = Child(row, MarkName, last: true);
         mark.gameObject.SetActive(shown);
         if (!shown) return;
-        mark.sprite = sprite != null ? sprite : KitGlyphSprites.Of(KitGlyph.Marker);
+        mark.sprite = sprite != null ? sprite : KitGlyphSprites.Of(KitGlyph.Star);
         mark.color = colour ?? KitUnity.Colour(KitPalette.SheetValue);
         mark.preserveAspect = true;
         mark.transform.SetAsLastSibling();
@@ -210,7 +210,7 @@ public sealed class KitTileList
             return;
         }
         Frame(row, shown: false);
-        if (View == KitTileView.Compact) Compact(row);
+        if (View == KitTileView.CompactList) Compact(row);
     }
 
     void Tile(RectTransform row)

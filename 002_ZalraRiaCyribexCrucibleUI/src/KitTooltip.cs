@@ -248,7 +248,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
             // If the panel cannot be built, the half-made root is destroyed and null is returned,
             // so Dress then assigns a null prefab.
-            var frame = KitPanel.Create(source.transform, "Frame", new Vector2(400f, 0f), sparse: false);
+            var frame = KitPanel.Create(source.transform, "Frame", new Vector2(400f, 0f), circle: false);
             if (frame == null)
             {
                 Object.Destroy(source);

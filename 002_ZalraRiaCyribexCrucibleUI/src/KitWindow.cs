@@ -44,7 +44,7 @@ public sealed class KitWindow
 		return window;
 	}
 
-	public void Toggle(ConfigEntry<KeyboardShortcut> entry, InputContext context = InputContext.InGame)
+	public void Toggle(ConfigEntry<KeyboardShortcut> entry, InputContext context = InputContext.Gameplay)
 	{ hotkey = entry; hotkeyContext = context; }
 
 	public void Focusable(Selectable control, int x, int y)
@@ -104,7 +104,7 @@ public sealed class KitWindow
 	{
 		// While open, the hotkey is checked in the container context, so the same key that opened
 		// the window can also close it.
-		if (hotkey != null && CyribexInput.Pressed(hotkey, IsOpen ? InputContext.InContainer : hotkeyContext))
+		if (hotkey != null && CyribexInput.Pressed(hotkey, IsOpen ? InputContext.Window : hotkeyContext))
 		{
 			if (IsOpen) Close();
 			else Open();
@@ -127,14 +127,14 @@ public sealed class KitWindow
 		SyncSelectedFocus();
 		switch (KitPad.ActionOf(button))
 		{
-			case KitPadAction.Back:
+			case KitPadAction.Close:
 				CyribexInput.PadConsume(button);
 				Close();
 				break;
-			case KitPadAction.Confirm:
+			case KitPadAction.Activate:
 				if (focus.HasValue && controls.TryGetValue(focus.Value, out var control) && Usable(control) && control is Button usable) usable.onClick.Invoke();
 				break;
-			case KitPadAction.Navigate:
+			case KitPadAction.Move:
 				var active = Navigator();
 				if (active == null) break;
 				// With no current focus, the first press only selects the start cell rather than

@@ -111,7 +111,7 @@ public sealed class CrucibleUiPlugin : BaseUnityPlugin
         KitBuildTab.Shutdown();
         CyribexPauseMenu.Shutdown();
         // Null when Awake returned early in a headless process.
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
         texts?.Dispose();
     }
     public static string Language { get { return CyribexTranslations.GameLanguage(); } }
@@ -187,7 +187,7 @@ public sealed class KitAlmanacColor : MonoBehaviour, IPointerDownHandler, IDragH
         }, direction => (picker.hue * 360f + direction).ToString("R", CultureInfo.InvariantCulture), 0.0, 360.0, 1.0, false, null);
         dialog.Own(picker.hueField.Dispose);
         picker.MakeHueStrip();
-        picker.hex = KitTextField.Create(dialog.Panel, "Hex", KitFieldMode.Hex, new Vector2(310f, -425f), new Vector2(280f, 32f), null, null);
+        picker.hex = KitTextField.Create(dialog.Panel, "Hex", KitFieldMode.Text, new Vector2(310f, -425f), new Vector2(280f, 32f), null, null);
         picker.hex.Validator = text => { Color parsed; return ColorUtility.TryParseHtmlString("#" + text, out parsed); };
         // TryParseHtmlString needs the leading "#", so "FF8000" is parsed as "#FF8000". An invalid
         // or uncommitted edit leaves the value unchanged.

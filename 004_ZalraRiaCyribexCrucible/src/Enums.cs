@@ -188,6 +188,8 @@ public enum KitFieldMode
     Numeric,
     Text,
     Password,
+    /// <summary>Like Text, but the words shrink and wrap to fit the box while it is not typed in.</summary>
+    Name,
 }
 
 public enum KitGamePanels

@@ -11,7 +11,7 @@ namespace ZalraRia.Cyribex.Crucible
     public HudLayoutNode(string key,HudLayoutState state,float x,float y,float width,float height,bool available=true) { Key=key; State=state; AutomaticX=x; AutomaticY=y; Width=width; Height=height; Available=available; } }
   public readonly struct HudLayoutPosition
   { public float X {get;} public float Y {get;} public bool Attached {get;} public HudLayoutPosition(float x,float y,bool attached) { X=x; Y=y; Attached=attached; } }
-  public static class HudLayoutRules
+  public static partial class HudLayoutRules
   { static readonly CultureInfo Invariant=CultureInfo.InvariantCulture;
     public static bool Finite(float value) { return !float.IsNaN(value) && !float.IsInfinity(value); }
     static float Clamp(float value,float low,float high) { return Math.Max(low,Math.Min(high,value)); }

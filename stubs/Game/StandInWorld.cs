@@ -52,7 +52,7 @@ public static partial class StandInWorld
 
         UserInfo.SetLocalUser(new UserInfo(options.PlayerName, options.PlatformUserId));
         var world = new World(options.WorldName, options.Seed, options.WorldUid != 0L ? options.WorldUid : Utils.GenerateUID());
-        ZNet.SetServer(true, true, false, options.ServerName, options.Password, world);
+        ZNet.SetServer(!options.Client, true, false, options.ServerName, options.Password, options.Client ? null : world);
         ZDOMan.s_nextSessionID = options.SessionId;
         Localization.instance.SetupLanguage(options.Language);
 
@@ -105,7 +105,9 @@ public static partial class StandInWorld
             gui.AddComponent<TextInput>();
         }
 
-        if (options.SpawnPlayer ?? !options.Dedicated)
+        if (options.Client)
+            WaitForJoin(game, options);
+        else if (options.SpawnPlayer ?? !options.Dedicated)
             game.SpawnPlayer(Vector3.zero);
         return net;
     }

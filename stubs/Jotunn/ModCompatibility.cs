@@ -252,6 +252,7 @@ namespace Jotunn
             _ = CommandManager.Instance;
             _ = LocalizationManager.Instance;
             _ = SynchronizationManager.Instance;
+            GUIManager.Create();
         }
 
         void Update() => SynchronizationManager.Instance.Update();
@@ -260,6 +261,7 @@ namespace Jotunn
         {
             harmony?.UnpatchAll(ModGuid);
             harmony = null;
+            GUIManager.Destroy();
             if (Instance == this)
                 Instance = null;
         }

@@ -30,7 +30,7 @@ public sealed class CruciblePluginTests
         Assert.Contains("Pending=0; Terminal=0; Recovering=0", lines);
         Assert.Contains(lines, l => l.StartsWith("product com.cyribex.crucible |"));
         Assert.Contains("cyribex.peers.kind 1.0 | com.cyribex.crucible", lines);
-        Assert.Equal(new[] { "loaded: com.cyribex.crucible 0.3.40", "loaded: com.jotunn.jotunn 2.30.2" },
+        Assert.Equal(new[] { "loaded: com.cyribex.crucible 0.3.40", "loaded: com.cyribex.crucible.ui 0.3.25", "loaded: com.jotunn.jotunn 2.30.2" },
             lines.Where(l => l.StartsWith("loaded: ")));
     }
 

@@ -168,6 +168,7 @@ public partial class ZNet : MonoBehaviour
                 }
             }
         }
+        m_zdoMan?.Update(Time.deltaTime);
     }
 
     /// <summary>The socket new connections are accepted from (the host's listening end).</summary>

@@ -1,6 +1,7 @@
 // Stand-in for the game's HUD messages, UI state queries and input wrapper (assembly_valheim): MessageHud keeps the messages it shows (and answers the routed "ShowMessage"), the menus report whether they are open, ZInput reads keys and named buttons from the engine's Input.
 using System;
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
 
 public partial class MessageHud : MonoBehaviour
@@ -24,7 +25,7 @@ public partial class MessageHud : MonoBehaviour
     public readonly Queue<MsgData> m_msgQeue = new Queue<MsgData>();
 
     /// <summary>The centre message on screen, and how long it stays.</summary>
-    public string m_messageCenterText = "";
+    public TMP_Text m_messageCenterText;
     public float m_messageCenterTimer;
 
     /// <summary>Every message shown (type and localized text), oldest first.</summary>
@@ -35,6 +36,8 @@ public partial class MessageHud : MonoBehaviour
     void Awake()
     {
         m_instance = this;
+        m_messageCenterText = new GameObject("CenterText", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+        m_messageCenterText.transform.SetParent(transform, false);
     }
 
     void Start()
@@ -54,7 +57,7 @@ public partial class MessageHud : MonoBehaviour
         {
             m_messageCenterTimer -= Time.deltaTime;
             if (m_messageCenterTimer <= 0f)
-                m_messageCenterText = "";
+                m_messageCenterText.text = "";
         }
         if (m_msgQeue.Count > 0)
             m_msgQeue.Dequeue();
@@ -72,7 +75,7 @@ public partial class MessageHud : MonoBehaviour
             m_msgQeue.Enqueue(new MsgData { m_icon = hideIcon ? null : icon, m_text = localized, m_amount = amount });
         else
         {
-            m_messageCenterText = localized;
+            m_messageCenterText.text = localized;
             m_messageCenterTimer = 4f;
         }
     }
@@ -85,9 +88,20 @@ public partial class Hud : MonoBehaviour
     bool m_pieceSelectionVisible;
     bool m_userHidden;
 
+    /// <summary>The HUD's root object: shown unless the player hid the HUD.</summary>
+    public GameObject m_rootObject;
+
     public static Hud instance => m_instance;
 
-    void Awake() => m_instance = this;
+    void Awake()
+    {
+        m_instance = this;
+        m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+        m_rootObject.transform.SetParent(transform, false);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    void Update() => m_rootObject.SetActive(!m_userHidden);
 
     void OnDestroy()
     {
@@ -229,11 +243,16 @@ public partial class TextInput : MonoBehaviour
 
     bool m_visible;
 
-    public string m_topic = "";
+    public TMP_Text m_topic;
 
     public static TextInput instance => m_instance;
 
-    void Awake() => m_instance = this;
+    void Awake()
+    {
+        m_instance = this;
+        m_topic = new GameObject("Topic", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+        m_topic.transform.SetParent(transform, false);
+    }
 
     void OnDestroy()
     {
@@ -243,7 +262,7 @@ public partial class TextInput : MonoBehaviour
 
     public static bool IsVisible() => m_instance && m_instance.m_visible;
 
-    public void RequestText(string topic) { m_topic = topic ?? ""; m_visible = true; }
+    public void RequestText(string topic) { m_topic.text = topic ?? ""; m_visible = true; }
 
     public void Hide() => m_visible = false;
 }

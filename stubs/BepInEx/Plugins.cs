@@ -160,8 +160,6 @@ namespace BepInEx
         static string bepInExRootPath;
         static string configPath;
 
-        public static string GameRootPath { get; set; } = Directory.GetCurrentDirectory();
-
         public static string BepInExRootPath
         {
             get => bepInExRootPath ?? Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
@@ -175,43 +173,8 @@ namespace BepInEx
             set => configPath = value;
         }
 
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-
-        public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
-
-        public static string CachePath => Path.Combine(BepInExRootPath, "cache");
-
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
-
-        public static string BepInExAssemblyDirectory => Path.GetDirectoryName(typeof(Paths).Assembly.Location);
-
-        public static string BepInExAssemblyPath => typeof(Paths).Assembly.Location;
-
         /// <summary>The folder of the game's managed assemblies (here: where the engine stand-in assembly is).</summary>
         public static string ManagedPath => Path.GetDirectoryName(typeof(UnityEngine.Object).Assembly.Location);
-
-        public static string ExecutablePath { get; set; } = Environment.ProcessPath ?? "";
-
-        public static string ProcessName => Path.GetFileNameWithoutExtension(ExecutablePath);
-    }
-
-    public static partial class Utility
-    {
-        public static string CombinePaths(params string[] parts) => Path.Combine(parts);
-
-        public static bool TryParseAssemblyName(string fullName, out System.Reflection.AssemblyName assemblyName)
-        {
-            try
-            {
-                assemblyName = new System.Reflection.AssemblyName(fullName);
-                return true;
-            }
-            catch (Exception)
-            {
-                assemblyName = null;
-                return false;
-            }
-        }
     }
 }
 

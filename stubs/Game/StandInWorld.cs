@@ -31,9 +31,6 @@ public static partial class StandInWorld
 {
     static GameObject s_root;
 
-    /// <summary>The object holding the world's systems (null when no world runs).</summary>
-    public static GameObject Root => s_root;
-
     /// <summary>
     /// Hosts a world. Creates, in order: ZNet (host; Awake makes ZDOMan and ZRoutedRpc), ZNetScene (with the Player
     /// prefab), ZoneSystem, Game, the console (always) and, unless dedicated, the HUD and menus; then spawns the local

@@ -41,9 +41,6 @@ namespace Jotunn.Managers
 
         public static CommandManager Instance => _instance ??= new CommandManager();
 
-        /// <summary>The commands mods have added, in order.</summary>
-        public IReadOnlyList<ConsoleCommand> CustomCommands => customCommands;
-
         /// <summary>
         /// Adds a command: it goes into the game's Terminal command table under its lower-case name, and a typed line
         /// "name a b" runs <c>Run(new[] { "a", "b" })</c>. A name already taken (by the game or a mod) is refused.
@@ -73,14 +70,6 @@ namespace Jotunn.Managers
                 isCheat: cmd.IsCheat, isNetwork: cmd.IsNetwork, onlyServer: cmd.OnlyServer, isSecret: cmd.IsSecret,
                 optionsFetcher: () => cmd.CommandOptionList());
         }
-
-        /// <summary>Removes a mod's command from the game's table.</summary>
-        public void RemoveConsoleCommand(ConsoleCommand cmd)
-        {
-            if (cmd == null || !customCommands.Remove(cmd))
-                return;
-            Terminal.commands.Remove(cmd.Name.Trim().ToLowerInvariant());
-        }
     }
 }
 
@@ -92,12 +81,7 @@ namespace Jotunn
         static ManualLogSource source;
 
         static ManualLogSource Source => source ??= BepInEx.Logging.Logger.CreateLogSource("Jotunn");
-
-        public static void LogFatal(object data) => Source.LogFatal(data);
         public static void LogError(object data) => Source.LogError(data);
         public static void LogWarning(object data) => Source.LogWarning(data);
-        public static void LogMessage(object data) => Source.LogMessage(data);
-        public static void LogInfo(object data) => Source.LogInfo(data);
-        public static void LogDebug(object data) => Source.LogDebug(data);
     }
 }

@@ -10,20 +10,11 @@ using BepInEx.Configuration;
 /// <summary>What the configuration manager reads from a setting's tags.</summary>
 public sealed partial class ConfigurationManagerAttributes
 {
-    public bool? ShowRangeAsPercent;
     public Action<ConfigEntryBase> CustomDrawer;
     public bool? Browsable;
-    public string Category;
-    public object DefaultValue;
-    public bool? HideDefaultButton;
-    public bool? HideSettingName;
     public string Description;
-    public string DispName;
     public int? Order;
     public bool? ReadOnly;
-    public bool? IsAdvanced;
-    public Func<object, string> ObjToStr;
-    public Func<string, object> StrToObj;
 
     /// <summary>Synced with the server; only an admin may change it while connected.</summary>
     public bool IsAdminOnly;
@@ -31,14 +22,9 @@ public sealed partial class ConfigurationManagerAttributes
 
 namespace Jotunn.Configs
 {
-    /// <summary>A key binding a mod registers (name, key, optional shortcut).</summary>
+    /// <summary>A key binding a mod registers. No members are called; kept so the project's <c>using Jotunn.Configs;</c> resolves.</summary>
     public partial class ButtonConfig
     {
-        public string Name { get; set; }
-        public UnityEngine.KeyCode Key { get; set; } = UnityEngine.KeyCode.None;
-        public ConfigEntry<KeyboardShortcut> ShortcutConfig { get; set; }
-        public bool ActiveInGUI { get; set; }
-        public bool ActiveInCustomGUI { get; set; }
     }
 }
 

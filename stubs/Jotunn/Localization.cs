@@ -38,21 +38,6 @@ namespace Jotunn.Entities
             Changed?.Invoke(language, token);
         }
 
-        public void AddTranslation(ref string token, string translation)
-        {
-            string english = "English";
-            AddTranslation(ref english, ref token, translation);
-        }
-
-        public void AddTranslation(ref string language, Dictionary<string, string> tokenValue)
-        {
-            foreach (KeyValuePair<string, string> pair in tokenValue ?? new Dictionary<string, string>())
-            {
-                string token = pair.Key;
-                AddTranslation(ref language, ref token, pair.Value);
-            }
-        }
-
         public void ClearToken(ref string language, ref string token)
         {
             language = Language(language);
@@ -67,11 +52,6 @@ namespace Jotunn.Entities
             language = Language(language);
             return map.TryGetValue(language, out Dictionary<string, string> words) ? words : null;
         }
-
-        public IEnumerable<string> GetLanguages() => map.Keys;
-
-        public bool Contains(string language, string token)
-            => map.TryGetValue(Language(language), out Dictionary<string, string> words) && words.ContainsKey(Token(token));
 
         internal bool TryGet(string language, string token, out string text)
         {
@@ -98,8 +78,6 @@ namespace Jotunn.Managers
             global::Localization.OnLanguageChange += (game, language) => AddAll(game, language);
         }
 
-        public IReadOnlyList<CustomLocalization> Localizations => localizations;
-
         /// <summary>Adds a mod's translations; their words go into the game's Localization now and on every language change.</summary>
         public void AddLocalization(CustomLocalization customLocalization)
         {
@@ -110,17 +88,6 @@ namespace Jotunn.Managers
             localizations.Add(customLocalization);
             customLocalization.Changed += (language, token) => Refresh(token);
             AddAll(global::Localization.instance, global::Localization.instance.GetSelectedLanguage());
-        }
-
-        /// <summary>The word for a token in the game's language (English when the language lacks it), or the token.</summary>
-        public string TryTranslate(string word)
-        {
-            string language = global::Localization.instance.GetSelectedLanguage();
-            string token = (word ?? "").TrimStart('$');
-            foreach (CustomLocalization localization in localizations.AsEnumerable().Reverse())
-                if (localization.TryGet(language, token, out string text) || localization.TryGet("English", token, out text))
-                    return text;
-            return global::Localization.instance.TryTranslate(token, out string game) ? game : word;
         }
 
         void AddAll(global::Localization game, string language)

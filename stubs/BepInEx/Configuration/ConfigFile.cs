@@ -64,8 +64,6 @@ namespace BepInEx.Configuration
             set => throw new InvalidOperationException("Directly setting a config entry is not supported");
         }
 
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-
         public int Count
         {
             get
@@ -301,13 +299,6 @@ namespace BepInEx.Configuration
                     writer.WriteLine();
                 }
             }
-        }
-
-        /// <summary>Every bound entry, as an array.</summary>
-        public ConfigEntryBase[] GetConfigEntries()
-        {
-            lock (_ioLock)
-                return Entries.Values.ToArray();
         }
 
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntryBase)

@@ -110,21 +110,6 @@ namespace BepInEx.Configuration
             },
         };
 
-        public static bool AddConverter(Type type, TypeConverter converter)
-        {
-            if (type == null)
-                throw new ArgumentNullException(nameof(type));
-            if (converter == null)
-                throw new ArgumentNullException(nameof(converter));
-            if (CanConvert(type))
-            {
-                Logging.Logger.Log(Logging.LogLevel.Warning, "Tried to add a TomlConverter when one already exists for type " + type.FullName);
-                return false;
-            }
-            TypeConverters.Add(type, converter);
-            return true;
-        }
-
         public static bool CanConvert(Type type) => GetConverter(type) != null;
 
         public static TypeConverter GetConverter(Type valueType)
@@ -268,39 +253,6 @@ namespace BepInEx.Configuration
                 return KeyCode.None.ToString();
             return string.Join(" + ", _allKeys.Select(x => x.ToString()).ToArray());
         }
-
-        /// <summary>The main key went down this frame while the modifiers (and no other modifier-like key) are held.</summary>
-        public bool IsDown()
-        {
-            KeyCode main = MainKey;
-            return main != KeyCode.None && Input.GetKeyDown(main) && ModifierKeyTest();
-        }
-
-        public bool IsPressed()
-        {
-            KeyCode main = MainKey;
-            return main != KeyCode.None && Input.GetKey(main) && ModifierKeyTest();
-        }
-
-        public bool IsUp()
-        {
-            KeyCode main = MainKey;
-            return main != KeyCode.None && Input.GetKeyUp(main) && ModifierKeyTest();
-        }
-
-        bool ModifierKeyTest()
-        {
-            KeyCode[] allKeys = _allKeys ?? new[] { KeyCode.None };
-            KeyCode mainKey = MainKey;
-            return allKeys.All(c => c == mainKey || Input.GetKey(c)) &&
-                   ModifierBlockKeyCodes.Except(allKeys).All(c => !Input.GetKey(c));
-        }
-
-        static readonly KeyCode[] ModifierBlockKeyCodes =
-        {
-            KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftControl, KeyCode.RightControl,
-            KeyCode.LeftAlt, KeyCode.RightAlt, KeyCode.LeftWindows, KeyCode.RightWindows, KeyCode.AltGr
-        };
 
         public override string ToString()
         {

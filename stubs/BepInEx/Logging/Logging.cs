@@ -20,18 +20,6 @@ namespace BepInEx.Logging
         All = Fatal | Error | Warning | Message | Info | Debug
     }
 
-    public static partial class LogLevelExtensions
-    {
-        /// <summary>The most severe single level in a flag set.</summary>
-        public static LogLevel GetHighestLevel(this LogLevel levels)
-        {
-            foreach (LogLevel level in new[] { LogLevel.Fatal, LogLevel.Error, LogLevel.Warning, LogLevel.Message, LogLevel.Info, LogLevel.Debug })
-                if ((levels & level) != 0)
-                    return level;
-            return LogLevel.None;
-        }
-    }
-
     public partial class LogEventArgs : EventArgs
     {
         public LogEventArgs(object data, LogLevel level, ILogSource source)
@@ -49,8 +37,6 @@ namespace BepInEx.Logging
 
         /// <summary>"[Level:Source] message".</summary>
         public override string ToString() => "[" + Level + ":" + (Source?.SourceName ?? "") + "] " + Data;
-
-        public string ToStringLine() => ToString() + Environment.NewLine;
     }
 
     public partial interface ILogSource : IDisposable
@@ -77,11 +63,8 @@ namespace BepInEx.Logging
         public event EventHandler<LogEventArgs> LogEvent;
 
         public void Log(LogLevel level, object data) => LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
-
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
@@ -137,9 +120,6 @@ namespace BepInEx.Logging
         public static ICollection<ILogListener> Listeners => listeners;
 
         public static ICollection<ILogSource> Sources => sources;
-
-        /// <summary>The log levels any listener wants (all of them here).</summary>
-        public static LogLevel ListenedLogLevels => LogLevel.All;
 
         public static ManualLogSource CreateLogSource(string sourceName)
         {

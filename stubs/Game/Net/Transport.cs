@@ -8,14 +8,10 @@ public partial interface ISocket
     void Send(ZPackage pkg);
     ZPackage Recv();
     int GetSendQueueSize();
-    int GetCurrentSendRate();
-    bool IsHost();
     void Dispose();
-    bool GotNewData();
     void Close();
     string GetEndPointString();
     string GetHostName();
-    int GetHostPort();
     bool Flush();
     /// <summary>A listening socket returns a newly connected socket, or null.</summary>
     ISocket Accept();
@@ -39,18 +35,6 @@ public partial class ZLoopbackSocket : ISocket
     {
         m_remoteName = remoteName ?? "";
         m_host = host;
-    }
-
-    /// <summary>
-    /// Creates a connected pair: <paramref name="serverEnd"/> is the server's end (its host name is the client's name),
-    /// <paramref name="clientEnd"/> the client's end (its host name is the server's name).
-    /// </summary>
-    public static void CreatePair(string clientName, string serverName, out ZLoopbackSocket serverEnd, out ZLoopbackSocket clientEnd)
-    {
-        serverEnd = new ZLoopbackSocket(clientName, false);
-        clientEnd = new ZLoopbackSocket(serverName, true);
-        serverEnd.m_remote = clientEnd;
-        clientEnd.m_remote = serverEnd;
     }
 
     public bool IsConnected() => m_connected;
@@ -93,18 +77,7 @@ public partial class ZLoopbackSocket : ISocket
         }
     }
 
-    public int GetCurrentSendRate() => m_sentThisSecond;
-
-    /// <summary>True on the client's end: the remote is the host.</summary>
-    public bool IsHost() => m_host;
-
     public void Dispose() => Close();
-
-    public bool GotNewData()
-    {
-        lock (m_lock)
-            return m_incoming.Count > 0;
-    }
 
     /// <summary>Closes both ends.</summary>
     public void Close()
@@ -122,16 +95,14 @@ public partial class ZLoopbackSocket : ISocket
 
     public string GetHostName() => m_remoteName;
 
-    public int GetHostPort() => 0;
-
     public bool Flush() => true;
 
     public ISocket Accept() => null;
 }
 
 /// <summary>
-/// A listening in-process host: <see cref="Connect"/> makes a connection whose server end the host's ZNet accepts on
-/// its next update.
+/// A listening in-process host: the server end of a connection made to it is accepted by the host's ZNet on its next
+/// update.
 /// </summary>
 public partial class ZLoopbackHost : ISocket
 {
@@ -144,15 +115,6 @@ public partial class ZLoopbackHost : ISocket
         m_name = serverName ?? "server";
     }
 
-    /// <summary>Connects a client named <paramref name="clientName"/>; returns the client's end.</summary>
-    public ZLoopbackSocket Connect(string clientName)
-    {
-        ZLoopbackSocket.CreatePair(clientName, m_name, out ZLoopbackSocket serverEnd, out ZLoopbackSocket clientEnd);
-        lock (m_pending)
-            m_pending.Enqueue(serverEnd);
-        return clientEnd;
-    }
-
     public ISocket Accept()
     {
         lock (m_pending)
@@ -163,13 +125,9 @@ public partial class ZLoopbackHost : ISocket
     public void Send(ZPackage pkg) { }
     public ZPackage Recv() => null;
     public int GetSendQueueSize() => 0;
-    public int GetCurrentSendRate() => 0;
-    public bool IsHost() => true;
     public void Dispose() => Close();
-    public bool GotNewData() => false;
     public void Close() => m_open = false;
     public string GetEndPointString() => "loopback:" + m_name;
     public string GetHostName() => m_name;
-    public int GetHostPort() => 0;
     public bool Flush() => true;
 }

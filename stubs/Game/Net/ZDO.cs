@@ -37,7 +37,6 @@ public static partial class ZDOVars
 {
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_playerName = "playerName".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
 }
 
 /// <summary>A networked object's data: values by name hash, its owner (a peer uid) and its prefab hash.</summary>
@@ -67,8 +66,6 @@ public partial class ZDO
 
     public long GetOwner() => m_owner;
 
-    public bool HasOwner() => m_owner != 0L;
-
     public void SetOwner(long uid) => m_owner = uid;
 
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
@@ -77,41 +74,19 @@ public partial class ZDO
 
     public void SetPrefab(int prefab) => m_prefab = prefab;
 
-    public Vector3 GetPosition() => m_position;
-
-    public void SetPosition(Vector3 pos) => m_position = pos;
-
     void Changed() => DataRevision++;
 
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, float value) { m_floats[hash] = value; Changed(); }
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, int value) { m_ints[hash] = value; Changed(); }
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value ? 1 : 0);
-    public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, long value) { m_longs[hash] = value; Changed(); }
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, string value) { m_strings[hash] = value ?? ""; Changed(); }
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, Vector3 value) { m_vectors[hash] = value; Changed(); }
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, byte[] value) { m_byteArrays[hash] = value; Changed(); }
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vectors.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out byte[] v) ? v : defaultValue;
 
     public override string ToString() => "ZDO " + m_uid;
 }
@@ -167,16 +142,6 @@ public partial class ZDOMan : IDisposable
         return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     }
 
-    public void DestroyZDO(ZDO zdo)
-    {
-        if (zdo == null)
-            return;
-        zdo.m_valid = false;
-        m_objectsByID.Remove(zdo.m_uid);
-    }
-
-    public int NrOfObjects() => m_objectsByID.Count;
-
     public void AddPeer(ZNetPeer netPeer) => m_peers.Add(netPeer);
 
     public void RemovePeer(ZNetPeer netPeer) => m_peers.Remove(netPeer);
@@ -187,8 +152,6 @@ public partial class ZNetView : MonoBehaviour
 {
     ZDO m_zdo;
     readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
-
-    public bool m_persistent;
 
     void Awake()
     {
@@ -211,38 +174,6 @@ public partial class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
 
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-
-    public void ClaimOwnership()
-    {
-        if (IsValid())
-            m_zdo.SetOwner(ZDOMan.GetSessionID());
-    }
-
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender);
-
-    public void Register<T>(string name, Action<long, T> f)
-        => m_functions[name.GetStableHashCode()] = (sender, pkg) => f(sender, (T)ZRpc.ReadParameter(typeof(T), pkg));
-
-    public void Register<T, U>(string name, Action<long, T, U> f)
-        => m_functions[name.GetStableHashCode()] = (sender, pkg) =>
-        {
-            var t = (T)ZRpc.ReadParameter(typeof(T), pkg);
-            var u = (U)ZRpc.ReadParameter(typeof(U), pkg);
-            f(sender, t, u);
-        };
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (!IsValid())
-            return;
-        ZRoutedRpc.instance?.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
-    }
-
-    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo != null ? m_zdo.GetOwner() : 0L, method, parameters);
 
     public void HandleRoutedRPC(ZRoutedRpc.RoutedRPCData rpcData)
     {
@@ -281,36 +212,13 @@ public partial class ZNetScene : MonoBehaviour
             s_instance = null;
     }
 
-    /// <summary>Adds a prefab (an inactive template object) after start-up.</summary>
-    public void AddPrefab(GameObject prefab)
-    {
-        if (!prefab)
-            return;
-        if (!m_prefabs.Contains(prefab))
-            m_prefabs.Add(prefab);
-        m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-    }
-
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
 
-    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
-
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) ? view : null;
-
-    public GameObject FindInstance(ZDOID id)
-    {
-        ZDO zdo = ZDOMan.instance?.GetZDO(id);
-        ZNetView view = FindInstance(zdo);
-        return view ? view.gameObject : null;
-    }
 
     internal void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
 
     internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
-
-    public bool IsAreaReady(Vector3 point) => true;
 }
 
 public static partial class Utils

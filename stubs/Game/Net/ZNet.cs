@@ -31,7 +31,6 @@ public partial class ZNetPeer : IDisposable
     public long m_uid;
     public bool m_server;
     public Vector3 m_refPos = Vector3.zero;
-    public bool m_publicRefPos;
     public ZDOID m_characterID = ZDOID.None;
     public long m_playerID;
     public string m_playerName = "";
@@ -45,8 +44,6 @@ public partial class ZNetPeer : IDisposable
 
     /// <summary>True once the peer's info has arrived (its uid is known).</summary>
     public bool IsReady() => m_uid != 0L;
-
-    public Vector3 GetRefPos() => m_refPos;
 
     public void Dispose()
     {
@@ -170,9 +167,6 @@ public partial class ZNet : MonoBehaviour
         }
         m_zdoMan?.Update(Time.deltaTime);
     }
-
-    /// <summary>The socket new connections are accepted from (the host's listening end).</summary>
-    public ISocket GetHostSocket() => m_hostSocket;
 
     /// <summary>Replaces the listening socket (a network transport in place of the in-process one).</summary>
     public void SetHostSocket(ISocket socket)
@@ -372,22 +366,11 @@ public partial class ZNet : MonoBehaviour
 
     public string GetWorldName() => m_world != null ? m_world.m_name : "";
 
-    public double GetTimeSeconds() => m_netTime;
-
     public List<ZNetPeer> GetPeers() => m_peers;
-
-    public List<ZNetPeer> GetConnectedPeers() => m_peers.Where(p => p.IsReady()).ToList();
-
-    public int GetNrOfPlayers() => m_peers.Count(p => p.IsReady()) + (m_isDedicated ? 0 : 1);
 
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
 
     public ZNetPeer GetPeer(ZRpc rpc) => m_peers.FirstOrDefault(p => p.m_rpc == rpc);
-
-    public ZNetPeer GetPeerByHostName(string endpoint)
-        => m_peers.FirstOrDefault(p => p.IsReady() && p.m_socket != null && p.m_socket.GetHostName() == endpoint);
-
-    public ZNetPeer GetPeerByPlayerName(string name) => m_peers.FirstOrDefault(p => p.IsReady() && p.m_playerName == name);
 
     public ZNetPeer GetServerPeer()
     {

@@ -17,16 +17,6 @@ public partial class ZPackage
         m_reader = new BinaryReader(m_stream, Encoding.UTF8, true);
     }
 
-    public ZPackage(string base64String) : this()
-    {
-        if (!string.IsNullOrEmpty(base64String))
-        {
-            byte[] data = Convert.FromBase64String(base64String);
-            m_stream.Write(data, 0, data.Length);
-            m_stream.Position = 0L;
-        }
-    }
-
     public ZPackage(byte[] data) : this()
     {
         if (data != null)
@@ -34,12 +24,6 @@ public partial class ZPackage
             m_stream.Write(data, 0, data.Length);
             m_stream.Position = 0L;
         }
-    }
-
-    public ZPackage(byte[] data, int dataSize) : this()
-    {
-        m_stream.Write(data, 0, dataSize);
-        m_stream.Position = 0L;
     }
 
     /// <summary>Replaces the content with the given bytes and rewinds.</summary>
@@ -71,7 +55,6 @@ public partial class ZPackage
     }
 
     public void Write(byte data) => m_writer.Write(data);
-    public void Write(sbyte data) => m_writer.Write(data);
     public void Write(char data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
@@ -115,7 +98,6 @@ public partial class ZPackage
     public bool ReadBool() => m_reader.ReadBoolean();
     public char ReadChar() => m_reader.ReadChar();
     public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
     public short ReadShort() => m_reader.ReadInt16();
     public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
@@ -155,14 +137,6 @@ public partial class ZPackage
 
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
-    public void ReadPackage(ref ZPackage pkg)
-    {
-        byte[] array = ReadByteArray();
-        pkg.Clear();
-        pkg.m_stream.Write(array, 0, array.Length);
-        pkg.m_stream.Position = 0L;
-    }
-
     public byte[] ReadByteArray()
     {
         int count = m_reader.ReadInt32();
@@ -170,8 +144,6 @@ public partial class ZPackage
             throw new EndOfStreamException("Byte array length " + count + " exceeds the package.");
         return m_reader.ReadBytes(count);
     }
-
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     /// <summary>All bytes written so far.</summary>
     public byte[] GetArray()

@@ -103,8 +103,6 @@ public partial class ZRoutedRpc : IDisposable
             instance = null;
     }
 
-    public void SetUID(long uid) => m_id = uid;
-
     long LocalId => m_id != 0L ? m_id : ZNet.GetUID();
 
     public void AddPeer(ZNetPeer peer)
@@ -120,15 +118,9 @@ public partial class ZRoutedRpc : IDisposable
 
     // ---- registration --------------------------------------------------------------------
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
-
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T>(f);
 
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
-
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V>(f);
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // ---- sending ------------------------------------------------------------------------
 

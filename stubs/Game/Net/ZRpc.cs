@@ -133,10 +133,6 @@ public partial class ZRpc : IDisposable
 
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) => Add(name, new RpcMethod<T, U>(f));
 
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => Add(name, new RpcMethod<T, U, V>(f));
-
-    public void Register<T, U, V, B>(string name, Action<ZRpc, T, U, V, B> f) => Add(name, new RpcMethod<T, U, V, B>(f));
-
     void Add(string name, RpcMethodBase method)
     {
         int hash = name.GetStableHashCode();
@@ -149,9 +145,6 @@ public partial class ZRpc : IDisposable
         int hash = name.GetStableHashCode();
         m_functions.Remove(hash);
     }
-
-    /// <summary>Whether a handler is registered under the name (stand-in helper).</summary>
-    public bool IsRegistered(string name) => m_functions.ContainsKey(name.GetStableHashCode());
 
     /// <summary>Sends a call: the method's hash, then the arguments, in one package.</summary>
     public void Invoke(string method, params object[] parameters)
@@ -237,14 +230,5 @@ public partial class ZRpc : IDisposable
             return list;
         }
         throw new ArgumentException("Cannot receive an argument of type " + type.FullName);
-    }
-
-    /// <summary>Reads arguments of the given types from a package (the routed RPC uses this too).</summary>
-    public static object[] Deserialize(Type[] types, ZPackage pkg)
-    {
-        var result = new object[types.Length];
-        for (int i = 0; i < types.Length; i++)
-            result[i] = ReadParameter(types[i], pkg);
-        return result;
     }
 }

@@ -220,19 +220,7 @@ public partial class ZTcpSocket : ISocket
     /// <summary>Bytes queued on this end that the connection has not taken yet.</summary>
     public int GetSendQueueSize() => m_sendQueueSize;
 
-    /// <summary>Bytes sent during the last whole second.</summary>
-    public int GetCurrentSendRate() => m_lastSendRate;
-
-    /// <summary>True on the client's end: the remote is the host.</summary>
-    public bool IsHost() => m_host;
-
     public void Dispose() => Close();
-
-    public bool GotNewData()
-    {
-        Poll();
-        return m_received.Count > 0;
-    }
 
     /// <summary>Sends what is still queued (waiting up to a second), then closes the connection.</summary>
     public void Close()
@@ -273,8 +261,6 @@ public partial class ZTcpSocket : ISocket
 
     /// <summary>The remote end's address.</summary>
     public string GetHostName() => m_hostName;
-
-    public int GetHostPort() => m_hostPort;
 
     public ISocket Accept() => null;
 }
@@ -323,10 +309,7 @@ public partial class ZTcpHost : ISocket
     public void Send(ZPackage pkg) { }
     public ZPackage Recv() => null;
     public int GetSendQueueSize() => 0;
-    public int GetCurrentSendRate() => 0;
-    public bool IsHost() => true;
     public void Dispose() => Close();
-    public bool GotNewData() => false;
 
     public void Close()
     {
@@ -336,9 +319,6 @@ public partial class ZTcpHost : ISocket
 
     public string GetEndPointString() => "127.0.0.1:" + m_port;
     public string GetHostName() => "127.0.0.1";
-
-    /// <summary>The port listened on (the chosen one when 0 was asked for).</summary>
-    public int GetHostPort() => m_port;
 
     public bool Flush() => true;
 }

@@ -46,14 +46,6 @@ public enum PlayerStatType
 public partial class PlayerStats
 {
     public Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
-
-    public float this[PlayerStatType type]
-    {
-        get => m_stats.TryGetValue(type, out float v) ? v : 0f;
-        set => m_stats[type] = value;
-    }
-
-    public void Inc(PlayerStatType type, float amount = 1f) => this[type] = this[type] + amount;
 }
 
 /// <summary>A character: name, id, whether cheats were used, and its stat tables ([0] saved, [1] live).</summary>
@@ -75,18 +67,6 @@ public partial class PlayerProfile
 
     public string GetName() => m_playerName;
 
-    public void SetName(string name) => m_playerName = name ?? "";
-
-    public long GetPlayerID() => m_playerID;
-
-    /// <summary>Keeps the player's block (Player.Save) as the character's saved data.</summary>
-    public void SavePlayerData(Player player)
-    {
-        var pkg = new ZPackage();
-        player.Save(pkg);
-        m_playerData.Load(pkg.GetArray());
-    }
-
     /// <summary>Gives the player its saved block (Player.Load), when there is one.</summary>
     public void LoadPlayerData(Player player)
     {
@@ -97,11 +77,6 @@ public partial class PlayerProfile
             player.Load(m_playerData);
         }
     }
-
-    /// <summary>Sets the saved block from bytes (what Player.Save writes).</summary>
-    public void SetPlayerData(byte[] data) => m_playerData.Load(data ?? Array.Empty<byte>());
-
-    public byte[] GetPlayerData() => m_playerData.GetArray();
 }
 
 public partial class Game : MonoBehaviour
@@ -144,13 +119,6 @@ public partial class Game : MonoBehaviour
         player.OnSpawned(true);
         return player;
     }
-
-    /// <summary>Saves the local player's block into the profile.</summary>
-    public void SavePlayerProfile()
-    {
-        if (Player.m_localPlayer)
-            m_playerProfile.SavePlayerData(Player.m_localPlayer);
-    }
 }
 
 /// <summary>The platform achievement system: stat reports, and whether this world was played with cheats.</summary>
@@ -187,8 +155,6 @@ public partial class UserInfo
     public static UserInfo GetLocalUser() => s_localUser;
 
     public static void SetLocalUser(UserInfo user) => s_localUser = user;
-
-    public string GetDisplayName() => Name;
 
     internal string PlatformId => UserId;
 

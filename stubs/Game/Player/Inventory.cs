@@ -25,10 +25,6 @@ public partial struct Vector2i : IEquatable<Vector2i>
 
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
 
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
-
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
@@ -41,11 +37,7 @@ public partial class ItemDrop : MonoBehaviour
         public partial class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
-            public float m_weight = 1f;
-            public bool m_teleportable = true;
         }
 
         public int m_stack = 1;
@@ -62,7 +54,6 @@ public partial class ItemDrop : MonoBehaviour
         public Vector2i m_gridPos = Vector2i.zero;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>(StringComparer.Ordinal);
         public SharedData m_shared = new SharedData();
-        public GameObject m_dropPrefab;
 
         public ItemData Clone()
         {
@@ -87,9 +78,7 @@ public partial class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
 
         public int GetAmount(int qualityLevel)
         {
@@ -121,15 +110,7 @@ public partial class Inventory
         m_height = h;
     }
 
-    public string GetName() => m_name;
-
-    public int GetWidth() => m_width;
-
-    public int GetHeight() => m_height;
-
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-
-    public int NrOfItems() => m_inventory.Count;
 
     public ItemDrop.ItemData GetItemAt(int x, int y)
     {
@@ -138,11 +119,6 @@ public partial class Inventory
                 return item;
         return null;
     }
-
-    public int CountItems(string name, int quality = -1)
-        => m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
-
-    public bool HaveEmptySlot() => FindEmptySlot(false).x >= 0;
 
     Vector2i FindEmptySlot(bool topFirst)
     {
@@ -281,31 +257,6 @@ public partial class Inventory
         return result;
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Remove(item))
-            return false;
-        Changed();
-        return true;
-    }
-
-    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory.ToArray())
-        {
-            if (amount <= 0)
-                break;
-            if (item.m_shared.m_name != name || (itemQuality >= 0 && item.m_quality != itemQuality))
-                continue;
-            int take = Math.Min(item.m_stack, amount);
-            item.m_stack -= take;
-            amount -= take;
-            if (item.m_stack <= 0)
-                m_inventory.Remove(item);
-        }
-        Changed();
-    }
-
     /// <summary>Whether the items that crafting with these requirements would consume include one marked as cheated.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ItemCheated(Piece.Requirement[] requirements, int qualityLevel, bool worldLevelBased)
@@ -330,12 +281,6 @@ public partial class Inventory
             }
         }
         return false;
-    }
-
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
-        Changed();
     }
 
     void Changed() => m_onChanged?.Invoke();

@@ -21,11 +21,7 @@ public partial class Character : MonoBehaviour
 
     public virtual Skills GetSkills() => null;
 
-    public virtual bool IsPlayer() => false;
-
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
-
-    public ZNetView GetNView() => m_nview;
 }
 
 public partial class Humanoid : Character
@@ -72,8 +68,6 @@ public partial class Player : Humanoid
             ZNet.instance?.SetCharacterID(m_nview.GetZDO().m_uid);
     }
 
-    public override bool IsPlayer() => true;
-
     /// <summary>The player's id as stored on its networked object (0 without one).</summary>
     public long GetPlayerID()
     {
@@ -91,8 +85,6 @@ public partial class Player : Humanoid
         }
         m_name = name ?? "";
     }
-
-    public string GetPlayerName() => m_name;
 
     public override Skills GetSkills() => m_skills;
 
@@ -153,6 +145,4 @@ public partial class Player : Humanoid
         if (this == m_localPlayer && MessageHud.instance != null && spawnValkyrie)
             MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, "$msg_start");
     }
-
-    public bool IsSpawned() => m_spawned;
 }

@@ -75,13 +75,6 @@ public partial class Skills : MonoBehaviour
         }
 
         public float GetNextLevelRequirement() => Mathf.Pow(Mathf.Floor(m_level + 1f), 1.5f) * 0.5f + 0.5f;
-
-        public float GetLevelPercentage()
-        {
-            if (m_level >= 100f)
-                return 0f;
-            return Mathf.Clamp01(m_accumulator / GetNextLevelRequirement());
-        }
     }
 
     public const int c_saveDataVersion = 2;
@@ -90,8 +83,6 @@ public partial class Skills : MonoBehaviour
         .Where(t => t != SkillType.None && t != SkillType.All)
         .Select(t => new SkillDef { m_skill = t, m_description = "$skill_" + t.ToString().ToLowerInvariant() + "_description" })
         .ToList();
-
-    public float m_DeathLowerFactor = 0.25f;
     public bool m_useSkillCap;
     public float m_totalSkillCap = 400f;
 
@@ -141,13 +132,6 @@ public partial class Skills : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool IsSkillValid(SkillType type) => Enum.IsDefined(typeof(SkillType), type);
 
-    public float GetSkillFactor(SkillType skillType)
-    {
-        if (skillType == SkillType.None)
-            return 0f;
-        return Mathf.Clamp01(GetSkillLevel(skillType) / 100f);
-    }
-
     public float GetSkillLevel(SkillType skillType)
     {
         if (skillType == SkillType.None)
@@ -155,18 +139,7 @@ public partial class Skills : MonoBehaviour
         return GetSkill(skillType).m_level;
     }
 
-    public void GetSkillInfo(SkillType skill, out float level, out float percentNextLevel)
-    {
-        Skill s = GetSkill(skill);
-        level = s.m_level;
-        percentNextLevel = s.GetLevelPercentage();
-    }
-
-    public List<Skill> GetSkillList() => m_skillData.Values.ToList();
-
     public float GetTotalSkill() => m_skillData.Values.Sum(s => s.m_level);
-
-    public float GetTotalSkillCap() => m_totalSkillCap;
 
     /// <summary>Gains experience in a skill; a level-up is announced to the player.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -196,8 +169,6 @@ public partial class Skills : MonoBehaviour
         }
         m_player?.Message(MessageHud.MessageType.TopLeft, "$msg_skills_lowered");
     }
-
-    public void OnDeath() => LowerAllSkills(m_DeathLowerFactor);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheatRaiseSkill(string name, float value, bool showMessage = true)

@@ -182,14 +182,6 @@ public partial class TabHandler : MonoBehaviour
 
     public List<Tab> m_tabs = new List<Tab>();
     public int m_selected = -1;
-
-    public void SetActiveTab(int index)
-    {
-        if (index < 0 || index >= m_tabs.Count)
-            return;
-        m_selected = index;
-        m_tabs[index].m_onClick?.Invoke();
-    }
 }
 
 /// <summary>What a build tool can build: the piece prefabs, the available set and the categories.</summary>
@@ -324,8 +316,6 @@ public partial class BuildUi : MonoBehaviour
         SelectPieceList(Mathf.Clamp(m_currentPieceList, 0, Mathf.Max(0, m_pieceLists.Count - 1)), false);
         ConfigureButtonNavigation();
     }
-
-    public void CloseBuildMenu() => gameObject.SetActive(false);
 
     public void SelectPieceList(int index, bool playSound)
     {

@@ -74,10 +74,6 @@ public partial class Player
     bool m_run;
     Vector3 m_moveDir;
 
-    public IReadOnlyList<GameObject> PlacedPieces => m_placedPieces;
-
-    public bool IsCrouching() => m_crouch;
-
     public PieceTable GetBuildTool() => m_buildPieces;
 
     public bool InPlaceMode() => m_buildPieces != null;
@@ -88,8 +84,6 @@ public partial class Player
 
     /// <summary>Buttons would click here; nothing plays in the stand-in.</summary>
     public void PlayButtonSound() { }
-
-    public bool IsKnownPiece(Piece piece) => piece != null && m_knownRecipes.Contains(piece.m_name);
 
     /// <summary>Selects a piece of the build tool that the player may build; false when it is not one.</summary>
     public bool SetSelectedPiece(Piece piece)

@@ -49,28 +49,9 @@ namespace GUIFramework
             return true;
         }
 
-        /// <summary>The on-screen keyboard closed: with the typed text (null when dismissed), which the field takes if valid.</summary>
-        public void VirtualKeyboardClosed(string typed)
-        {
-            if (!keyboardOpen)
-                return;
-            keyboardOpen = false;
-            VirtualKeyboardStateChange?.Invoke(VirtualKeyboardState.Closed);
-            if (typed == null || !ValidateVirtualKeyboardText(typed))
-                return;
-            text = typed;
-            OnInputSubmit?.Invoke(text);
-        }
-
         /// <summary>Whether text from the on-screen keyboard may go into the field.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         bool ValidateVirtualKeyboardText(string text) => !readOnly && IsInteractable();
-
-        protected override void Submitted()
-        {
-            OnInputSubmit?.Invoke(text);
-            base.Submitted();
-        }
     }
 
     public partial class GuiDropdown : TMP_Dropdown { }
@@ -78,9 +59,8 @@ namespace GUIFramework
 
 namespace ValheimUI.GUIFramework
 {
-    /// <summary>The game's UI framework namespace as its menus import it.</summary>
+    /// <summary>The game's UI framework namespace as its menus import it; kept so the project's <c>using ValheimUI.GUIFramework;</c> resolves.</summary>
     public static partial class GuiFrameworkInfo
     {
-        public const string Name = "GUIFramework";
     }
 }

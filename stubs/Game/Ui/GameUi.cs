@@ -112,12 +112,6 @@ public partial class Hud : MonoBehaviour
     public static bool IsPieceSelectionVisible() => m_instance && m_instance.m_pieceSelectionVisible;
 
     public static bool IsUserHidden() => m_instance && m_instance.m_userHidden;
-
-    public void TogglePieceSelection() => m_pieceSelectionVisible = !m_pieceSelectionVisible;
-
-    public void HidePieceSelection() => m_pieceSelectionVisible = false;
-
-    public void SetUserHidden(bool hidden) => m_userHidden = hidden;
 }
 
 public partial class Menu : MonoBehaviour
@@ -176,8 +170,6 @@ public partial class InventoryGui : MonoBehaviour
     public static bool IsVisible() => m_instance && m_instance.m_visible;
 
     public void Show() => m_visible = true;
-
-    public void Hide() => m_visible = false;
 }
 
 public partial class StoreGui : MonoBehaviour
@@ -199,8 +191,6 @@ public partial class StoreGui : MonoBehaviour
     public static bool IsVisible() => m_instance && m_instance.m_visible;
 
     public void Show() => m_visible = true;
-
-    public void Hide() => m_visible = false;
 }
 
 public partial class Minimap : MonoBehaviour
@@ -298,17 +288,11 @@ public partial class ZInput
     /// <summary>Whether the player is on a gamepad (the host says so).</summary>
     public static bool IsGamepadActive() => s_gamepadActive;
 
-    public static void SetGamepadActive(bool active) => s_gamepadActive = active;
-
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
 
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
-
     public static bool GetMouseButton(int button) => Input.GetMouseButton(button);
-
-    public static bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
 
     static bool Reset(string name) => s_resetFrame.TryGetValue(name, out int frame) && frame == Time.frameCount;
 
@@ -328,19 +312,8 @@ public partial class ZInput
         return s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
     }
 
-    public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyUp(key);
-
     /// <summary>Makes the button read as released for the rest of this frame.</summary>
     public static void ResetButtonStatus(string name) => s_resetFrame[name] = Time.frameCount;
 
-    public static float GetJoyLeftStickX(bool smooth = false) => Input.GetAxis("JoyAxis 1");
-
-    public static float GetJoyLeftStickY(bool smooth = true) => Input.GetAxis("JoyAxis 2");
-
-    public static float GetJoyRightStickX(bool smooth = false) => Input.GetAxis("JoyAxis 4");
-
     public static float GetJoyRightStickY(bool smooth = true) => Input.GetAxis("JoyAxis 5");
-
-    /// <summary>Binds a named button to a key.</summary>
-    public static void SetButton(string name, KeyCode key) => s_buttons[name] = key;
 }

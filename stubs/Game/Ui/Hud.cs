@@ -34,7 +34,6 @@ public partial class Hud : MonoBehaviour
 /// <summary>The hotbar of quick slots.</summary>
 public partial class HotkeyBar : MonoBehaviour
 {
-    public GameObject m_elementPrefab;
 }
 
 /// <summary>The minimap and the large map: their roots, map images, biome names and the public-position toggle.</summary>
@@ -60,9 +59,6 @@ public partial class MessageHud : MonoBehaviour
     List<GameObject> m_unlockMessages = new List<GameObject>();
     GameObject m_biomeMsgInstance;
     readonly List<string> m_messageLog = new List<string>();
-
-    /// <summary>The lines of the message log, oldest first (the game keeps the last 50).</summary>
-    public IReadOnlyList<string> MessageLog => m_messageLog;
 
     void AddLog(string logText)
     {

@@ -14,7 +14,6 @@ public partial class InventoryGui : MonoBehaviour
     public RectTransform m_crafting;
     public Transform m_infoPanel;
     public InventoryGrid m_playerGrid;
-    public InventoryGrid m_containerGrid;
 
     public Button m_craftButton;
     public Button m_craftCancelButton;
@@ -51,14 +50,6 @@ public partial class InventoryGui : MonoBehaviour
     {
         if (m_trophiesPanel != null)
             m_trophiesPanel.SetActive(false);
-    }
-
-    public void OnOpenTrophies()
-    {
-        if (m_trophiesPanel == null)
-            return;
-        m_trophiesPanel.SetActive(true);
-        UpdateTrophyList();
     }
 
     /// <summary>Rebuilds the trophy rows, one per trophy, from the row prefab.</summary>
@@ -98,27 +89,7 @@ public partial class InventoryGrid : MonoBehaviour
     public GameObject m_elementPrefab;
     public RectTransform m_gridRoot;
     public float m_elementSpace = 70f;
-    public int m_width = 8;
-    public int m_height = 4;
     List<InventoryElement> m_elements = new List<InventoryElement>();
-
-    /// <summary>Makes the slots (once): one element per cell, laid out m_elementSpace apart.</summary>
-    public void UpdateGui()
-    {
-        if (m_elements.Count > 0 || m_elementPrefab == null || m_gridRoot == null)
-            return;
-        for (int y = 0; y < m_height; y++)
-            for (int x = 0; x < m_width; x++)
-            {
-                GameObject go = Instantiate(m_elementPrefab, m_gridRoot, false);
-                go.SetActive(true);
-                if (go.transform is RectTransform rt)
-                    rt.anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
-                InventoryElement element = go.GetComponent<InventoryElement>() ?? go.AddComponent<InventoryElement>();
-                element.m_tooltip = go.GetComponent<UITooltip>();
-                m_elements.Add(element);
-            }
-    }
 }
 
 /// <summary>One slot of a grid; its tooltip shows the item.</summary>
@@ -256,8 +227,6 @@ public partial class SplitDialog : MonoBehaviour
         if (m_splitAmount != null && m_splitSlider != null)
             m_splitAmount.text = ((int)m_splitSlider.value).ToString();
     }
-
-    public void Hide() => gameObject.SetActive(false);
 }
 
 /// <summary>The style (variant) dialog: a row per variant of the selected item.</summary>
@@ -390,8 +359,6 @@ public partial class AchievementUnlockPopup : MonoBehaviour
         m_shouldHideMe = false;
     }
 
-    public void Hide() => m_shouldHideMe = true;
-
     void Update()
     {
         if (m_shouldHideMe)
@@ -454,6 +421,5 @@ public partial class StoreGui : MonoBehaviour
 /// <summary>A crafting station; an upgrader improves items instead of making them.</summary>
 public partial class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
     public bool m_upgrader;
 }

@@ -35,12 +35,7 @@ public partial class Localization
         m_instance.SetupLanguage("English");
     }
 
-    /// <summary>Forgets the instance (the next use builds a fresh English one).</summary>
-    public static void Reset() => m_instance = null;
-
     public string GetSelectedLanguage() => m_language;
-
-    public List<string> GetLanguages() => new List<string> { "English", "German", "French", "Spanish", "Russian", "Chinese", "Korean", "Japanese", "Portuguese_Brazilian", "Polish", "Swedish" };
 
     /// <summary>Switches to a language: the words of the old language are dropped and the language's own are added.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -90,14 +85,6 @@ public partial class Localization
         string result = s_tokens.Replace(text, m => Translate(m.Value.Substring(1)));
         m_cache.Put(text, result);
         return result;
-    }
-
-    public string Localize(string text, params string[] words)
-    {
-        string localized = Localize(text);
-        for (int i = 0; i < words.Length; i++)
-            localized = localized.Replace("$" + (i + 1), Localize(words[i]));
-        return localized;
     }
 }
 

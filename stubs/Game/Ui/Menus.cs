@@ -48,13 +48,6 @@ public partial class FejdStartup : MonoBehaviour
         if (m_instance == this)
             m_instance = null;
     }
-
-    /// <summary>Opens the feedback window (a copy of its prefab under the start menu).</summary>
-    public void OnOpenFeedback()
-    {
-        if (m_feedbackPrefab != null && Feedback.IsVisible() == false)
-            Instantiate(m_feedbackPrefab, transform, false).SetActive(true);
-    }
 }
 
 public partial class ServerOptionsGUI : MonoBehaviour { }
@@ -85,23 +78,7 @@ public partial class Settings : MonoBehaviour
 public partial class Menu : MonoBehaviour
 {
     public Button m_settingsButton;
-    public GameObject m_settingsPrefab;
     GameObject m_settingsInstance;
-
-    public void OnSettings()
-    {
-        if (m_settingsInstance != null || m_settingsPrefab == null)
-            return;
-        m_settingsInstance = Instantiate(m_settingsPrefab, transform, false);
-        m_settingsInstance.SetActive(true);
-    }
-
-    public void OnSettingsClosed()
-    {
-        if (m_settingsInstance != null)
-            Destroy(m_settingsInstance);
-        m_settingsInstance = null;
-    }
 }
 
 /// <summary>The feedback window of the start menu: a subject, a text, three categories and a send button.</summary>
@@ -116,8 +93,6 @@ public partial class Feedback : MonoBehaviour
     public Toggle m_catFeedback;
     public Toggle m_catIdea;
 
-    public static bool IsVisible() => m_instance != null;
-
     void Awake() => m_instance = this;
 
     void OnDestroy()
@@ -125,8 +100,6 @@ public partial class Feedback : MonoBehaviour
         if (m_instance == this)
             m_instance = null;
     }
-
-    public void OnBack() => Destroy(gameObject);
 }
 
 /// <summary>Shows a gamepad button hint next to a control.</summary>
@@ -138,15 +111,11 @@ public partial class UIGamePad : MonoBehaviour
 /// <summary>Tints a button's label with its state.</summary>
 public partial class ButtonTextColor : MonoBehaviour
 {
-    public Color m_defaultColor = Color.white;
-    public Color m_disabledColor = Color.grey;
 }
 
 /// <summary>Tints a button's image with its state.</summary>
 public partial class ButtonImageColor : MonoBehaviour
 {
-    public Color m_defaultColor = Color.white;
-    public Color m_disabledColor = Color.grey;
 }
 
 /// <summary>Localizes the text of its object when enabled.</summary>

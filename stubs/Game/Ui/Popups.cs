@@ -102,8 +102,6 @@ public partial class UnifiedPopup : MonoBehaviour
 
     public static bool IsAvailable() => instance != null;
 
-    public static bool IsVisible() => instance != null && instance.popupStack.Count > 0;
-
     public static void Push(PopupBase popup)
     {
         if (instance == null || popup == null)

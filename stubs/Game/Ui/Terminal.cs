@@ -32,19 +32,8 @@ public partial class Terminal : MonoBehaviour
 
         public string this[int i] => Args[i];
 
-        public int TryParameterInt(int parameterIndex, int defaultValue = 1)
-            => parameterIndex < Args.Length && int.TryParse(Args[parameterIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? v : defaultValue;
-
         public float TryParameterFloat(int parameterIndex, float defaultValue = 1f)
             => parameterIndex < Args.Length && float.TryParse(Args[parameterIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : defaultValue;
-
-        public bool HasArgumentAnywhere(string value, int firstIndexToCheck = 0, bool toLower = true)
-        {
-            for (int i = firstIndexToCheck; i < Args.Length; i++)
-                if ((toLower ? Args[i].ToLowerInvariant() : Args[i]) == value)
-                    return true;
-            return false;
-        }
     }
 
     /// <summary>A console command; creating one registers it in <see cref="commands"/> under its lower-case name.</summary>
@@ -97,8 +86,6 @@ public partial class Terminal : MonoBehaviour
             commands[Command] = this;
         }
 
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke();
-
         /// <summary>Runs the command; an exception is printed on the terminal rather than thrown.</summary>
         public void RunAction(ConsoleEventArgs args)
         {
@@ -147,8 +134,6 @@ public partial class Terminal : MonoBehaviour
 
     /// <summary>Lines printed on this terminal, oldest first.</summary>
     public readonly List<string> m_chatBuffer = new List<string>();
-
-    public int m_maxVisibleBufferLength = 30;
 
     static Terminal()
     {
@@ -291,8 +276,6 @@ public partial class Console : Terminal
 
     public void Show() => m_visible = true;
 
-    public void Hide() => m_visible = false;
-
     public void Print(string text) => AddString(text);
 }
 
@@ -331,8 +314,6 @@ public partial class Chat : Terminal
     }
 
     public bool HasFocus() => m_focused;
-
-    public bool IsChatDialogWindowVisible() => m_focused;
 
     public void SendText(string text) => AddString((Game.instance != null ? Game.instance.GetPlayerProfile().GetName() : "") + ": " + text);
 }

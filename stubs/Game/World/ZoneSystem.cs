@@ -78,13 +78,6 @@ public partial class ZoneSystem : MonoBehaviour
 
     public void RemoveGlobalKey(string name) => ZRoutedRpc.instance.InvokeRoutedRPC("RemoveGlobalKey", name);
 
-    public void ResetGlobalKeys()
-    {
-        m_globalKeys.Clear();
-        m_globalKeysValues.Clear();
-        SendGlobalKeys(ZRoutedRpc.Everybody);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_SetGlobalKey(long sender, string name)
     {

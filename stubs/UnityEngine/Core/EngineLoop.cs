@@ -8,28 +8,23 @@ namespace UnityEngine
     public static partial class Time
     {
         public static float time { get; internal set; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static double unscaledTimeAsDouble => unscaledTime;
         public static float unscaledDeltaTime { get; internal set; }
         public static float smoothDeltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
         public static float fixedUnscaledTime { get; internal set; }
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
         public static float timeSinceLevelLoad { get; internal set; }
-        public static bool inFixedTimeStep => false;
     }
 
     /// <summary>
     /// The engine's frame loop. A host (the example, a test) calls <see cref="RunFrame"/> for each frame; nothing runs
     /// between calls. Order in a frame: Time advances; input for the frame is latched; Start runs once for behaviours
-    /// that have not started; Update; Invoke timers and coroutines; LateUpdate; end-of-frame coroutines; then objects
+    /// that have not started; Update; coroutines; LateUpdate; end-of-frame coroutines; then objects
     /// passed to Object.Destroy are destroyed (OnDisable, OnDestroy). Behaviours of inactive objects and disabled
     /// behaviours get no Start/Update/LateUpdate.
     /// </summary>
@@ -38,16 +33,7 @@ namespace UnityEngine
         static readonly List<Behaviour> behaviours = new List<Behaviour>();
         static readonly List<(Object target, float at)> pendingDestroys = new List<(Object, float)>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
-        static readonly List<Invocation> invocations = new List<Invocation>();
         static readonly Dictionary<Coroutine, object> waits = new Dictionary<Coroutine, object>();
-
-        sealed class Invocation
-        {
-            public MonoBehaviour Target;
-            public string Method;
-            public float Due;
-            public float Repeat;
-        }
 
         /// <summary>True while <see cref="RunFrame"/> is running.</summary>
         public static bool InFrame { get; private set; }
@@ -87,7 +73,6 @@ namespace UnityEngine
                     if (Runs(b) && b.started)
                         MessageCache.Call(b, "Update");
 
-                RunInvocations();
                 StepCoroutines(endOfFrame: false);
 
                 foreach (Behaviour b in Snapshot())
@@ -135,29 +120,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>
-        /// Puts the engine back to its start: destroys every live scene object (running OnDisable/OnDestroy), drops
-        /// pending work and sets Time to zero. For test isolation.
-        /// </summary>
-        public static void Reset()
-        {
-            foreach (Transform root in Transform.Roots())
-                if (Object.IsAlive(root) && root.gameObject != null)
-                    root.gameObject.DestroyNow();
-            lock (pendingDestroys)
-                pendingDestroys.Clear();
-            coroutines.Clear();
-            waits.Clear();
-            invocations.Clear();
-            lock (behaviours)
-                behaviours.Clear();
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.smoothDeltaTime = 0f;
-            Time.fixedTime = Time.fixedUnscaledTime = Time.realtimeSinceStartup = Time.timeSinceLevelLoad = 0f;
-            Time.frameCount = 0;
-            Time.timeScale = 1f;
-            Input.ResetAll();
-        }
-
         static void AdvanceTime(float deltaTime)
         {
             float scaled = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale;
@@ -196,7 +158,6 @@ namespace UnityEngine
             lock (behaviours)
                 behaviours.Remove(b);
             coroutines.RemoveAll(c => ReferenceEquals(c.owner, b));
-            invocations.RemoveAll(i => ReferenceEquals(i.Target, b));
         }
 
         internal static void QueueDestroy(Object target, float delay)
@@ -211,37 +172,6 @@ namespace UnityEngine
             MessageException?.Invoke(e, context);
         }
 
-        // ---- Invoke ----------------------------------------------------------------------
-
-        internal static void ScheduleInvoke(MonoBehaviour target, string method, float delay, float repeat)
-            => invocations.Add(new Invocation { Target = target, Method = method, Due = Time.time + Math.Max(0f, delay), Repeat = repeat });
-
-        internal static void CancelInvoke(MonoBehaviour target, string method)
-            => invocations.RemoveAll(i => ReferenceEquals(i.Target, target) && (method == null || i.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour target, string method)
-            => invocations.Exists(i => ReferenceEquals(i.Target, target) && (method == null || i.Method == method));
-
-        static void RunInvocations()
-        {
-            foreach (Invocation inv in invocations.ToArray())
-            {
-                if (!invocations.Contains(inv) || inv.Due > Time.time)
-                    continue;
-                if (!Object.IsAlive(inv.Target))
-                {
-                    invocations.Remove(inv);
-                    continue;
-                }
-                if (inv.Repeat > 0f)
-                    inv.Due += inv.Repeat;
-                else
-                    invocations.Remove(inv);
-                if (inv.Target.isActiveAndEnabled || inv.Repeat <= 0f)
-                    MessageCache.Call(inv.Target, inv.Method);
-            }
-        }
-
         // ---- coroutines ------------------------------------------------------------------
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
@@ -251,18 +181,6 @@ namespace UnityEngine
             if (Advance(c))
                 coroutines.Add(c);
             return c;
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine coroutine, IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines.ToArray())
-                if (ReferenceEquals(c.owner, owner) &&
-                    (coroutine == null && routine == null || ReferenceEquals(c, coroutine) || ReferenceEquals(c.routine, routine)))
-                {
-                    c.done = true;
-                    coroutines.Remove(c);
-                    waits.Remove(c);
-                }
         }
 
         static void StepCoroutines(bool endOfFrame)

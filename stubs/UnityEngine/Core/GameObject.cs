@@ -12,20 +12,10 @@ namespace UnityEngine
         public Type m_Type2;
 
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public partial class DisallowMultipleComponent : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-    public partial class DefaultExecutionOrder : Attribute
-    {
-        public DefaultExecutionOrder(int order) { this.order = order; }
-        public int order { get; }
-    }
 
     public sealed partial class GameObject : Object
     {
@@ -74,15 +64,9 @@ namespace UnityEngine
 
         public Transform transform => transformComponent;
 
-        public GameObject gameObject => this;
-
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
-
-        public bool isStatic { get; set; }
-
-        public bool CompareTag(string tag) => string.Equals(this.tag, tag, StringComparison.Ordinal);
 
         public bool activeSelf => active;
 
@@ -183,18 +167,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -210,15 +182,6 @@ namespace UnityEngine
                     results.Add(match);
         }
 
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (Component c in components)
-                if (type.IsInstanceOfType(c) && Object.IsAlive(c))
-                    list.Add(c);
-            return list.ToArray();
-        }
-
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -232,29 +195,12 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            foreach (GameObject go in Walk(this, includeInactive))
-            {
-                Component found = go.GetComponent(type);
-                if (found != null)
-                    return found;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             GetComponentsInChildren(includeInactive, list);
             return list.ToArray();
         }
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
 
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
@@ -263,16 +209,6 @@ namespace UnityEngine
                 foreach (Component c in go.components)
                     if (c is T match && Object.IsAlive(c))
                         results.Add(match);
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            foreach (GameObject go in Walk(this, includeInactive))
-                foreach (Component c in go.components)
-                    if (type.IsInstanceOfType(c) && Object.IsAlive(c))
-                        list.Add(c);
-            return list.ToArray();
         }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
@@ -289,23 +225,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            for (Transform t = transformComponent; t != null; t = t.parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy)
-                    continue;
-                Component found = t.gameObject.GetComponent(type);
-                if (found != null)
-                    return found;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
 
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
@@ -345,77 +264,6 @@ namespace UnityEngine
                 for (int i = t.childCount - 1; i >= 0; i--)
                     stack.Push(t.GetChild(i));
             }
-        }
-
-        // ---- messages ----------------------------------------------------------------
-
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool received = false;
-            foreach (Component c in components.ToArray())
-                if (c is MonoBehaviour mb && Object.IsAlive(mb))
-                    received |= MessageCache.Send(mb, methodName, value);
-            if (!received && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (GameObject go in Walk(this, false))
-                go.SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
-        }
-
-        // ---- finding -----------------------------------------------------------------
-
-        /// <summary>Finds an active GameObject by name, or by a path "a/b/c" from a root.</summary>
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name))
-                return null;
-            if (name.Contains('/'))
-            {
-                string path = name.TrimStart('/');
-                int slash = path.IndexOf('/');
-                string rootName = slash < 0 ? path : path.Substring(0, slash);
-                foreach (Transform root in Transform.Roots())
-                {
-                    if (root.name != rootName || !root.gameObject.activeInHierarchy)
-                        continue;
-                    Transform found = slash < 0 ? root : root.Find(path.Substring(slash + 1));
-                    if (found != null && found.gameObject.activeInHierarchy)
-                        return found.gameObject;
-                }
-                return null;
-            }
-            foreach (Transform root in Transform.Roots())
-                foreach (GameObject go in Walk(root.gameObject, false))
-                    if (go.name == name)
-                        return go;
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            GameObject[] all = FindGameObjectsWithTag(tag);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (Transform root in Transform.Roots())
-                foreach (GameObject go in Walk(root.gameObject, false))
-                    if (go.CompareTag(tag))
-                        list.Add(go);
-            return list.ToArray();
         }
 
         // ---- teardown / cloning ----------------------------------------------------------
@@ -493,6 +341,4 @@ namespace UnityEngine
             return copy;
         }
     }
-
-    public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
 }

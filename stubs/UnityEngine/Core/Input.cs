@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Input and KeyCode (Unity engine core): key state is fed by the host (PressKey/ReleaseKey/TypeText) and latched per frame by EngineLoop.RunFrame.
+// Stand-in for UnityEngine.Input and KeyCode (Unity engine core): key state is latched per frame by EngineLoop.RunFrame.
 using System;
 using System.Collections.Generic;
 
@@ -177,9 +177,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The keyboard and mouse. The host feeds it: <see cref="PressKey"/> holds a key from the next frame on (GetKeyDown is
-    /// true during that one frame), <see cref="ReleaseKey"/> lets it go (GetKeyUp for one frame), <see cref="TypeText"/>
-    /// fills inputString for the next frame. Between frames the state does not change.
+    /// The keyboard and mouse, latched per frame: a key pressed is held from the next frame on (GetKeyDown is true during
+    /// that one frame), typed text fills inputString for the next frame. Between frames the state does not change.
     /// </summary>
     public static partial class Input
     {
@@ -191,21 +190,9 @@ namespace UnityEngine
         static string typed = "";
         static string queuedText = "";
 
-        public static Vector3 mousePosition { get; set; }
-
         public static Vector2 mouseScrollDelta { get; set; }
 
-        public static bool mousePresent => true;
-
-        public static bool imeIsSelected => false;
-
-        public static string compositionString => "";
-
         public static string inputString => typed;
-
-        public static bool anyKey => held.Count > 0;
-
-        public static bool anyKeyDown => down.Count > 0;
 
         // ---- queries ---------------------------------------------------------------------
 
@@ -213,83 +200,11 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
 
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-
-        public static bool GetKey(string name) => TryName(name, out KeyCode k) && GetKey(k);
-
-        public static bool GetKeyDown(string name) => TryName(name, out KeyCode k) && GetKeyDown(k);
-
-        public static bool GetKeyUp(string name) => TryName(name, out KeyCode k) && GetKeyUp(k);
-
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
 
         public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-
-        public static bool GetButton(string buttonName) => GetAxis(buttonName) != 0f;
-
-        public static string[] GetJoystickNames() => Array.Empty<string>();
-
-        static bool TryName(string name, out KeyCode key)
-        {
-            key = KeyCode.None;
-            if (string.IsNullOrEmpty(name))
-                return false;
-            string n = name.Trim().ToLowerInvariant();
-            switch (n)
-            {
-                case "left shift": key = KeyCode.LeftShift; return true;
-                case "right shift": key = KeyCode.RightShift; return true;
-                case "left ctrl": key = KeyCode.LeftControl; return true;
-                case "right ctrl": key = KeyCode.RightControl; return true;
-                case "left alt": key = KeyCode.LeftAlt; return true;
-                case "right alt": key = KeyCode.RightAlt; return true;
-                case "return": case "enter": key = KeyCode.Return; return true;
-                case "escape": key = KeyCode.Escape; return true;
-                case "space": key = KeyCode.Space; return true;
-                case "up": key = KeyCode.UpArrow; return true;
-                case "down": key = KeyCode.DownArrow; return true;
-                case "left": key = KeyCode.LeftArrow; return true;
-                case "right": key = KeyCode.RightArrow; return true;
-            }
-            if (n.Length == 1 && n[0] >= '0' && n[0] <= '9')
-            {
-                key = KeyCode.Alpha0 + (n[0] - '0');
-                return true;
-            }
-            return Enum.TryParse(name, true, out key);
-        }
-
-        // ---- host feed -------------------------------------------------------------------
-
-        /// <summary>Presses a key: from the next frame it is held, and GetKeyDown is true for that frame.</summary>
-        public static void PressKey(KeyCode key)
-        {
-            lock (queued)
-                queued.Add((key, true));
-        }
-
-        /// <summary>Releases a key: from the next frame it is not held, and GetKeyUp is true for that frame.</summary>
-        public static void ReleaseKey(KeyCode key)
-        {
-            lock (queued)
-                queued.Add((key, false));
-        }
-
-        /// <summary>Characters typed before the next frame (inputString for that frame).</summary>
-        public static void TypeText(string text)
-        {
-            lock (queued)
-                queuedText += text ?? "";
-        }
-
-        /// <summary>Sets an axis or virtual button value (GetAxis/GetButton).</summary>
-        public static void SetAxis(string axisName, float value) => axes[axisName] = value;
 
         internal static void BeginFrame()
         {
@@ -318,22 +233,6 @@ namespace UnityEngine
             down.Clear();
             up.Clear();
             typed = "";
-            mouseScrollDelta = Vector2.zero;
-        }
-
-        internal static void ResetAll()
-        {
-            lock (queued)
-            {
-                queued.Clear();
-                queuedText = "";
-            }
-            held.Clear();
-            down.Clear();
-            up.Clear();
-            axes.Clear();
-            typed = "";
-            mousePosition = Vector3.zero;
             mouseScrollDelta = Vector2.zero;
         }
     }

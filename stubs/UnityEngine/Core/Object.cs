@@ -18,10 +18,6 @@ namespace UnityEngine
         HideAndDontSave = 61
     }
 
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
-
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-
     public partial class Object
     {
         static int nextInstanceId = 1;
@@ -141,73 +137,7 @@ namespace UnityEngine
                 return new List<Object>(live);
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            T[] all = FindObjectsOfType<T>(includeInactive);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
-
-        public static Object FindObjectOfType(Type type, bool includeInactive)
-        {
-            Object[] all = FindObjectsOfType(type, includeInactive);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-        {
-            Object[] found = FindObjectsOfType(typeof(T), includeInactive);
-            T[] result = new T[found.Length];
-            for (int i = 0; i < found.Length; i++)
-                result[i] = (T)found[i];
-            return result;
-        }
-
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
-
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive)
-        {
-            var result = new List<Object>();
-            foreach (Object o in LiveObjects())
-            {
-                if (o.destroyed || !type.IsInstanceOfType(o))
-                    continue;
-                if (o is Component c)
-                {
-                    if (!includeInactive && !c.gameObject.activeInHierarchy)
-                        continue;
-                }
-                else if (o is GameObject go)
-                {
-                    if (!includeInactive && !go.activeInHierarchy)
-                        continue;
-                }
-                else if (!includeInactive)
-                {
-                    continue; // assets are not scene objects
-                }
-                result.Add(o);
-            }
-            return result.ToArray();
-        }
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
-
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-            => FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-
         // ---- instantiate -------------------------------------------------------------
-
-        public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false);
 
@@ -225,25 +155,6 @@ namespace UnityEngine
             }
             return clone;
         }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            T clone = (T)CloneObject(original, parent, false);
-            Transform t = (clone as GameObject)?.transform ?? (clone as Component)?.transform;
-            if (t != null)
-            {
-                t.position = position;
-                t.rotation = rotation;
-            }
-            return clone;
-        }
-
-        public static Object Instantiate(Object original) => CloneObject(original, null, false);
-
-        public static Object Instantiate(Object original, Transform parent) => CloneObject(original, parent, false);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-            => CloneObject(original, parent, instantiateInWorldSpace);
 
         static Object CloneObject(Object original, Transform parent, bool worldPositionStays)
         {

@@ -24,16 +24,6 @@ namespace UnityEngine
                     roots.Add(t);
         }
 
-        /// <summary>The root transforms of the world, in creation order.</summary>
-        internal static List<Transform> Roots()
-        {
-            lock (roots)
-            {
-                roots.RemoveAll(r => !Object.IsAlive(r));
-                return new List<Transform>(roots);
-            }
-        }
-
         static void RemoveRoot(Transform t)
         {
             lock (roots)
@@ -61,25 +51,12 @@ namespace UnityEngine
 
         public int childCount => children.Count;
 
-        public int hierarchyCount
-        {
-            get
-            {
-                int count = 1;
-                foreach (Transform c in children)
-                    count += c.hierarchyCount;
-                return count;
-            }
-        }
-
         public Transform GetChild(int index)
         {
             if (index < 0 || index >= children.Count)
                 throw new UnityException("Transform child out of bounds");
             return children[index];
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -176,12 +153,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform child in children.ToArray())
-                child.SetParent(null, true);
-        }
-
         /// <summary>Finds a child by name, or a descendant by a path "a/b/c" (direct children only at each step).</summary>
         public Transform Find(string n)
         {
@@ -205,8 +176,6 @@ namespace UnityEngine
             }
             return current;
         }
-
-        public Transform FindChild(string n) => Find(n);
 
         public IEnumerator GetEnumerator() => new List<Transform>(children).GetEnumerator();
 
@@ -294,12 +263,6 @@ namespace UnityEngine
             set => localRotationValue = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
         public Vector3 lossyScale
         {
             get
@@ -310,9 +273,6 @@ namespace UnityEngine
                 return s;
             }
         }
-
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 point)
@@ -320,8 +280,6 @@ namespace UnityEngine
             Vector3 p = localRotationValue * Vector3.Scale(point, localScaleValue) + localPositionValue;
             return parentTransform == null ? p : parentTransform.TransformPoint(p);
         }
-
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
 
         public Vector3 InverseTransformPoint(Vector3 point)
         {
@@ -331,36 +289,6 @@ namespace UnityEngine
                 localScaleValue.x != 0f ? p.x / localScaleValue.x : 0f,
                 localScaleValue.y != 0f ? p.y / localScaleValue.y : 0f,
                 localScaleValue.z != 0f ? p.z / localScaleValue.z : 0f);
-        }
-
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public Vector3 TransformVector(Vector3 vector)
-        {
-            Vector3 v = localRotationValue * Vector3.Scale(vector, localScaleValue);
-            return parentTransform == null ? v : parentTransform.TransformVector(v);
-        }
-
-        public void Translate(Vector3 translation) => position += translation;
-
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-
-        public void Rotate(Vector3 eulers) => localRotationValue = localRotationValue * Quaternion.Euler(eulers);
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            localPositionValue = localPosition;
-            localRotationValue = localRotation;
         }
     }
 }

@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
-    /// <summary>The screen: its size is set by <see cref="SetResolution"/> (1920 x 1080 until then).</summary>
+    /// <summary>The screen (1920 x 1080).</summary>
     public static partial class Screen
     {
         static int screenWidth = 1920;
@@ -16,14 +16,6 @@ namespace UnityEngine
         public static int height => screenHeight;
 
         public static Rect safeArea => new Rect(0f, 0f, screenWidth, screenHeight);
-
-        /// <summary>Changes the screen size; root canvases are fitted to it again.</summary>
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            screenWidth = Mathf.Max(1, width);
-            screenHeight = Mathf.Max(1, height);
-            Canvas.ForceUpdateCanvases();
-        }
     }
 
     /// <summary>
@@ -82,8 +74,6 @@ namespace UnityEngine
                 return root;
             }
         }
-
-        public RectTransform rectTransform => transform as RectTransform;
 
         Canvas ParentCanvas()
         {
@@ -167,8 +157,6 @@ namespace UnityEngine
         public float GetAlpha() => alphaValue;
 
         public void SetAlpha(float alpha) => alphaValue = alpha;
-
-        public Color GetColor() => colorValue;
 
         public void SetColor(Color color) => colorValue = color;
     }

@@ -33,15 +33,12 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-
     }
 
     /// <summary>A texture whose pixels live in memory. SetPixel(s) write, GetPixel(s) read; Apply has nothing to upload.</summary>
     public sealed partial class Texture2D : Texture
     {
         Color32[] pixels;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -79,8 +76,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
-
-        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
 
         public void SetPixels32(Color32[] colors)
         {
@@ -262,17 +257,8 @@ namespace UnityEngine
         /// <summary>Slicing borders: left, bottom, right, top, in pixels.</summary>
         public Vector4 border { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-            => Create(texture, rect, pivot, 100f, 0u, SpriteMeshType.Tight, Vector4.zero);
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
             => Create(texture, rect, pivot, pixelsPerUnit, 0u, SpriteMeshType.Tight, Vector4.zero);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude)
-            => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
-            => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
 
         /// <summary>Makes a sprite over a part of the texture; the pivot is given as a fraction of the rect.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
@@ -323,14 +309,6 @@ namespace UnityEngine
         {
             this.shader = shader;
             name = shader != null ? shader.name : "";
-        }
-
-        public Material(Material source)
-        {
-            if (source == null)
-                throw new ArgumentNullException(nameof(source));
-            shader = source.shader;
-            name = source.name;
         }
 
         public Shader shader { get; set; }

@@ -55,8 +55,6 @@ namespace UnityEngine
         public bool Equals(Bounds other) => center == other.center && extents == other.extents;
         public override bool Equals(object other) => other is Bounds b && Equals(b);
         public override int GetHashCode() => center.GetHashCode() ^ (extents.GetHashCode() << 2);
-        public static bool operator ==(Bounds a, Bounds b) => a.Equals(b);
-        public static bool operator !=(Bounds a, Bounds b) => !a.Equals(b);
     }
 
     /// <summary>
@@ -100,8 +98,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// An animator without a controller asset: its states are declared with <see cref="AddState"/> (name, tag,
-    /// length and the state that follows when it ends) and <see cref="Play(string)"/> enters one. The state's
+    /// An animator without a controller asset: its states are declared by name, tag,
+    /// length and the state that follows when it ends, and playing one enters it. The state's
     /// clock is Time.time times <see cref="speed"/>.
     /// </summary>
     public sealed partial class Animator : Behaviour
@@ -120,28 +118,6 @@ namespace UnityEngine
         float enteredAt;
 
         public float speed { get; set; } = 1f;
-
-        public void AddState(string name, string tag, float length, string next = null)
-        {
-            states.RemoveAll(s => s.Name == name);
-            states.Add(new State { Name = name, Tag = tag ?? "", Length = Mathf.Max(0f, length), Next = next });
-            if (current == null)
-                Play(name);
-        }
-
-        public void Play(string stateName) => Play(stateName, -1, 0f);
-
-        public void Play(string stateName, int layer, float normalizedTime)
-        {
-            State state = states.Find(s => s.Name == stateName);
-            if (state == null)
-            {
-                Debug.LogWarning("Animator.Play: state " + stateName + " could not be found.");
-                return;
-            }
-            current = state;
-            enteredAt = Time.time - normalizedTime * state.Length / (speed != 0f ? speed : 1f);
-        }
 
         void Advance()
         {

@@ -49,7 +49,6 @@ namespace TMPro
         [SerializeField] protected string m_Text = "";
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
-        [SerializeField] SubmitEvent m_OnSubmit = new SubmitEvent();
         [SerializeField] SelectionEvent m_OnSelect = new SelectionEvent();
         [SerializeField] SelectionEvent m_OnDeselect = new SelectionEvent();
         [NonSerialized] OnValidateInput m_OnValidateInput;
@@ -132,11 +131,7 @@ namespace TMPro
 
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
 
-        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
-
         public SelectionEvent onSelect { get => m_OnSelect; set => m_OnSelect = value; }
-
-        public SelectionEvent onDeselect { get => m_OnDeselect; set => m_OnDeselect = value; }
 
         public bool isFocused => m_Focused;
 
@@ -227,67 +222,10 @@ namespace TMPro
             ActivateInputField();
         }
 
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            if (!IsActive() || !IsInteractable())
-                return;
-            if (!m_Focused)
-                ActivateInputField();
-        }
-
         protected override void OnDisable()
         {
             DeactivateInputField();
             base.OnDisable();
-        }
-
-        /// <summary>
-        /// Stand-in for the keyboard: types into the focused field. '\b' deletes the last character, '\u001b' (Esc)
-        /// cancels, '\n' submits a single-line field (or a multi-line submit field) and is a new line otherwise.
-        /// Other characters pass onValidateInput ('\0' drops one) and the character limit.
-        /// </summary>
-        public void ProcessTyping(string keys)
-        {
-            if (!m_Focused || keys == null)
-                return;
-            foreach (char key in keys)
-            {
-                if (!m_Focused)
-                    return;
-                if (key == '\u001b')
-                {
-                    m_WasCanceled = true;
-                    SetText(m_OriginalText, true);
-                    DeactivateInputField(true);
-                    return;
-                }
-                if (key == '\n' && m_LineType != LineType.MultiLineNewline)
-                {
-                    Submitted();
-                    return;
-                }
-                if (m_ReadOnly)
-                    continue;
-                if (key == '\b')
-                {
-                    if (m_Text.Length > 0)
-                        SetText(m_Text.Substring(0, m_Text.Length - 1), true);
-                    continue;
-                }
-                char added = m_OnValidateInput != null ? m_OnValidateInput(m_Text, m_Text.Length, key) : key;
-                if (added == '\0')
-                    continue;
-                if (m_CharacterLimit > 0 && m_Text.Length >= m_CharacterLimit)
-                    continue;
-                SetText(m_Text + added, true);
-            }
-        }
-
-        /// <summary>Enter on a field that submits: onSubmit, then the field is left.</summary>
-        protected virtual void Submitted()
-        {
-            m_OnSubmit.Invoke(m_Text);
-            DeactivateInputField(true);
         }
     }
 
@@ -301,11 +239,6 @@ namespace TMPro
         public partial class OptionData
         {
             public OptionData() { }
-
-            public OptionData(string text)
-            {
-                this.text = text;
-            }
 
             public string text { get; set; }
         }
@@ -323,14 +256,6 @@ namespace TMPro
 
         public RectTransform template { get => m_Template; set => m_Template = value; }
 
-        public TMP_Text captionText { get => m_CaptionText; set => m_CaptionText = value; }
-
-        public TMP_Text itemText { get => m_ItemText; set => m_ItemText = value; }
-
-        public List<OptionData> options { get => m_Options; set => m_Options = value ?? new List<OptionData>(); }
-
-        public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-
         public bool IsExpanded => m_Dropdown != null;
 
         public int value
@@ -338,8 +263,6 @@ namespace TMPro
             get => m_Value;
             set => SetValue(value, true);
         }
-
-        public void SetValueWithoutNotify(int input) => SetValue(input, false);
 
         void SetValue(int input, bool sendCallback)
         {
@@ -363,8 +286,6 @@ namespace TMPro
             if (eventData.button == PointerEventData.InputButton.Left)
                 Show();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData) => Show();
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void Show()

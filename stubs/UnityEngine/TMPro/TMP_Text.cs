@@ -144,8 +144,6 @@ namespace TMPro
             }
         }
 
-        public void SetText(string sourceText) => text = sourceText;
-
         public TMP_FontAsset font
         {
             get => m_fontAsset;
@@ -263,8 +261,6 @@ namespace TMPro
                 m_textInfo = new TMP_TextInfo { textComponent = this };
             Layout();
         }
-
-        public Vector2 GetPreferredValues() => Preferred(m_text, -1f, -1f);
 
         public Vector2 GetPreferredValues(float width, float height) => Preferred(m_text, width, height);
 

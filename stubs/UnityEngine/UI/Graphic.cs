@@ -177,7 +177,6 @@ namespace UnityEngine.UI
 
     public abstract partial class BaseMeshEffect : UIBehaviour
     {
-        public Graphic graphic => GetComponent<Graphic>();
     }
 
     public partial class Shadow : BaseMeshEffect

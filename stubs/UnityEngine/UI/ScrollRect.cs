@@ -92,12 +92,6 @@ namespace UnityEngine.UI
             set => m_OnValueChanged = value;
         }
 
-        public Vector2 velocity
-        {
-            get => m_Velocity;
-            set => m_Velocity = value;
-        }
-
         protected RectTransform viewRect => m_Viewport != null ? m_Viewport : transform as RectTransform;
 
         public void StopMovement() => m_Velocity = Vector2.zero;

@@ -145,12 +145,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public Image image
-        {
-            get => m_TargetGraphic as Image;
-            set => m_TargetGraphic = value;
-        }
-
         // Read by name (non-public) as in the engine.
         bool isPointerInside { get; set; }
         bool isPointerDown { get; set; }
@@ -228,15 +222,6 @@ namespace UnityEngine.UI
             }
         }
 
-        /// <summary>Makes this the event system's selected object.</summary>
-        public virtual void Select()
-        {
-            EventSystem system = EventSystem.current;
-            if (system == null || system.alreadySelecting)
-                return;
-            system.SetSelectedGameObject(gameObject);
-        }
-
         public virtual void OnPointerDown(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left)
@@ -307,8 +292,6 @@ namespace UnityEngine.UI
                 return;
             Press();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
     /// <summary>An on/off switch: a click flips isOn; the graphic shows only while on.</summary>
@@ -374,8 +357,6 @@ namespace UnityEngine.UI
                 return;
             InternalToggle();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
     }
 
     /// <summary>A value between minValue and maxValue; pressing or dragging over the handle's area sets it from the pointer.</summary>
@@ -401,16 +382,6 @@ namespace UnityEngine.UI
             set
             {
                 m_HandleRect = value;
-                ShowValue();
-            }
-        }
-
-        public RectTransform fillRect
-        {
-            get => m_FillRect;
-            set
-            {
-                m_FillRect = value;
                 ShowValue();
             }
         }
@@ -660,28 +631,6 @@ namespace UnityEngine.UI
                 m_Text = v;
                 m_OnValueChanged.Invoke(m_Text);
             }
-        }
-
-        public bool isFocused => focused;
-
-        public OnChangeEvent onValueChanged
-        {
-            get => m_OnValueChanged;
-            set => m_OnValueChanged = value;
-        }
-
-        public SubmitEvent onEndEdit
-        {
-            get => m_OnEndEdit;
-            set => m_OnEndEdit = value;
-        }
-
-        public void ActivateInputField()
-        {
-            if (!IsActive() || !IsInteractable())
-                return;
-            focused = true;
-            Select();
         }
 
         public void DeactivateInputField()

@@ -34,16 +34,17 @@ public static class Program
 /// <summary>The host's part, shared by the start and the tests.</summary>
 public static class Host
 {
-    /// <summary>Hosts a world (dedicated when headless), then loads Jotunn, Crucible and Crucible UI in load order.</summary>
+    /// <summary>Loads Jotunn, Crucible and Crucible UI in load order, then hosts a world (dedicated when headless).</summary>
     public static void Start(bool headless) => Start(new StandInWorldOptions { Dedicated = headless });
 
-    /// <summary>Starts the world as the options say (a host, or a client that joins later), then loads Jotunn, Crucible and Crucible UI in load order.</summary>
+    /// <summary>Loads Jotunn, Crucible and Crucible UI in load order, as BepInEx does before any scene has a player, then starts the world as the options say (a host, or a client that joins later).</summary>
     public static void Start(StandInWorldOptions options)
     {
-        StandInWorld.Start(options);
+        StandInWorld.StartProcess(options);
         Chainloader.LoadPlugin<Jotunn.Main>();
         Chainloader.LoadPlugin<ZalraRia.Cyribex.Crucible.Plugin>();
         Chainloader.LoadPlugin<ZalraRia.Cyribex.Crucible.UI.CrucibleUiPlugin>();
+        StandInWorld.Start(options);
         EngineLoop.RunFrames(3, Program.Frame);
     }
 

@@ -42,11 +42,7 @@ public static partial class StandInWorld
         if (s_root)
             throw new InvalidOperationException("A world is already running; call StandInWorld.Stop first.");
 
-        Application.isBatchMode = options.Dedicated;
-        SystemInfo.graphicsDeviceType = options.Dedicated
-            ? UnityEngine.Rendering.GraphicsDeviceType.Null
-            : UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
-
+        StartProcess(options);
         UserInfo.SetLocalUser(new UserInfo(options.PlayerName, options.PlatformUserId));
         var world = new World(options.WorldName, options.Seed, options.WorldUid != 0L ? options.WorldUid : Utils.GenerateUID());
         ZNet.SetServer(!options.Client, true, false, options.ServerName, options.Password, options.Client ? null : world);
@@ -107,6 +103,15 @@ public static partial class StandInWorld
         else if (options.SpawnPlayer ?? !options.Dedicated)
             game.SpawnPlayer(Vector3.zero);
         return net;
+    }
+
+    /// <summary>What the process is from its launch, before BepInEx loads any plugin: batch mode and no graphics device when dedicated.</summary>
+    public static void StartProcess(StandInWorldOptions options)
+    {
+        Application.isBatchMode = options.Dedicated;
+        SystemInfo.graphicsDeviceType = options.Dedicated
+            ? UnityEngine.Rendering.GraphicsDeviceType.Null
+            : UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
     }
 
     /// <summary>Leaves the world: ZNet shuts down, then the players and the world's objects are destroyed (OnDestroy runs).</summary>

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Input and KeyCode (Unity engine core): key state is latched per frame by EngineLoop.RunFrame.
+// Stand-in for UnityEngine.Input and KeyCode (Unity engine core): key state is fed by the host (PressKey/ReleaseKey/TypeText) and latched per frame by EngineLoop.RunFrame.
 using System;
 using System.Collections.Generic;
 
@@ -177,8 +177,9 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The keyboard and mouse, latched per frame: a key pressed is held from the next frame on (GetKeyDown is true during
-    /// that one frame), typed text fills inputString for the next frame. Between frames the state does not change.
+    /// The keyboard and mouse. The host feeds it: <see cref="PressKey"/> holds a key from the next frame on (GetKeyDown is
+    /// true during that one frame), <see cref="ReleaseKey"/> lets it go, <see cref="TypeText"/>
+    /// fills inputString for the next frame. Between frames the state does not change.
     /// </summary>
     public static partial class Input
     {
@@ -205,6 +206,29 @@ namespace UnityEngine
         public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
 
         public static float GetAxisRaw(string axisName) => GetAxis(axisName);
+
+        // ---- host feed -------------------------------------------------------------------
+
+        /// <summary>Presses a key: from the next frame it is held, and GetKeyDown is true for that frame.</summary>
+        public static void PressKey(KeyCode key)
+        {
+            lock (queued)
+                queued.Add((key, true));
+        }
+
+        /// <summary>Releases a key: from the next frame it is not held.</summary>
+        public static void ReleaseKey(KeyCode key)
+        {
+            lock (queued)
+                queued.Add((key, false));
+        }
+
+        /// <summary>Characters typed before the next frame (inputString for that frame).</summary>
+        public static void TypeText(string text)
+        {
+            lock (queued)
+                queuedText += text ?? "";
+        }
 
         internal static void BeginFrame()
         {

@@ -30,11 +30,13 @@ public sealed partial class StandInWorldOptions
 public static partial class StandInWorld
 {
     static GameObject s_root;
+    static Font s_uiFont;
 
     /// <summary>
     /// Hosts a world. Creates, in order: ZNet (host; Awake makes ZDOMan and ZRoutedRpc), ZNetScene (with the Player
-    /// prefab), ZoneSystem, Game, the console (always) and, unless dedicated, the HUD and menus; then spawns the local
-    /// player unless dedicated. Plugins loaded before see the patched Awake/OnSpawned calls happen.
+    /// prefab), ZoneSystem, Game, the console (always) and, unless dedicated, the HUD and menus with the UI's event system
+    /// and font; then spawns the local player unless dedicated. Plugins loaded before see the patched Awake/OnSpawned
+    /// calls happen.
     /// </summary>
     public static ZNet Start(StandInWorldOptions options = null)
     {
@@ -96,6 +98,8 @@ public static partial class StandInWorld
             gui.AddComponent<StoreGui>();
             gui.AddComponent<Minimap>();
             gui.AddComponent<TextInput>();
+            gui.AddComponent<UnityEngine.EventSystems.EventSystem>();
+            s_uiFont = new Font("AveriaSerifLibre-Bold");
         }
 
         if (options.Client)
@@ -125,6 +129,9 @@ public static partial class StandInWorld
         if (s_root)
             UnityEngine.Object.DestroyImmediate(s_root);
         s_root = null;
+        if (s_uiFont)
+            UnityEngine.Object.DestroyImmediate(s_uiFont);
+        s_uiFont = null;
         Terminal.SetCheatsEnabled(false);
         Achievements.SetWorldCheated(false);
         Achievements.s_reportedStats.Clear();

@@ -1,4 +1,3 @@
-using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using Xunit;

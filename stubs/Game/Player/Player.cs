@@ -137,11 +137,12 @@ public partial class Player : Humanoid
         }
     }
 
-    /// <summary>Called by the game once the player is in the world.</summary>
+    /// <summary>Called by the game once the player is in the world: the character gets the default items it lacks.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie)
     {
         m_spawned = true;
+        GiveDefaultItems();
         if (this == m_localPlayer && MessageHud.instance != null && spawnValkyrie)
             MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, "$msg_start");
     }

@@ -1,4 +1,4 @@
-// Stand-in for the game's build menu (BuildUi, its piece and tag buttons, the piece lists, TabHandler, PieceTable): tabs of piece lists, buttons rebuilt from the selected list, selection handed to the local player.
+// Stand-in for the game's build menu (BuildUi, its piece and tag buttons, the piece lists, TabHandler, PieceTable, and the HUD's piece selection that opens and closes it): tabs of piece lists, buttons rebuilt from the selected list, selection handed to the local player.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -317,6 +317,8 @@ public partial class BuildUi : MonoBehaviour
         ConfigureButtonNavigation();
     }
 
+    public void CloseBuildMenu() => gameObject.SetActive(false);
+
     public void SelectPieceList(int index, bool playSound)
     {
         if (index < 0 || index >= m_pieceLists.Count)
@@ -476,5 +478,35 @@ public partial class BuildUi : MonoBehaviour
             p.y += shift;
             scrollRect.content.anchoredPosition = p;
         }
+    }
+}
+
+/// <summary>The HUD's piece selection: the build menu, opened and closed by the player's build menu button.</summary>
+public partial class Hud
+{
+    /// <summary>The build menu (part of the HUD's prefab).</summary>
+    public BuildUi m_buildUi;
+
+    public void TogglePieceSelection()
+    {
+        if (IsPieceSelectionVisible())
+            HidePieceSelection();
+        else
+            ShowPieceSelection();
+    }
+
+    public void ShowPieceSelection()
+    {
+        if (m_buildUi == null)
+            return;
+        m_pieceSelectionVisible = true;
+        m_buildUi.OpenBuildMenu();
+    }
+
+    public void HidePieceSelection()
+    {
+        m_pieceSelectionVisible = false;
+        if (m_buildUi != null)
+            m_buildUi.CloseBuildMenu();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the building parts of the game's Player, Piece, ItemDrop and ObjectDB that 002 uses: the build tool's piece table, known pieces, the selected piece, placing and removing, controls; piece categories and icons; item icons; the item database.
+// Stand-in for the building parts of the game's Player, Piece, ItemDrop and ObjectDB that 002 uses: the build tool's piece table, known pieces, the selected piece, placing and removing, controls; a character's default items, equipping from the hotbar (a hammer's piece table is the build tool) and the build menu button; piece categories and icons; item icons; the item database.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -34,6 +34,8 @@ public partial class ItemDrop
         public partial class SharedData
         {
             public Sprite[] m_icons = Array.Empty<Sprite>();
+            /// <summary>What a build tool (the hammer) builds; null for other items.</summary>
+            public PieceTable m_buildPieces;
         }
     }
 }
@@ -152,5 +154,87 @@ public partial class Player
         m_moveDir = movedir;
         m_crouch = crouch;
         m_run = run;
+    }
+
+    /// <summary>The local player's keys: a hotbar key uses the item in that slot of the first row; the build menu button opens or closes the build menu while a build tool is held.</summary>
+    void Update()
+    {
+        if (this != m_localPlayer || !TakeInput())
+            return;
+        for (int slot = 1; slot <= 8; slot++)
+            if (ZInput.GetButtonDown("Hotbar" + slot))
+                UseHotbarItem(slot);
+        if (InPlaceMode() && ZInput.GetButtonDown("BuildMenu") && Hud.instance != null)
+            Hud.instance.TogglePieceSelection();
+    }
+
+    /// <summary>Keys reach the character unless a text line, the console, the pause menu, a text prompt or the inventory has them.</summary>
+    bool TakeInput() => !Console.IsVisible() && !(Chat.instance != null && Chat.instance.HasFocus()) && !Menu.IsVisible()
+        && !TextInput.IsVisible() && !InventoryGui.IsVisible();
+
+    /// <summary>Uses the item in a hotbar slot (1 to 8): equips it, or puts it away when it is the one held.</summary>
+    public void UseHotbarItem(int index)
+    {
+        ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
+        if (item == null)
+            return;
+        if (item == m_rightItem)
+            UnequipItem(item);
+        else
+            EquipItem(item);
+    }
+}
+
+public partial class Humanoid
+{
+    /// <summary>The items the character is given when it arrives without them (set on the prefab).</summary>
+    public GameObject[] m_defaultItems = Array.Empty<GameObject>();
+    protected ItemDrop.ItemData m_rightItem;
+
+    /// <summary>Gives each default item the inventory lacks (by name) into the first free slot.</summary>
+    protected void GiveDefaultItems()
+    {
+        foreach (GameObject prefab in m_defaultItems)
+        {
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop != null && !m_inventory.GetAllItems().Exists(i => i.m_shared.m_name == drop.m_itemData.m_shared.m_name))
+                m_inventory.AddItem(drop.m_itemData.Clone());
+        }
+    }
+
+    /// <summary>Takes the item in the right hand, putting away the one held.</summary>
+    public bool EquipItem(ItemDrop.ItemData item)
+    {
+        if (item == null)
+            return false;
+        if (m_rightItem != null)
+            UnequipItem(m_rightItem);
+        m_rightItem = item;
+        item.m_equipped = true;
+        OnEquipChanged();
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item)
+    {
+        if (item == null || item != m_rightItem)
+            return;
+        item.m_equipped = false;
+        m_rightItem = null;
+        OnEquipChanged();
+    }
+
+    protected virtual void OnEquipChanged() { }
+}
+
+public partial class Player
+{
+    /// <summary>A held build tool puts the player in place mode with its piece table; putting it away closes the build menu.</summary>
+    protected override void OnEquipChanged()
+    {
+        m_buildPieces = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
+        UpdateAvailablePiecesList();
+        if (m_buildPieces == null && Hud.IsPieceSelectionVisible())
+            Hud.instance.HidePieceSelection();
     }
 }

@@ -278,6 +278,15 @@ public partial class ZInput
         ["Map"] = KeyCode.M,
         ["Chat"] = KeyCode.Return,
         ["Menu"] = KeyCode.Escape,
+        ["BuildMenu"] = KeyCode.Mouse1,
+        ["Hotbar1"] = KeyCode.Alpha1,
+        ["Hotbar2"] = KeyCode.Alpha2,
+        ["Hotbar3"] = KeyCode.Alpha3,
+        ["Hotbar4"] = KeyCode.Alpha4,
+        ["Hotbar5"] = KeyCode.Alpha5,
+        ["Hotbar6"] = KeyCode.Alpha6,
+        ["Hotbar7"] = KeyCode.Alpha7,
+        ["Hotbar8"] = KeyCode.Alpha8,
     };
 
     static readonly Dictionary<string, int> s_resetFrame = new Dictionary<string, int>(StringComparer.Ordinal);

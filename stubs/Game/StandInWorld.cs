@@ -96,6 +96,7 @@ public static partial class StandInWorld
             gui.AddComponent<StoreGui>();
             gui.AddComponent<Minimap>();
             gui.AddComponent<TextInput>();
+            BuildScreens(gui);
         }
 
         if (options.Client)

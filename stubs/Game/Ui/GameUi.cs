@@ -133,14 +133,31 @@ public partial class Menu : MonoBehaviour
     void Update()
     {
         if (Input.GetKeyDown(KeyCode.Escape) && !Console.IsVisible() && !InventoryGui.IsVisible() && !TextInput.IsVisible())
-            m_visible = !m_visible;
+        {
+            if (m_visible)
+                Hide();
+            else
+                Show();
+        }
     }
 
     public static bool IsVisible() => m_instance && m_instance.m_visible;
 
-    public void Show() => m_visible = true;
+    /// <summary>Opens the pause menu: its root shows.</summary>
+    public void Show()
+    {
+        m_visible = true;
+        if (m_root != null)
+            m_root.SetActive(true);
+    }
 
-    public void Hide() => m_visible = false;
+    /// <summary>Closes the pause menu: its root hides.</summary>
+    public void Hide()
+    {
+        m_visible = false;
+        if (m_root != null)
+            m_root.SetActive(false);
+    }
 }
 
 public partial class InventoryGui : MonoBehaviour
@@ -224,7 +241,15 @@ public partial class Minimap : MonoBehaviour
 
     public static bool IsOpen() => m_instance && m_instance.m_mode == MapMode.Large;
 
-    public void SetMapMode(MapMode mode) => m_mode = mode;
+    /// <summary>Switches the map: the small root shows in Small mode, the large root in Large mode.</summary>
+    public void SetMapMode(MapMode mode)
+    {
+        m_mode = mode;
+        if (m_smallRoot != null)
+            m_smallRoot.SetActive(mode == MapMode.Small);
+        if (m_largeRoot != null)
+            m_largeRoot.SetActive(mode == MapMode.Large);
+    }
 }
 
 public partial class TextInput : MonoBehaviour

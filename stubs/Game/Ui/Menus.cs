@@ -72,13 +72,30 @@ public partial class Settings : MonoBehaviour
         if (instance == this)
             instance = null;
     }
+
+    /// <summary>The Back button: the settings screen closes.</summary>
+    public void OnBack() => Destroy(gameObject);
 }
 
-/// <summary>The pause menu: its settings button opens the settings screen from its prefab.</summary>
+/// <summary>The pause menu: its root with the button list; its settings button opens the settings screen from its prefab.</summary>
 public partial class Menu : MonoBehaviour
 {
+    public GameObject m_root;
     public Button m_settingsButton;
+    public GameObject m_settingsPrefab;
     GameObject m_settingsInstance;
+
+    /// <summary>The Continue button: the menu closes.</summary>
+    public void OnClose() => Hide();
+
+    /// <summary>The Settings button: the settings screen opens (once) from its prefab under the menu.</summary>
+    public void OnSettings()
+    {
+        if (m_settingsInstance != null || m_settingsPrefab == null)
+            return;
+        m_settingsInstance = Instantiate(m_settingsPrefab, transform, false);
+        m_settingsInstance.SetActive(true);
+    }
 }
 
 /// <summary>The feedback window of the start menu: a subject, a text, three categories and a send button.</summary>

@@ -76,15 +76,15 @@ public partial class UnifiedPopup : MonoBehaviour
 {
     static UnifiedPopup instance;
 
-    [SerializeField] GameObject popupUIParent;
-    [SerializeField] GameObject fullScreenBackgroundCover;
-    [SerializeField] TMP_Text headerText;
-    [SerializeField] TMP_Text bodyText;
-    [SerializeField] Button buttonLeft;
-    [SerializeField] Button buttonCenter;
-    [SerializeField] Button buttonRight;
-    [SerializeField] Button buttonConfirm;
-    [SerializeField] GuiInputField textEntryField;
+    [SerializeField] internal GameObject popupUIParent;
+    [SerializeField] internal GameObject fullScreenBackgroundCover;
+    [SerializeField] internal TMP_Text headerText;
+    [SerializeField] internal TMP_Text bodyText;
+    [SerializeField] internal Button buttonLeft;
+    [SerializeField] internal Button buttonCenter;
+    [SerializeField] internal Button buttonRight;
+    [SerializeField] internal Button buttonConfirm;
+    [SerializeField] internal GuiInputField textEntryField;
     readonly Stack<PopupBase> popupStack = new Stack<PopupBase>();
 
     void Awake()

@@ -11,7 +11,7 @@ namespace UnityEngine.Events
 
     /// <summary>
     /// Common part of the events: the persistent listeners (in the engine they are set up in the editor and
-    /// serialised) and the runtime listener list.
+    /// serialised; here <see cref="AddPersistentListener"/> sets them up) and the runtime listener list.
     /// </summary>
     [Serializable]
     public abstract partial class UnityEventBase
@@ -33,6 +33,12 @@ namespace UnityEngine.Events
 
         public string GetPersistentMethodName(int index)
             => index >= 0 && index < persistent.Count ? persistent[index].MethodName : null;
+
+        /// <summary>Adds a listener as the editor would: a target object and the name of one of its methods.</summary>
+        public void AddPersistentListener(Object target, string methodName)
+        {
+            persistent.Add(new Persistent { Target = target, MethodName = methodName });
+        }
 
         public void RemoveAllListeners() => calls.Clear();
 

@@ -121,6 +121,7 @@ public sealed class KitTextField
             Input.ActivateInputField();
         }
         KitKeyboardOutcome outcome = KitKeyboard.Decide(CyribexInput.GamepadActive, opened);
+        if (outcome == KitKeyboardOutcome.Focused) Input.ActivateInputField();
         if (outcome == KitKeyboardOutcome.Unavailable && CyribexHeadless.Channel == NoticeChannel.Hud)
             MessageHud.instance.ShowMessage(MessageHud.MessageType.Center,
                 KitText.Text("keyboard_unavailable", CrucibleUiPlugin.Language));

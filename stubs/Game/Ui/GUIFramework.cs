@@ -52,6 +52,12 @@ namespace GUIFramework
         /// <summary>Whether text from the on-screen keyboard may go into the field.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         bool ValidateVirtualKeyboardText(string text) => !readOnly && IsInteractable();
+
+        protected override void Submitted()
+        {
+            OnInputSubmit?.Invoke(text);
+            base.Submitted();
+        }
     }
 
     public partial class GuiDropdown : TMP_Dropdown { }

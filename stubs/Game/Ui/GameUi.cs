@@ -161,7 +161,7 @@ public partial class InventoryGui : MonoBehaviour
 
     void Update()
     {
-        if (Input.GetKeyDown(KeyCode.Tab) && Player.m_localPlayer && !Console.IsVisible() && !Menu.IsVisible())
+        if (ZInput.GetButtonDown("Inventory") && Player.m_localPlayer && !Console.IsVisible() && !Menu.IsVisible())
             m_visible = !m_visible;
         else if (m_visible && Input.GetKeyDown(KeyCode.Escape))
             m_visible = false;

@@ -49,6 +49,7 @@ namespace TMPro
         [SerializeField] protected string m_Text = "";
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
+        [SerializeField] SubmitEvent m_OnSubmit = new SubmitEvent();
         [SerializeField] SelectionEvent m_OnSelect = new SelectionEvent();
         [SerializeField] SelectionEvent m_OnDeselect = new SelectionEvent();
         [NonSerialized] OnValidateInput m_OnValidateInput;
@@ -130,6 +131,8 @@ namespace TMPro
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
+
+        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
 
         public SelectionEvent onSelect { get => m_OnSelect; set => m_OnSelect = value; }
 
@@ -226,6 +229,68 @@ namespace TMPro
         {
             DeactivateInputField();
             base.OnDisable();
+        }
+
+        /// <summary>Each frame a focused field takes what was typed (Input.inputString, '\r' read as '\n'), then Esc or Enter.</summary>
+        protected virtual void LateUpdate()
+        {
+            if (!m_Focused)
+                return;
+            string keys = Input.inputString.Replace('\r', '\n');
+            if (Input.GetKeyDown(KeyCode.Escape))
+                keys += '\u001b';
+            else if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
+                keys += '\n';
+            ProcessTyping(keys);
+        }
+
+        /// <summary>
+        /// Types into the focused field. '\b' deletes the last character, '\u001b' (Esc)
+        /// cancels, '\n' submits a single-line field (or a multi-line submit field) and is a new line otherwise.
+        /// Other characters pass onValidateInput ('\0' drops one) and the character limit.
+        /// </summary>
+        void ProcessTyping(string keys)
+        {
+            if (!m_Focused || keys == null)
+                return;
+            foreach (char key in keys)
+            {
+                if (!m_Focused)
+                    return;
+                if (key == '\u001b')
+                {
+                    m_WasCanceled = true;
+                    SetText(m_OriginalText, true);
+                    DeactivateInputField(true);
+                    return;
+                }
+                if (key == '\n' && m_LineType != LineType.MultiLineNewline)
+                {
+                    Submitted();
+                    return;
+                }
+                if (m_ReadOnly)
+                    continue;
+                if (key == '\b')
+                {
+                    if (m_Text.Length > 0)
+                        SetText(m_Text.Substring(0, m_Text.Length - 1), true);
+                    continue;
+                }
+                char added = m_OnValidateInput != null ? m_OnValidateInput(m_Text, m_Text.Length, key) : key;
+                if (added == '\0')
+                    continue;
+                if (m_CharacterLimit > 0 && m_Text.Length >= m_CharacterLimit)
+                    continue;
+                SetText(m_Text + added, true);
+            }
+        }
+
+        /// <summary>Enter on a field that submits: onSubmit, then the field is left.</summary>
+        protected virtual void Submitted()
+        {
+            m_OnSubmit.Invoke(m_Text);
+            DeactivateInputField(true);
         }
     }
 

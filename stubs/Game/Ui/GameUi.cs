@@ -159,6 +159,7 @@ public partial class InventoryGui : MonoBehaviour
             m_instance = null;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     void Update()
     {
         if (ZInput.GetButtonDown("Inventory") && Player.m_localPlayer && !Console.IsVisible() && !Menu.IsVisible())

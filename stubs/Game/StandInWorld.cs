@@ -97,6 +97,7 @@ public static partial class StandInWorld
             gui.AddComponent<Minimap>();
             gui.AddComponent<TextInput>();
         }
+        BuildSceneUi(s_root, gui);
 
         if (options.Client)
             WaitForJoin(game, options);

@@ -98,6 +98,7 @@ public static partial class StandInWorld
             gui.AddComponent<TextInput>();
             BuildScreens(gui);
         }
+        BuildSceneUi(s_root, gui);
 
         if (options.Client)
             WaitForJoin(game, options);

@@ -176,9 +176,10 @@ public partial class InventoryGui : MonoBehaviour
             m_instance = null;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     void Update()
     {
-        if (Input.GetKeyDown(KeyCode.Tab) && Player.m_localPlayer && !Console.IsVisible() && !Menu.IsVisible())
+        if (ZInput.GetButtonDown("Inventory") && Player.m_localPlayer && !Console.IsVisible() && !Menu.IsVisible())
             m_visible = !m_visible;
         else if (m_visible && Input.GetKeyDown(KeyCode.Escape))
             m_visible = false;

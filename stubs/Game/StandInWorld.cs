@@ -96,8 +96,10 @@ public static partial class StandInWorld
             gui.AddComponent<StoreGui>();
             gui.AddComponent<Minimap>();
             gui.AddComponent<TextInput>();
-            BuildScreens(gui, game);
+            BuildScreens(gui);
+            BuildBuildMenu(gui, game);
         }
+        BuildSceneUi(s_root, gui);
 
         if (options.Client)
             WaitForJoin(game, options);

@@ -34,9 +34,9 @@ public static partial class StandInWorld
 
     /// <summary>
     /// Hosts a world. Creates, in order: ZNet (host; Awake makes ZDOMan and ZRoutedRpc), ZNetScene (with the Player
-    /// prefab), ZoneSystem, Game, the console (always) and, unless dedicated, the HUD and menus with the UI's event system
-    /// and font; then spawns the local player unless dedicated. Plugins loaded before see the patched Awake/OnSpawned
-    /// calls happen.
+    /// prefab), ZoneSystem, Game, the console (always) and, unless dedicated, the HUD and menus with the game's font;
+    /// the UI's event system; then spawns the local player unless dedicated. Plugins loaded before see the patched
+    /// Awake/OnSpawned calls happen.
     /// </summary>
     public static ZNet Start(StandInWorldOptions options = null)
     {
@@ -98,9 +98,11 @@ public static partial class StandInWorld
             gui.AddComponent<StoreGui>();
             gui.AddComponent<Minimap>();
             gui.AddComponent<TextInput>();
-            gui.AddComponent<UnityEngine.EventSystems.EventSystem>();
             s_uiFont = new Font("AveriaSerifLibre-Bold");
+            BuildScreens(gui);
+            BuildBuildMenu(gui, game);
         }
+        BuildSceneUi(s_root, gui);
 
         if (options.Client)
             WaitForJoin(game, options);

@@ -12,7 +12,7 @@ internal static class UiMenuDriver
 
     /// <summary>Registers a test product with Crucible, as another mod does in its Awake.</summary>
     public static ProductRegistration Product(string id) =>
-        Crucible.Plugin.Services.Register(new ProductMetadata(id, "UI menu test " + id, new Version(1, 0),
+        ZalraRia.Cyribex.Crucible.Plugin.Services.Register(new ProductMetadata(id, "UI menu test " + id, new Version(1, 0),
             ProductRegistry.ApiVersion, ProductRegistry.ApiVersion, MultiplayerPolicy.ClientOnly));
 
     /// <summary>Presses a key for a frame, then lets it go.</summary>

@@ -16,16 +16,16 @@ namespace ZalraRia.Cyribex.Example;
 
 /// <summary>
 /// Two peers in two processes: <c>--server [--port N]</c> hosts a world on 127.0.0.1, <c>--connect 127.0.0.1:N</c>
-/// joins it as a client over TCP. Each loads the plugins (none with <c>--vanilla</c>, as an unmodded game), keeps
-/// running frames at the game's pace while it reads console commands from standard input, prints what the game
-/// would show (the join's progress, peers coming and going, HUD messages), and at the end of input ticks a little
-/// longer so that replies still arrive, then stops.
+/// joins it as a client over TCP. Each loads the plugins (none with <c>--vanilla</c>, as an unmodded game; Jotunn alone
+/// with <c>--jotunn-only</c>), keeps running frames at the game's pace while it reads console commands from standard
+/// input, prints what the game would show (the join's progress, peers coming and going, HUD messages), and at the end
+/// of input ticks a little longer so that replies still arrive, then stops.
 /// </summary>
 public static class Peers
 {
     public static readonly string Usage =
-        "usage: example --server [--port N|0] [--headless] [--vanilla] [--plugin FILE.dll[#Type]]...\n" +
-        "       example --connect 127.0.0.1:N [--name NAME] [--vanilla] [--plugin FILE.dll[#Type]]...\n" +
+        "usage: example --server [--port N|0] [--headless] [--vanilla|--jotunn-only] [--admin PLATFORMID]... [--plugin FILE.dll[#Type]]...\n" +
+        "       example --connect 127.0.0.1:N [--name NAME] [--platform-id PLATFORMID] [--vanilla|--jotunn-only] [--plugin FILE.dll[#Type]]...\n" +
         "       (default port " + ZTcpHost.DefaultPort + "; loopback addresses only)";
 
     /// <summary>What the command line asks for.</summary>
@@ -35,8 +35,14 @@ public static class Peers
         public IPAddress Address = IPAddress.Loopback;
         public int Port = ZTcpHost.DefaultPort;
         public bool Vanilla;
+        /// <summary>Loads Jotunn and no Crucible: a modded client that never answers Crucible's greeting.</summary>
+        public bool JotunnOnly;
         public bool Headless;
         public string PlayerName;
+        /// <summary>The local user's platform id; a client's goes to the server with its TCP join.</summary>
+        public string PlatformId;
+        /// <summary>Platform ids on the server's admin list (the game's adminlist.txt).</summary>
+        public readonly List<string> Admins = new List<string>();
         public readonly List<string> Plugins = new List<string>();
         /// <summary>Seconds the frames keep running after the end of input.</summary>
         public double Linger = 1.0;
@@ -67,6 +73,9 @@ public static class Peers
                     case "--server": server = true; break;
                     case "--headless": options.Headless = true; break;
                     case "--vanilla": options.Vanilla = true; break;
+                    case "--jotunn-only": options.JotunnOnly = true; break;
+                    case "--platform-id": options.PlatformId = Next(); break;
+                    case "--admin": options.Admins.Add(Next()); break;
                     case "--port":
                         string port = Next();
                         // 0: a free port, which the server prints.
@@ -91,6 +100,16 @@ public static class Peers
         if (server == client)
         {
             error = "Give either --server or --connect ADDRESS:PORT.";
+            return false;
+        }
+        if (options.Vanilla && options.JotunnOnly)
+        {
+            error = "Give at most one of --vanilla and --jotunn-only.";
+            return false;
+        }
+        if (client && options.Admins.Count > 0)
+        {
+            error = "--admin is for a server; a client gets the admin list from the server.";
             return false;
         }
         options.Server = server;
@@ -140,18 +159,27 @@ public static class Peers
         }
         else if (options.PlayerName != null)
             world.PlayerName = options.PlayerName;
+        if (options.PlatformId != null)
+            world.PlatformUserId = options.PlatformId;
+        world.Admins.AddRange(options.Admins);
 
         if (options.Vanilla)
         {
             StandInWorld.Start(world);
             EngineLoop.RunFrames(3, Program.Frame);
         }
-        else
+        else if (options.JotunnOnly)
         {
+            StandInWorld.StartProcess(world);
+            Chainloader.LoadPlugin<Jotunn.Main>();
+            StandInWorld.Start(world);
+            EngineLoop.RunFrames(3, Program.Frame);
+        }
+        else
             Host.Start(world);
+        if (!options.Vanilla)
             foreach (string plugin in options.Plugins)
                 LoadPlugins(plugin);
-        }
 
         var screen = new Screen();
         try
@@ -160,11 +188,11 @@ public static class Peers
             {
                 var host = new ZTcpHost(options.Address, options.Port);
                 ZNet.instance.SetHostSocket(host);
-                Say("[net] server listening on " + host.GetEndPointString() + (options.Vanilla ? " (vanilla, no plugins)" : ""));
+                Say("[net] server listening on " + host.GetEndPointString() + Mods(options));
             }
             else
             {
-                Say("[net] connecting to " + options.Address + ":" + options.Port + (options.Vanilla ? " (vanilla, no plugins)" : ""));
+                Say("[net] connecting to " + options.Address + ":" + options.Port + Mods(options));
                 StandInWorld.Connect(ZTcpSocket.Connect(options.Address, options.Port));
             }
         }
@@ -234,7 +262,7 @@ public static class Peers
         }
     }
 
-    /// <summary>Loads the BepInEx plugins of an assembly file (or the one named after '#') after Crucible, as the chainloader would.</summary>
+    /// <summary>Loads the BepInEx plugins of an assembly file (or the one named after '#') after the start's own plugins, as the chainloader would.</summary>
     static void LoadPlugins(string spec)
     {
         int hash = spec.LastIndexOf('#');
@@ -257,6 +285,8 @@ public static class Peers
     }
 
     static void Say(string line) => System.Console.Out.WriteLine(line);
+
+    static string Mods(Options options) => options.Vanilla ? " (vanilla, no plugins)" : options.JotunnOnly ? " (Jotunn only, no Crucible)" : "";
 
     /// <summary>What the game shows the player, as lines: the join's progress, peers that come and go, HUD messages.</summary>
     sealed class Screen
@@ -288,7 +318,11 @@ public static class Peers
                     if (!peers.ContainsKey(peer))
                         Say("[net] connection from " + peer.m_socket?.GetEndPointString());
                     if (!ready && peer.IsReady())
-                        Say("[net] peer " + peer.m_uid + " (" + peer.m_playerName + ") joined from " + peer.m_socket?.GetEndPointString());
+                    {
+                        string platformId = peer.m_socket?.GetHostName();
+                        Say("[net] peer " + peer.m_uid + " (" + peer.m_playerName + ") joined from " + peer.m_socket?.GetEndPointString() +
+                            " as " + platformId + (net.IsAdmin(platformId) ? ", admin" : ""));
+                    }
                     peers[peer] = peer.IsReady();
                 }
                 foreach (ZNetPeer gone in peers.Keys.Where(p => !current.Contains(p)).ToList())

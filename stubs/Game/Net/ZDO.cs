@@ -142,8 +142,6 @@ public partial class ZDOMan : IDisposable
         return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     }
 
-    public void AddPeer(ZNetPeer netPeer) => m_peers.Add(netPeer);
-
     public void RemovePeer(ZNetPeer netPeer) => m_peers.Remove(netPeer);
 }
 

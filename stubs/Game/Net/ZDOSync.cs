@@ -1,4 +1,4 @@
-// Stand-in for the game's ZDO replication (assembly_valheim): each frame ZDOMan sends every peer the objects that changed since it last sent them (RPC "ZDOData"), the receiver keeps a copy (owner, prefab, position, values); a server passes copies on to its other peers, an object's owner never takes a copy over its own.
+// Stand-in for the game's ZDO replication (assembly_valheim): a peer added to ZDOMan is joined to its "ZDOData" call at once; each frame ZDOMan sends every peer the objects that changed since it last sent them (RPC "ZDOData"), the receiver keeps a copy (owner, prefab, position, values); a server passes copies on to its other peers, an object's owner never takes a copy over its own.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -55,8 +55,19 @@ public partial class ZDOMan
         new Dictionary<ZNetPeer, Dictionary<ZDOID, (uint, long)>>();
 
     /// <summary>
-    /// Per frame (ZNet's update): joins new peers to the "ZDOData" call and sends each ready peer the objects that changed
-    /// since it last had them, except those it owns.
+    /// Joins a peer to the session's objects: its "ZDOData" call is registered at once, so objects it sends in the same
+    /// batch of packages as its peer info are kept.
+    /// </summary>
+    public void AddPeer(ZNetPeer netPeer)
+    {
+        m_peers.Add(netPeer);
+        m_sent[netPeer] = new Dictionary<ZDOID, (uint, long)>();
+        netPeer.m_rpc?.Register<ZPackage>("ZDOData", RPC_ZDOData);
+    }
+
+    /// <summary>
+    /// Per frame (ZNet's update): sends each ready peer the objects that changed since it last had them, except those it
+    /// owns.
     /// </summary>
     public void Update(float dt)
     {
@@ -65,16 +76,9 @@ public partial class ZDOMan
                 m_sent.Remove(peer);
         foreach (ZNetPeer peer in m_peers.ToArray())
         {
-            if (peer?.m_rpc == null || !peer.m_rpc.IsConnected())
+            if (peer?.m_rpc == null || !peer.m_rpc.IsConnected() || !peer.IsReady())
                 continue;
-            if (!m_sent.TryGetValue(peer, out Dictionary<ZDOID, (uint revision, long owner)> sent))
-            {
-                sent = new Dictionary<ZDOID, (uint, long)>();
-                m_sent[peer] = sent;
-                peer.m_rpc.Register<ZPackage>("ZDOData", RPC_ZDOData);
-            }
-            if (!peer.IsReady())
-                continue;
+            Dictionary<ZDOID, (uint revision, long owner)> sent = m_sent[peer];
             var changed = new List<ZDO>();
             foreach (ZDO zdo in m_objectsByID.Values)
             {

@@ -1,4 +1,4 @@
-// Stand-in for the game's network socket (assembly_valheim): ZTcpSocket carries ZRpc packages between two processes over a TCP connection (each package one length-prefixed frame, reads polled without blocking), ZTcpHost listens for them; loopback addresses only.
+// Stand-in for the game's network socket (assembly_valheim): ZTcpSocket carries ZRpc packages between two processes over a TCP connection (each package one length-prefixed frame, reads polled without blocking; a joining client's first frame names its platform user id), ZTcpHost listens for them; loopback addresses only.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -10,6 +10,8 @@ using System.Net.Sockets;
 /// writes what the connection takes at once (the rest waits in the send queue until <see cref="Flush"/> or the next send);
 /// <see cref="Recv"/> reads whatever has arrived without blocking and returns one whole package, or null. The connection
 /// counts as closed once the other end has closed it and every package it sent before has been received.
+/// A client that connects sends its platform user id as the first frame; the host's end of the connection keeps it
+/// and returns it from <see cref="GetHostName"/>, as the game's socket names a peer by its platform id.
 /// </summary>
 public partial class ZTcpSocket : ISocket
 {
@@ -18,8 +20,10 @@ public partial class ZTcpSocket : ISocket
 
     Socket m_socket;
     readonly bool m_host;
-    readonly string m_hostName;
+    readonly string m_address;
     readonly int m_hostPort;
+    string m_hostName;
+    bool m_awaitingPlatformId;
     readonly Queue<ZPackage> m_received = new Queue<ZPackage>();
     readonly byte[] m_readBuffer = new byte[64 * 1024];
     byte[] m_partial = new byte[1024];
@@ -44,14 +48,16 @@ public partial class ZTcpSocket : ISocket
         m_socket.NoDelay = true;
         m_socket.Blocking = false;
         var remote = socket.RemoteEndPoint as IPEndPoint;
-        m_hostName = remote != null ? remote.Address.ToString() : "";
+        m_address = remote != null ? remote.Address.ToString() : "";
         m_hostPort = remote != null ? remote.Port : 0;
+        m_hostName = m_address;
+        m_awaitingPlatformId = !remoteIsHost;
         m_connected = true;
     }
 
     /// <summary>
-    /// Connects to a host listening on a loopback address; waits at most <paramref name="timeoutMs"/>.
-    /// Throws <see cref="ArgumentException"/> for an address other than loopback and <see cref="SocketException"/>
+    /// Connects to a host listening on a loopback address; waits at most <paramref name="timeoutMs"/>. The local user's
+    /// platform id goes to the host as the connection's first frame. Throws <see cref="ArgumentException"/> for an address other than loopback and <see cref="SocketException"/>
     /// when nothing answers.
     /// </summary>
     public static ZTcpSocket Connect(IPAddress address, int port, int timeoutMs = 5000)
@@ -67,7 +73,11 @@ public partial class ZTcpSocket : ISocket
             if (!pending.AsyncWaitHandle.WaitOne(timeoutMs))
                 throw new SocketException((int)SocketError.TimedOut);
             socket.EndConnect(pending);
-            return new ZTcpSocket(socket, true);
+            var connected = new ZTcpSocket(socket, true);
+            var id = new ZPackage();
+            id.Write(UserInfo.GetLocalUser()?.PlatformId ?? "");
+            connected.Send(id);
+            return connected;
         }
         catch
         {
@@ -194,8 +204,20 @@ public partial class ZTcpSocket : ISocket
                 return false;
             if (m_partialLength - offset - 4 < length)
                 break;
-            m_received.Enqueue(new ZPackage(new ReadOnlySpan<byte>(m_partial, offset + 4, length).ToArray()));
+            var pkg = new ZPackage(new ReadOnlySpan<byte>(m_partial, offset + 4, length).ToArray());
             offset += 4 + length;
+            if (m_awaitingPlatformId)
+            {
+                // The joining client's first frame: its platform id, which names the peer from now on.
+                m_awaitingPlatformId = false;
+                string id;
+                try { id = pkg.ReadString(); }
+                catch (Exception e) when (e is System.IO.IOException || e is FormatException) { return false; }
+                if (id.Length > 0)
+                    m_hostName = id;
+                continue;
+            }
+            m_received.Enqueue(pkg);
         }
         if (offset > 0)
         {
@@ -257,9 +279,9 @@ public partial class ZTcpSocket : ISocket
         m_sendQueueSize = 0;
     }
 
-    public string GetEndPointString() => m_hostName + ":" + m_hostPort;
+    public string GetEndPointString() => m_address + ":" + m_hostPort;
 
-    /// <summary>The remote end's address.</summary>
+    /// <summary>On the host's end, the joining client's platform user id (its address until that has arrived); on the client's end, the host's address.</summary>
     public string GetHostName() => m_hostName;
 
     public ISocket Accept() => null;

@@ -64,9 +64,12 @@ public sealed class PeerProcess : IDisposable
     }
 
     /// <summary>Starts a server on a free loopback port and waits until it listens; returns the port.</summary>
-    public static PeerProcess StartServer(out int port, params string[] extraArgs)
+    public static PeerProcess StartServer(out int port, params string[] extraArgs) => StartServer(out port, extraArgs, new (string, string)[0]);
+
+    /// <summary>Starts a server with config files written before start (as <see cref="Start"/>); returns the port once it listens.</summary>
+    public static PeerProcess StartServer(out int port, string[] extraArgs, params (string file, string text)[] configs)
     {
-        var server = Start(new[] { "--server", "--port", "0", "--headless" }.Concat(extraArgs).ToArray());
+        var server = Start(new[] { "--server", "--port", "0", "--headless" }.Concat(extraArgs).ToArray(), configs);
         Match listening = Regex.Match(server.WaitFor(l => l.StartsWith("[net] server listening on 127.0.0.1:"), 30),
             @"127\.0\.0\.1:(\d+)");
         port = int.Parse(listening.Groups[1].Value);

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using ZalraRia.Cyribex.Contracts;
 
 namespace ZalraRia.Cyribex.Tests.Network;
 
@@ -40,7 +41,7 @@ public sealed class PeerTests
     }
 
     [Fact]
-    public void PeerClassJoin_RefusesAClientWhoseRequiredProductVersionDiffers()
+    public void PeerClassJoin_RefusesAClientWhoseRequiredProductVersionDiffers_AndItsRefusalInboxHoldsReasonAndCode()
     {
         using var server = PeerProcess.StartServer(out int port, "--plugin", PeerProcess.TestPluginFile);
         using var client = Client(port, new[] { "--plugin", PeerProcess.TestPluginFile },
@@ -54,7 +55,8 @@ public sealed class PeerTests
         // The refusal inbox: the reason the client found, and the code the server logged.
         string code = Regex.Match(refused, @"Refusal code ([a-z0-9]{6})").Groups[1].Value;
         string inbox = client.Ask("testrefusal", l => l.StartsWith("refusal inbox: "), Wait);
-        Assert.Matches("^refusal inbox: .*" + NetworkTestPlugin.ProductName + ".*; code " + code + "$", inbox);
+        Assert.Equal("refusal inbox: This server runs " + NetworkTestPlugin.ProductName + " 1.0; you have 2.0. Install " +
+            NetworkTestPlugin.ProductName + " 1.0 to join, or ask the host to update.; code " + code, inbox);
     }
 
     [Fact]
@@ -113,7 +115,7 @@ public sealed class PeerTests
         using var server = PeerProcess.StartServer(out int port, "--plugin", PeerProcess.TestPluginFile);
         using var client = TestClient(server, port, "Client", out string peer);
 
-        server.Ask("testcaps " + peer, l => l == "capabilities: vanillasupport 1, vanillacount 0, kind " + 2, Wait);
+        server.Ask("testcaps " + peer, l => l == "capabilities: vanillasupport 1, vanillacount 0, kind " + PeerKindContract.Crucible, Wait);
     }
 
     [Fact]
@@ -154,8 +156,11 @@ public sealed class PeerTests
 
         string forAdmin = server.Ask("testmischief " + adminPeer, l => l.StartsWith("mischief: "), Wait);
         string forListed = server.Ask("testmischief " + listedPeer, l => l.StartsWith("mischief: "), Wait);
-        Assert.Matches("Personal allowed, Economy refused \\w+, World allowed, Information allowed,", forAdmin);
-        Assert.Matches("Personal allowed, Economy refused \\w+, World refused \\w+, Information allowed,", forListed);
+        // Travel and Progress keep the default, Admins.
+        Assert.Equal("mischief: Personal allowed, Economy refused MischiefDenied, World allowed, Information allowed, " +
+            "Travel allowed, Progress allowed", forAdmin);
+        Assert.Equal("mischief: Personal allowed, Economy refused MischiefDenied, World refused NotAdmin, Information allowed, " +
+            "Travel refused NotAdmin, Progress refused NotAdmin", forListed);
     }
 
     [Fact]

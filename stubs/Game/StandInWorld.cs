@@ -96,7 +96,7 @@ public static partial class StandInWorld
             gui.AddComponent<StoreGui>();
             gui.AddComponent<Minimap>();
             gui.AddComponent<TextInput>();
-            BuildScreens(gui);
+            BuildScreens(gui, options);
         }
         BuildSceneUi(s_root, gui);
 

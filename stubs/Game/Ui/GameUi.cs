@@ -59,12 +59,46 @@ public partial class MessageHud : MonoBehaviour
             if (m_messageCenterTimer <= 0f)
                 m_messageCenterText.text = "";
         }
+        UpdateMessage(Time.deltaTime);
+    }
+
+    MsgData m_currentMsg = new MsgData();
+    float m_msgQueueTimer = 10f;
+
+    /// <summary>
+    /// The top-left row: the next queued message shows once the current one has been up a second (a repeat of
+    /// the current one joins it at once, its amounts added); text and icon then fade out over four seconds.
+    /// </summary>
+    void UpdateMessage(float dt)
+    {
+        m_msgQueueTimer += dt;
         if (m_msgQeue.Count > 0)
-            m_msgQeue.Dequeue();
+        {
+            MsgData next = m_msgQeue.Peek();
+            bool repeat = m_msgQueueTimer < 4f && next.m_text == m_currentMsg.m_text && next.m_icon == m_currentMsg.m_icon;
+            if (m_msgQueueTimer >= 1f || repeat)
+            {
+                m_msgQeue.Dequeue();
+                if (repeat)
+                    next.m_amount += m_currentMsg.m_amount;
+                if (m_messageText != null)
+                    m_messageText.text = next.m_amount > 1 ? next.m_text + " x" + next.m_amount : next.m_text;
+                if (m_messageIcon != null)
+                    m_messageIcon.sprite = next.m_icon;
+                m_currentMsg = next;
+                m_msgQueueTimer = 0f;
+            }
+        }
+        float alpha = Mathf.Clamp01(1f - m_msgQueueTimer / 4f);
+        if (m_messageText != null)
+            m_messageText.canvasRenderer.SetAlpha(alpha);
+        if (m_messageIcon != null)
+            m_messageIcon.canvasRenderer.SetAlpha(m_messageIcon.sprite != null ? alpha : 0f);
     }
 
     void RPC_ShowMessage(long sender, int type, string text) => ShowMessage((MessageType)type, text);
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool hideIcon = false, bool forceShow = false)
     {
         if (!forceShow && Hud.IsUserHidden())

@@ -77,13 +77,13 @@ public partial class MessageHud : MonoBehaviour
         message.SetActive(true);
         if (message.transform is RectTransform rt)
             rt.anchoredPosition = new Vector2(0f, -m_maxUnlockMsgSpace * m_unlockMessages.Count);
-        Transform iconPart = Utils.FindChild(message.transform, "Icon");
+        Transform iconPart = message.transform.Find("UnlockMessage/icon_bkg/UnlockIcon");
         if (iconPart != null && iconPart.GetComponent<Image>() is Image image)
             image.sprite = icon;
-        Transform title = Utils.FindChild(message.transform, "Title");
+        Transform title = message.transform.Find("UnlockMessage/UnlockTitle");
         if (title != null && title.GetComponent<TMP_Text>() is TMP_Text titleText)
             titleText.text = Localization.instance.Localize(topic);
-        Transform body = Utils.FindChild(message.transform, "Description");
+        Transform body = message.transform.Find("UnlockMessage/UnlockDescription");
         if (body != null && body.GetComponent<TMP_Text>() is TMP_Text bodyText)
             bodyText.text = Localization.instance.Localize(description);
         m_unlockMessages.Add(message);

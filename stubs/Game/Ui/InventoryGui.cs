@@ -9,6 +9,8 @@ using UnityEngine.UI;
 /// <summary>The inventory screen: the player and container panels, crafting, and the books and dialogs it opens.</summary>
 public partial class InventoryGui : MonoBehaviour
 {
+    /// <summary>The screen's root: it stays active and its canvas group fades it in while the inventory is open (the game's animator does this).</summary>
+    public GameObject m_inventoryRoot;
     public RectTransform m_player;
     public RectTransform m_container;
     public RectTransform m_crafting;
@@ -50,6 +52,54 @@ public partial class InventoryGui : MonoBehaviour
     {
         if (m_trophiesPanel != null)
             m_trophiesPanel.SetActive(false);
+    }
+
+    public void OnOpenTrophies()
+    {
+        if (m_trophiesPanel == null)
+            return;
+        m_trophiesPanel.SetActive(true);
+        UpdateTrophyList();
+    }
+
+    public void OnOpenAchievements()
+    {
+        if (m_achievementsPanel == null)
+            return;
+        m_achievementsPanel.gameObject.SetActive(true);
+        UpdateAchievementsList();
+    }
+
+    public void OnOpenSkills()
+    {
+        if (m_skillsDialog != null)
+            m_skillsDialog.Setup(Player.m_localPlayer);
+    }
+
+    public void OnOpenTexts()
+    {
+        if (m_textsDialog != null)
+            m_textsDialog.Setup(Player.m_localPlayer);
+    }
+
+    /// <summary>The variant button: the style dialog opens with a row per variant of the selected recipe's item.</summary>
+    public void OnShowVariantSelection()
+    {
+        if (m_variantDialog != null)
+            m_variantDialog.Setup(m_variants);
+    }
+
+    /// <summary>The variants of the item of the selected recipe (set by the game from the recipe).</summary>
+    public int m_variants = 2;
+
+    /// <summary>Follows the open state: the screen's root shows (and takes the pointer) while the inventory is open.</summary>
+    void LateUpdate()
+    {
+        CanvasGroup group = m_inventoryRoot != null ? m_inventoryRoot.GetComponent<CanvasGroup>() : null;
+        if (group == null)
+            return;
+        group.alpha = m_visible ? 1f : 0f;
+        group.interactable = group.blocksRaycasts = m_visible;
     }
 
     /// <summary>Rebuilds the trophy rows, one per trophy, from the row prefab.</summary>
@@ -202,14 +252,16 @@ public partial class TextsDialog : MonoBehaviour
 public partial class SplitDialog : MonoBehaviour
 {
     public Slider m_splitSlider;
-    [SerializeField] RectTransform m_panel;
-    [SerializeField] Button m_splitOkButton;
-    [SerializeField] Button m_splitCancelButton;
-    [SerializeField] TMP_Text m_splitAmount;
-    [SerializeField] TMP_Text m_splitIconName;
-    [SerializeField] Image m_splitIcon;
+    [SerializeField] internal RectTransform m_panel;
+    [SerializeField] internal Button m_splitOkButton;
+    [SerializeField] internal Button m_splitCancelButton;
+    [SerializeField] internal TMP_Text m_splitAmount;
+    [SerializeField] internal TMP_Text m_splitIconName;
+    [SerializeField] internal Image m_splitIcon;
 
     public bool IsActive => gameObject.activeInHierarchy;
+
+    public void Hide() => gameObject.SetActive(false);
 
     public void Show(string itemName, Sprite icon, int stack)
     {
@@ -267,11 +319,11 @@ public partial class AchievementDetailUnlockCondition : MonoBehaviour
 public partial class AchievementsGui : MonoBehaviour
 {
     public List<GameObject> m_achievementsList = new List<GameObject>();
-    [SerializeField] RectTransform m_achievementDetailsListRoot;
-    [SerializeField] AchievementDetailUnlockCondition m_achievementDetailsElementPrefab;
-    [SerializeField] Scrollbar m_scrollbar;
-    [SerializeField] Scrollbar m_detailsScrollbar;
-    [SerializeField] GameObject m_details;
+    [SerializeField] internal RectTransform m_achievementDetailsListRoot;
+    [SerializeField] internal AchievementDetailUnlockCondition m_achievementDetailsElementPrefab;
+    [SerializeField] internal Scrollbar m_scrollbar;
+    [SerializeField] internal Scrollbar m_detailsScrollbar;
+    [SerializeField] internal GameObject m_details;
     readonly List<GameObject> detailRows = new List<GameObject>();
 
     /// <summary>The achievements (name, stat lines "stat: progress"); filled by the game.</summary>

@@ -35,12 +35,68 @@ public partial class FejdStartup : MonoBehaviour
     public Button m_csRightButton;
     public Button m_csStartButton;
 
+    public GameObject m_settingsPrefab;
+
     Button[] m_menuButtons;
+    /// <summary>The characters to choose from (names) and the one shown.</summary>
+    public List<string> m_profiles = new List<string>();
+    int m_profileIndex;
+    GameObject m_settingsInstance;
 
     void Awake()
     {
         m_instance = this;
         m_menuButtons = m_menuList != null ? m_menuList.GetComponentsInChildren<Button>(true) : new Button[0];
+    }
+
+    /// <summary>Start game: the menu list gives way to the character-select screen showing the selected character.</summary>
+    public void OnStartGame()
+    {
+        if (m_menuList != null)
+            m_menuList.SetActive(false);
+        if (m_characterSelectScreen != null)
+            m_characterSelectScreen.SetActive(true);
+        ShowCharacter();
+    }
+
+    public void OnCharacterLeft()
+    {
+        m_profileIndex--;
+        ShowCharacter();
+    }
+
+    public void OnCharacterRight()
+    {
+        m_profileIndex++;
+        ShowCharacter();
+    }
+
+    void ShowCharacter()
+    {
+        if (m_profiles.Count == 0)
+            return;
+        m_profileIndex = (m_profileIndex % m_profiles.Count + m_profiles.Count) % m_profiles.Count;
+        if (m_csName != null)
+            m_csName.text = m_profiles[m_profileIndex];
+    }
+
+    /// <summary>Start on character select: the start menu closes as the world is entered.</summary>
+    public void OnCharacterStart() => gameObject.SetActive(false);
+
+    /// <summary>The settings screen opens (once) from its prefab under the start menu.</summary>
+    public void OnSettings()
+    {
+        if (m_settingsInstance != null || m_settingsPrefab == null)
+            return;
+        m_settingsInstance = Instantiate(m_settingsPrefab, transform, false);
+        m_settingsInstance.SetActive(true);
+    }
+
+    /// <summary>Opens the feedback window (a copy of its prefab under the start menu).</summary>
+    public void OnOpenFeedback()
+    {
+        if (m_feedbackPrefab != null && !Feedback.IsVisible())
+            Instantiate(m_feedbackPrefab, transform, false).SetActive(true);
     }
 
     void OnDestroy()
@@ -110,12 +166,24 @@ public partial class Feedback : MonoBehaviour
     public Toggle m_catFeedback;
     public Toggle m_catIdea;
 
+    public static bool IsVisible() => m_instance != null;
+
     void Awake() => m_instance = this;
 
     void OnDestroy()
     {
         if (m_instance == this)
             m_instance = null;
+    }
+
+    public void OnBack() => Destroy(gameObject);
+
+    /// <summary>Send: the feedback (category, subject, text) goes to the log and the window closes.</summary>
+    public void OnSend()
+    {
+        string category = m_catBug != null && m_catBug.isOn ? "Bug" : m_catIdea != null && m_catIdea.isOn ? "Idea" : "Feedback";
+        Debug.Log("Feedback (" + category + "): " + (m_subject != null ? m_subject.text : "") + " - " + (m_text != null ? m_text.text : ""));
+        OnBack();
     }
 }
 

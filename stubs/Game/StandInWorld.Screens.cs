@@ -527,7 +527,7 @@ public static partial class StandInWorld
         hud.m_messageText = Label("Text", row, "", 20f);
         hud.m_messageText.rectTransform.sizeDelta = new Vector2(500f, 40f);
         hud.m_messageText.rectTransform.anchoredPosition = new Vector2(30f, 0f);
-        ((TMP_Text)hud.m_messageCenterText).font = GameFont;
+        hud.m_messageCenterText.font = GameFont;
         hud.m_messageCenterText.fontSize = 30f;
         hud.m_messageCenterText.rectTransform.sizeDelta = new Vector2(800f, 60f);
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's HUD messages, UI state queries and input wrapper (assembly_valheim): MessageHud keeps the messages it shows (and answers the routed "ShowMessage"), the menus report whether they are open, ZInput reads keys and named buttons from the engine's Input.
+// Stand-in for the game's HUD messages, UI state queries and input wrapper (assembly_valheim): MessageHud shows its messages (the top-left queue in its row, the centre text) and answers the routed "ShowMessage", the menus report whether they are open, ZInput reads keys and named buttons from the engine's Input.
 using System;
 using System.Collections.Generic;
 using TMPro;

@@ -99,7 +99,7 @@ public static partial class StandInWorld
             gui.AddComponent<Minimap>();
             gui.AddComponent<TextInput>();
             s_uiFont = new Font("AveriaSerifLibre-Bold");
-            BuildScreens(gui);
+            BuildScreens(gui, options);
             BuildBuildMenu(gui, game);
         }
         BuildSceneUi(s_root, gui);

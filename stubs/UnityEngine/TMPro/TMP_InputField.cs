@@ -11,8 +11,9 @@ namespace TMPro
 {
     /// <summary>
     /// A text field. Focus comes from selection, a click or ActivateInputField and ends with DeactivateInputField
-    /// (onEndEdit). Typed characters go through onValidateInput and the character limit; Esc cancels (the text
-    /// before focus comes back and wasCanceled is set). The text component shows the text (asterisks for a
+    /// (onEndEdit). While focused it reads the keyboard each frame: typed characters (Input.inputString) go through
+    /// onValidateInput and the character limit and replace text selected on focus; Esc cancels (the text before
+    /// focus comes back and wasCanceled is set); Enter submits (onSubmit). The text component shows the text (asterisks for a
     /// password); the placeholder shows while the text is empty.
     /// </summary>
     public partial class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler
@@ -56,6 +57,7 @@ namespace TMPro
         [NonSerialized] bool m_Focused;
         [NonSerialized] bool m_WasCanceled;
         [NonSerialized] string m_OriginalText = "";
+        [NonSerialized] bool m_AllSelected;
 
         public RectTransform textViewport { get => m_TextViewport; set => m_TextViewport = value; }
 
@@ -185,6 +187,7 @@ namespace TMPro
                 m_Focused = true;
                 m_WasCanceled = false;
                 m_OriginalText = m_Text;
+                m_AllSelected = m_OnFocusSelectAll;
             }
             EventSystem system = EventSystem.current;
             if (system != null && system.currentSelectedGameObject != gameObject && !system.alreadySelecting)
@@ -245,7 +248,7 @@ namespace TMPro
         }
 
         /// <summary>
-        /// Types into the focused field. '\b' deletes the last character, '\u001b' (Esc)
+        /// Types into the focused field. '\b' deletes the last character (or the text selected on focus), '\u001b' (Esc)
         /// cancels, '\n' submits a single-line field (or a multi-line submit field) and is a new line otherwise.
         /// Other characters pass onValidateInput ('\0' drops one) and the character limit.
         /// </summary>
@@ -271,18 +274,22 @@ namespace TMPro
                 }
                 if (m_ReadOnly)
                     continue;
+                // Text selected on focus goes with the first key that edits it.
+                string kept = m_AllSelected ? "" : m_Text;
                 if (key == '\b')
                 {
+                    m_AllSelected = false;
                     if (m_Text.Length > 0)
-                        SetText(m_Text.Substring(0, m_Text.Length - 1), true);
+                        SetText(kept.Length > 0 ? kept.Substring(0, kept.Length - 1) : "", true);
                     continue;
                 }
-                char added = m_OnValidateInput != null ? m_OnValidateInput(m_Text, m_Text.Length, key) : key;
+                char added = m_OnValidateInput != null ? m_OnValidateInput(kept, kept.Length, key) : key;
                 if (added == '\0')
                     continue;
-                if (m_CharacterLimit > 0 && m_Text.Length >= m_CharacterLimit)
+                if (m_CharacterLimit > 0 && kept.Length >= m_CharacterLimit)
                     continue;
-                SetText(m_Text + added, true);
+                m_AllSelected = false;
+                SetText(kept + added, true);
             }
         }
 

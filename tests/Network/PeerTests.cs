@@ -35,8 +35,7 @@ public sealed class PeerTests
         using var client = Client(port);
 
         client.WaitFor(l => l.StartsWith("[net] joined world"), Wait);
-        string session = client.Ask("cyribex", l => l.StartsWith("session RemoteClient") && l.Contains("server Crucible Present"), Wait);
-        Assert.Contains("authority ready", session);
+        client.Ask("cyribex", l => l.StartsWith("session RemoteClient") && l.Contains("server Crucible Present") && l.Contains("authority ready"), Wait);
         server.Ask("cyribex", l => l.Contains("peers: 1 Crucible, 0 vanilla, 0 pending"), Wait);
     }
 

@@ -14,7 +14,7 @@ internal static class UiPlayer
 
     /// <summary>Registers a product through Crucible as another mod does in its Awake.</summary>
     internal static ProductRegistration Product(string id = "test.uiapi")
-        => Crucible.Plugin.Services.Register(new ProductMetadata(id, "UI API Test", new Version(1, 0),
+        => ZalraRia.Cyribex.Crucible.Plugin.Services.Register(new ProductMetadata(id, "UI API Test", new Version(1, 0),
             new Version(0, 1), new Version(0, 1), MultiplayerPolicy.ClientOnly));
 
     /// <summary>Another mod's own config file in the host's config folder.</summary>

@@ -128,6 +128,7 @@ public static class Peers
             return 2;
         }
         BepInEx.Logging.Logger.Listeners.Add(new BepInEx.Logging.ConsoleLogListener());
+        BepInEx.Logging.Logger.Listeners.Add(new BepInEx.Logging.DiskLogListener("LogOutput.log"));
         var world = new StandInWorldOptions
         {
             Client = !options.Server,

@@ -1,6 +1,7 @@
-// Stand-in for the game's Game, PlayerProfile, PlayerStats, Achievements and UserInfo (assembly_valheim): the character profile with its stat tables and cheat flag, the spawn of the local player (Player.Load then OnSpawned), the platform user.
+// Stand-in for the game's Game, PlayerProfile, PlayerStats, Achievements and UserInfo (assembly_valheim): the character profile with its stat tables and cheat flag, saved to and loaded from its character file, the spawn of the local player (profile loaded, Player.Load then OnSpawned), the platform user.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 
 public enum PlayerStatType
@@ -65,7 +66,64 @@ public partial class PlayerProfile
         m_playerID = playerID;
     }
 
+    /// <summary>The folder characters are saved in (the game's save folder): the working folder unless set.</summary>
+    public static string SaveDataPath { get; set; }
+
+    /// <summary>This character's file: SaveDataPath/characters/NAME.fch.</summary>
+    public string GetPath() => Path.Combine(SaveDataPath ?? Directory.GetCurrentDirectory(), "characters", m_playerName + ".fch");
+
     public string GetName() => m_playerName;
+
+    /// <summary>Keeps the player's block (Player.Save) as the character's saved data.</summary>
+    public void SavePlayerData(Player player)
+    {
+        var pkg = new ZPackage();
+        player.Save(pkg);
+        m_playerData.Load(pkg.GetArray());
+    }
+
+    /// <summary>Writes the character file: id, name, cheat flag, both stat tables and the player's saved block.</summary>
+    public void Save()
+    {
+        var pkg = new ZPackage();
+        pkg.Write(1);
+        pkg.Write(m_playerID);
+        pkg.Write(m_playerName);
+        pkg.Write(m_usedCheats);
+        foreach (PlayerStats table in m_playerStats)
+        {
+            pkg.Write(table.m_stats.Count);
+            foreach (KeyValuePair<PlayerStatType, float> stat in table.m_stats)
+            {
+                pkg.Write((int)stat.Key);
+                pkg.Write(stat.Value);
+            }
+        }
+        pkg.Write(GetPlayerData());
+        Directory.CreateDirectory(Path.GetDirectoryName(GetPath()));
+        File.WriteAllBytes(GetPath(), pkg.GetArray());
+    }
+
+    /// <summary>Reads what <see cref="Save"/> wrote; false (and nothing changes) when the character has no file yet.</summary>
+    public bool Load()
+    {
+        if (!File.Exists(GetPath()))
+            return false;
+        var pkg = new ZPackage(File.ReadAllBytes(GetPath()));
+        pkg.ReadInt();
+        m_playerID = pkg.ReadLong();
+        m_playerName = pkg.ReadString();
+        m_usedCheats = pkg.ReadBool();
+        foreach (PlayerStats table in m_playerStats)
+        {
+            table.m_stats.Clear();
+            int count = pkg.ReadInt();
+            for (int i = 0; i < count; i++)
+                table.m_stats[(PlayerStatType)pkg.ReadInt()] = pkg.ReadSingle();
+        }
+        SetPlayerData(pkg.ReadByteArray());
+        return true;
+    }
 
     /// <summary>Gives the player its saved block (Player.Load), when there is one.</summary>
     public void LoadPlayerData(Player player)
@@ -77,6 +135,11 @@ public partial class PlayerProfile
             player.Load(m_playerData);
         }
     }
+
+    /// <summary>Sets the saved block from bytes (what Player.Save writes).</summary>
+    public void SetPlayerData(byte[] data) => m_playerData.Load(data ?? Array.Empty<byte>());
+
+    public byte[] GetPlayerData() => m_playerData.GetArray();
 }
 
 public partial class Game : MonoBehaviour
@@ -103,7 +166,8 @@ public partial class Game : MonoBehaviour
 
     /// <summary>
     /// Spawns the local player: the player prefab is instantiated (its ZNetView gets a networked object), it becomes the
-    /// local player, its profile data is loaded (Player.Load) and it is told it has spawned (OnSpawned).
+    /// local player, the character is loaded from its file (when saved before) and its data given to the player
+    /// (Player.Load), and it is told it has spawned (OnSpawned).
     /// </summary>
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
@@ -115,9 +179,19 @@ public partial class Game : MonoBehaviour
         go.SetActive(true);
         Player player = go.GetComponent<Player>();
         player.SetLocalPlayer();
+        m_playerProfile.Load();
+        Debug.Log("Spawning player " + m_playerProfile.GetName());
         m_playerProfile.LoadPlayerData(player);
         player.OnSpawned(true);
         return player;
+    }
+
+    /// <summary>Saves the local player's block into the profile and writes the character file.</summary>
+    public void SavePlayerProfile()
+    {
+        if (Player.m_localPlayer)
+            m_playerProfile.SavePlayerData(Player.m_localPlayer);
+        m_playerProfile.Save();
     }
 }
 

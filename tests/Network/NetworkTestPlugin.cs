@@ -15,7 +15,7 @@ namespace ZalraRia.Cyribex.Tests.Network;
 /// command <c>testecho TEXT</c> sends the request to the authority and prints the result when it arrives.
 /// </summary>
 [BepInPlugin(Guid, "Cyribex network test", "1.0.0")]
-[BepInDependency(Crucible.Plugin.Guid)]
+[BepInDependency(ZalraRia.Cyribex.Crucible.Plugin.Guid)]
 public sealed class NetworkTestPlugin : BaseUnityPlugin
 {
     public const string Guid = "cyribex.tests.network";
@@ -30,9 +30,9 @@ public sealed class NetworkTestPlugin : BaseUnityPlugin
     private void Awake()
     {
         string version = Config.Bind("Test", "ProductVersion", "1.0", "Version of the test product this peer announces.").Value;
-        product = Crucible.Plugin.Services.Register(new ProductMetadata(ProductId, ProductName, new Version(version),
+        product = ZalraRia.Cyribex.Crucible.Plugin.Services.Register(new ProductMetadata(ProductId, ProductName, new Version(version),
             new Version(0, 1), new Version(0, 1), MultiplayerPolicy.RequiredOnAllPeers));
-        echo = Crucible.Plugin.Services.Operations.Register(product, new OperationDescriptor(EchoOperation, PeerProtocol.Version),
+        echo = ZalraRia.Cyribex.Crucible.Plugin.Services.Operations.Register(product, new OperationDescriptor(EchoOperation, PeerProtocol.Version),
             new TextCodec(), (context, text) => OperationExecution<string>.Success(
                 "echo:" + text + " from " + (context.IsLocal ? "local" : "peer " + context.SenderId)));
         CommandManager.Instance.AddConsoleCommand(new EchoCommand(this));
@@ -60,7 +60,7 @@ public sealed class NetworkTestPlugin : BaseUnityPlugin
             global::Console.instance?.Print("echo busy");
             return;
         }
-        pending = Crucible.Plugin.RequestClient.InvokeAsync<string, string>(EchoOperation, text, CancellationToken.None);
+        pending = ZalraRia.Cyribex.Crucible.Plugin.RequestClient.InvokeAsync<string, string>(EchoOperation, text, CancellationToken.None);
     }
 
     private sealed class EchoCommand : ConsoleCommand

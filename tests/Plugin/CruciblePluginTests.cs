@@ -12,10 +12,10 @@ public sealed class CruciblePluginTests
     public void StartUp_LogsTheReadyLineAndWritesTheConfigSections()
     {
         using var host = new PluginHost();
-        Assert.True(Crucible.Plugin.IsReady);
+        Assert.True(ZalraRia.Cyribex.Crucible.Plugin.IsReady);
         Assert.Contains(host.Log, e => e.Level == LogLevel.Info && e.Data.ToString().EndsWith("network 1.0 ready"));
         Assert.DoesNotContain(host.Log, e => (e.Level & (LogLevel.Error | LogLevel.Fatal)) != 0);
-        string cfg = host.ConfigText(Crucible.Plugin.Guid);
+        string cfg = host.ConfigText(ZalraRia.Cyribex.Crucible.Plugin.Guid);
         foreach (string section in new[] { "[Authority]", "[Logging]", "[Mischief]", "[Network]", "[Skills]" })
             Assert.Contains(section, cfg);
     }
@@ -40,7 +40,7 @@ public sealed class CruciblePluginTests
         using var host = new PluginHost();
         Assert.Equal(new[] { "Cyribex log level is now Verbose." }, host.Run("cyribex log verbose"));
         Assert.Equal(LogVerbosity.Verbose, CyribexLogging.Policy.Level);
-        Assert.Contains("Level = Verbose", host.ConfigText(Crucible.Plugin.Guid));
+        Assert.Contains("Level = Verbose", host.ConfigText(ZalraRia.Cyribex.Crucible.Plugin.Guid));
         host.Restart();
         Assert.Equal(LogVerbosity.Verbose, CyribexLogging.Policy.Level);
         Assert.Contains("Cyribex log level: Verbose", host.Run("cyribex log"));

@@ -41,6 +41,14 @@ namespace Jotunn.Managers
 
         public static CommandManager Instance => _instance ??= new CommandManager();
 
+        /// <summary>Jotunn unloads with the game: the mods' commands leave the game's command table, so a restart adds them anew.</summary>
+        internal static void Unload()
+        {
+            foreach (ConsoleCommand cmd in _instance?.customCommands ?? new List<ConsoleCommand>())
+                Terminal.commands.Remove(cmd.Name.Trim().ToLowerInvariant());
+            _instance = null;
+        }
+
         /// <summary>
         /// Adds a command: it goes into the game's Terminal command table under its lower-case name, and a typed line
         /// "name a b" runs <c>Run(new[] { "a", "b" })</c>. A name already taken (by the game or a mod) is refused.

@@ -262,6 +262,7 @@ namespace Jotunn
             harmony?.UnpatchAll(ModGuid);
             harmony = null;
             GUIManager.Destroy();
+            CommandManager.Unload();
             if (Instance == this)
                 Instance = null;
         }

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Logging;
 using UnityEngine;
-using ZalraRia.Cyribex.Example;
 using ZalraRia.Cyribex.Tests.Plugin;
 
 namespace ZalraRia.Cyribex.Tests.Crucible;

@@ -1,4 +1,3 @@
-using BepInEx.Logging;
 using Xunit;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cyribex.Tests.Plugin;

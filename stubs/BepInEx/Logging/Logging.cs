@@ -1,4 +1,4 @@
-// Stand-in for BepInEx.Logging (BepInEx mod loader): log sources reach every registered listener; a console listener writes "[Level:Source] message" to standard output; Unity's Debug log arrives as the "Unity Log" source.
+// Stand-in for BepInEx.Logging (BepInEx mod loader): log sources reach every registered listener; a console listener writes "[Level:Source] message" to standard output; a disk listener appends them to a log file (BepInEx/LogOutput.log); Unity's Debug log arrives as the "Unity Log" source.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

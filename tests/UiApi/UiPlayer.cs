@@ -36,13 +36,10 @@ internal static class UiPlayer
         EngineLoop.RunFrame(Frame);
     }
 
-    /// <summary>A left click on a control: pointer down, up, then click, to whatever handles them there.</summary>
+    /// <summary>A left click on a control through the event system.</summary>
     internal static void Click(Component control)
     {
-        var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
-        foreach (IPointerDownHandler handler in control.GetComponents<IPointerDownHandler>()) handler.OnPointerDown(data);
-        foreach (IPointerUpHandler handler in control.GetComponents<IPointerUpHandler>()) handler.OnPointerUp(data);
-        foreach (IPointerClickHandler handler in control.GetComponents<IPointerClickHandler>()) handler.OnPointerClick(data);
+        EventSystem.current.Click(control.gameObject);
         EngineLoop.RunFrame(Frame);
     }
 

@@ -24,12 +24,10 @@ internal static class UiMenuDriver
         EngineLoop.RunFrames(2, Frame);
     }
 
-    /// <summary>A left click on the object at a screen point, delivered to its click handlers as the event system does.</summary>
+    /// <summary>A left click on the object at a screen point, through the event system.</summary>
     public static void Click(GameObject target, Vector2 position = default)
     {
-        var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = position };
-        foreach (IPointerClickHandler handler in target.GetComponents<IPointerClickHandler>())
-            handler.OnPointerClick(data);
+        EventSystem.current.Click(target, position);
         EngineLoop.RunFrames(2, Frame);
     }
 }

@@ -34,11 +34,9 @@ public sealed class GameScreenTests
 
     private static void Click(Button button)
     {
-        button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+        EventSystem.current.Click(button.gameObject);
         Frames();
     }
-
-    private static PointerEventData Pointer() => new(EventSystem.current);
 
     private static bool Kit(Image image) => image.sprite != null && image.sprite.name.StartsWith("Crucible_");
 
@@ -95,7 +93,7 @@ public sealed class GameScreenTests
         labels.Add(Caption(Menu.instance.m_settingsButton));
         Click(Menu.instance.m_settingsButton);
         GuiDropdown dropdown = Settings.instance.GetComponentInChildren<GuiDropdown>(true);
-        dropdown.OnPointerClick(Pointer());
+        EventSystem.current.Click(dropdown.gameObject);
         Frames();
         images.Add((Image)dropdown.targetGraphic);
         Assert.True(Kit(dropdown.transform.Find("Dropdown List").GetComponent<Image>()));
@@ -191,26 +189,24 @@ public sealed class GameScreenTests
         Frames();
         Press(KeyCode.Tab);
         UITooltip craft = InventoryGui.instance.m_craftButton.GetComponent<UITooltip>();
-        craft.OnPointerEnter(Pointer());
+        EventSystem.current.PointerEnter(craft.gameObject);
         Frames();
         Transform box = InventoryGui.instance.transform.Find("UITooltip(Clone)");
         Assert.True(Kit(box.GetChild(0).GetComponent<Image>()));
-        craft.OnPointerExit(Pointer());
+        EventSystem.current.PointerExit(craft.gameObject);
 
         var panel = new GameObject("ModPanel", typeof(RectTransform));
         panel.transform.SetParent(Jotunn.Managers.GUIManager.CustomGUIFront.transform, false);
         Button button = KitButton.Create((RectTransform)panel.transform, "ModButton", "Go", null, Vector2.zero, new Vector2(120f, 40f));
         KitTooltip.Set(button.gameObject, "Topic", "What the button does");
         Transform front = Jotunn.Managers.GUIManager.CustomGUIFront.transform;
-        foreach (IPointerEnterHandler handler in button.GetComponents<IPointerEnterHandler>())
-            handler.OnPointerEnter(Pointer());
+        EventSystem.current.PointerEnter(button.gameObject);
         Frames(10);
         Assert.Null(front.Find("Crucible_tip_box"));
         Frames(20);
         Assert.NotNull(front.Find("Crucible_tip_box"));
 
-        foreach (IPointerExitHandler handler in button.GetComponents<IPointerExitHandler>())
-            handler.OnPointerExit(Pointer());
+        EventSystem.current.PointerExit(button.gameObject);
         Frames(2);
         Assert.Null(front.Find("Crucible_tip_box"));
     }

@@ -99,14 +99,14 @@ public partial class MessageHud : MonoBehaviour
     void RPC_ShowMessage(long sender, int type, string text) => ShowMessage((MessageType)type, text);
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool hideIcon = false, bool forceShow = false)
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showWhenHidden = false, bool log = false)
     {
-        if (!forceShow && Hud.IsUserHidden())
+        if (!showWhenHidden && Hud.IsUserHidden())
             return;
         string localized = Localization.instance.Localize(text);
         m_shownMessages.Add(new KeyValuePair<MessageType, string>(type, localized));
         if (type == MessageType.TopLeft)
-            m_msgQeue.Enqueue(new MsgData { m_icon = hideIcon ? null : icon, m_text = localized, m_amount = amount });
+            m_msgQeue.Enqueue(new MsgData { m_icon = icon, m_text = localized, m_amount = amount });
         else
         {
             m_messageCenterText.text = localized;

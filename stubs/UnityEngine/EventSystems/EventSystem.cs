@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.EventSystems (Unity UI): the current EventSystem and its selection, event data, the handler interfaces and ExecuteEvents.
+// Stand-in for UnityEngine.EventSystems (Unity UI): the current EventSystem and its selection, the pointer fed by the host (Click, PointerEnter, PointerExit), event data, the handler interfaces and ExecuteEvents.
 using System;
 using System.Collections.Generic;
 
@@ -70,6 +70,30 @@ namespace UnityEngine.EventSystems
                 selecting = false;
             }
         }
+
+        // ---- host feed: the mouse over the UI, delivered as the input module does ---------
+
+        /// <summary>A left click at <paramref name="position"/> on an object: pointer down, up and click, each to the first object up from it that handles it.</summary>
+        public void Click(GameObject target, Vector2 position = default)
+        {
+            var data = new PointerEventData(this) { button = PointerEventData.InputButton.Left, position = position, pressPosition = position, eligibleForClick = true };
+            ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerClickHandler);
+        }
+
+        /// <summary>The pointer moves onto an object: it and every object above it are entered.</summary>
+        public void PointerEnter(GameObject target) => Hover(target, ExecuteEvents.pointerEnterHandler);
+
+        /// <summary>The pointer leaves an object: it and every object above it are exited.</summary>
+        public void PointerExit(GameObject target) => Hover(target, ExecuteEvents.pointerExitHandler);
+
+        void Hover<T>(GameObject target, ExecuteEvents.EventFunction<T> function) where T : IEventSystemHandler
+        {
+            var data = new PointerEventData(this);
+            for (Transform t = target.transform; t != null; t = t.parent)
+                ExecuteEvents.Execute(t.gameObject, data, function);
+        }
     }
 
     public partial class BaseEventData
@@ -132,6 +156,11 @@ namespace UnityEngine.EventSystems
     public static partial class ExecuteEvents
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
+        public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll(ValidateEventData<PointerEventData>(d));
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);

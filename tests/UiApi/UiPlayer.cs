@@ -37,9 +37,12 @@ internal static class UiPlayer
     }
 
     /// <summary>A left click on a control through the event system.</summary>
-    internal static void Click(Component control)
+    internal static void Click(Component control) => Click(control.gameObject);
+
+    /// <summary>A left click on an object at a screen point, through the event system.</summary>
+    internal static void Click(GameObject target, Vector2 position = default)
     {
-        EventSystem.current.Click(control.gameObject);
+        EventSystem.current.Click(target, position);
         EngineLoop.RunFrame(Frame);
     }
 

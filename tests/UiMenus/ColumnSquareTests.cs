@@ -8,7 +8,7 @@ using ZalraRia.Cyribex.Contracts;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cyribex.Crucible.UI;
 using ZalraRia.Cyribex.Tests.Plugin;
-using static ZalraRia.Cyribex.Tests.UiMenus.UiMenuDriver;
+using static ZalraRia.Cyribex.Tests.UiApi.UiPlayer;
 
 namespace ZalraRia.Cyribex.Tests.UiMenus;
 

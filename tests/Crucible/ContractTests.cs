@@ -36,6 +36,9 @@ public sealed class ContractTests
         Assert.True(CruciblePlugin.Services.Capabilities.TryResolve(CrucibleLocalTestPlugin.StockCapability, new Version(1, 0),
             out IResourceProvider stock));
         var context = new ResourceContext("player", "world", "build-1");
+        // The contract's own rules: a cost is a positive amount of a named item, a context names all three parts.
+        Assert.Throws<ArgumentException>(() => new ResourceCost("Wood", 0));
+        Assert.Throws<ArgumentException>(() => new ResourceContext("player", " ", "build-1"));
 
         Assert.True(stock.TryReserve(context, new[] { new ResourceCost("Wood", 6) }, out IResourceReservation held));
         Assert.Equal(4, stock.GetAvailable(context, "Wood"));

@@ -24,22 +24,25 @@ public sealed class PluginHost : IDisposable, ILogListener
     public readonly List<LogEventArgs> Log = new();
     public string ConfigFolder { get; }
 
-    private readonly bool headless;
+    private readonly StandInWorldOptions options;
 
-    public PluginHost(bool headless = false)
+    public PluginHost(bool headless = false) : this(new StandInWorldOptions { Dedicated = headless }) { }
+
+    /// <summary>Starts the world with these options (such as the start menu shown).</summary>
+    public PluginHost(StandInWorldOptions options)
     {
-        this.headless = headless;
+        this.options = options;
         ConfigFolder = Path.Combine(Path.GetTempPath(), "cyribex-tests-" + Guid.NewGuid().ToString("N"));
         Paths.BepInExRootPath = Path.Combine(ConfigFolder, "BepInEx");
         BepInEx.Logging.Logger.Listeners.Add(this);
-        Host.Start(headless);
+        Host.Start(options);
     }
 
     /// <summary>Unloads the plugins and loads them again on the same config folder, as a game restart does.</summary>
     public void Restart()
     {
         Host.Stop();
-        Host.Start(headless);
+        Host.Start(options);
     }
 
     /// <summary>Types a console line, then runs a few frames.</summary>

@@ -47,7 +47,7 @@ public sealed class GameScreenTests
     [Fact]
     public void RestylingTheGameScreens_TakesTheKitLook_AndStyledPanelsOffBringsTheOriginalsBack()
     {
-        using var host = new ScreensHost(new StandInWorldOptions { StartMenu = true });
+        using var host = new PluginHost(new StandInWorldOptions { StartMenu = true });
         Frames();
         FejdStartup start = FejdStartup.instance;
         InventoryGui gui = InventoryGui.instance;

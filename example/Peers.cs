@@ -164,6 +164,9 @@ public static class Peers
             world.PlatformUserId = options.PlatformId;
         world.Admins.AddRange(options.Admins);
 
+        if (!options.Vanilla)
+            foreach (string plugin in options.Plugins)
+                Host.OtherPlugins.AddRange(PluginTypes(plugin));
         if (options.Vanilla)
         {
             StandInWorld.Start(world);
@@ -173,14 +176,13 @@ public static class Peers
         {
             StandInWorld.StartProcess(world);
             Chainloader.LoadPlugin<Jotunn.Main>();
+            foreach (Type plugin in Host.OtherPlugins)
+                Chainloader.LoadPlugin(plugin);
             StandInWorld.Start(world);
             EngineLoop.RunFrames(3, Program.Frame);
         }
         else
             Host.Start(world);
-        if (!options.Vanilla)
-            foreach (string plugin in options.Plugins)
-                LoadPlugins(plugin);
 
         var screen = new Screen();
         try
@@ -263,8 +265,8 @@ public static class Peers
         }
     }
 
-    /// <summary>Loads the BepInEx plugins of an assembly file (or the one named after '#') after the start's own plugins, as the chainloader would.</summary>
-    static void LoadPlugins(string spec)
+    /// <summary>The BepInEx plugins of an assembly file (or the one named after '#'), to load after the start's own plugins and before the world, as the chainloader would.</summary>
+    static List<Type> PluginTypes(string spec)
     {
         int hash = spec.LastIndexOf('#');
         string file = Path.GetFullPath(hash >= 0 ? spec.Substring(0, hash) : spec);
@@ -280,9 +282,7 @@ public static class Peers
             .ToList();
         if (plugins.Count == 0)
             Say("[example] no plugin " + (typeName ?? "") + " in " + file);
-        foreach (Type type in plugins)
-            Chainloader.LoadPlugin(type);
-        EngineLoop.RunFrames(1, Program.Frame);
+        return plugins;
     }
 
     static void Say(string line) => System.Console.Out.WriteLine(line);

@@ -197,9 +197,8 @@ public static partial class StandInWorld
             return;
         RectTransform root = Node("Menu", menu.transform);
         Image panel = Panel("MenuPanel", root, new Vector2(300f, 400f));
-        RectTransform entries = Node("MenuEntries", panel.transform);
-        MakeButton("Continue", entries, "$menu_continue", menu, nameof(Menu.OnClose));
-        menu.m_settingsButton = MakeButton("Settings", entries, "$menu_settings", menu, nameof(Menu.OnSettings));
+        MakeButton("Continue", panel.transform, "$menu_continue", menu, nameof(Menu.OnClose));
+        menu.m_settingsButton = MakeButton("Settings", panel.transform, "$menu_settings", menu, nameof(Menu.OnSettings));
         menu.m_root = root.gameObject;
         menu.m_settingsPrefab = BuildSettingsPrefab(menu.transform);
         root.gameObject.SetActive(Menu.IsVisible());

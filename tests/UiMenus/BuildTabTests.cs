@@ -49,6 +49,14 @@ public sealed class BuildTabTests
             Click(row.gameObject);
             Assert.Equal("folder.stone", opened);
 
+            // The entry picked and the menu closed, the player's Attack is refused for it.
+            Click(menu.GetComponentsInChildren<BuildUiPieceButton>(false).Single(b => tab.IdOf(b.Piece) == "kit.one").gameObject);
+            Assert.Equal("kit.one", tab.IdOf(global::Player.m_localPlayer.GetSelectedPiece()));
+            Tap(KeyCode.Mouse1);
+            int pieces = Resources.FindObjectsOfTypeAll<Piece>().Length;
+            Tap(KeyCode.Mouse0);
+            Assert.Equal(pieces, Resources.FindObjectsOfTypeAll<Piece>().Length);
+
             Assert.Throws<InvalidOperationException>(() => KitBuildTab.Register(product.Metadata.Id, "Again",
                 () => global::Player.m_localPlayer?.GetBuildTool(), _ => KitBuildTabView.Shown));
             Assert.DoesNotContain(host.Log.Skip(logged), e => (e.Level & (LogLevel.Error | LogLevel.Fatal | LogLevel.Warning)) != 0);

@@ -90,6 +90,7 @@ public sealed class GameScreenTests
         Press(KeyCode.Escape);
         Assert.True(Menu.IsVisible());
         buttons.Add(Menu.instance.m_settingsButton);
+        images.Add(Backing(Menu.instance, "Menu/MenuPanel"));
         labels.Add(Caption(Menu.instance.m_settingsButton));
         Click(Menu.instance.m_settingsButton);
         GuiDropdown dropdown = Settings.instance.GetComponentInChildren<GuiDropdown>(true);

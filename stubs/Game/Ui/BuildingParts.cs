@@ -156,7 +156,7 @@ public partial class Player
         m_run = run;
     }
 
-    /// <summary>The local player's keys: a hotbar key uses the item in that slot of the first row; the build menu button opens or closes the build menu while a build tool is held.</summary>
+    /// <summary>The local player's keys: a hotbar key uses the item in that slot of the first row; the build menu button opens or closes the build menu while a build tool is held; with the build menu closed, Attack places the selected piece and Remove removes the hovered one.</summary>
     void Update()
     {
         if (this != m_localPlayer || !TakeInput())
@@ -166,6 +166,13 @@ public partial class Player
                 UseHotbarItem(slot);
         if (InPlaceMode() && ZInput.GetButtonDown("BuildMenu") && Hud.instance != null)
             Hud.instance.TogglePieceSelection();
+        if (InPlaceMode() && !Hud.IsPieceSelectionVisible())
+        {
+            if (ZInput.GetButtonDown("Attack"))
+                TryPlacePiece(m_selectedPiece);
+            if (ZInput.GetButtonDown("Remove"))
+                RemovePiece();
+        }
     }
 
     /// <summary>Keys reach the character unless a text line, the console, the pause menu, a text prompt or the inventory has them.</summary>

@@ -166,7 +166,8 @@ public partial class Menu : MonoBehaviour
 
     void Update()
     {
-        if (Input.GetKeyDown(KeyCode.Escape) && !Console.IsVisible() && !InventoryGui.IsVisible() && !TextInput.IsVisible())
+        if (ZInput.GetButtonDown("Menu") && !Console.IsVisible() && !(Chat.instance != null && Chat.instance.HasFocus())
+            && !InventoryGui.IsVisible() && !TextInput.IsVisible())
         {
             if (m_visible)
                 Hide();
@@ -333,6 +334,8 @@ public partial class ZInput
         ["JoyLStick"] = KeyCode.JoystickButton8,
         ["JoyRStick"] = KeyCode.JoystickButton9,
         ["Use"] = KeyCode.E,
+        ["Attack"] = KeyCode.Mouse0,
+        ["Remove"] = KeyCode.Mouse2,
         ["Jump"] = KeyCode.Space,
         ["Inventory"] = KeyCode.Tab,
         ["Map"] = KeyCode.M,

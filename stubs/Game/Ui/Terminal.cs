@@ -271,7 +271,10 @@ public partial class Console : Terminal
         if (Input.GetKeyDown(KeyCode.F5))
             m_visible = !m_visible;
         else if (m_visible && Input.GetKeyDown(KeyCode.Escape))
+        {
             m_visible = false;
+            ZInput.ResetButtonStatus("Menu");
+        }
     }
 
     public void Show() => m_visible = true;
@@ -304,6 +307,7 @@ public partial class Chat : Terminal
         if (m_focused && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Return)))
         {
             m_focused = false;
+            ZInput.ResetButtonStatus("Menu");
             if (Input.inputString.Length > 0)
                 SendText(Input.inputString);
         }

@@ -56,6 +56,7 @@ public static partial class StandInWorld
         BuildInventory(gui.GetComponent<InventoryGui>(), tooltip);
         BuildStore(gui.GetComponent<StoreGui>());
         BuildMessages(gui.GetComponent<MessageHud>());
+        BuildAchievementPopup(gui.GetComponent<Hud>());
         BuildTextInput(gui.GetComponent<TextInput>());
         if (options.StartMenu)
             BuildStartMenu(gui.transform, options.PlayerName);
@@ -511,7 +512,7 @@ public static partial class StandInWorld
 
     /// <summary>
     /// The message HUD's parts: the top-left row (text and icon), the centre text, the unlock message prefab
-    /// (UnlockMessage with bkg, icon_bkg/UnlockIcon, UnlockTitle and UnlockDescription) and the biome banner prefab.
+    /// (UnlockMessage with bkg, icon_bkg/UnlockIcon, UnlockTitle, UnlockDescription and its animator) and the biome banner prefab.
     /// </summary>
     static void BuildMessages(MessageHud hud)
     {
@@ -543,11 +544,35 @@ public static partial class StandInWorld
         TMP_Text description = Label("UnlockDescription", message, "", 16f);
         description.rectTransform.anchoredPosition = new Vector2(40f, -15f);
         description.rectTransform.sizeDelta = new Vector2(300f, 28f);
+        // The bar's animator: one clip plays the bar in, holds it and plays it out, then it rests in a state tagged "done".
+        Animator animator = message.gameObject.AddComponent<Animator>();
+        animator.AddState("UnlockMessage", "", 5f, "done");
+        animator.AddState("done", "done", 0f);
         hud.m_unlockMsgPrefab = unlock.gameObject;
 
         RectTransform biome = Node("BiomeFound", prefabs, new Vector2(800f, 100f));
         Label("Title", biome, "", 40f);
         hud.m_biomeFoundPrefab = biome.gameObject;
+    }
+
+    /// <summary>The achievement popup prefab (under an inactive holder): a banner at the top centre whose root holds the icon and title.</summary>
+    static void BuildAchievementPopup(Hud hud)
+    {
+        if (hud == null)
+            return;
+        RectTransform prefabs = Node("_HudPrefabs", hud.transform);
+        prefabs.gameObject.SetActive(false);
+        RectTransform popup = Node("AchievementUnlockPopup", prefabs, new Vector2(700f, 100f));
+        popup.anchorMin = popup.anchorMax = popup.pivot = new Vector2(0.5f, 1f);
+        AchievementUnlockPopup unlock = popup.gameObject.AddComponent<AchievementUnlockPopup>();
+        Image root = Panel("root", popup, new Vector2(700f, 100f));
+        root.rectTransform.anchoredPosition = new Vector2(0f, -20f);
+        Panel("icon", root.transform, new Vector2(80f, 80f), "achievements_icon").rectTransform.anchoredPosition = new Vector2(-290f, 0f);
+        unlock.m_title = Label("title", root.transform, "", 26f);
+        unlock.m_title.rectTransform.sizeDelta = new Vector2(560f, 40f);
+        unlock.m_title.rectTransform.anchoredPosition = new Vector2(50f, 0f);
+        unlock.m_root = root.transform;
+        hud.m_achievementPopupPrefab = popup.gameObject;
     }
 
     /// <summary>The text prompt's panel (hidden): wood, the topic, the field, OK (OnEnter) and Cancel (OnCancel).</summary>

@@ -137,6 +137,7 @@ public static partial class StandInWorld
         Terminal.SetCheatsEnabled(false);
         Achievements.SetWorldCheated(false);
         Achievements.s_reportedStats.Clear();
+        Achievements.s_unlocked.Clear();
         ZNet.SetServer(true, true, false, "", "", null);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's Game, PlayerProfile, PlayerStats, Achievements and UserInfo (assembly_valheim): the character profile with its stat tables and cheat flag, saved to and loaded from its character file, the spawn of the local player (profile loaded, Player.Load then OnSpawned), the platform user.
+// Stand-in for the game's Game, PlayerProfile, PlayerStats, Achievements and UserInfo (assembly_valheim): the character profile with its stat tables and cheat flag, saved to and loaded from its character file, the spawn of the local player (profile loaded, Player.Load then OnSpawned), achievements unlocked by stat reports, the platform user.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -195,20 +195,36 @@ public partial class Game : MonoBehaviour
     }
 }
 
-/// <summary>The platform achievement system: stat reports, and whether this world was played with cheats.</summary>
+/// <summary>The platform achievement system: stat reports, which unlock achievements (each shows its popup on the HUD), and whether this world was played with cheats.</summary>
 public static partial class Achievements
 {
     internal static bool s_worldCheated;
 
+    /// <summary>The achievements: name, and the stat and the value of it that unlock it.</summary>
+    static readonly (string name, PlayerStatType stat, uint goal)[] s_achievements =
+    {
+        ("$achievement_firststeps", PlayerStatType.Crafts, 1u),
+        ("$achievement_builder", PlayerStatType.Builds, 1u),
+        ("$achievement_jumper", PlayerStatType.Jumps, 100u)
+    };
+
     /// <summary>Every stat reported to the platform, oldest first.</summary>
     public static readonly List<KeyValuePair<PlayerStatType, uint>> s_reportedStats = new List<KeyValuePair<PlayerStatType, uint>>();
+
+    /// <summary>The names of the achievements unlocked.</summary>
+    public static readonly HashSet<string> s_unlocked = new HashSet<string>();
 
     public static bool IsWorldCheated() => s_worldCheated;
 
     public static void SetWorldCheated(bool cheated) => s_worldCheated = cheated;
 
     public static void AchievementStatSetEvent(PlayerStatType stat, uint value)
-        => s_reportedStats.Add(new KeyValuePair<PlayerStatType, uint>(stat, value));
+    {
+        s_reportedStats.Add(new KeyValuePair<PlayerStatType, uint>(stat, value));
+        foreach ((string name, PlayerStatType unlockStat, uint goal) in s_achievements)
+            if (unlockStat == stat && value >= goal && s_unlocked.Add(name) && Hud.instance != null)
+                Hud.instance.ShowAchievementPopup(name);
+    }
 }
 
 /// <summary>A platform user: display name and platform id ("Steam_7656...").</summary>

@@ -60,6 +60,7 @@ public partial class MessageHud : MonoBehaviour
                 m_messageCenterText.text = "";
         }
         UpdateMessage(Time.deltaTime);
+        UpdateUnlockMsg();
     }
 
     MsgData m_currentMsg = new MsgData();

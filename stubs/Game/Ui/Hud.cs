@@ -1,4 +1,4 @@
-// Stand-in for the game's HUD parts 002 reads (Hud's build texts and status list, HotkeyBar, the Minimap panels, MessageHud's texts, unlock and biome messages and log, EnvMan's sun) and UITooltip (a tooltip box made from its prefab while the pointer is over the control).
+// Stand-in for the game's HUD parts 002 reads (Hud's build texts, status list and achievement popups, HotkeyBar, the Minimap panels, MessageHud's texts, unlock messages (removed once their bar is done), biome messages and log, EnvMan's sun) and UITooltip (a tooltip box made from its prefab while the pointer is over the control).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -6,14 +6,25 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-/// <summary>The HUD's parts 002 reads: the status effect list and the build menu's hovered-piece texts.</summary>
+/// <summary>The HUD: the parts 002 reads (the status effect list, the build menu's hovered-piece texts) and the achievement popups it shows.</summary>
 public partial class Hud : MonoBehaviour
 {
     public RectTransform m_statusEffectListRoot;
     public TMP_Text m_buildSelection;
     public TMP_Text m_pieceDescription;
     public Image m_buildIcon;
+    public GameObject m_achievementPopupPrefab;
     Piece m_hoveredPiece;
+
+    /// <summary>Shows the popup of an unlocked achievement on the HUD, made from the popup prefab with the achievement's name.</summary>
+    public void ShowAchievementPopup(string name)
+    {
+        if (m_achievementPopupPrefab == null)
+            return;
+        GameObject popup = Instantiate(m_achievementPopupPrefab, m_rootObject.transform, false);
+        popup.GetComponent<AchievementUnlockPopup>().m_title.text = Localization.instance.Localize(name);
+        popup.SetActive(true);
+    }
 
     /// <summary>Shows the name, description and icon of the piece under the pointer in the build menu.</summary>
     public void OnHoverPiece(Piece piece)
@@ -87,6 +98,21 @@ public partial class MessageHud : MonoBehaviour
         if (body != null && body.GetComponent<TMP_Text>() is TMP_Text bodyText)
             bodyText.text = Localization.instance.Localize(description);
         m_unlockMessages.Add(message);
+    }
+
+    /// <summary>Removes the unlock messages whose bar has played out (its animator is in a state tagged "done").</summary>
+    void UpdateUnlockMsg()
+    {
+        for (int i = m_unlockMessages.Count - 1; i >= 0; i--)
+        {
+            GameObject message = m_unlockMessages[i];
+            Animator bar = message != null ? message.GetComponentInChildren<Animator>(true) : null;
+            if (message != null && (bar == null || !bar.GetCurrentAnimatorStateInfo(0).IsTag("done")))
+                continue;
+            if (message != null)
+                Destroy(message);
+            m_unlockMessages.RemoveAt(i);
+        }
     }
 
     /// <summary>Shows the banner for a biome entered for the first time (replacing one still shown).</summary>

@@ -395,12 +395,15 @@ public partial class AchievementsGui : MonoBehaviour
     public void OnCloseAchievements() => gameObject.SetActive(false);
 }
 
-/// <summary>The popup shown when an achievement unlocks: it rises from its start position and hides itself when done.</summary>
+/// <summary>The popup shown on the HUD when an achievement unlocks: its root (title, icon) shows from its start position, and the popup hides itself after its time.</summary>
 public partial class AchievementUnlockPopup : MonoBehaviour
 {
     public Transform m_root;
+    public TMP_Text m_title;
+    public float m_showTime = 5f;
     Vector3 m_startPos;
     bool m_shouldHideMe;
+    float m_shownFor;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Start()
@@ -409,12 +412,15 @@ public partial class AchievementUnlockPopup : MonoBehaviour
             m_root = transform;
         m_startPos = m_root != null ? m_root.localPosition : Vector3.zero;
         m_shouldHideMe = false;
+        m_shownFor = 0f;
     }
 
     void Update()
     {
         if (m_shouldHideMe)
             Destroy(gameObject);
+        else if ((m_shownFor += Time.deltaTime) >= m_showTime)
+            m_shouldHideMe = true;
     }
 }
 

@@ -24,9 +24,9 @@ namespace UnityEngine
     /// <summary>
     /// The engine's frame loop. A host (the example, a test) calls <see cref="RunFrame"/> for each frame; nothing runs
     /// between calls. Order in a frame: Time advances; input for the frame is latched; Start runs once for behaviours
-    /// that have not started; Update; coroutines; LateUpdate; end-of-frame coroutines; then objects
-    /// passed to Object.Destroy are destroyed (OnDisable, OnDestroy). Behaviours of inactive objects and disabled
-    /// behaviours get no Start/Update/LateUpdate.
+    /// that have not started; Update (scripts, and animators advancing their states); coroutines; LateUpdate;
+    /// end-of-frame coroutines; then objects passed to Object.Destroy are destroyed (OnDisable, OnDestroy).
+    /// Behaviours of inactive objects and disabled behaviours get no Start/Update/LateUpdate.
     /// </summary>
     public static partial class EngineLoop
     {
@@ -135,7 +135,7 @@ namespace UnityEngine
             Time.smoothDeltaTime = Time.frameCount == 1 ? scaled : Time.smoothDeltaTime * 0.8f + scaled * 0.2f;
         }
 
-        static bool Runs(Behaviour b) => Object.IsAlive(b) && b.running && b is MonoBehaviour;
+        static bool Runs(Behaviour b) => Object.IsAlive(b) && b.running && (b is MonoBehaviour || b is Animator);
 
         static List<Behaviour> Snapshot()
         {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Camera, Animator, RectTransformUtility, RectOffset, TextAnchor, Bounds, GUI and GUILayout (Unity engine): cameras map world and screen orthographically, animators run named states on Time.time, IMGUI draws nothing.
+// Stand-in for UnityEngine.Camera, Animator, RectTransformUtility, RectOffset, TextAnchor, Bounds, GUI and GUILayout (Unity engine): cameras map world and screen orthographically, animators run declared states on the frame time, IMGUI draws nothing.
 using System;
 using System.Collections.Generic;
 
@@ -98,9 +98,9 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// An animator without a controller asset: its states are declared by name, tag,
-    /// length and the state that follows when it ends, and playing one enters it. The state's
-    /// clock is Time.time times <see cref="speed"/>.
+    /// An animator without a controller asset: its states are declared with <see cref="AddState"/> (name, tag,
+    /// length and the state that follows when it ends); it starts in the first one and advances by the frame's
+    /// Time.deltaTime while it runs.
     /// </summary>
     public sealed partial class Animator : Behaviour
     {
@@ -114,39 +114,40 @@ namespace UnityEngine
         }
 
         readonly List<State> states = new List<State>();
-        State current;
-        float enteredAt;
+        int current;
+        float stateTime;
 
-        public float speed { get; set; } = 1f;
+        public void AddState(string name, string tag, float length, string next = null)
+            => states.Add(new State { Name = name, Tag = tag ?? "", Length = Mathf.Max(0f, length), Next = next });
 
-        void Advance()
+        void Update()
         {
-            // A finished state hands over to the next one at the moment it ended.
-            for (int guard = 0; current != null && current.Next != null && current.Length > 0f && guard < 64; guard++)
+            if (states.Count == 0)
+                return;
+            stateTime += Time.deltaTime;
+            // A finished state hands over to the next one, keeping the time past its end.
+            while (true)
             {
-                float end = enteredAt + current.Length / (speed != 0f ? speed : 1f);
-                if (Time.time < end)
+                State state = states[current];
+                int next = states.FindIndex(s => s.Name == state.Next);
+                if (next < 0 || state.Length <= 0f || stateTime < state.Length)
                     break;
-                State next = states.Find(s => s.Name == current.Next);
-                if (next == null)
-                    break;
+                stateTime -= state.Length;
                 current = next;
-                enteredAt = end;
             }
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
-            Advance();
-            if (current == null)
+            if (states.Count == 0)
                 return default;
-            float elapsed = (Time.time - enteredAt) * speed;
+            State state = states[current];
             return new AnimatorStateInfo
             {
-                stateName = current.Name,
-                stateTag = current.Tag,
-                stateLength = current.Length,
-                stateTime = current.Length > 0f ? elapsed / current.Length : 0f
+                stateName = state.Name,
+                stateTag = state.Tag,
+                stateLength = state.Length,
+                stateTime = state.Length > 0f ? stateTime / state.Length : 0f
             };
         }
     }

@@ -24,7 +24,7 @@ public sealed class HudLayoutTests
     }
 
     [Fact]
-    public void HudPanel_IsMovedByTheEditorsButtons_SavedInHudLayout_AndBackAfterARestart()
+    public void HudPanel_IsMovedByTheEditorsButtonsAndByADrag_SavedInHudLayout_AndBackAfterARestart()
     {
         using var host = new PluginHost();
         KitHudPanel panel = Panel();
@@ -35,10 +35,14 @@ public sealed class HudLayoutTests
         Click(Find<Button>(editor, "Right"));
         Click(Find<Button>(editor, "Down"));
         EngineLoop.RunFrames(2, Frame);
+        Vector3 middle = panel.Root.TransformPoint(panel.Root.rect.center);
+        // The panel follows the pointer from where the drag began, past the drag threshold.
+        Drag(panel.Root.gameObject, null, middle, middle + new Vector3(10f, 0f, 0f), middle + new Vector3(40f, -20f, 0f));
+        EngineLoop.RunFrames(2, Frame);
 
         Vector3 moved = panel.Root.position;
-        Assert.Equal(start.x + 8f, moved.x, 0.5f);
-        Assert.Equal(start.y - 8f, moved.y, 0.5f);
+        Assert.Equal(start.x + 38f, moved.x, 0.5f);
+        Assert.Equal(start.y - 28f, moved.y, 0.5f);
         string cfg = host.ConfigText(CrucibleUiPlugin.Guid);
         Assert.Contains("[HUD Layout]", cfg);
         Assert.Contains("test.uiapi/compass = ", cfg);

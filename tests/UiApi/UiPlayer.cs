@@ -7,7 +7,7 @@ using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Cyribex.Tests.UiApi;
 
-/// <summary>The two sides of the UI API tests: another mod (a product registered through Crucible, its config) and the player (keys, typing, clicks through the stand-ins).</summary>
+/// <summary>The two sides of the UI API tests: another mod (a product registered through Crucible, its config) and the player (keys, typing, clicks, drags and the wheel through the stand-ins).</summary>
 internal static class UiPlayer
 {
     internal const float Frame = 0.02f;
@@ -43,6 +43,20 @@ internal static class UiPlayer
     internal static void Click(GameObject target, Vector2 position = default)
     {
         EventSystem.current.Click(target, position);
+        EngineLoop.RunFrame(Frame);
+    }
+
+    /// <summary>A left drag along screen points from a press on an object to the release over another (the same when null), through the event system.</summary>
+    internal static void Drag(GameObject target, GameObject over, params Vector2[] path)
+    {
+        EventSystem.current.Drag(target, over, path);
+        EngineLoop.RunFrame(Frame);
+    }
+
+    /// <summary>The wheel turned over an object at a screen point, through the event system.</summary>
+    internal static void Scroll(GameObject target, float notches, Vector2 position)
+    {
+        EventSystem.current.Scroll(target, new Vector2(0f, notches), position);
         EngineLoop.RunFrame(Frame);
     }
 

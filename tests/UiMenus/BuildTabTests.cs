@@ -46,6 +46,17 @@ public sealed class BuildTabTests
 
             BuildUiTagButton row = menu.GetComponentsInChildren<BuildUiTagButton>(false).Single(b => b.name == "Crucible_test.buildtab_folder");
             Assert.Equal("Stone", row.GetComponentInChildren<TMP_Text>(true).text);
+
+            // A frame on, the grid takes sweeps: one over it picks the board, and dragging that onto the folder row asks to move it there.
+            EngineLoop.RunFrame(Frame);
+            var area = (RectTransform)menu.GetComponentInChildren<KitBuildSelectionBox>(false).transform;
+            Drag(area.gameObject, null, area.TransformPoint(area.rect.min), area.TransformPoint(area.rect.max));
+            Assert.Equal(new[] { "kit.one" }, tab.PickedIds);
+            string moved = null;
+            folders.MoveRequested += (id, folder) => moved = id + " > " + folder;
+            BuildUiPieceButton board = menu.GetComponentsInChildren<BuildUiPieceButton>(false).Single(b => tab.IdOf(b.Piece) == "kit.one");
+            Drag(board.gameObject, row.gameObject, Vector2.zero, new Vector2(40f, 0f));
+            Assert.Equal("kit.one > folder.stone", moved);
             Click(row.gameObject);
             Assert.Equal("folder.stone", opened);
 

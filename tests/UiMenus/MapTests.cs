@@ -30,7 +30,7 @@ public sealed class MapTests
     }
 
     [Fact]
-    public void MapView_AClickOnAPin_SelectsIt()
+    public void MapView_AClickOnAPin_SelectsIt_TheWheelZoomsAtThePointer_AndADragPans()
     {
         using var host = new PluginHost();
         using ProductRegistration product = Product("test.map");
@@ -46,6 +46,13 @@ public sealed class MapTests
 
         Assert.Equal(1, chosen);
         Assert.Equal(1, view.Selected);
+
+        Scroll(view.Root.gameObject, 1f, east);
+        Assert.Equal(KitMapLayout.WheelFactor, view.Camera.Zoom, 3);
+        Assert.Equal(east.x, view.Root.Find("Pins/Pin1").position.x, 0.5f);
+        Drag(view.Root.gameObject, null, east, east + new Vector3(40f, 20f, 0f));
+        Assert.Equal(east.x + 40f, view.Root.Find("Pins/Pin1").position.x, 0.5f);
+        Assert.Equal(east.y + 20f, view.Root.Find("Pins/Pin1").position.y, 0.5f);
         view.Dispose();
         window.Destroy();
     }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.EventSystems (Unity UI): the current EventSystem and its selection, the pointer fed by the host (Click, PointerEnter, PointerExit), event data, the handler interfaces and ExecuteEvents.
+// Stand-in for UnityEngine.EventSystems (Unity UI): the current EventSystem and its selection, the pointer fed by the host (Click, Drag, Scroll, PointerEnter, PointerExit), event data, the handler interfaces and ExecuteEvents.
 using System;
 using System.Collections.Generic;
 
@@ -17,6 +17,8 @@ namespace UnityEngine.EventSystems
     public partial class EventSystem : UIBehaviour
     {
         static readonly List<EventSystem> systems = new List<EventSystem>();
+        /// <summary>The engine's default drag threshold in pixels.</summary>
+        const int DragThreshold = 10;
         GameObject selected;
         bool selecting;
 
@@ -73,13 +75,64 @@ namespace UnityEngine.EventSystems
 
         // ---- host feed: the mouse over the UI, delivered as the input module does ---------
 
-        /// <summary>A left click at <paramref name="position"/> on an object: pointer down, up and click, each to the first object up from it that handles it.</summary>
-        public void Click(GameObject target, Vector2 position = default)
+        /// <summary>A left click at <paramref name="position"/> on an object: a press and release without moving.</summary>
+        public void Click(GameObject target, Vector2 position = default) => Drag(target, null, position);
+
+        /// <summary>
+        /// A left press on <paramref name="target"/> at the first point of <paramref name="path"/>, a move to each next
+        /// point over <paramref name="over"/> (the target when null) and the release at the last. As the input module
+        /// does: the press deselects the selection unless the pressed object is it, goes to the first pointer-down
+        /// handler up from the target, and offers a potential drag to the first drag handler up from it; the first move
+        /// past the drag threshold begins the drag (a press elsewhere is let go and can no longer click), and each move
+        /// from then on drags; the release lets go of the press, clicks when still eligible and over the same click
+        /// handler, and ends the drag.
+        /// </summary>
+        public void Drag(GameObject target, GameObject over, params Vector2[] path)
         {
-            var data = new PointerEventData(this) { button = PointerEventData.InputButton.Left, position = position, pressPosition = position, eligibleForClick = true };
-            ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerDownHandler);
-            ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerUpHandler);
-            ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerClickHandler);
+            var data = new PointerEventData(this) { button = PointerEventData.InputButton.Left, position = path[0], pressPosition = path[0], eligibleForClick = true, pointerCurrentRaycast = new RaycastResult { gameObject = target } };
+            if (ExecuteEvents.GetEventHandler<ISelectHandler>(target) != selected)
+                SetSelectedGameObject(null, data);
+            GameObject click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
+            GameObject pressed = ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerDownHandler) ?? click;
+            GameObject drag = ExecuteEvents.GetEventHandler<IDragHandler>(target);
+            ExecuteEvents.Execute(drag, data, ExecuteEvents.initializePotentialDrag);
+
+            over ??= target;
+            for (int i = 1; i < path.Length; i++)
+            {
+                data.delta = path[i] - data.position;
+                data.position = path[i];
+                data.pointerCurrentRaycast = new RaycastResult { gameObject = over };
+                if (drag == null || data.delta == Vector2.zero)
+                    continue;
+                if (!data.dragging && (!data.useDragThreshold || (data.position - data.pressPosition).sqrMagnitude >= DragThreshold * DragThreshold))
+                {
+                    ExecuteEvents.Execute(drag, data, ExecuteEvents.beginDragHandler);
+                    data.dragging = true;
+                }
+                if (!data.dragging)
+                    continue;
+                if (pressed != drag)
+                {
+                    ExecuteEvents.Execute(pressed, data, ExecuteEvents.pointerUpHandler);
+                    data.eligibleForClick = false;
+                    pressed = null;
+                }
+                ExecuteEvents.Execute(drag, data, ExecuteEvents.dragHandler);
+            }
+
+            ExecuteEvents.Execute(pressed, data, ExecuteEvents.pointerUpHandler);
+            if (data.eligibleForClick && click == ExecuteEvents.GetEventHandler<IPointerClickHandler>(over))
+                ExecuteEvents.Execute(click, data, ExecuteEvents.pointerClickHandler);
+            if (data.dragging)
+                ExecuteEvents.Execute(drag, data, ExecuteEvents.endDragHandler);
+        }
+
+        /// <summary>The wheel turns by <paramref name="delta"/> over an object: the first object up from it that handles scrolling gets it.</summary>
+        public void Scroll(GameObject target, Vector2 delta, Vector2 position = default)
+        {
+            var data = new PointerEventData(this) { scrollDelta = delta, position = position, pointerCurrentRaycast = new RaycastResult { gameObject = target } };
+            ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.scrollHandler);
         }
 
         /// <summary>The pointer moves onto an object: it and every object above it are entered.</summary>
@@ -161,6 +214,10 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IPointerUpHandler> pointerUpHandler { get; } = (h, d) => h.OnPointerUp(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IInitializePotentialDragHandler> initializePotentialDrag { get; } = (h, d) => h.OnInitializePotentialDrag(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, d) => h.OnBeginDrag(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IDragHandler> dragHandler { get; } = (h, d) => h.OnDrag(ValidateEventData<PointerEventData>(d));
+        public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, d) => h.OnEndDrag(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, d) => h.OnScroll(ValidateEventData<PointerEventData>(d));
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, d) => h.OnSelect(d);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, d) => h.OnDeselect(d);
@@ -199,6 +256,19 @@ namespace UnityEngine.EventSystems
                 }
             }
             return handlers.Count > 0;
+        }
+
+        /// <summary>The first object up from the root (itself included) with an enabled handler of the kind.</summary>
+        internal static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
+        {
+            var handlers = new List<T>();
+            for (Transform t = root != null ? root.transform : null; t != null; t = t.parent)
+            {
+                Handlers(t.gameObject, handlers);
+                if (handlers.Count > 0)
+                    return t.gameObject;
+            }
+            return null;
         }
 
         /// <summary>Walks up from the object to the first one that handles the event, runs it there and returns that object.</summary>

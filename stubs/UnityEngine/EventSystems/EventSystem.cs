@@ -274,12 +274,9 @@ namespace UnityEngine.EventSystems
         /// <summary>Walks up from the object to the first one that handles the event, runs it there and returns that object.</summary>
         public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
         {
-            if (root == null)
-                return null;
-            for (Transform t = root.transform; t != null; t = t.parent)
-                if (Execute(t.gameObject, eventData, callbackFunction))
-                    return t.gameObject;
-            return null;
+            GameObject handler = GetEventHandler<T>(root);
+            Execute(handler, eventData, callbackFunction);
+            return handler;
         }
     }
 }

@@ -236,8 +236,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
         }
     }
 
-    /// <summary>The commit for a dragged slider, reported when the pointer is released or the drag ends; it also carries the step the pad's triggers call.</summary>
-    public sealed class KitAlmanacSliderRelease : MonoBehaviour, IPointerUpHandler, IEndDragHandler
+    /// <summary>The commit for a moved slider, reported when the pointer is released, the drag ends or a key or pad moves it; it also carries the step the pad's triggers call.</summary>
+    public sealed class KitAlmanacSliderRelease : MonoBehaviour, IPointerUpHandler, IEndDragHandler, IMoveHandler
     {
         internal System.Action Released;
         internal System.Action<int> Step;
@@ -256,5 +256,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         public void OnPointerUp(PointerEventData data) => Release();
 
         public void OnEndDrag(PointerEventData data) => Release();
+
+        public void OnMove(AxisEventData data) => Release();
     }
 }

@@ -537,6 +537,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             Undo item = undo[undo.Count - 1];
             if (!records.TryGetValue(item.Key, out Record record))
             {
+                undo.RemoveAt(undo.Count - 1);
                 message = T("hud_panel_unavailable");
                 return;
             }

@@ -13,9 +13,9 @@ namespace ZalraRia.Cyribex.Tests.UiApi;
 public sealed class HudLayoutTests
 {
     /// <summary>What the mod does on each start: registers its product and its HUD panel, shown.</summary>
-    static KitHudPanel Panel(string id = "compass")
+    static KitHudPanel Panel(string id = "compass", string productId = "test.uiapi")
     {
-        ProductRegistration product = Product();
+        ProductRegistration product = Product(productId);
         KitHudPanel panel = KitHudPanel.Create(Hud.instance.m_rootObject.transform, "Test_Compass",
             new Vector2(200f, 60f), new Vector2(100f, 100f), product.Metadata.Id, id);
         panel.Update(true, false, 1f, 1f);
@@ -51,6 +51,28 @@ public sealed class HudLayoutTests
         panel = Panel();
         Assert.Equal(moved.x, panel.Root.position.x, 0.5f);
         Assert.Equal(moved.y, panel.Root.position.y, 0.5f);
+    }
+
+    [Fact]
+    public void HudPanel_UndoDropsTheStepOfAPanelThatHasGone_AndTheNextUndoReachesTheStepBefore()
+    {
+        using var host = new PluginHost();
+        KitHudPanel compass = Panel();
+        KitHudPanel map = Panel("map", "test.uiapi.map");
+        Vector3 start = map.Root.position;
+
+        // The editor starts on the first key, the map's; Next goes on to the compass.
+        KitHudLayout.OpenEditor();
+        Transform editor = KitCanvas.Front.Find("Crucible_window_hud-layout");
+        Click(Find<Button>(editor, "Right"));
+        Click(Find<Button>(editor, "Next"));
+        Click(Find<Button>(editor, "Right"));
+        compass.Dispose();
+        Click(Find<Button>(editor, "Undo"));
+        Click(Find<Button>(editor, "Undo"));
+        EngineLoop.RunFrames(2, Frame);
+
+        Assert.Equal(start.x, map.Root.position.x, 0.5f);
     }
 
     [Fact]

@@ -179,6 +179,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             }
         }
         static readonly Dictionary<int, Contested> panels = new Dictionary<int, Contested>();
+        static readonly Dictionary<RectTransform, KeyValuePair<Vector3, Vector3>> placed = new Dictionary<RectTransform, KeyValuePair<Vector3, Vector3>>();
         static bool wasVisible;
         static KitScreenPlan plan;
         static RectTransform root;
@@ -257,6 +258,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         static void PlaceGamePanel(RectTransform panel, KitRect region, float scale)
         {
             if (panel == null || !Owns(panel)) return;
+            if (!placed.ContainsKey(panel)) placed[panel] = new KeyValuePair<Vector3, Vector3>(panel.localPosition, panel.localScale);
             if (!Mathf.Approximately(panel.localScale.x, scale)) panel.localScale = new Vector3(scale, scale, 1f);
             PlaceCorner(panel, new Vector2(1f, 1f), region.XMax, region.YMax);
         }
@@ -273,6 +275,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
             Active = false; appliedScale = 1f; lastCrafting = KitVector.Zero;
             KitScreen.Registry.HideAll();
             Contested.Reset();
+            foreach (var entry in placed) if (entry.Key != null) { entry.Key.localScale = entry.Value.Value; entry.Key.localPosition = entry.Value.Key; }
+            placed.Clear();
             // Close restores the player scale even when the plan was mid-shrink.
             if (scaledPlayer && gui != null && gui.m_player != null) gui.m_player.localScale = Vector3.one;
             scaledPlayer = false;

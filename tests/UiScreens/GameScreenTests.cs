@@ -213,13 +213,15 @@ public sealed class GameScreenTests
     }
 
     [Fact]
-    public void InventoryScreen_OpeningAppliesTheLayoutAndDocksAnEntryUnderThePlayerPanel_LayoutOffLeavesItInactive()
+    public void InventoryScreen_OpeningAppliesTheLayoutAndDocksAnEntryUnderThePlayerPanel_LayoutOffLeavesItInactive_WithTheCraftingPanelBackInPlace()
     {
         using var host = new PluginHost();
         KitRect? placed = null;
         using var entry = KitUnderInventory.Register("test.dock", 300, () => new KitVector(200f, 40f), rect => placed = rect);
         Frames();
         Assert.False(KitInventoryScreen.Active);
+        RectTransform crafting = InventoryGui.instance.m_crafting;
+        Vector3 craftingAt = crafting.localPosition;
 
         Press(KeyCode.Tab);
 
@@ -232,5 +234,6 @@ public sealed class GameScreenTests
         Press(KeyCode.Tab);
         Assert.True(InventoryGui.IsVisible());
         Assert.False(KitInventoryScreen.Active);
+        Assert.Equal(craftingAt, crafting.localPosition);
     }
 }

@@ -88,7 +88,7 @@ public static partial class KitNativeMenus
         var root = gui != null ? gui.m_trophiesPanel : null;
         // When the trophies panel instance changes, the old surface is disposed so it never points
         // at a stale root.
-        if (trophies != null && trophies.Root != root) { trophies.Dispose(); trophies = null; }
+        if (trophies != null && (root == null || trophies.Root != root)) { trophies.Dispose(); trophies = null; }
         if (trophies == null && root != null && root.activeInHierarchy &&
             Native(root.transform, root)) {
             var image = TrophyBacking(root);

@@ -76,7 +76,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             AchievementsGui host = gui != null ? gui.m_achievementsPanel : null;
             // A surface is bound to one panel instance. When the panel is replaced or goes away,
             // the old surface is disposed before a new one can be built.
-            if (achievements != null && achievements.Host != host)
+            if (achievements != null && (host == null || achievements.Host != host))
             {
                 achievements.Dispose(); achievements = null;
             }
@@ -161,10 +161,10 @@ namespace ZalraRia.Cyribex.Crucible.UI
             TextsDialog texts = gui != null ? gui.m_textsDialog : null;
             // A book is disposed when its dialog object changes or disappears. This keeps a
             // surface from holding a destroyed dialog.
-            if (skillsBook != null && skillsBook.Root !=
-                (skills != null ? skills.gameObject : null)) { skillsBook.Dispose(); skillsBook = null; }
-            if (textsBook != null && textsBook.Root !=
-                (texts != null ? texts.gameObject : null)) { textsBook.Dispose(); textsBook = null; }
+            if (skillsBook != null && (skills == null || skillsBook.Root !=
+                skills.gameObject)) { skillsBook.Dispose(); skillsBook = null; }
+            if (textsBook != null && (texts == null || textsBook.Root !=
+                texts.gameObject)) { textsBook.Dispose(); textsBook = null; }
             if (skillsBook == null && skills != null && skills.gameObject.activeInHierarchy)
                 skillsBook = new BookSurface("inventory.skills", skills.gameObject, skills.m_listRoot,
                     skills.m_elementPrefab);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using BepInEx.Logging;
 using GUIFramework;
 using TMPro;
 using UnityEngine;
@@ -118,6 +119,11 @@ public sealed class GameScreenTests
         Assert.All(buttons, button => Assert.Equal(Selectable.Transition.ColorTint, button.transition));
         Assert.All(labels, label => Assert.Equal(GameFont, label.font.name));
         Assert.Equal(name, start.m_csName.rectTransform.anchoredPosition);
+
+        // Leaving the world destroys the screens the surfaces were made on; the frames after it stay quiet.
+        StandInWorld.Stop();
+        Frames();
+        Assert.DoesNotContain(host.Log, e => e.Level == LogLevel.Error);
     }
 
     [Fact]

@@ -136,6 +136,7 @@ public static partial class KitNativeMenus {
                 image.Apply(false); Restore(); yielded = true; return;
             }
             if (!on) { image.Apply(false); Restore(); return; }
+            if (KitAppearance.Sprite(KitSurfaceRole.Button) == null) { image.Apply(false); Restore(); return; }
             // The Image look yields to client-owned art; in that case assigning
             // its state/pointer swaps would still leave the button yielded.
             if (!image.Apply(true)) { Restore(); yielded = true; return; }

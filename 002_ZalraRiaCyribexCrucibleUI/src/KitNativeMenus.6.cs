@@ -499,7 +499,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 if (label == null)
                 {
                     foreach (var candidate in Button.GetComponentsInChildren<TMP_Text>(true))
-                        if (candidate.GetComponentInParent<Button>() == Button && Native(candidate.transform, gui.gameObject))
+                        if (candidate.GetComponentInParent<Button>(true) == Button && Native(candidate.transform, gui.gameObject))
                         { label = candidate; LabelCandidates++; }
                     if (LabelCandidates != 1) label = null;
                 }

@@ -64,7 +64,7 @@ public static partial class KitNativeMenus {
                     if (button.targetGraphic == null) {
                         int labels = 0;
                         foreach (TMP_Text child in button.GetComponentsInChildren<TMP_Text>(true)) {
-                            if (child.GetComponentInParent<Button>() != button || !SurfaceNative(child.transform, root))
+                            if (child.GetComponentInParent<Button>(true) != button || !SurfaceNative(child.transform, root))
                                 continue;
                             text = child;
                             labels++;

@@ -52,7 +52,7 @@ namespace ZalraRia.Cyribex.Crucible.UI {
             return float.IsNaN(measured) || float.IsInfinity(measured) || measured < 0f ? text.Length * fontSize : measured;
         }
         static string Rest(string text, string first) {
-            string trimmed = text.Trim();
+            string trimmed = string.Join(" ", Words(text));
             return trimmed.StartsWith(first, StringComparison.Ordinal) ? trimmed.Substring(first.Length).TrimStart() : trimmed;
         }
         static string Ellipsize(string text, float width, float fontSize, Func<string, float> widthOf) {

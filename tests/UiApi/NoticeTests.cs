@@ -99,4 +99,12 @@ public sealed class NoticeTests
 
         Assert.Throws<ArgumentNullException>(() => KitNotices.Show(product, new KitNotice(null)));
     }
+
+    [Fact]
+    public void NoticeText_ALongTextWithDoubleSpaces_GoesOnOnItsSecondLineFromWhereTheFirstEnded()
+    {
+        KitNoticeLineFit fit = KitNoticeText.Fit("one  two three four five six", 100f, 16f, text => text.Length * 10f);
+
+        Assert.Equal("one two\nthree...", fit.Text);
+    }
 }

@@ -204,7 +204,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 navigation.selectOnLeft = FolderFrom(cell, new GridCell(-1, 0));
                 navigation.selectOnRight = FolderFrom(cell, new GridCell(1, 0)) ?? card;
                 WriteNavigation(pair.Value, navigation);
-                (pair.Value.GetComponent<KitFolderNavigationFocus>() ?? pair.Value.gameObject.AddComponent<KitFolderNavigationFocus>()).Owner = this;
+                KitFolderNavigationFocus focus = pair.Value.GetComponent<KitFolderNavigationFocus>();
+                if (focus == null) focus = pair.Value.gameObject.AddComponent<KitFolderNavigationFocus>();
+                focus.Owner = this;
             }
 
             Selectable returnControl = create;

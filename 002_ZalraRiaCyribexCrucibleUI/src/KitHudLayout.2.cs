@@ -185,8 +185,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
             KitPanel.Refresh(Root);
             var background = KitPanel.Background(Root);
             if (background == null) return;
-            var fade = background.GetComponent<CanvasGroup>() ??
-                background.gameObject.AddComponent<CanvasGroup>();
+            var fade = background.GetComponent<CanvasGroup>();
+            if (fade == null) fade = background.gameObject.AddComponent<CanvasGroup>();
             fade.alpha = opacity;
             fade.blocksRaycasts = false;
         }

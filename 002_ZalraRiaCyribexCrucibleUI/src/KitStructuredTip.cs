@@ -13,7 +13,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // Without a KitControlTip on the control there is nothing to attach the document to.
             if (tip == null) return;
             tip.Structured = document;
-            KitStructuredTipScroll scroll = control.GetComponent<KitStructuredTipScroll>() ?? control.AddComponent<KitStructuredTipScroll>();
+            KitStructuredTipScroll scroll = control.GetComponent<KitStructuredTipScroll>();
+            if (scroll == null) scroll = control.AddComponent<KitStructuredTipScroll>();
             scroll.Owner = tip;
             // The scroll helper stays on the control but runs only while a document is set.
             scroll.enabled = document != null;

@@ -417,8 +417,9 @@ public sealed class KitTextField
     }
     void PasswordKeyboardState(VirtualKeyboardState state)
     {
-        if (state == VirtualKeyboardState.Opening) passwordKeyboardOpen = true;
+        if (state == VirtualKeyboardState.Opening) { passwordKeyboardOpen = true; rejectPasswordKeyboard = false; }
         else if (state == VirtualKeyboardState.Failed) { passwordKeyboardOpen = false; rejectPasswordKeyboard = false; }
+        else if (state == VirtualKeyboardState.Closed) passwordKeyboardOpen = false;
     }
     /// <summary>
     /// Inputs that are not tracked password fields always accept keyboard text; a closed or refused

@@ -248,7 +248,7 @@ public sealed class KitTileList
             {
                 text.enableAutoSizing = false;
                 text.fontSize = KitTileLayout.LevelFont(step);
-                text.alignment = TextAlignmentOptions.Left | TextAlignmentOptions.Top;
+                text.alignment = TextAlignmentOptions.TopLeft;
             }
         }
 

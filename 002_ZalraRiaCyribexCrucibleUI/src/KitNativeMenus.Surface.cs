@@ -4,7 +4,7 @@ using System.Reflection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using ValheimUI.GUIFramework;
+using GUIFramework;
 namespace ZalraRia.Cyribex.Crucible.UI {
 public static partial class KitNativeMenus {
     private sealed partial class Surface : IDisposable {

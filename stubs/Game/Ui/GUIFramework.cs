@@ -62,11 +62,3 @@ namespace GUIFramework
 
     public partial class GuiDropdown : TMP_Dropdown { }
 }
-
-namespace ValheimUI.GUIFramework
-{
-    /// <summary>The game's UI framework namespace as its menus import it; kept so the project's <c>using ValheimUI.GUIFramework;</c> resolves.</summary>
-    public static partial class GuiFrameworkInfo
-    {
-    }
-}

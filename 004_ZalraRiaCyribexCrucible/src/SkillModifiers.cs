@@ -8,13 +8,13 @@ using System.Threading;
 /// <summary>One product's modifier on a skill: disposing it takes it off.</summary>
 public sealed class SkillModifier : IDisposable
 {
-    private readonly SkillModifiers owner;
+    private readonly SkillModifiers modifiers;
     private float value;
 
-    internal SkillModifier(SkillModifiers owner, string product, SkillId skill, SkillModifierKind kind, float value)
+    internal SkillModifier(SkillModifiers modifiers, string owner, SkillId skill, SkillModifierKind kind, float value)
     {
-        this.owner = owner;
-        Owner = product;
+        this.modifiers = modifiers;
+        Owner = owner;
         Skill = skill;
         Kind = kind;
         this.value = value;
@@ -47,14 +47,14 @@ public sealed class SkillModifier : IDisposable
             // see either the old or the new value.
             Volatile.Write(ref this.value, value);
             // Every successful set raises the revision, even when the value does not change.
-            owner.Touch();
+            modifiers.Touch();
         }
     }
 
     /// <summary>
     /// Disposing more than once is harmless: Remove only counts the first call.
     /// </summary>
-    public void Dispose() => owner.Remove(this);
+    public void Dispose() => modifiers.Remove(this);
 }
 
 /// <summary>

@@ -40,8 +40,8 @@ namespace ZalraRia.Cyribex.Crucible
         private readonly Dictionary<string, Slot[]> decisions = new Dictionary<string, Slot[]>(StringComparer.Ordinal);
 
         /// <summary>Keyed by product and cheat; an entry holds only for the decision it was built from.</summary>
-        private readonly Dictionary<(string Owner, string Key), (MischiefDecision, BlockedOption)> statuses
-            = new Dictionary<(string, string), (MischiefDecision, BlockedOption)>();
+        private readonly Dictionary<(string Owner, string Key), (MischiefDecision Decision, BlockedOption Status)> statuses
+            = new Dictionary<(string, string), (MischiefDecision Decision, BlockedOption Status)>();
 
         /// <summary>
         /// The decision for <paramref name="category"/> - byte-for-byte what <see cref="MischiefGate.Decide"/>
@@ -101,8 +101,8 @@ namespace ZalraRia.Cyribex.Crucible
             var key = (productId, cheat);
             // A stored status is reused only for the exact decision object it was built from; a
             // newly decided decision rebuilds it.
-            if (statuses.TryGetValue(key, out var hit) && ReferenceEquals(hit.Item1, decision))
-                return hit.Item2;
+            if (statuses.TryGetValue(key, out var hit) && ReferenceEquals(hit.Decision, decision))
+                return hit.Status;
             var status = BlockedOption.From(productId, cheat, decision);
             // Same whole-table clear as the decision table, capped at 512 keys.
             if (statuses.Count >= MaxEntries) statuses.Clear();

@@ -269,17 +269,17 @@ namespace ZalraRia.Cyribex.Crucible
     }
     public sealed class OverrideStamps
     {
-        private readonly (bool Exists, bool Present, long Length, long WriteTicks)[] last;
+        private readonly (bool Recorded, bool Present, long Length, long WriteTicks)[] last;
         public OverrideStamps(int count) { if (count < 0) throw new ArgumentOutOfRangeException(nameof(count)); last = new (bool, bool, long, long)[count]; }
         public bool Changed(int index, bool exists, long length, long writeTicks)
         {
-            // Exists marks a recorded slot, so the first call reports a change even for an absent
+            // Recorded marks a slot that holds a stamp, so the first call reports a change even for an absent
             // file. The default slot is (false, false, 0, 0), and an absent file records (true,
             // false, 0, 0). Length and ticks are zeroed when absent, so absent reports always
             // compare equal.
-            var stamp = (Exists: true, Present: exists, Length: exists ? length : 0L, WriteTicks: exists ? writeTicks : 0L);
+            var stamp = (Recorded: true, Present: exists, Length: exists ? length : 0L, WriteTicks: exists ? writeTicks : 0L);
             var previous = last[index];
-            if (previous.Exists == stamp.Exists && previous.Present == stamp.Present && previous.Length == stamp.Length && previous.WriteTicks == stamp.WriteTicks) return false;
+            if (previous.Recorded == stamp.Recorded && previous.Present == stamp.Present && previous.Length == stamp.Length && previous.WriteTicks == stamp.WriteTicks) return false;
             last[index] = stamp; return true;
         }
         /// <summary>

@@ -27,26 +27,26 @@ namespace ZalraRia.Cyribex.Crucible
             if (facts == null) throw new ArgumentNullException(nameof(facts));
             if (policy == null) throw new ArgumentNullException(nameof(policy));
 
-            // The existing gate, unchanged.
-            var existing = AuthorityGate.Decide(ConfigScope.Cheat, facts, true);
+            // The plain authority gate for cheats.
+            var authority = AuthorityGate.Decide(ConfigScope.Cheat, facts, true);
 
             // Only a remote client is bound by the host's policy; every other role takes the
-            // existing gate's answer with no policy access attached.
+            // authority gate's answer with no policy access attached.
             if (facts.Role != SessionRole.RemoteClient)
                 // Singleplayer, a dedicated server's own console, or a host with nobody
                 // connected. There is no host to be bound by.
-                return new MischiefDecision(category, existing.Allowed, existing.Reason,
-                                            existing.Source, existing.RequiresServerAmendment,
-                                            existing.ProductActive, null, existing);
+                return new MischiefDecision(category, authority.Allowed, authority.Reason,
+                                            authority.Source, authority.RequiresServerAmendment,
+                                            authority.ProductActive, null, authority);
 
             // A NotAdmin denial is the one refusal the host's policy may overturn; any other
             // refusal stands and is reported as Locked.
-            if (!existing.Allowed && existing.Reason != ConfigBlockReason.NotAdmin)
+            if (!authority.Allowed && authority.Reason != ConfigBlockReason.NotAdmin)
             {
                 // Locked for admins-only, or Crucible is here but says he has nothing.
                 // "I am not on anybody's list" cannot override a LOCKED host policy.
-                return new MischiefDecision(category, false, existing.Reason, ConfigValueSource.Locked,
-                                            false, existing.ProductActive, null, existing);
+                return new MischiefDecision(category, false, authority.Reason, ConfigValueSource.Locked,
+                                            false, authority.ProductActive, null, authority);
             }
 
             // Read before Grants so the access is carried on both the denied and the granted
@@ -56,16 +56,16 @@ namespace ZalraRia.Cyribex.Crucible
             // the host refused.
             if (!policy.Grants(category, facts.IsAdmin, platformId, out var denial))
                 return new MischiefDecision(category, false, denial, ConfigValueSource.Locked,
-                                            false, existing.ProductActive, access, existing);
+                                            false, authority.ProductActive, access, authority);
 
-            // Reached only when the policy grants; the source is Server even when the existing
+            // Reached only when the policy grants; the source is Server even when the authority
             // gate also allowed it.
             return new MischiefDecision(category, true, ConfigBlockReason.None,
                                         ConfigValueSource.Server,
                                         // Crucible's value wins, but the packet admits it
                                         // differs from what was used - the wire contract stays honest.
-                                        existing.Allowed && existing.RequiresServerAmendment,
-                                        existing.ProductActive, access, existing);
+                                        authority.Allowed && authority.RequiresServerAmendment,
+                                        authority.ProductActive, access, authority);
         }
 
         /// <summary>

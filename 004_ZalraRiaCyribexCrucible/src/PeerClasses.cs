@@ -166,8 +166,8 @@ public static class AuthorityGate
 
 		// An inactive product's cheat setting is locked; any other setting falls back to its own
 		// value.
-		if (!ProductActive(facts, out var inactive))
-			return new(scope, false, inactive, cheat ? ConfigValueSource.Locked : ConfigValueSource.Own,
+		if (!ProductActive(facts, out var reason))
+			return new(scope, false, reason, cheat ? ConfigValueSource.Locked : ConfigValueSource.Own,
 				false, false);
 
 		// A host without the product leaves a client-optional feature local, except for cheats,

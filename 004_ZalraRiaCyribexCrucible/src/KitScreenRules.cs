@@ -257,13 +257,13 @@ namespace ZalraRia.Cyribex.Crucible
             float right = canvasWidth - margin - headerWidth;
 
             // Capped so the header alone can never push past the bottom clearance.
-            float similar = KitMath.Min(headerHeight * scale, canvasHeight - topMargin - bottomClear);
+            float scaledHeaderHeight = KitMath.Min(headerHeight * scale, canvasHeight - topMargin - bottomClear);
 
-            rects[KitRegion.Header] = Clip(new KitRect(right, bottom - similar, headerWidth, similar), canvasWidth, canvasHeight);
+            rects[KitRegion.Header] = Clip(new KitRect(right, bottom - scaledHeaderHeight, headerWidth, scaledHeaderHeight), canvasWidth, canvasHeight);
 
             // The gap is taken only when there is a header; with no header the crafting panel
             // starts at the top line.
-            float craftTop = bottom - similar - (similar > 0f ? gap : 0f);
+            float craftTop = bottom - scaledHeaderHeight - (scaledHeaderHeight > 0f ? gap : 0f);
 
             rects[KitRegion.Crafting] = Clip(
                 new KitRect(right, bottomClear, headerWidth, KitMath.Max(0f, craftTop - bottomClear)),
@@ -297,8 +297,8 @@ namespace ZalraRia.Cyribex.Crucible
             float limitRight,
             float top,
             float bottom,
-            float W,
-            float H,
+            float canvasWidth,
+            float canvasHeight,
             bool status,
             bool equipment)
         {
@@ -341,16 +341,16 @@ namespace ZalraRia.Cyribex.Crucible
                 if (slotWidth < MinDockWidth || slotHeight < MinDockHeight)
                 {
                     return new KitRect(
-                        KitMath.Clamp(flankLeft, 0f, W),
-                        KitMath.Clamp(slotTop, 0f, H),
+                        KitMath.Clamp(flankLeft, 0f, canvasWidth),
+                        KitMath.Clamp(slotTop, 0f, canvasHeight),
                         0f,
                         0f);
                 }
 
                 return Clip(
                     new KitRect(flankLeft, flankBottom, slotWidth, slotHeight),
-                    W,
-                    H);
+                    canvasWidth,
+                    canvasHeight);
             }
 
             // Beside the inventory, at most BesideDockWidth wide and never past the
@@ -367,23 +367,23 @@ namespace ZalraRia.Cyribex.Crucible
             if (width < MinDockWidth || height < MinDockHeight)
             {
                 return new KitRect(
-                    KitMath.Clamp(dockLeft, 0f, W),
-                    KitMath.Clamp(dockTop, 0f, H),
+                    KitMath.Clamp(dockLeft, 0f, canvasWidth),
+                    KitMath.Clamp(dockTop, 0f, canvasHeight),
                     0f,
                     0f);
             }
 
-            return Clip(new KitRect(dockLeft, bottom, width, height), W, H);
+            return Clip(new KitRect(dockLeft, bottom, width, height), canvasWidth, canvasHeight);
         }
 
         /// <summary>Keeps a rect on the canvas, so an inverted or overhanging rect never
         /// propagates downstream.</summary>
-        private static KitRect Clip(KitRect r, float W, float H)
+        private static KitRect Clip(KitRect rect, float canvasWidth, float canvasHeight)
         {
-            float minX = KitMath.Clamp(r.XMin, 0f, W);
-            float minY = KitMath.Clamp(r.YMin, 0f, H);
-            float maxX = KitMath.Clamp(r.XMax, 0f, W);
-            float maxY = KitMath.Clamp(r.YMax, 0f, H);
+            float minX = KitMath.Clamp(rect.XMin, 0f, canvasWidth);
+            float minY = KitMath.Clamp(rect.YMin, 0f, canvasHeight);
+            float maxX = KitMath.Clamp(rect.XMax, 0f, canvasWidth);
+            float maxY = KitMath.Clamp(rect.YMax, 0f, canvasHeight);
 
             // The max keeps the rect from inverting when it lies entirely off one side of the
             // canvas.

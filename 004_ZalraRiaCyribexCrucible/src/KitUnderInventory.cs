@@ -85,37 +85,37 @@ namespace ZalraRia.Cyribex.Crucible {
     public static IReadOnlyList<KitDockSlot> Stack(KitUnderInventoryRoom room,
                                                    IReadOnlyList<KitDockItem> list,
                                                    float gap, out float remaining) {
-      var out_ = new List<KitDockSlot>(list.Count);
-      float g = KitMapRules.Finite(gap) && gap > 0f ? gap : 0f;
+      var slots = new List<KitDockSlot>(list.Count);
+      float spacing = KitMapRules.Finite(gap) && gap > 0f ? gap : 0f;
       remaining = 0f;
       if (!room.Usable) {
-        foreach (var item in list) out_.Add(new KitDockSlot(item.Id, new KitRect(0f, 0f, 0f, 0f), false));
-        return out_;
+        foreach (var item in list) slots.Add(new KitDockSlot(item.Id, new KitRect(0f, 0f, 0f, 0f), false));
+        return slots;
       }
       // The first item starts one gap below the room's top.
-      float bottom = room.Top - g;
+      float bottom = room.Top - spacing;
       foreach (var item in list) {
         float width = item.Size.X, height = item.Size.Y;
         float frame = KitMapRules.Finite(item.Frame) && item.Frame > 0f ? item.Frame : 0f;
         if (!KitMapRules.Finite(width) || !KitMapRules.Finite(height) || width <= 0f || height <= 0f
             || bottom - height - 2f * frame < room.Floor - 0.001f) {
-          out_.Add(new KitDockSlot(item.Id, new KitRect(0f, 0f, 0f, 0f), false));
+          slots.Add(new KitDockSlot(item.Id, new KitRect(0f, 0f, 0f, 0f), false));
           continue;
         }
         width = KitMath.Min(width, room.Right - room.Left - 2f * frame);
         if (width <= 0f) { // the frame leaves no width
-          out_.Add(new KitDockSlot(item.Id, new KitRect(0f, 0f, 0f, 0f), false));
+          slots.Add(new KitDockSlot(item.Id, new KitRect(0f, 0f, 0f, 0f), false));
           continue;
         }
         // Centred, but clamped inside the room.
         float x = KitMath.Max(room.Left + frame,
                               KitMath.Min(room.CenterX - width / 2f, room.Right - frame - width));
-        out_.Add(new KitDockSlot(item.Id, new KitRect(x, bottom - frame - height, width, height), true));
+        slots.Add(new KitDockSlot(item.Id, new KitRect(x, bottom - frame - height, width, height), true));
         // Each placed item uses its height, its frame on both sides, and one gap.
-        bottom -= height + 2f * frame + g;
+        bottom -= height + 2f * frame + spacing;
       }
       remaining = KitMath.Max(0f, bottom - room.Floor);
-      return out_;
+      return slots;
     }
 
     public IReadOnlyList<KitDockSlot> Apply(KitUnderInventoryRoom room) {

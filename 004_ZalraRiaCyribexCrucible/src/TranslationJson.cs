@@ -27,24 +27,24 @@ namespace ZalraRia.Cyribex.Crucible
         public static IReadOnlyDictionary<string, string> Parse(string json)
         {
             if (json == null || json.Length > MaximumBytes) throw new FormatException("Translation file exceeds 256 KiB.");
-            var text = new Reader(json.TrimStart('\uFEFF'));
+            var reader = new Reader(json.TrimStart('\uFEFF'));
             int? schema = null;
             Dictionary<string, string> strings = null;
-            text.Expect('{');
-            if (!text.TryConsume('}'))
+            reader.Expect('{');
+            if (!reader.TryConsume('}'))
             {
                 do
                 {
-                    var name = text.String();
-                    text.Expect(':');
+                    var name = reader.String();
+                    reader.Expect(':');
                     // The two properties may come in either order. A repeated or unknown one
                     // throws.
-                    if (name == "schema" && schema == null) schema = text.Integer();
-                    else if (name == "strings" && strings == null) strings = Strings(text);
+                    if (name == "schema" && schema == null) schema = reader.Integer();
+                    else if (name == "strings" && strings == null) strings = Strings(reader);
                     else throw new FormatException("Unsupported translation schema property: " + name);
-                } while (text.TryConsume(','));
+                } while (reader.TryConsume(','));
             }
-            text.Expect('}'); text.End();
+            reader.Expect('}'); reader.End();
             // Schema must be exactly 1 and strings present. An empty strings object is accepted.
             if (schema != 1 || strings == null) throw new FormatException("Unsupported translation schema.");
             return strings;

@@ -116,11 +116,11 @@ namespace ZalraRia.Cyribex.Crucible
             // MiniJson numbers arrive as double, so a schema of 1.0 is accepted and "1" as a
             // string is not.
             if (!root.TryGetValue("schema", out var schema) || !(schema is double number) || number != Schema) throw new FormatException("Setting tiers need \"schema\": " + Schema + ".");
-            var product = root.TryGetValue("product", out var name) && name is string text ? text : "";
+            var product = root.TryGetValue("product", out var productValue) && productValue is string productName ? productName : "";
             if (product.Length == 0) throw new FormatException("Setting tiers need a \"product\" name.");
             var fallback = SettingTier.Advanced;
             // A present but invalid "default" fails the whole table, unlike a bad single entry.
-            if (root.TryGetValue("default", out var defaultValue) && (!(defaultValue is string name2) || !TryParseTier(name2, out fallback))) throw new FormatException("Setting tiers \"default\" must be Essential, Advanced or FileOnly.");
+            if (root.TryGetValue("default", out var defaultValue) && (!(defaultValue is string defaultName) || !TryParseTier(defaultName, out fallback))) throw new FormatException("Setting tiers \"default\" must be Essential, Advanced or FileOnly.");
             var settings = new Dictionary<string, SettingTier>(StringComparer.Ordinal);
             if (root.TryGetValue("settings", out var raw) && raw != null)
             {
@@ -135,7 +135,7 @@ namespace ZalraRia.Cyribex.Crucible
                         if (warnings != null) warnings.Add(product + ": tier key '" + pair.Key + "' is not Section/Key; skipped.");
                         continue;
                     }
-                    if (!(pair.Value is string name3) || !TryParseTier(name3, out var tier))
+                    if (!(pair.Value is string tierName) || !TryParseTier(tierName, out var tier))
                     {
                         if (warnings != null) warnings.Add(product + ": tier for '" + pair.Key + "' must be Essential, Advanced or FileOnly; skipped.");
                         continue;

@@ -54,22 +54,22 @@ public sealed class SkillDefinition
         {
             throw new ArgumentException("The text key is too long.", nameof(textKey));
         }
-        List<string> attachments = new();
-        foreach (string attachment in importFrom ?? Array.Empty<string>())
+        List<string> sources = new();
+        foreach (string source in importFrom ?? Array.Empty<string>())
         {
-            SkillIdentities.Require(attachment, nameof(importFrom));
-            if (attachment == identity)
+            SkillIdentities.Require(source, nameof(importFrom));
+            if (source == identity)
             {
                 throw new ArgumentException("A skill cannot import from itself.", nameof(importFrom));
             }
             // Duplicate sources are dropped, keeping first-seen order, which sets the import
             // priority.
-            if (!attachments.Contains(attachment))
+            if (!sources.Contains(source))
             {
-                attachments.Add(attachment);
+                sources.Add(source);
             }
         }
-        ImportFrom = attachments.AsReadOnly();
+        ImportFrom = sources.AsReadOnly();
     }
 
     public string Owner { get; }

@@ -34,10 +34,10 @@ public sealed class PeerCommandRouter
     /// </summary>
     private bool Current(PeerCommandContext context)
     {
-        SessionSnapshot current=sessions.Current,item=context.Session;
-        if(!current.AuthorityReady||!item.AuthorityReady||item.Generation!=current.Generation||item.WorldId!=current.WorldId||item.SessionId!=current.SessionId) return false;
-        if(context.IsLocal) return current.IsAuthority&&item.IsAuthority;
-        return !current.IsAuthority&&!item.IsAuthority&&context.ServerConnectionVerified;
+        SessionSnapshot current=sessions.Current,contextSession=context.Session;
+        if(!current.AuthorityReady||!contextSession.AuthorityReady||contextSession.Generation!=current.Generation||contextSession.WorldId!=current.WorldId||contextSession.SessionId!=current.SessionId) return false;
+        if(context.IsLocal) return current.IsAuthority&&contextSession.IsAuthority;
+        return !current.IsAuthority&&!contextSession.IsAuthority&&context.ServerConnectionVerified;
     }
     /// <summary>
     /// With no live-authority hook set, the snapshot check alone decides.

@@ -56,11 +56,11 @@ namespace ZalraRia.Cyribex.Crucible
             // The version must be a non-empty string. Any other root shape or a missing version is
             // a format error, not an empty list.
             if (!(MiniJson.Parse(json) is Dictionary<string, object> root)
-                || !root.TryGetValue("version", out object v) || !(v is string version) || version.Length == 0)
+                || !root.TryGetValue("version", out object versionValue) || !(versionValue is string version) || version.Length == 0)
             {
                 throw new FormatException("console-noise: a version is required.");
             }
-            if (!root.TryGetValue("rules", out object r) || !(r is List<object> list))
+            if (!root.TryGetValue("rules", out object rulesValue) || !(rulesValue is List<object> list))
             {
                 throw new FormatException("console-noise: a rules list is required.");
             }
@@ -87,7 +87,7 @@ namespace ZalraRia.Cyribex.Crucible
                     throw new FormatException(
                         $"console-noise: rule {id} names source '{source}'; only vanilla Unity and the one listed Jotunn case may be hidden.");
                 }
-                if (!(rule.TryGetValue("levels", out object l) && l is List<object> levelList) || levelList.Count == 0)
+                if (!(rule.TryGetValue("levels", out object levelsValue) && levelsValue is List<object> levelList) || levelList.Count == 0)
                 {
                     throw new FormatException($"console-noise: rule {id} needs levels.");
                 }

@@ -9,8 +9,8 @@ public sealed class NegotiatedCapability
     public string PeerId { get; }
     public string ProductId { get; }
     public Version Protocol { get; }
-    internal NegotiatedCapability(string peer, string product, Version version)
-    { PeerId = peer; ProductId = product; Protocol = version; }
+    internal NegotiatedCapability(string peer, string product, Version protocol)
+    { PeerId = peer; ProductId = product; Protocol = protocol; }
 }
 
 /// <summary>

@@ -61,9 +61,9 @@ namespace ZalraRia.Cyribex.Crucible
         void Remove(LinkedListNode<(RequestIdentity Id,double At)> node)
         {
             var id=node.Value.Id; order.Remove(node); nodes.Remove(id);
-            var next=CountFor(id.ActorId)-1;
+            var remaining=CountFor(id.ActorId)-1;
             // Actors with no entries are removed, so the per-actor map never keeps zero counts.
-            if(next<=0)perActor.Remove(id.ActorId);else perActor[id.ActorId]=next;
+            if(remaining<=0)perActor.Remove(id.ActorId);else perActor[id.ActorId]=remaining;
         }
     }
 }

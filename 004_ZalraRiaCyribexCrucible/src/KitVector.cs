@@ -74,7 +74,7 @@ namespace ZalraRia.Cyribex.Crucible
 
         public override bool Equals(object obj)
         {
-            return obj is KitVector && Equals((KitVector)obj);
+            return obj is KitVector other && Equals(other);
         }
 
         /// <summary>

@@ -98,7 +98,7 @@ public static class SkillImport
                         raw.Accumulator > 0f && !float.IsInfinity(raw.Accumulator) ? raw.Accumulator : 0f);
                     SkillProgress? previous = records.TryGetValue(skill.Id.Value, out SkillRecord own)
                         ? new SkillProgress(own.Level, own.Accumulator)
-                        : (SkillProgress?)null;
+                        : null;
                     // Written as a negated comparison so that a NaN previous level still lets the
                     // import apply. For example, a previous level of 30 against an imported 25
                     // keeps the old value.

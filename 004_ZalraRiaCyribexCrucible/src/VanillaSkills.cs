@@ -2,6 +2,7 @@ namespace ZalraRia.Cyribex.Crucible;
 
 
 using System.Collections.Generic;
+using System.Linq;
 
 /// <summary>
 /// The vanilla skill ids, the values of Valheim's own Skills.SkillType enum.
@@ -87,10 +88,7 @@ public static class VanillaSkills
     /// <summary>
     /// Returns the first name listed for the id, or null for an id that is not a vanilla skill.
     /// </summary>
-    public static string NameOf(SkillId id) => System.Linq.Enumerable.FirstOrDefault(
-        System.Linq.Enumerable.Select(
-            System.Linq.Enumerable.Where(Names, pair => pair.Value == id),
-            pair => pair.Key));
+    public static string NameOf(SkillId id) => Names.Where(pair => pair.Value == id).Select(pair => pair.Key).FirstOrDefault();
 
     /// <summary>
     /// Declared after the skill fields so that, in static initialization order, those fields are

@@ -20,10 +20,9 @@ public static class PortablePaths
     public static string TrimEnd(string path,PathPlatform platform)
     {
         if(string.IsNullOrEmpty(path)) return "";
-        string p=path;
-        int stop=RootLength(p,platform),end=p.Length;
-        while(end>stop&&IsSeparator(p[end-1],platform)) end--;
-        return end==0 ? p.Substring(0,1) : p.Substring(0,end);
+        int stop=RootLength(path,platform),end=path.Length;
+        while(end>stop&&IsSeparator(path[end-1],platform)) end--;
+        return end==0 ? path.Substring(0,1) : path.Substring(0,end);
     }
     public static string TrimEnd(string path)=>TrimEnd(path,Current);
     /// <summary>

@@ -76,8 +76,7 @@ namespace ZalraRia.Cyribex.Crucible
         public void Drain()
         {
             if(stopped)return;
-            var snapshot=SnapshotWork();
-            foreach(var item in snapshot)
+            foreach(var item in SnapshotWork())
             {
                 if(Terminal(item.Result.State))continue;
                 // If the owner has gone, work is cancelled unless its decision was made, in which

@@ -330,11 +330,8 @@ namespace ZalraRia.Cyribex.Crucible
                 // Leaves 4 units between the lowest column and the dock.
                 float slotTop = flankTop - 4f;
 
-                float flankBottom = bottom;
-
-                float slotBottom = flankBottom;
                 float slotWidth = flankRight - flankLeft;
-                float slotHeight = slotTop - slotBottom;
+                float slotHeight = slotTop - bottom;
 
                 // A dock too small to use is returned empty at its corner, so every flowed panel
                 // is then hidden.
@@ -348,7 +345,7 @@ namespace ZalraRia.Cyribex.Crucible
                 }
 
                 return Clip(
-                    new KitRect(flankLeft, flankBottom, slotWidth, slotHeight),
+                    new KitRect(flankLeft, bottom, slotWidth, slotHeight),
                     canvasWidth,
                     canvasHeight);
             }
@@ -357,18 +354,17 @@ namespace ZalraRia.Cyribex.Crucible
             // crafting group.
             float dockLeft = inventory.XMax + DefaultGap;
             float dockRight = KitMath.Min(dockLeft + BesideDockWidth, limitRight);
-            float dockTop = top;
 
             // Negative when the crafting group starts left of the dock; the minimum-width test
             // then leaves the dock empty.
             float width = dockRight - dockLeft;
-            float height = dockTop - bottom;
+            float height = top - bottom;
 
             if (width < MinDockWidth || height < MinDockHeight)
             {
                 return new KitRect(
                     KitMath.Clamp(dockLeft, 0f, canvasWidth),
-                    KitMath.Clamp(dockTop, 0f, canvasHeight),
+                    KitMath.Clamp(top, 0f, canvasHeight),
                     0f,
                     0f);
             }

@@ -19,7 +19,7 @@ namespace ZalraRia.Cyribex.Crucible
         internal OperationDescriptor Descriptor;
         internal System.Action Cleanup;
         /// <summary>
-        /// Entries start active and are never switched off by any code shown here.
+        /// Entries start active; Remove switches them off.
         /// </summary>
         internal bool Active = true;
 

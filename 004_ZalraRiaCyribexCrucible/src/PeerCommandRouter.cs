@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 /// <summary>
-/// Routes peer commands through queue, dispatch and polling; the shown members do no locking, so
+/// Routes peer commands through queue, dispatch and polling; no member locks, so
 /// all of them are called from one thread.
 /// </summary>
 public sealed class PeerCommandRouter

@@ -49,33 +49,33 @@ internal static class KitBuildFit
         if (shrink <= 0f) return;
 
         view.GetWorldCorners(corners);
-        var viewTop = corners[0].y;
-        var viewBottom = corners[1].y;
+        var viewBottom = corners[0].y;
+        var viewTop = corners[1].y;
         var viewX = (corners[0].x + corners[2].x) / 2f;
         var pixel = 1f * view.lossyScale.y;
 
-        var below = new List<(RectTransform rect, int depth, float baseHeight, float extend)>();
+        var enclosing = new List<(RectTransform rect, int depth, float baseHeight, float shrink)>();
         foreach (var rect in ui.GetComponentsInChildren<RectTransform>(false))
         {
             // Only the view and panels with an Image outside the view are candidates.
             if (rect != view && (rect.IsChildOf(view) || rect.GetComponent<Image>() == null)) continue;
             rect.GetWorldCorners(corners);
             if (corners[0].x > viewX || corners[2].x < viewX ||
-                corners[1].y < viewBottom - pixel || corners[0].y > viewTop + pixel) continue;
+                corners[1].y < viewTop - pixel || corners[0].y > viewBottom + pixel) continue;
             var depth = 0;
             for (var parent = rect.transform; parent != null && parent != ui.transform; parent = parent.parent) depth++;
             // The shrink is in the view's units. It is converted by the scale ratio so it means
             // the same height on each rect.
-            below.Add((rect, depth,
+            enclosing.Add((rect, depth,
                 rect.rect.height,
                 rect.lossyScale.y != 0f ? shrink * view.lossyScale.y / rect.lossyScale.y : shrink));
         }
         // Shallower rects are raised first, so parents change before their children.
-        below.Sort((a, b) => a.depth.CompareTo(b.depth));
+        enclosing.Sort((a, b) => a.depth.CompareTo(b.depth));
 
-        foreach (var entry in below)
+        foreach (var entry in enclosing)
         {
-            var target = entry.baseHeight - entry.extend;
+            var target = entry.baseHeight - entry.shrink;
             // The half-unit tolerance keeps rects that already fit from being moved.
             if (entry.rect.rect.height > target + 0.5f) Raise(entry.rect, entry.rect.rect.height - target);
         }

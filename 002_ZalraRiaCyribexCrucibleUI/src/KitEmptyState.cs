@@ -36,15 +36,15 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // shape is what decides its height, and a layout group cannot say that of a sprite
             // while preserving its aspect.
             float aspect = picture != null && picture.rect.width > 0f ? picture.rect.height / picture.rect.width : 2f / 3f;
-            // Width is pictureWidth scaled by height over width, so it is the drawn height despite
-            // its name; a 300 by 450 sprite at pictureWidth 200 gives 300.
-            float imageWidth = picture != null ? pictureWidth * aspect : 0f;
+            // The drawn height is pictureWidth scaled by height over width; a 300 by 450 sprite
+            // at pictureWidth 200 gives 300.
+            float pictureHeight = picture != null ? pictureWidth * aspect : 0f;
             float headlineSize = 18f;
             float hintSize = 14f;
             float gap = 10f;
             // The hint wraps onto two lines at its present width, which the fixed height below
             // accounts for.
-            float stackHeight = imageWidth + (imageWidth > 0f ? gap : 0f) + headlineSize + 6f + hintSize * 2.4f;
+            float stackHeight = pictureHeight + (pictureHeight > 0f ? gap : 0f) + headlineSize + 6f + hintSize * 2.4f;
             // Starting half the stack above centre and walking down keeps the stack centred on the
             // block's middle.
             float top = -(stackHeight / 2f);
@@ -60,9 +60,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 Picture.raycastTarget = false;
                 // The picture keeps its given width and is centred; the headline and hint below
                 // stretch across the block instead.
-                Place(Picture.rectTransform, top, pictureWidth, imageWidth);
+                Place(Picture.rectTransform, top, pictureWidth, pictureHeight);
                 NightShade.Track(Picture);
-                top += imageWidth + gap;
+                top += pictureHeight + gap;
             }
 
             Headline = KitCanvas.Text(Root, "Headline", headline, headlineSize, KitUnity.Colour(KitPalette.TabLitText), TextAlignmentOptions.Center, false);

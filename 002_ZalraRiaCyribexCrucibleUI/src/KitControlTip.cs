@@ -230,10 +230,10 @@ namespace ZalraRia.Cyribex.Crucible.UI
                     new Vector2(width, availH), false);
                 if (panel == null) return null;
                 KitForged.SidePlate(panel);
-                CanvasGroup graph = panel.gameObject.AddComponent<CanvasGroup>();
+                CanvasGroup group = panel.gameObject.AddComponent<CanvasGroup>();
                 // A CanvasGroup that blocks no raycasts keeps the panel from stealing the pointer.
                 // Without it, OnPointerExit would fire and hide the tip.
-                graph.blocksRaycasts = false; graph.interactable = false;
+                group.blocksRaycasts = false; group.interactable = false;
                 panel.anchorMin = panel.anchorMax = new Vector2(.5f, .5f);
                 panel.pivot = new Vector2(0f, 1f);
                 float y = Padding;
@@ -358,11 +358,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
             {
                 // Delta rows give 40% of the width to the label and split the rest into three
                 // equal cells. For a width of 300, that is 120 for the label and 60 for each cell.
-                float value = width * .4f, each = (width - value) / 3f;
-                cy = Mathf.Max(cy, Cell(holder, "Label", row.Label, 0f, value - 6f, KitTipTone.Normal));
-                cy = Mathf.Max(cy, Cell(holder, "Before", row.Before, value, each - 6f, KitTipTone.Muted));
-                cy = Mathf.Max(cy, Cell(holder, "After", row.Value, value + each, each - 6f, row.Tone));
-                cy = Mathf.Max(cy, Cell(holder, "Delta", row.Delta, value + each * 2f, each, row.Tone));
+                float labelWidth = width * .4f, cellWidth = (width - labelWidth) / 3f;
+                cy = Mathf.Max(cy, Cell(holder, "Label", row.Label, 0f, labelWidth - 6f, KitTipTone.Normal));
+                cy = Mathf.Max(cy, Cell(holder, "Before", row.Before, labelWidth, cellWidth - 6f, KitTipTone.Muted));
+                cy = Mathf.Max(cy, Cell(holder, "After", row.Value, labelWidth + cellWidth, cellWidth - 6f, row.Tone));
+                cy = Mathf.Max(cy, Cell(holder, "Delta", row.Delta, labelWidth + cellWidth * 2f, cellWidth, row.Tone));
             }
             else
             {

@@ -133,7 +133,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
         private void UpdateHighlight()
         {
-            TMP_Text use = Input.textComponent;
+            TMP_Text baseText = Input.textComponent;
             // Observational decoration: the exact editable text remains the only authoritative value.
             if (Highlight == null)
             {
@@ -141,19 +141,19 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 // again.
                 if (overlay != null && overlay.gameObject.activeSelf)
                 {
-                    overlay.gameObject.SetActive(false); use.color = baseColor; highlighted = null;
+                    overlay.gameObject.SetActive(false); baseText.color = baseColor; highlighted = null;
                 }
                 return;
             }
             if (overlay == null)
             {
-                baseColor = use.color;
+                baseColor = baseText.color;
                 // The overlay copies the text component's style; any child objects in the copy are
                 // removed, and it sits just above the original.
-                GameObject coverGo = UnityEngine.Object.Instantiate(use.gameObject, use.transform.parent, false);
-                coverGo.name = use.gameObject.name + "Highlight";
+                GameObject coverGo = UnityEngine.Object.Instantiate(baseText.gameObject, baseText.transform.parent, false);
+                coverGo.name = baseText.gameObject.name + "Highlight";
                 foreach (Transform stale in coverGo.transform) UnityEngine.Object.Destroy(stale.gameObject);
-                coverGo.transform.SetSiblingIndex(use.transform.GetSiblingIndex() + 1);
+                coverGo.transform.SetSiblingIndex(baseText.transform.GetSiblingIndex() + 1);
                 overlay = coverGo.GetComponent<TMP_Text>();
                 overlay.richText = true;
                 overlay.raycastTarget = false;
@@ -168,21 +168,21 @@ namespace ZalraRia.Cyribex.Crucible.UI
                                                     // Malformed input is ordinary data. Show Unity's plain text
                                                     // and exact caret instead of exposing a TMP rich-text exception.
                 catch { tinted = null; }
-                bool enough = tinted != null;
-                overlay.gameObject.SetActive(enough);
-                if (enough) overlay.text = tinted;
+                bool showOverlay = tinted != null;
+                overlay.gameObject.SetActive(showOverlay);
+                if (showOverlay) overlay.text = tinted;
                 // With an overlay shown, the real text turns invisible but stays in place, so
                 // caret and selection still line up.
-                use.color = enough ? new Color(baseColor.r, baseColor.g, baseColor.b, 0f) : baseColor;
+                baseText.color = showOverlay ? new Color(baseColor.r, baseColor.g, baseColor.b, 0f) : baseColor;
             }
             // Layout is copied on every tick because scrolling and resizing move the base text.
-            RectTransform baseRect = use.rectTransform, overlayRect = overlay.rectTransform;
+            RectTransform baseRect = baseText.rectTransform, overlayRect = overlay.rectTransform;
             overlayRect.anchorMin = baseRect.anchorMin; overlayRect.anchorMax = baseRect.anchorMax;
             overlayRect.pivot = baseRect.pivot; overlayRect.sizeDelta = baseRect.sizeDelta;
             overlayRect.anchoredPosition = baseRect.anchoredPosition;
-            overlay.fontSize = use.fontSize;
-            overlay.textWrappingMode = use.textWrappingMode;
-            overlay.margin = use.margin;
+            overlay.fontSize = baseText.fontSize;
+            overlay.textWrappingMode = baseText.textWrappingMode;
+            overlay.margin = baseText.margin;
         }
 
         public void SetUsable(bool value)

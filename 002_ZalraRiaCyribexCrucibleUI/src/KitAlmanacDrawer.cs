@@ -118,19 +118,19 @@ public sealed class KitAlmanacDrawer : MonoBehaviour
         var color = GUI.color;
         var background = GUI.backgroundColor;
         var content = GUI.contentColor;
-        bool group = false;
-        bool area_ = false;
+        bool groupBegun = false;
+        bool areaBegun = false;
         try
         {
             drawing = this;
             GUI.contentColor = Color.white;
             GUI.backgroundColor = new Color(0.24f, 0.18f, 0.12f, 1f);
             GUI.BeginGroup(visible);
-            group = true;
+            groupBegun = true;
             // The area is offset within the clipped group so contents keep their full-size layout
             // while only the visible part shows.
             GUILayout.BeginArea(new Rect(area.x - visible.x, area.y - visible.y, area.width, area.height));
-            area_ = true;
+            areaBegun = true;
             draw();
         }
         catch (Exception exception) { failed?.Invoke(exception.GetBaseException()); }
@@ -138,8 +138,8 @@ public sealed class KitAlmanacDrawer : MonoBehaviour
         {
             // Flags make sure only the Begin calls that succeeded are ended, keeping the GUI
             // stacks balanced after an exception.
-            if (area_) GUILayout.EndArea();
-            if (group) GUI.EndGroup();
+            if (areaBegun) GUILayout.EndArea();
+            if (groupBegun) GUI.EndGroup();
             GUI.color = color;
             GUI.backgroundColor = background;
             GUI.contentColor = content;

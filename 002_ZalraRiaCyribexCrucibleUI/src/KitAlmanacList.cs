@@ -125,7 +125,7 @@ public static class KitAlmanacList
             items.Add(new Item { Id = next++, Value = "" });
             RefreshList();
         }, new Vector2(20f, -470f), new Vector2(90f, 32f));
-        var apply_ = KitButton.Create(dialog.Panel, "Apply", "Apply", () =>
+        var applyButton = KitButton.Create(dialog.Panel, "Apply", "Apply", () =>
         {
             // Only the first error is shown, and nothing is applied until every item passes
             // validation.
@@ -134,7 +134,7 @@ public static class KitAlmanacList
         }, new Vector2(460f, -470f), new Vector2(100f, 32f));
         var cancel = KitButton.Create(dialog.Panel, "Cancel", "Cancel", dialog.Dispose, new Vector2(575f, -470f), new Vector2(105f, 32f));
         // The focus row just past the items is fixed at open time from the initial count.
-        dialog.Window.Focusable(apply_, 0, items.Count + 1);
+        dialog.Window.Focusable(applyButton, 0, items.Count + 1);
         dialog.Window.Focusable(cancel, 1, items.Count + 1);
         RefreshList();
     }

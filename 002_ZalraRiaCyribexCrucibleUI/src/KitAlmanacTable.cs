@@ -35,10 +35,10 @@ namespace ZalraRia.Cyribex.Crucible.UI
             List<Row> rows = initial.Select(cells => new Row { Id = next++, Cells = KitAlmanacTable.Fit(cells, columns) }).ToList();
             // Cell width shares what is left after the remove button and one gap per column, e.g.
             // 3 columns: (720 - 100 - 18) / 3 = about 200.67.
-            float cell = (Width - RemoveWidth - Gap * columns) / columns;
+            float cellWidth = (Width - RemoveWidth - Gap * columns) / columns;
             for (int i = 0; i < columns; i++)
-                KitAlmanacDialog.Label(dialog.Panel, "Header" + i, headers[i], new Vector2(20f + i * (cell + Gap), -50f),
-                    new Vector2(cell, 26f), 14f);
+                KitAlmanacDialog.Label(dialog.Panel, "Header" + i, headers[i], new Vector2(20f + i * (cellWidth + Gap), -50f),
+                    new Vector2(cellWidth, 26f), 14f);
             // Each row's id, not its list index, keeps its identity when rows are removed.
             // The virtual list keeps children bounded.
             var owned = new Dictionary<RectTransform, List<Action>>();
@@ -91,7 +91,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                             // column.
                             int captured = i;
                             KitTextField field = KitTextField.Create(rect, "Cell" + i, KitFieldMode.Text, new Vector2(x, 0f),
-                                new Vector2(cell, 32f), null, null);
+                                new Vector2(cellWidth, 32f), null, null);
                             field.Text = row.Cells[i]; field.Validator = value => string.IsNullOrEmpty(cellError?.Invoke(value));
                             field.Changed += valueChanged =>
                             {
@@ -101,7 +101,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                                 errorText.text = cellError?.Invoke(valueChanged) ?? "";
                             };
                             ownership.Add(field.Destroy);
-                            x += cell + Gap;
+                            x += cellWidth + Gap;
                         }
                         // Removal is by reference, then the whole model is rebuilt with a new
                         // revision.

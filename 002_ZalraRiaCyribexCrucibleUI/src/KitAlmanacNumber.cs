@@ -58,9 +58,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 var source = Resources.FindObjectsOfTypeAll<Slider>().FirstOrDefault(candidate => candidate != null && !candidate.name.StartsWith("Crucible_", StringComparison.Ordinal));
                 if (source != null)
                 {
-                    var mirror = UnityEngine.Object.Instantiate(source.gameObject, parent, false);
-                    mirror.name = "Crucible_" + name + "Slider";
-                    slider = mirror.GetComponent<Slider>();
+                    var copy = UnityEngine.Object.Instantiate(source.gameObject, parent, false);
+                    copy.name = "Crucible_" + name + "Slider";
+                    slider = copy.GetComponent<Slider>();
                     // A fresh event drops the listeners the game's slider carried, so dragging the
                     // copy cannot change game settings.
                     slider.onValueChanged = new Slider.SliderEvent();
@@ -69,10 +69,10 @@ namespace ZalraRia.Cyribex.Crucible.UI
                     slider.minValue = 0f;
                     slider.maxValue = 1f;
                     slider.wholeNumbers = false;
-                    KitAlmanacDialog.Place((RectTransform)mirror.transform, at + new Vector2(0f, -40f), new Vector2(size.x - 60f, 22f));
-                    mirror.SetActive(true);
+                    KitAlmanacDialog.Place((RectTransform)copy.transform, at + new Vector2(0f, -40f), new Vector2(size.x - 60f, 22f));
+                    copy.SetActive(true);
                 }
-                else slider = NativeSlider(parent, name, at + new Vector2(0f, -40f), new Vector2(size.x - 60f, 22f));
+                else slider = DrawnSlider(parent, name, at + new Vector2(0f, -40f), new Vector2(size.x - 60f, 22f));
                 percentLabel = KitAlmanacDialog.Label(parent, name + "Percent", "", at + new Vector2(size.x - 56f, -40f), new Vector2(56f, 24f), 14f);
             }
             // Without a slider, min and max fall back to 0 and 1; they are only read on paths that
@@ -107,7 +107,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         }
 
         /// <summary>A plain slider drawn with our own artwork, for when there is none in the game to copy.</summary>
-        private static Slider NativeSlider(RectTransform parent, string name, Vector2 at, Vector2 size)
+        private static Slider DrawnSlider(RectTransform parent, string name, Vector2 at, Vector2 size)
         {
             var groove = new GameObject("Crucible_" + name + "Slider", typeof(RectTransform), typeof(Image), typeof(Slider)) { layer = parent.gameObject.layer };
             groove.transform.SetParent(parent, false);
@@ -116,14 +116,14 @@ namespace ZalraRia.Cyribex.Crucible.UI
             groove.GetComponent<Image>().color = new Color(0.12f, 0.12f, 0.12f, 0.9f);
             var handle = new GameObject("Handle", typeof(RectTransform), typeof(Image)) { layer = parent.gameObject.layer };
             handle.transform.SetParent(track, false);
-            var grasp = (RectTransform)handle.transform;
-            grasp.sizeDelta = new Vector2(16f, size.y);
+            var handleRect = (RectTransform)handle.transform;
+            handleRect.sizeDelta = new Vector2(16f, size.y);
             handle.GetComponent<Image>().color = new Color(0.78f, 0.67f, 0.45f, 1f);
             Paint(groove.GetComponent<Image>(), KitArt.Cell);
             Paint(handle.GetComponent<Image>(), KitArt.Button);
             groove.AddComponent<KitAlmanacSliderArt>().Handle = handle.GetComponent<Image>();
             var slider = groove.GetComponent<Slider>();
-            slider.handleRect = grasp;
+            slider.handleRect = handleRect;
             slider.targetGraphic = handle.GetComponent<Image>();
             slider.direction = Slider.Direction.LeftToRight;
             slider.minValue = 0f;

@@ -208,7 +208,7 @@ public sealed class KitBuildFolderDrag : MonoBehaviour, IInitializePotentialDrag
         ghost = made.transform as RectTransform;
         // The ghost is parented to the stock root so it is drawn over the tabs in their screen
         // space.
-        ghost.SetParent(PanelParent(), false);
+        ghost.SetParent(MenuRoot(), false);
         ghost.sizeDelta = new Vector2(40f, 40f);
         Image face = made.GetComponent<Image>();
         face.sprite = button.Piece.m_icon;
@@ -227,7 +227,7 @@ public sealed class KitBuildFolderDrag : MonoBehaviour, IInitializePotentialDrag
     }
 
     // The stock root, so the ghost belongs to the same screen space as the tabs.
-    private Transform PanelParent() => GetComponentInParent<BuildUi>().transform;
+    private Transform MenuRoot() => GetComponentInParent<BuildUi>().transform;
 
     public void OnDrag(PointerEventData data)
     {

@@ -379,8 +379,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 return false;
             }
 
-            GameObject top = new GameObject("Crucible_" + tab.Owner + "_breadcrumb", typeof(RectTransform));
-            strip = top.GetComponent<RectTransform>();
+            GameObject stripObject = new GameObject("Crucible_" + tab.Owner + "_breadcrumb", typeof(RectTransform));
+            strip = stripObject.GetComponent<RectTransform>();
             strip.SetParent(pieceList.parent, false);
             strip.anchorMin = new Vector2(0f, 1f);
             strip.anchorMax = Vector2.one;
@@ -418,12 +418,12 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 {
                     GameObject made = UnityEngine.Object.Instantiate(prefab, categories, false);
                     made.name = "Crucible_" + tab.Owner + "_folder";
-                    BuildUiTagButton pool = made.GetComponent<BuildUiTagButton>();
+                    BuildUiTagButton tagButton = made.GetComponent<BuildUiTagButton>();
                     KitFolderTarget target = made.AddComponent<KitFolderTarget>();
                     // The handler captures this particular target, so a pooled button keeps
                     // reaching its own row as lines are reassigned to it.
-                    pool.Selected += _ => target.Activate();
-                    buttons.Add(pool);
+                    tagButton.Selected += _ => target.Activate();
+                    buttons.Add(tagButton);
                     targets.Add(target);
                 }
 

@@ -199,13 +199,13 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 {
                     continue;
                 }
-                RectTransform corners = button.transform as RectTransform;
+                RectTransform buttonRect = button.transform as RectTransform;
                 // The button's corners are converted into viewport space; min and max are
                 // re-sorted because a rotated or flipped transform can swap them.
                 Vector2 lo = (Vector2)viewport.InverseTransformPoint(
-                    corners.TransformPoint(corners.rect.min));
+                    buttonRect.TransformPoint(buttonRect.rect.min));
                 Vector2 hi = (Vector2)viewport.InverseTransformPoint(
-                    corners.TransformPoint(corners.rect.max));
+                    buttonRect.TransformPoint(buttonRect.rect.max));
                 if (Rect.MinMaxRect(Math.Min(lo.x, hi.x), Math.Min(lo.y, hi.y),
                         Math.Max(lo.x, hi.x), Math.Max(lo.y, hi.y)).Overlaps(rect))
                 {

@@ -155,9 +155,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
         /// <summary>The id an entry was built from, so a host keyed on ids never parses names.</summary>
         public bool IsTabEntry(Piece piece, out string id)
         {
-            if (Lookup(piece, out KitBuildTab tab, out string name) && ReferenceEquals(tab, this))
+            if (Lookup(piece, out KitBuildTab tab, out string entryId) && ReferenceEquals(tab, this))
             {
-                id = name;
+                id = entryId;
                 return true;
             }
             id = null;
@@ -234,34 +234,34 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // armed when it shows.
             foreach (BuildUiPieceButton button in ui.GetComponentsInChildren<BuildUiPieceButton>(true))
             {
-                KitBuildFolders surface = null;
+                KitBuildFolders folderPanel = null;
                 if (Lookup(button.Piece, out KitBuildTab owner, out string id)
                     && owner.folders != null && owner.Draggable(id))
-                    surface = owner.folders;
+                    folderPanel = owner.folders;
 
                 KitBuildFolderDrag drag = button.GetComponent<KitBuildFolderDrag>();
                 // Components are only added when a panel can take the button. A button that never
                 // had one gets nothing, and an existing one is disabled instead of removed.
-                if (surface != null && drag == null)
+                if (folderPanel != null && drag == null)
                     drag = button.gameObject.AddComponent<KitBuildFolderDrag>();
                 if (drag != null)
                 {
                     // A null panel detaches the drag from any tab it served before. The buttons
                     // are reused across tabs and fills.
-                    drag.Panel = surface;
-                    drag.enabled = surface != null;
+                    drag.Panel = folderPanel;
+                    drag.enabled = folderPanel != null;
                 }
 
                 KitBuildPickMark mark = button.GetComponent<KitBuildPickMark>();
-                if (surface != null && mark == null)
+                if (folderPanel != null && mark == null)
                     mark = button.gameObject.AddComponent<KitBuildPickMark>();
                 if (mark != null)
                 {
-                    mark.Panel = surface;
+                    mark.Panel = folderPanel;
                     mark.Button = button;
-                    mark.Show(surface != null && surface.IsPicked(id));
+                    mark.Show(folderPanel != null && folderPanel.IsPicked(id));
                     // The mark is tracked only by the panel that owns it now.
-                    if (surface != null) surface.TrackMark(mark);
+                    if (folderPanel != null) folderPanel.TrackMark(mark);
                 }
             }
         }
@@ -622,11 +622,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // the control is rebound.
             foreach (Localize localize in go.GetComponentsInChildren<Localize>(true)) Object.Destroy(localize);
 
-            UnityEngine.UI.Button component = go.GetComponent<UnityEngine.UI.Button>();
+            UnityEngine.UI.Button tabButton = go.GetComponent<UnityEngine.UI.Button>();
             // The click event is replaced, not cleared, so the template's listeners never reach
             // this tab.
-            component.onClick = new UnityEngine.UI.Button.ButtonClickedEvent();
-            component.onClick.AddListener(Clicked);
+            tabButton.onClick = new UnityEngine.UI.Button.ButtonClickedEvent();
+            tabButton.onClick.AddListener(Clicked);
 
             // The word is resolved once now rather than in Update.
             foreach (TMPro.TMP_Text text in go.GetComponentsInChildren<TMPro.TMP_Text>(true))
@@ -638,7 +638,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             imageColor = image != null ? image.color : Color.white;
             TMPro.TMP_Text label = go.GetComponentInChildren<TMPro.TMP_Text>(true);
             textColor = label != null ? label.color : Color.white;
-            return component;
+            return tabButton;
         }
 
         private void Clicked()
@@ -744,22 +744,22 @@ namespace ZalraRia.Cyribex.Crucible.UI
             button.transform.SetAsLastSibling();
             if (parent == null || parent.GetComponent<UnityEngine.UI.LayoutGroup>() != null) return;
 
-            List<RectTransform> rows = new List<RectTransform>();
+            List<RectTransform> stockButtons = new List<RectTransform>();
             foreach (Transform child in parent)
                 if (!ReferenceEquals(child, button.transform) && child.gameObject.activeSelf
                     && child.GetComponent<UnityEngine.UI.Button>() != null && child is RectTransform r)
-                    rows.Add(r);
-            if (rows.Count == 0) return;
+                    stockButtons.Add(r);
+            if (stockButtons.Count == 0) return;
 
             // The step is the distance between the first two buttons. For example, buttons at x 0
             // and 80 give a step of 80, so the new button sits at the last x plus 80.
-            Vector2 step = rows.Count > 1
-                ? rows[1].anchoredPosition - rows[0].anchoredPosition
-                : new Vector2(rows[0].rect.width, 0f);
+            Vector2 step = stockButtons.Count > 1
+                ? stockButtons[1].anchoredPosition - stockButtons[0].anchoredPosition
+                : new Vector2(stockButtons[0].rect.width, 0f);
             // Buttons stacked on one spot give a near-zero step. The last button's width is used
             // instead, so the new button does not overlap.
-            if (step.sqrMagnitude < 1f) step = new Vector2(rows[rows.Count - 1].rect.width, 0f);
-            ((RectTransform)button.transform).anchoredPosition = rows[rows.Count - 1].anchoredPosition + step;
+            if (step.sqrMagnitude < 1f) step = new Vector2(stockButtons[stockButtons.Count - 1].rect.width, 0f);
+            ((RectTransform)button.transform).anchoredPosition = stockButtons[stockButtons.Count - 1].anchoredPosition + step;
         }
 
         // Redraws the piece buttons after a fill while the tab is showing, and
@@ -820,11 +820,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
         // rather than comparing names.
         private static bool Lookup(Piece piece, out KitBuildTab tab, out string id)
         {
-            if (piece != null && Entries.TryGetValue(piece.gameObject, out (KitBuildTab owner, string name) entry)
-                && !entry.owner.disposed)
+            if (piece != null && Entries.TryGetValue(piece.gameObject, out var entry)
+                && !entry.tab.disposed)
             {
-                tab = entry.owner;
-                id = entry.name;
+                tab = entry.tab;
+                id = entry.id;
                 return true;
             }
             tab = null;
@@ -1099,26 +1099,26 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // Category 0 is treated as the table's own Misc and is never added or removed here.
             if (category == 0) return;
 
-            Piece.PieceCategory value = (Piece.PieceCategory)category;
+            Piece.PieceCategory pieceCategory = (Piece.PieceCategory)category;
             bool any = false;
             foreach (GameObject go in t.m_pieces)
                 if (go != null && Entries.ContainsKey(go)) { any = true; break; }
 
-            int entry = t.m_categories.IndexOf(value);
-            if (any && entry < 0)
+            int categoryIndex = t.m_categories.IndexOf(pieceCategory);
+            if (any && categoryIndex < 0)
             {
-                t.m_categories.Add(value);
+                t.m_categories.Add(pieceCategory);
                 // Labels are appended next to categories, which assumes the two lists are
                 // index-aligned.
                 t.m_categoryLabels.Add(Caption);
             }
-            else if (!any && entry >= 0)
+            else if (!any && categoryIndex >= 0)
             {
-                t.m_categories.RemoveAt(entry);
-                if (entry < t.m_categoryLabels.Count) t.m_categoryLabels.RemoveAt(entry);
+                t.m_categories.RemoveAt(categoryIndex);
+                if (categoryIndex < t.m_categoryLabels.Count) t.m_categoryLabels.RemoveAt(categoryIndex);
                 // When the selected category is removed, the table falls back to the first
                 // category rather than keeping a category that no longer exists.
-                if (t.GetSelectedCategory() == value && t.m_categories.Count > 0) t.SetCategory(0);
+                if (t.GetSelectedCategory() == pieceCategory && t.m_categories.Count > 0) t.SetCategory(0);
             }
         }
 
@@ -1138,14 +1138,14 @@ namespace ZalraRia.Cyribex.Crucible.UI
             tableObjects.Clear();
             shownObjects.Clear();
 
-            HashSet<string> known = KitBuildMenuAccess.Known(trackedPlayer);
-            if (known != null)
+            HashSet<string> playerKnown = KitBuildMenuAccess.Known(trackedPlayer);
+            if (playerKnown != null)
             {
                 // Only names this tab learned are removed from the previous player's known set.
-                this.known.Unlearn(known);
+                known.Unlearn(playerKnown);
                 KitBuildMenuAccess.UpdateAvailable(trackedPlayer);
             }
-            this.known.Reset();
+            known.Reset();
 
             if (SelectedId != null)
             {

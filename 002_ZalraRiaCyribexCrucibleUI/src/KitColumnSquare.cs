@@ -88,12 +88,12 @@ namespace ZalraRia.Cyribex.Crucible.UI
             TMP_Text label = built.Item3 as TMP_Text;
             Image hit = built.Item4 as Image;
             InventoryGui gui = InventoryGui.instance;
-            UITooltip poster = go != null && gui != null ? KitTooltip.Attach(go) : null;
+            UITooltip newTip = go != null && gui != null ? KitTooltip.Attach(go) : null;
 
             // Any missing part discards the whole built object, so a square is kept only when
             // fully usable.
             if (go == null || go.transform.parent != found || label == null || hit == null || image == null
-                || poster == null || !PlateColumn.Column.DressTooltip(gui, poster)) {
+                || newTip == null || !PlateColumn.Column.DressTooltip(gui, newTip)) {
                 if (go != null) UnityEngine.Object.Destroy(go);
                 return false;
             }
@@ -110,7 +110,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             text.richText = false;
             text.text = "";
             hit.raycastTarget = true;
-            tip = poster;
+            tip = newTip;
             Sort(found);
             return true;
         }

@@ -291,12 +291,12 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // The presenting flag stops a provider that opens a dialog from inside TryShow from
             // re-entering itself; the nested dialog falls back to native.
             if (!presenting && Plugin.IsReady &&
-                provider.TryGet(Plugin.Services.Capabilities, out var local))
+                provider.TryGet(Plugin.Services.Capabilities, out var registered))
             {
                 var handled = false;
                 presenting = true;
-                request.Provider = local;
-                try { handled = local.TryShow(request); }
+                request.Provider = registered;
+                try { handled = registered.TryShow(request); }
                 catch (Exception error) { Failure("Dialog provider", error); }
                 finally { presenting = false; }
                 // A provider that answers or cancels during TryShow has already closed the

@@ -26,7 +26,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
         /// <summary>Raised every frame by the dialog's lifetime component while its parent stays open.</summary>
         public event Action Tick;
-        internal void UpdateEditor() => Tick?.Invoke();
+        internal void RaiseTick() => Tick?.Invoke();
 
         private KitAlmanacDialog(KitWindow parent, KitWindow window)
         {
@@ -227,7 +227,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // Once the parent has shut there are no further ticks, and Dispose runs here rather
             // than waiting for the panel to be destroyed.
             if (!Dialog.Parent.IsOpen) Dialog.Dispose();
-            else Dialog.UpdateEditor();
+            else Dialog.RaiseTick();
         }
 
         private void OnDestroy()

@@ -22,7 +22,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
         private static readonly CyribexMenuReturn back = new CyribexMenuReturn();
         private static KitWindow chooser;
-        private static string shown = "";
+        private static string shownFingerprint = "";
         private static int page;
         private static Button pauseButton;
 
@@ -50,7 +50,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 case CyribexMenuKeyAction.Close: chooser.Close(); break;
             }
             // Entries that come, go or change caption while the menu is open are shown at once.
-            if (ChooserOpen && CyribexMenu.Registry.Fingerprint() != shown) Build(true);
+            if (ChooserOpen && CyribexMenu.Registry.Fingerprint() != shownFingerprint) Build(true);
             switch (back.Tick(Time.unscaledTime, FeatureWindowOpen()))
             {
                 case CyribexMenuReturnAction.CloseGameMenu:
@@ -68,7 +68,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             back.Clear();
             if (chooser != null) chooser.Destroy();
             chooser = null;
-            shown = "";
+            shownFingerprint = "";
             if (pauseButton != null) Object.Destroy(pauseButton.gameObject);
             pauseButton = null;
         }
@@ -106,7 +106,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         private static void Build(bool reopen)
         {
             IReadOnlyList<CyribexMenuChoice> choices = CyribexMenu.Registry.Choices();
-            shown = CyribexMenu.Registry.Fingerprint();
+            shownFingerprint = CyribexMenu.Registry.Fingerprint();
             if (chooser != null) chooser.Destroy();
             chooser = null;
             if (choices.Count == 0) return;

@@ -35,7 +35,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         public KitDialogKind Kind { get; }
         public string Title { get; }
         public string Text { get; }
-        /// <summary>False for source-authored dynamic text that must not enter UnifiedLocale.</summary>
+        /// <summary>False for source-authored dynamic text that must not enter the game's Localization.</summary>
         public bool LocalizeText { get; }
         public string Value { get; }
         public string Placeholder { get; }

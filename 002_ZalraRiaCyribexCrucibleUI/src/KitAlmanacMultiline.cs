@@ -91,7 +91,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 CyribexInput.AddTypingWindow(() => { foreach (var editor in fields) if (editor.Focused) return true; return false; });
             }
             // The field is a child of the retained module. A lifetime owner prevents a caller-side
-            // failure or branch from leaving a visible GuiFramework field behind when Dispose is skipped.
+            // failure or branch from leaving a visible GUIFramework field behind when Dispose is skipped.
             go.AddComponent<KitAlmanacMultilineLifetime>().Editor = multiline;
             multiline.Tick();
             return multiline;
@@ -203,7 +203,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         }
     }
 
-    ///<summary>Owns a detached highlight editor's TMP+GuiFramework input with its retained dialog.</summary>
+    ///<summary>Owns a detached highlight editor's TMP+GUIFramework input with its retained dialog.</summary>
     public sealed class KitAlmanacMultilineLifetime : MonoBehaviour
     {
         internal KitAlmanacMultiline Editor;

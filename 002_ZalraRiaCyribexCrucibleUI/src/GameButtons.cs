@@ -38,11 +38,10 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 return;
 
             RectTransform rect = (RectTransform)button.transform;
-            Vector2 anchor;
             // Pivot and anchors are both top-left, so `at` is the button's top-left corner
             // relative to the panel's top-left. A negative y moves it down.
             rect.pivot = new Vector2(0f, 1f);
-            rect.anchorMin = rect.anchorMax = anchor = new Vector2(0f, 1f);
+            rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
             rect.anchoredPosition = at;
             rect.sizeDelta = new Vector2(width, height);
             // Scale is reset because the copy may carry the source's scale.

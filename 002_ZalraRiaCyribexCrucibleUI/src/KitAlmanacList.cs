@@ -120,7 +120,7 @@ public static class KitAlmanacList
             items.Insert(target, item);
             RefreshList();
         }
-        var add = KitButton.Create(dialog.Panel, "Add", "Add", () =>
+        KitButton.Create(dialog.Panel, "Add", "Add", () =>
         {
             items.Add(new Item { Id = next++, Value = "" });
             RefreshList();

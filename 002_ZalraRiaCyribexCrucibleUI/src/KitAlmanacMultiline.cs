@@ -101,9 +101,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
         internal void Tick()
         {
             if (Input == null) return;
-            // Set again on every tick so each typed character, including Return, is kept; only a
-            // null character is returned unchanged.
-            Input.onValidateInput = (_, _, added) => added == '\0' ? '\0' : added;
+            // Set again on every tick so each typed character, including Return and a null
+            // character, is returned unchanged.
+            Input.onValidateInput = (_, _, added) => added;
             UpdateHighlight();
             if (numbers == null) return;
             // Line info is only valid after the mesh has been rebuilt for the current text.

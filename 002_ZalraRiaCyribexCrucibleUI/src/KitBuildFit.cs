@@ -52,7 +52,7 @@ internal static class KitBuildFit
         var viewBottom = corners[0].y;
         var viewTop = corners[1].y;
         var viewX = (corners[0].x + corners[2].x) / 2f;
-        var pixel = 1f * view.lossyScale.y;
+        var pixel = view.lossyScale.y;
 
         var enclosing = new List<(RectTransform rect, int depth, float baseHeight, float shrink)>();
         foreach (var rect in ui.GetComponentsInChildren<RectTransform>(false))

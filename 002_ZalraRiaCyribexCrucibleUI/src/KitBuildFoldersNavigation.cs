@@ -197,7 +197,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 navigation.mode = Navigation.Mode.Explicit;
                 // Movement that leaves the folder grid falls back to vanilla controls: up goes to
                 // the search field, and right goes to the first usable piece.
-                navigation.selectOnUp = FolderFrom(cell, new GridCell(0, -1)) ?? (Selectable)search;
+                navigation.selectOnUp = FolderFrom(cell, new GridCell(0, -1)) ?? search;
                 // Only breadcrumbs fall down into the pieces; the rows in column 0 move down among
                 // themselves.
                 navigation.selectOnDown = FolderFrom(cell, new GridCell(0, 1)) ?? (cell.X > 0 ? card : null);

@@ -202,9 +202,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 RectTransform buttonRect = button.transform as RectTransform;
                 // The button's corners are converted into viewport space; min and max are
                 // re-sorted because a rotated or flipped transform can swap them.
-                Vector2 lo = (Vector2)viewport.InverseTransformPoint(
+                Vector2 lo = viewport.InverseTransformPoint(
                     buttonRect.TransformPoint(buttonRect.rect.min));
-                Vector2 hi = (Vector2)viewport.InverseTransformPoint(
+                Vector2 hi = viewport.InverseTransformPoint(
                     buttonRect.TransformPoint(buttonRect.rect.max));
                 if (Rect.MinMaxRect(Math.Min(lo.x, hi.x), Math.Min(lo.y, hi.y),
                         Math.Max(lo.x, hi.x), Math.Max(lo.y, hi.y)).Overlaps(rect))

@@ -61,7 +61,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             shownStructured = StructuredKey;
             return Structured == null || !KitAppearance.Active ? null
                 : KitStructuredTipPanel.Show((RectTransform)transform, Structured,
-                new Action(InvalidateStructured));
+                InvalidateStructured);
         }
 
         internal bool ScrollStructured(float delta)

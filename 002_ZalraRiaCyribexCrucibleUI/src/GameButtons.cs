@@ -124,8 +124,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
             text.enableAutoSizing = true;
             // Autosizing stays between 9 and 16 on a single line. A caption that does not fit even
             // at 9 is cut off.
-            text.fontSizeMin = 9f;
-            text.fontSizeMax = 16f;
+            text.fontSizeMin = KitButtonText.MinSize;
+            text.fontSizeMax = KitButtonText.MaxSize;
             text.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
             text.overflowMode = TMPro.TextOverflowModes.Truncate;
             text.margin = KitUnity.Vector4(KitButtonText.Margin);

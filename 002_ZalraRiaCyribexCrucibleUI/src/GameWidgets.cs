@@ -136,7 +136,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 KitTab tab = tabs[i];
                 Button button = KitButton.Create(panel, "Crucible_tab_" + tab.Id,
                     tab.Caption, tab.Click,
-                    new Vector2(places[i].X, -top), new Vector2(places[i].Width, 26f));
+                    new Vector2(places[i].X, -top), new Vector2(places[i].Width, KitTabLayout.Height));
                 // A null button leaves a gap in the returned list's order relative to tabs.
                 if (button == null) continue;
 

@@ -25,7 +25,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             LayoutElement layout = host.GetComponent<LayoutElement>();
             // Thickness sits in both the layout minimum and preferred size, so layout groups never
             // squeeze it below two units.
-            float thickness = 2f;
+            float thickness = KitCardLayout.DividerThickness;
             if (vertical) {
                 layout.minWidth = layout.preferredWidth = thickness;
                 layout.flexibleWidth = 0f;

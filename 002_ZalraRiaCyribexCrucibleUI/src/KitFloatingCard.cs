@@ -19,7 +19,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             Root = root;
         }
 
-        public static KitFloatingCard Create(RectTransform parent, string name, float width = 320f)
+        public static KitFloatingCard Create(RectTransform parent, string name, float width = KitCardLayout.FloatWidth)
         {
             if (!CyribexHeadless.AllowsUi)
             {
@@ -50,7 +50,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 canvas.sortingOrder = inherited.sortingOrder + 100;
             }
             var layout = panel.gameObject.AddComponent<VerticalLayoutGroup>();
-            var pad = Mathf.CeilToInt(8f);
+            var pad = Mathf.CeilToInt(KitCardLayout.Padding);
             layout.padding = new RectOffset(pad, pad, pad, pad);
             layout.spacing = 4f;
             layout.childControlWidth = layout.childControlHeight = true;

@@ -223,7 +223,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             {
                 // A 24-unit margin is kept on each side of the canvas. If 64 units or less remain
                 // in either direction, the panel is not attempted.
-                float availW = parent.rect.width - 48f, availH = parent.rect.height - 48f;
+                float availW = parent.rect.width - KitStructuredTipLayout.Margin * 2f, availH = parent.rect.height - KitStructuredTipLayout.Margin * 2f;
                 if (availW <= 64f || availH <= 64f) return null;
                 float width = KitStructuredTipLayout.ColumnWidth(document.PreferredWidth, availW);
                 panel = KitPanel.Create(parent, "Crucible_structured_tip",
@@ -276,7 +276,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 var placed = KitCardLayout.FloatTopLeft(new KitVector(local.x, local.y),
                     new KitVector(width, panelHeight),
                     new KitRect(parent.rect.xMin, parent.rect.yMin, parent.rect.width, parent.rect.height),
-                    24f);
+                    KitStructuredTipLayout.Margin);
                 // FloatTopLeft returns a position in rect coordinates. Subtracting the rect centre
                 // turns it into an offset from the panel's centre anchors.
                 panel.anchoredPosition = new Vector2(placed.X - parent.rect.center.x,

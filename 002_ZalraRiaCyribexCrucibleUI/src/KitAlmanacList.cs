@@ -77,7 +77,7 @@ public static class KitAlmanacList
                         // before the rect is reused.
                         if (editor != null)
                             owned[rect] = editor(dialog.Window, rect, item.Value, value => item.Value = value);
-                        else if (item.Value.Length > 256 || item.Value.IndexOfAny(new[] { '\n', '\r', '\t' }) >= 0)
+                        else if (item.Value.Length > KitInputLayout.TextLength || item.Value.IndexOfAny(new[] { '\n', '\r', '\t' }) >= 0)
                             KitButton.Create(rect, "Value", KitText.Text("edit_text", CrucibleUiPlugin.Language),
                                 () => KitAlmanacTextEditor.Open(dialog.Window, "Item", item.Value, validate,
                                     text => item.Value = text, false), Vector2.zero, new Vector2(410f, 32f));

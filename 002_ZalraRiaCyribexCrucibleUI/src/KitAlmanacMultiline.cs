@@ -77,8 +77,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 gutterGo.transform.SetParent(root, false);
                 gutter = (RectTransform)gutterGo.transform;
                 gutter.anchorMin = new Vector2(0f, 0f); gutter.anchorMax = new Vector2(0f, 1f);
-                gutter.pivot = new Vector2(0f, 1f); gutter.offsetMin = new Vector2(8f, 2f); gutter.offsetMax = new Vector2(44f, -2f);
-                numbers = KitAlmanacDialog.Label(gutter, name + "Lines", "", Vector2.zero, new Vector2(36f, size.y), 16f);
+                gutter.pivot = new Vector2(0f, 1f); gutter.offsetMin = new Vector2(KitMultilineLayout.GutterLeft, 2f); gutter.offsetMax = new Vector2(KitMultilineLayout.GutterLeft + KitMultilineLayout.Gutter, -2f);
+                numbers = KitAlmanacDialog.Label(gutter, name + "Lines", "", Vector2.zero, new Vector2(KitMultilineLayout.Gutter, size.y), 16f);
                 numbers.raycastTarget = false;
             }
             var multiline = new KitAlmanacMultiline(input, numbers, gutter);
@@ -126,7 +126,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             }
             // The label is at least the gutter's height and grows with the text, so the mask clips
             // it when the text scrolls.
-            numbers.rectTransform.sizeDelta = new Vector2(36f, Mathf.Max(gutter.rect.height, Input.textComponent.preferredHeight));
+            numbers.rectTransform.sizeDelta = new Vector2(KitMultilineLayout.Gutter, Mathf.Max(gutter.rect.height, Input.textComponent.preferredHeight));
             // Following the text and viewport offsets keeps each number level with its line.
             numbers.rectTransform.anchoredPosition = new Vector2(0f, Input.textComponent.rectTransform.anchoredPosition.y + Input.textViewport.anchoredPosition.y);
         }

@@ -1082,7 +1082,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             int pick = KitBuildTabRules.SpareCategory(held);
             // When nothing is spare the value 0 is used, which the log names Misc. ListCategory
             // then leaves the category list alone.
-            category = pick >= 0 ? pick : 0;
+            category = pick >= 0 ? pick : KitBuildTabRules.Misc;
             Categories[t] = category;
             if (pick >= 0)
                 CrucibleUiPlugin.Log?.Info($"Crucible.UI: build tab entries in {t.name} use build category {(Piece.PieceCategory)category}.");
@@ -1097,7 +1097,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         private void ListCategory(PieceTable t, int category)
         {
             // Category 0 is treated as the table's own Misc and is never added or removed here.
-            if (category == 0) return;
+            if (category == KitBuildTabRules.Misc) return;
 
             Piece.PieceCategory pieceCategory = (Piece.PieceCategory)category;
             bool any = false;

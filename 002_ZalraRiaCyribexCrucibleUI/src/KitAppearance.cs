@@ -5,7 +5,7 @@ using TMPro;
 
 namespace ZalraRia.Cyribex.Crucible.UI
 {
-    ///<summary>Owns Codex shell appearance while its helper foundational types remain unchanged.</summary>
+    ///<summary>Fonts, colours and surface sprites for the themed menus.</summary>
     public static class KitAppearance
     {
         public static bool Active => CrucibleUiPlugin.Active && KitLook.On;

@@ -6,7 +6,7 @@ using ZalraRia.Cyribex.Crucible.UI.PlateColumn;
 
 namespace ZalraRia.Cyribex.Crucible.UI
 {
-    /// <summary>Small Primary hover presenter; preserves global logic and ownership.</summary>
+    /// <summary>Delayed hover or focus tooltip for one control; replaces the game's tooltip while bound.</summary>
     internal sealed class KitControlTip : MonoBehaviour,
         IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {

@@ -38,11 +38,10 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 return;
 
             RectTransform rect = (RectTransform)button.transform;
-            Vector2 anchor;
             // Pivot and anchors are both top-left, so `at` is the button's top-left corner
             // relative to the panel's top-left. A negative y moves it down.
             rect.pivot = new Vector2(0f, 1f);
-            rect.anchorMin = rect.anchorMax = anchor = new Vector2(0f, 1f);
+            rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
             rect.anchoredPosition = at;
             rect.sizeDelta = new Vector2(width, height);
             // Scale is reset because the copy may carry the source's scale.
@@ -125,8 +124,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
             text.enableAutoSizing = true;
             // Autosizing stays between 9 and 16 on a single line. A caption that does not fit even
             // at 9 is cut off.
-            text.fontSizeMin = 9f;
-            text.fontSizeMax = 16f;
+            text.fontSizeMin = KitButtonText.MinSize;
+            text.fontSizeMax = KitButtonText.MaxSize;
             text.textWrappingMode = TMPro.TextWrappingModes.NoWrap;
             text.overflowMode = TMPro.TextOverflowModes.Truncate;
             text.margin = KitUnity.Vector4(KitButtonText.Margin);

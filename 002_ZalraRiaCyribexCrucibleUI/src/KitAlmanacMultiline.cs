@@ -77,8 +77,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 gutterGo.transform.SetParent(root, false);
                 gutter = (RectTransform)gutterGo.transform;
                 gutter.anchorMin = new Vector2(0f, 0f); gutter.anchorMax = new Vector2(0f, 1f);
-                gutter.pivot = new Vector2(0f, 1f); gutter.offsetMin = new Vector2(8f, 2f); gutter.offsetMax = new Vector2(44f, -2f);
-                numbers = KitAlmanacDialog.Label(gutter, name + "Lines", "", Vector2.zero, new Vector2(36f, size.y), 16f);
+                gutter.pivot = new Vector2(0f, 1f); gutter.offsetMin = new Vector2(KitMultilineLayout.GutterLeft, 2f); gutter.offsetMax = new Vector2(KitMultilineLayout.GutterLeft + KitMultilineLayout.Gutter, -2f);
+                numbers = KitAlmanacDialog.Label(gutter, name + "Lines", "", Vector2.zero, new Vector2(KitMultilineLayout.Gutter, size.y), 16f);
                 numbers.raycastTarget = false;
             }
             var multiline = new KitAlmanacMultiline(input, numbers, gutter);
@@ -91,7 +91,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 CyribexInput.AddTypingWindow(() => { foreach (var editor in fields) if (editor.Focused) return true; return false; });
             }
             // The field is a child of the retained module. A lifetime owner prevents a caller-side
-            // failure or branch from leaving a visible GuiFramework field behind when Dispose is skipped.
+            // failure or branch from leaving a visible GUIFramework field behind when Dispose is skipped.
             go.AddComponent<KitAlmanacMultilineLifetime>().Editor = multiline;
             multiline.Tick();
             return multiline;
@@ -101,9 +101,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
         internal void Tick()
         {
             if (Input == null) return;
-            // Set again on every tick so each typed character, including Return, is kept; only a
-            // null character is returned unchanged.
-            Input.onValidateInput = (_, _, added) => added == '\0' ? '\0' : added;
+            // Set again on every tick so each typed character, including Return and a null
+            // character, is returned unchanged.
+            Input.onValidateInput = (_, _, added) => added;
             UpdateHighlight();
             if (numbers == null) return;
             // Line info is only valid after the mesh has been rebuilt for the current text.
@@ -126,14 +126,14 @@ namespace ZalraRia.Cyribex.Crucible.UI
             }
             // The label is at least the gutter's height and grows with the text, so the mask clips
             // it when the text scrolls.
-            numbers.rectTransform.sizeDelta = new Vector2(36f, Mathf.Max(gutter.rect.height, Input.textComponent.preferredHeight));
+            numbers.rectTransform.sizeDelta = new Vector2(KitMultilineLayout.Gutter, Mathf.Max(gutter.rect.height, Input.textComponent.preferredHeight));
             // Following the text and viewport offsets keeps each number level with its line.
             numbers.rectTransform.anchoredPosition = new Vector2(0f, Input.textComponent.rectTransform.anchoredPosition.y + Input.textViewport.anchoredPosition.y);
         }
 
         private void UpdateHighlight()
         {
-            TMP_Text use = Input.textComponent;
+            TMP_Text baseText = Input.textComponent;
             // Observational decoration: the exact editable text remains the only authoritative value.
             if (Highlight == null)
             {
@@ -141,19 +141,19 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 // again.
                 if (overlay != null && overlay.gameObject.activeSelf)
                 {
-                    overlay.gameObject.SetActive(false); use.color = baseColor; highlighted = null;
+                    overlay.gameObject.SetActive(false); baseText.color = baseColor; highlighted = null;
                 }
                 return;
             }
             if (overlay == null)
             {
-                baseColor = use.color;
+                baseColor = baseText.color;
                 // The overlay copies the text component's style; any child objects in the copy are
                 // removed, and it sits just above the original.
-                GameObject coverGo = UnityEngine.Object.Instantiate(use.gameObject, use.transform.parent, false);
-                coverGo.name = use.gameObject.name + "Highlight";
+                GameObject coverGo = UnityEngine.Object.Instantiate(baseText.gameObject, baseText.transform.parent, false);
+                coverGo.name = baseText.gameObject.name + "Highlight";
                 foreach (Transform stale in coverGo.transform) UnityEngine.Object.Destroy(stale.gameObject);
-                coverGo.transform.SetSiblingIndex(use.transform.GetSiblingIndex() + 1);
+                coverGo.transform.SetSiblingIndex(baseText.transform.GetSiblingIndex() + 1);
                 overlay = coverGo.GetComponent<TMP_Text>();
                 overlay.richText = true;
                 overlay.raycastTarget = false;
@@ -168,21 +168,21 @@ namespace ZalraRia.Cyribex.Crucible.UI
                                                     // Malformed input is ordinary data. Show Unity's plain text
                                                     // and exact caret instead of exposing a TMP rich-text exception.
                 catch { tinted = null; }
-                bool enough = tinted != null;
-                overlay.gameObject.SetActive(enough);
-                if (enough) overlay.text = tinted;
+                bool showOverlay = tinted != null;
+                overlay.gameObject.SetActive(showOverlay);
+                if (showOverlay) overlay.text = tinted;
                 // With an overlay shown, the real text turns invisible but stays in place, so
                 // caret and selection still line up.
-                use.color = enough ? new Color(baseColor.r, baseColor.g, baseColor.b, 0f) : baseColor;
+                baseText.color = showOverlay ? new Color(baseColor.r, baseColor.g, baseColor.b, 0f) : baseColor;
             }
             // Layout is copied on every tick because scrolling and resizing move the base text.
-            RectTransform baseRect = use.rectTransform, overlayRect = overlay.rectTransform;
+            RectTransform baseRect = baseText.rectTransform, overlayRect = overlay.rectTransform;
             overlayRect.anchorMin = baseRect.anchorMin; overlayRect.anchorMax = baseRect.anchorMax;
             overlayRect.pivot = baseRect.pivot; overlayRect.sizeDelta = baseRect.sizeDelta;
             overlayRect.anchoredPosition = baseRect.anchoredPosition;
-            overlay.fontSize = use.fontSize;
-            overlay.textWrappingMode = use.textWrappingMode;
-            overlay.margin = use.margin;
+            overlay.fontSize = baseText.fontSize;
+            overlay.textWrappingMode = baseText.textWrappingMode;
+            overlay.margin = baseText.margin;
         }
 
         public void SetUsable(bool value)
@@ -203,7 +203,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         }
     }
 
-    ///<summary>Owns a detached highlight editor's TMP+GuiFramework input with its retained dialog.</summary>
+    ///<summary>Owns a detached highlight editor's TMP+GUIFramework input with its retained dialog.</summary>
     public sealed class KitAlmanacMultilineLifetime : MonoBehaviour
     {
         internal KitAlmanacMultiline Editor;

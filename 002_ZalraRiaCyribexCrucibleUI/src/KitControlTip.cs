@@ -6,7 +6,7 @@ using ZalraRia.Cyribex.Crucible.UI.PlateColumn;
 
 namespace ZalraRia.Cyribex.Crucible.UI
 {
-    /// <summary>Small Primary hover presenter; preserves global logic and ownership.</summary>
+    /// <summary>Delayed hover or focus tooltip for one control; replaces the game's tooltip while bound.</summary>
     internal sealed class KitControlTip : MonoBehaviour,
         IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
@@ -61,7 +61,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             shownStructured = StructuredKey;
             return Structured == null || !KitAppearance.Active ? null
                 : KitStructuredTipPanel.Show((RectTransform)transform, Structured,
-                new Action(InvalidateStructured));
+                InvalidateStructured);
         }
 
         internal bool ScrollStructured(float delta)
@@ -223,17 +223,17 @@ namespace ZalraRia.Cyribex.Crucible.UI
             {
                 // A 24-unit margin is kept on each side of the canvas. If 64 units or less remain
                 // in either direction, the panel is not attempted.
-                float availW = parent.rect.width - 48f, availH = parent.rect.height - 48f;
+                float availW = parent.rect.width - KitStructuredTipLayout.Margin * 2f, availH = parent.rect.height - KitStructuredTipLayout.Margin * 2f;
                 if (availW <= 64f || availH <= 64f) return null;
                 float width = KitStructuredTipLayout.ColumnWidth(document.PreferredWidth, availW);
                 panel = KitPanel.Create(parent, "Crucible_structured_tip",
                     new Vector2(width, availH), false);
                 if (panel == null) return null;
                 KitForged.SidePlate(panel);
-                CanvasGroup graph = panel.gameObject.AddComponent<CanvasGroup>();
+                CanvasGroup group = panel.gameObject.AddComponent<CanvasGroup>();
                 // A CanvasGroup that blocks no raycasts keeps the panel from stealing the pointer.
                 // Without it, OnPointerExit would fire and hide the tip.
-                graph.blocksRaycasts = false; graph.interactable = false;
+                group.blocksRaycasts = false; group.interactable = false;
                 panel.anchorMin = panel.anchorMax = new Vector2(.5f, .5f);
                 panel.pivot = new Vector2(0f, 1f);
                 float y = Padding;
@@ -276,7 +276,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 var placed = KitCardLayout.FloatTopLeft(new KitVector(local.x, local.y),
                     new KitVector(width, panelHeight),
                     new KitRect(parent.rect.xMin, parent.rect.yMin, parent.rect.width, parent.rect.height),
-                    24f);
+                    KitStructuredTipLayout.Margin);
                 // FloatTopLeft returns a position in rect coordinates. Subtracting the rect centre
                 // turns it into an offset from the panel's centre anchors.
                 panel.anchoredPosition = new Vector2(placed.X - parent.rect.center.x,
@@ -358,11 +358,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
             {
                 // Delta rows give 40% of the width to the label and split the rest into three
                 // equal cells. For a width of 300, that is 120 for the label and 60 for each cell.
-                float value = width * .4f, each = (width - value) / 3f;
-                cy = Mathf.Max(cy, Cell(holder, "Label", row.Label, 0f, value - 6f, KitTipTone.Normal));
-                cy = Mathf.Max(cy, Cell(holder, "Before", row.Before, value, each - 6f, KitTipTone.Muted));
-                cy = Mathf.Max(cy, Cell(holder, "After", row.Value, value + each, each - 6f, row.Tone));
-                cy = Mathf.Max(cy, Cell(holder, "Delta", row.Delta, value + each * 2f, each, row.Tone));
+                float labelWidth = width * .4f, cellWidth = (width - labelWidth) / 3f;
+                cy = Mathf.Max(cy, Cell(holder, "Label", row.Label, 0f, labelWidth - 6f, KitTipTone.Normal));
+                cy = Mathf.Max(cy, Cell(holder, "Before", row.Before, labelWidth, cellWidth - 6f, KitTipTone.Muted));
+                cy = Mathf.Max(cy, Cell(holder, "After", row.Value, labelWidth + cellWidth, cellWidth - 6f, row.Tone));
+                cy = Mathf.Max(cy, Cell(holder, "Delta", row.Delta, labelWidth + cellWidth * 2f, cellWidth, row.Tone));
             }
             else
             {

@@ -35,7 +35,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         public KitDialogKind Kind { get; }
         public string Title { get; }
         public string Text { get; }
-        /// <summary>False for source-authored dynamic text that must not enter UnifiedLocale.</summary>
+        /// <summary>False for source-authored dynamic text that must not enter the game's Localization.</summary>
         public bool LocalizeText { get; }
         public string Value { get; }
         public string Placeholder { get; }
@@ -291,12 +291,12 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // The presenting flag stops a provider that opens a dialog from inside TryShow from
             // re-entering itself; the nested dialog falls back to native.
             if (!presenting && Plugin.IsReady &&
-                provider.TryGet(Plugin.Services.Capabilities, out var local))
+                provider.TryGet(Plugin.Services.Capabilities, out var registered))
             {
                 var handled = false;
                 presenting = true;
-                request.Provider = local;
-                try { handled = local.TryShow(request); }
+                request.Provider = registered;
+                try { handled = registered.TryShow(request); }
                 catch (Exception error) { Failure("Dialog provider", error); }
                 finally { presenting = false; }
                 // A provider that answers or cancels during TryShow has already closed the

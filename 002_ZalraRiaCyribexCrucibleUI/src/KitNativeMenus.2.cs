@@ -15,9 +15,9 @@ public static partial class KitNativeMenus
 		{
 			return false;
 		}
-		foreach (SettingsDropdown value in settingsDropdowns.Values)
+		foreach (SettingsDropdown dropdown in settingsDropdowns.Values)
 		{
-			if (((UnityEngine.Object)value.Template != (UnityEngine.Object)null && image.transform.IsChildOf(value.Template) && Native(image.transform, value.Root)) || ((UnityEngine.Object)value.Popup != (UnityEngine.Object)null && image.transform.IsChildOf(value.Popup.transform) && Native(image.transform, value.Root)))
+			if (((UnityEngine.Object)dropdown.Template != (UnityEngine.Object)null && image.transform.IsChildOf(dropdown.Template) && Native(image.transform, dropdown.Root)) || ((UnityEngine.Object)dropdown.Popup != (UnityEngine.Object)null && image.transform.IsChildOf(dropdown.Popup.transform) && Native(image.transform, dropdown.Root)))
 			{
 				return true;
 			}
@@ -29,12 +29,12 @@ public static partial class KitNativeMenus
 	{
 		get
 		{
-			List<object> list = new List<object>();
-			foreach (SettingsDropdown value in settingsDropdowns.Values)
+			List<object> rows = new List<object>();
+			foreach (SettingsDropdown dropdown in settingsDropdowns.Values)
 			{
-				list.Add(value.Status);
+				rows.Add(dropdown.Status);
 			}
-			return new { Count = list.Count, Rows = list.ToArray() };
+			return new { Count = rows.Count, Rows = rows.ToArray() };
 		}
 	}
 
@@ -46,9 +46,9 @@ public static partial class KitNativeMenus
 		{
 			return false;
 		}
-		foreach (Surface value in surfaces.Values)
+		foreach (Surface surface in surfaces.Values)
 		{
-			if (value.NativeFont(label, out font, out material))
+			if (surface.NativeFont(label, out font, out material))
 			{
 				return true;
 			}
@@ -59,8 +59,8 @@ public static partial class KitNativeMenus
 	private static Feedback NativeFeedback()
 	{
 		Feedback feedback = (CyribexHeadless.AllowsUi ? (feedbackInstance?.GetValue(null) as Feedback) : null);
-		FejdStartup instance = FejdStartup.instance;
-		if ((UnityEngine.Object)feedback == (UnityEngine.Object)null || (UnityEngine.Object)instance == (UnityEngine.Object)null || (UnityEngine.Object)instance.m_feedbackPrefab == (UnityEngine.Object)null || (UnityEngine.Object)instance.m_feedbackPrefab.GetComponent<Feedback>() == (UnityEngine.Object)null || (UnityEngine.Object)feedback.transform.parent != (UnityEngine.Object)instance.transform || !Native(feedback.transform, feedback.gameObject))
+		FejdStartup startup = FejdStartup.instance;
+		if ((UnityEngine.Object)feedback == (UnityEngine.Object)null || (UnityEngine.Object)startup == (UnityEngine.Object)null || (UnityEngine.Object)startup.m_feedbackPrefab == (UnityEngine.Object)null || (UnityEngine.Object)startup.m_feedbackPrefab.GetComponent<Feedback>() == (UnityEngine.Object)null || (UnityEngine.Object)feedback.transform.parent != (UnityEngine.Object)startup.transform || !Native(feedback.transform, feedback.gameObject))
 		{
 			return null;
 		}
@@ -73,51 +73,51 @@ public static partial class KitNativeMenus
 		{
 			return null;
 		}
-		Transform transform = null;
+		Transform panel = null;
 		foreach (Transform item in host.transform)
 		{
 			// Exactly one child named panel must exist. A second one makes the body ambiguous, so
 			// null is returned.
 			if (item.name == "panel")
 			{
-				if ((UnityEngine.Object)transform != (UnityEngine.Object)null)
+				if ((UnityEngine.Object)panel != (UnityEngine.Object)null)
 				{
 					return null;
 				}
-				transform = item;
+				panel = item;
 			}
 		}
-		if (!((UnityEngine.Object)transform != (UnityEngine.Object)null))
+		if (!((UnityEngine.Object)panel != (UnityEngine.Object)null))
 		{
 			return null;
 		}
-		return transform.GetComponent<Image>();
+		return panel.GetComponent<Image>();
 	}
 
 	private static bool FeedbackBindings(Feedback host)
 	{
-		GameObject gameObject = host.gameObject;
+		GameObject root = host.gameObject;
 		Image image = FeedbackBody(host);
-		if ((UnityEngine.Object)image == (UnityEngine.Object)null || !Native(image.transform, gameObject) || (UnityEngine.Object)host.m_subject == (UnityEngine.Object)null || (UnityEngine.Object)host.m_text == (UnityEngine.Object)null || (UnityEngine.Object)host.m_sendButton == (UnityEngine.Object)null || (UnityEngine.Object)host.m_catBug == (UnityEngine.Object)null || (UnityEngine.Object)host.m_catFeedback == (UnityEngine.Object)null || (UnityEngine.Object)host.m_catIdea == (UnityEngine.Object)null)
+		if ((UnityEngine.Object)image == (UnityEngine.Object)null || !Native(image.transform, root) || (UnityEngine.Object)host.m_subject == (UnityEngine.Object)null || (UnityEngine.Object)host.m_text == (UnityEngine.Object)null || (UnityEngine.Object)host.m_sendButton == (UnityEngine.Object)null || (UnityEngine.Object)host.m_catBug == (UnityEngine.Object)null || (UnityEngine.Object)host.m_catFeedback == (UnityEngine.Object)null || (UnityEngine.Object)host.m_catIdea == (UnityEngine.Object)null)
 		{
 			return false;
 		}
 		// All six controls must sit under the panel and match the prefab by type and by path. The
 		// two arrays are compared by index, so their order must stay the same.
-		Selectable[] array = new Selectable[6] { host.m_subject, host.m_text, host.m_sendButton, host.m_catBug, host.m_catFeedback, host.m_catIdea };
-		foreach (Selectable selectable in array)
+		Selectable[] controls = new Selectable[6] { host.m_subject, host.m_text, host.m_sendButton, host.m_catBug, host.m_catFeedback, host.m_catIdea };
+		foreach (Selectable selectable in controls)
 		{
-			if (!selectable.transform.IsChildOf(image.transform) || !Native(selectable.transform, gameObject))
+			if (!selectable.transform.IsChildOf(image.transform) || !Native(selectable.transform, root))
 			{
 				return false;
 			}
 		}
-		Feedback component = FejdStartup.instance.m_feedbackPrefab.GetComponent<Feedback>();
-		Selectable[] array2 = new Selectable[6] { component.m_subject, component.m_text, component.m_sendButton, component.m_catBug, component.m_catFeedback, component.m_catIdea };
-		Selectable[] array3 = array;
+		Feedback prefab = FejdStartup.instance.m_feedbackPrefab.GetComponent<Feedback>();
+		Selectable[] prefabControls = new Selectable[6] { prefab.m_subject, prefab.m_text, prefab.m_sendButton, prefab.m_catBug, prefab.m_catFeedback, prefab.m_catIdea };
+		Selectable[] array3 = controls;
 		for (int j = 0; j < array3.Length; j++)
 		{
-			if ((UnityEngine.Object)array2[j] == (UnityEngine.Object)null || array3[j].GetType() != array2[j].GetType() || FeedbackPath(array3[j].transform, host.transform) != FeedbackPath(array2[j].transform, component.transform))
+			if ((UnityEngine.Object)prefabControls[j] == (UnityEngine.Object)null || array3[j].GetType() != prefabControls[j].GetType() || FeedbackPath(array3[j].transform, host.transform) != FeedbackPath(prefabControls[j].transform, prefab.transform))
 			{
 				return false;
 			}
@@ -127,21 +127,21 @@ public static partial class KitNativeMenus
 
 	private static string FeedbackPath(Transform at, Transform root)
 	{
-		string text = "";
-		int num = 0;
+		string path = "";
+		int depth = 0;
 		// Walks up at most 16 levels. Null is returned when the root is not reached, and an empty
 		// path means the transform is the root.
-		while ((UnityEngine.Object)at != (UnityEngine.Object)null && (UnityEngine.Object)at != (UnityEngine.Object)root && num < 16)
+		while ((UnityEngine.Object)at != (UnityEngine.Object)null && (UnityEngine.Object)at != (UnityEngine.Object)root && depth < 16)
 		{
-			text = at.name + "/" + text;
+			path = at.name + "/" + path;
 			at = at.parent;
-			num++;
+			depth++;
 		}
 		if (!((UnityEngine.Object)at == (UnityEngine.Object)root))
 		{
 			return null;
 		}
-		return text;
+		return path;
 	}
 
 	private static void TickFeedback()
@@ -189,32 +189,32 @@ public static partial class KitNativeMenus
 			ShutdownInventory();
 			return;
 		}
-		InventoryGui instance = InventoryGui.instance;
-		if ((UnityEngine.Object)instance == (UnityEngine.Object)null)
+		InventoryGui gui = InventoryGui.instance;
+		if ((UnityEngine.Object)gui == (UnityEngine.Object)null)
 		{
 			ShutdownInventory();
 			return;
 		}
 		// A new InventoryGui instance disposes the actions bound to the old one before they
 		// refresh against the new one.
-		if ((object)instance != inventoryHost)
+		if ((object)gui != inventoryHost)
 		{
 			ShutdownInventory();
-			inventoryHost = instance;
+			inventoryHost = gui;
 		}
 		InventoryAction[] array = inventoryActions;
-		foreach (InventoryAction inventoryAction in array)
+		foreach (InventoryAction action in array)
 		{
-			inventoryAction.Refresh(instance, On);
+			action.Refresh(gui, On);
 		}
 	}
 
 	private static void ShutdownInventory()
 	{
 		InventoryAction[] array = inventoryActions;
-		foreach (InventoryAction inventoryAction in array)
+		foreach (InventoryAction action in array)
 		{
-			inventoryAction.Dispose();
+			action.Dispose();
 		}
 		inventoryHost = null;
 	}
@@ -223,24 +223,24 @@ public static partial class KitNativeMenus
 	{
 		get
 		{
-			object[] obj = new object[inventoryActions.Length];
-			for (int i = 0; i < obj.Length; i++)
+			object[] rows = new object[inventoryActions.Length];
+			for (int i = 0; i < rows.Length; i++)
 			{
-				InventoryAction inventoryAction = inventoryActions[i];
-				obj[i] = new
+				InventoryAction action = inventoryActions[i];
+				rows[i] = new
 				{
-					Id = inventoryAction.Id,
-					Button = ((UnityEngine.Object)inventoryAction.Button != (UnityEngine.Object)null) ? inventoryAction.Button.name : "",
-					Captured = inventoryAction.Captured,
-					Yielded = inventoryAction.Yielded,
-					LabelCandidates = inventoryAction.LabelCandidates
+					Id = action.Id,
+					Button = ((UnityEngine.Object)action.Button != (UnityEngine.Object)null) ? action.Button.name : "",
+					Captured = action.Captured,
+					Yielded = action.Yielded,
+					LabelCandidates = action.LabelCandidates
 				};
 			}
 			return new
 			{
 				Bound = ((UnityEngine.Object)inventoryHost != (UnityEngine.Object)null),
 				On = On,
-				Rows = obj
+				Rows = rows
 			};
 		}
 	}
@@ -254,9 +254,9 @@ public static partial class KitNativeMenus
 
 	private static bool ReservesMap(Image image)
 	{
-		Minimap instance = Minimap.instance;
-		Toggle toggle = (((UnityEngine.Object)instance != (UnityEngine.Object)null) ? instance.m_publicPosition : null);
-		if ((UnityEngine.Object)image != (UnityEngine.Object)null && (UnityEngine.Object)toggle != (UnityEngine.Object)null && MapNative(toggle.transform, instance.m_largeRoot) && ((UnityEngine.Object)image == (UnityEngine.Object)toggle.targetGraphic || (UnityEngine.Object)image == (UnityEngine.Object)toggle.graphic))
+		Minimap map = Minimap.instance;
+		Toggle toggle = (((UnityEngine.Object)map != (UnityEngine.Object)null) ? map.m_publicPosition : null);
+		if ((UnityEngine.Object)image != (UnityEngine.Object)null && (UnityEngine.Object)toggle != (UnityEngine.Object)null && MapNative(toggle.transform, map.m_largeRoot) && ((UnityEngine.Object)image == (UnityEngine.Object)toggle.targetGraphic || (UnityEngine.Object)image == (UnityEngine.Object)toggle.graphic))
 		{
 			return Native(image.transform, toggle.gameObject);
 		}
@@ -270,17 +270,17 @@ public static partial class KitNativeMenus
 			ShutdownMap();
 			return;
 		}
-		Minimap instance = Minimap.instance;
+		Minimap map = Minimap.instance;
 		// A map control set that no longer matches the current Minimap is disposed. A new one is
 		// built only while the small or large map root is active.
-		if (mapControls != null && !mapControls.Matches(instance))
+		if (mapControls != null && !mapControls.Matches(map))
 		{
 			mapControls.Dispose();
 			mapControls = null;
 		}
-		if (mapControls == null && (UnityEngine.Object)instance != (UnityEngine.Object)null && (((UnityEngine.Object)instance.m_smallRoot != (UnityEngine.Object)null && instance.m_smallRoot.activeInHierarchy) || ((UnityEngine.Object)instance.m_largeRoot != (UnityEngine.Object)null && instance.m_largeRoot.activeInHierarchy)))
+		if (mapControls == null && (UnityEngine.Object)map != (UnityEngine.Object)null && (((UnityEngine.Object)map.m_smallRoot != (UnityEngine.Object)null && map.m_smallRoot.activeInHierarchy) || ((UnityEngine.Object)map.m_largeRoot != (UnityEngine.Object)null && map.m_largeRoot.activeInHierarchy)))
 		{
-			mapControls = new MapControls(instance);
+			mapControls = new MapControls(map);
 		}
 		mapControls?.Apply(On);
 	}
@@ -297,15 +297,15 @@ public static partial class KitNativeMenus
 		{
 			return false;
 		}
-		for (Transform transform = at; (UnityEngine.Object)transform != (UnityEngine.Object)null; transform = transform.parent)
+		for (Transform node = at; (UnityEngine.Object)node != (UnityEngine.Object)null; node = node.parent)
 		{
 			// Any ancestor up to the root whose name starts with Cairn_ makes the transform count
 			// as not native.
-			if (transform.name.StartsWith("Cairn_", StringComparison.Ordinal))
+			if (node.name.StartsWith("Cairn_", StringComparison.Ordinal))
 			{
 				return false;
 			}
-			if ((UnityEngine.Object)transform == (UnityEngine.Object)root.transform)
+			if ((UnityEngine.Object)node == (UnityEngine.Object)root.transform)
 			{
 				return Native(at, root);
 			}
@@ -386,17 +386,17 @@ public static partial class KitNativeMenus
 	{
 		// A popup that was held back gets at least two frames before it is placed, so its root has
 		// a layout to measure; until then it stays held.
-		if (heldSince.TryGetValue(popup, out var value) && Time.frameCount - value < 2)
+		if (heldSince.TryGetValue(popup, out var heldFrame) && Time.frameCount - heldFrame < 2)
 		{
 			return false;
 		}
 		// With the compass hidden there is nothing to keep clear of, so the popup is released with
 		// no reserved place, and PlacePopup then leaves it where it is.
-		if (!KitHudLayout.ShownScreenRect(CompassPanel, out var rect))
+		if (!KitHudLayout.ShownScreenRect(CompassPanel, out var compass))
 		{
 			return true;
 		}
-		if (!KitHudLayout.ScreenRect(popup.m_root as RectTransform, out var rect2))
+		if (!KitHudLayout.ScreenRect(popup.m_root as RectTransform, out var current))
 		{
 			// When the popup's screen rect cannot be measured, it is released only on a forced
 			// pass.
@@ -404,15 +404,15 @@ public static partial class KitNativeMenus
 		}
 		// The popup's top edge sits 6 px below the compass's lower edge. All gaps in this layout
 		// use the same 6 px.
-		float position = rect.yMin - 6f;
-		Rect rect3 = PopupSlot(popup, rect2, position, out var free);
+		float top = compass.yMin - 6f;
+		Rect slot = PopupSlot(popup, current, top, out var free);
 		if (!free && !force)
 		{
 			return false;
 		}
 		// The slot is reserved here and used by PlacePopup on its next pass, which also clears the
 		// reservation.
-		popupPlaces[popup] = rect3;
+		popupPlaces[popup] = slot;
 		return true;
 	}
 
@@ -438,14 +438,14 @@ public static partial class KitNativeMenus
 		{
 			PruneDead();
 		}
-		for (int num = movedNotices.Count - 1; num >= 0; num--)
+		for (int i = movedNotices.Count - 1; i >= 0; i--)
 		{
-			if ((UnityEngine.Object)movedNotices[num].Rect == (UnityEngine.Object)null)
+			if ((UnityEngine.Object)movedNotices[i].Rect == (UnityEngine.Object)null)
 			{
-				movedNotices.RemoveAt(num);
+				movedNotices.RemoveAt(i);
 			}
 		}
-		MessageHud instance = MessageHud.instance;
+		MessageHud hud = MessageHud.instance;
 		Vector2Int screen = new Vector2Int(Screen.width, Screen.height);
 		// When turned off, popups are restored and every held popup is shown at once, so none stay
 		// stuck hidden.
@@ -456,9 +456,9 @@ public static partial class KitNativeMenus
 		}
 		else
 		{
-			for (int num2 = 0; num2 < livePopups.Count; num2++)
+			for (int i = 0; i < livePopups.Count; i++)
 			{
-				PlacePopup(livePopups[num2]);
+				PlacePopup(livePopups[i]);
 			}
 			// Held popups are released one at a time by PlaceHeldPopup. The release is tied to
 			// whether any popup is on screen, and a released popup is started through
@@ -468,20 +468,20 @@ public static partial class KitNativeMenus
 		bool wanted = On;
 		// The message row is rebuilt whenever the HUD instance, its text rect or the screen size
 		// has changed, because all row positions were measured in world space for one screen.
-		if (!wanted || ((UnityEngine.Object)rowText != (UnityEngine.Object)null && ((UnityEngine.Object)instance == (UnityEngine.Object)null || (UnityEngine.Object)rowText != (UnityEngine.Object)instance.m_messageText.rectTransform || screen != rowFor)))
+		if (!wanted || ((UnityEngine.Object)rowText != (UnityEngine.Object)null && ((UnityEngine.Object)hud == (UnityEngine.Object)null || (UnityEngine.Object)rowText != (UnityEngine.Object)hud.m_messageText.rectTransform || screen != rowFor)))
 		{
 			RestoreColumn();
 		}
 		// PlaceRow is only tried while no row exists. If it fails, nothing is placed this frame.
-		if (wanted && !((UnityEngine.Object)instance == (UnityEngine.Object)null) && !((UnityEngine.Object)rowText == (UnityEngine.Object)null && !PlaceRow(instance, screen)))
+		if (wanted && !((UnityEngine.Object)hud == (UnityEngine.Object)null) && !((UnityEngine.Object)rowText == (UnityEngine.Object)null && !PlaceRow(hud, screen)))
 		{
-			FollowIcon(instance);
-			List<GameObject> list = unlockRoots(instance);
-			for (int num3 = 0; num3 < list.Count; num3++)
+			FollowIcon(hud);
+			List<GameObject> roots = unlockRoots(hud);
+			for (int i = 0; i < roots.Count; i++)
 			{
-				if ((UnityEngine.Object)list[num3] != (UnityEngine.Object)null)
+				if ((UnityEngine.Object)roots[i] != (UnityEngine.Object)null)
 				{
-					PlaceUnlock(list[num3].transform as RectTransform, num3, instance.m_maxUnlockMsgSpace);
+					PlaceUnlock(roots[i].transform as RectTransform, i, hud.m_maxUnlockMsgSpace);
 				}
 			}
 		}
@@ -489,8 +489,8 @@ public static partial class KitNativeMenus
 
 	private static void PlacePopup(AchievementUnlockPopup popup)
 	{
-		RectTransform rectTransform = popup.m_root as RectTransform;
-		if ((UnityEngine.Object)rectTransform == (UnityEngine.Object)null || OwnsNoticeLayout(rectTransform) || heldPopups.Contains(popup))
+		RectTransform root = popup.m_root as RectTransform;
+		if ((UnityEngine.Object)root == (UnityEngine.Object)null || OwnsNoticeLayout(root) || heldPopups.Contains(popup))
 		{
 			return;
 		}
@@ -498,12 +498,12 @@ public static partial class KitNativeMenus
 		{
 			return;
 		}
-		if (!KitHudLayout.ScreenRect(rectTransform, out var rect))
+		if (!KitHudLayout.ScreenRect(root, out var current))
 		{
 			return;
 		}
-		bool placed = popupPlaces.TryGetValue(popup, out var value);
-		bool compassShown = KitHudLayout.ShownScreenRect(CompassPanel, out var rect2);
+		bool placed = popupPlaces.TryGetValue(popup, out var slot);
+		bool compassShown = KitHudLayout.ShownScreenRect(CompassPanel, out var compass);
 		// An unreserved popup is left alone when the compass is hidden, unless it is hiding, so
 		// that its exit movement is still shifted.
 		if (!placed && !compassShown && !popupHiding(popup))
@@ -512,19 +512,19 @@ public static partial class KitNativeMenus
 		}
 		if (!placed)
 		{
-			value = (compassShown ? PopupSlot(popup, rect, rect2.yMin - 6f, out _) : rect);
+			slot = (compassShown ? PopupSlot(popup, current, compass.yMin - 6f, out _) : current);
 		}
 		popupPlaces.Remove(popup);
 		// The shift is worked out in screen pixels and turned into a world offset on the popup's
 		// own canvas. For example, a slot 40 px above the current rect gives the world vector that
 		// covers those 40 px.
-		Vector2 vector = value.position - rect.position;
-		Vector3 vector2 = WorldOffset(rectTransform, vector);
+		Vector2 pixels = slot.position - current.position;
+		Vector3 offset = WorldOffset(root, pixels);
 		Shift(new Moved
 		{
-			Rect = rectTransform,
+			Rect = root,
 			Popup = popup,
-			Offset = vector2
+			Offset = offset
 		}, 1f);
 	}
 
@@ -604,18 +604,18 @@ public static partial class KitNativeMenus
 	private static void PruneDead()
 	{
 		deadPopups.Clear();
-		foreach (AchievementUnlockPopup key in popupPlaces.Keys)
+		foreach (AchievementUnlockPopup popup in popupPlaces.Keys)
 		{
-			if ((UnityEngine.Object)key == (UnityEngine.Object)null)
+			if ((UnityEngine.Object)popup == (UnityEngine.Object)null)
 			{
-				deadPopups.Add(key);
+				deadPopups.Add(popup);
 			}
 		}
-		foreach (AchievementUnlockPopup key2 in heldSince.Keys)
+		foreach (AchievementUnlockPopup popup in heldSince.Keys)
 		{
-			if ((UnityEngine.Object)key2 == (UnityEngine.Object)null)
+			if ((UnityEngine.Object)popup == (UnityEngine.Object)null)
 			{
-				deadPopups.Add(key2);
+				deadPopups.Add(popup);
 			}
 		}
 		foreach (AchievementUnlockPopup deadPopup in deadPopups)
@@ -636,37 +636,37 @@ public static partial class KitNativeMenus
 		{
 			return Vector3.zero;
 		}
-		Canvas componentInParent = ((Component)rect).GetComponentInParent<Canvas>();
-		Camera worldCamera = (((UnityEngine.Object)componentInParent != (UnityEngine.Object)null && componentInParent.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) ? componentInParent.rootCanvas.worldCamera : null);
-		Vector2 vector = RectTransformUtility.WorldToScreenPoint(worldCamera, rect.position);
-		if (!RectTransformUtility.ScreenPointToWorldPointInRectangle(rect, vector, worldCamera, out var worldPoint))
+		Canvas canvas = ((Component)rect).GetComponentInParent<Canvas>();
+		Camera worldCamera = (((UnityEngine.Object)canvas != (UnityEngine.Object)null && canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) ? canvas.rootCanvas.worldCamera : null);
+		Vector2 screen = RectTransformUtility.WorldToScreenPoint(worldCamera, rect.position);
+		if (!RectTransformUtility.ScreenPointToWorldPointInRectangle(rect, screen, worldCamera, out var origin))
 		{
 			return Vector3.zero;
 		}
-		if (RectTransformUtility.ScreenPointToWorldPointInRectangle(rect, vector + pixels, worldCamera, out var worldPoint2))
+		if (RectTransformUtility.ScreenPointToWorldPointInRectangle(rect, screen + pixels, worldCamera, out var shifted))
 		{
-			return worldPoint2 - worldPoint;
+			return shifted - origin;
 		}
 		return Vector3.zero;
 	}
 
 	private static bool Columns(MessageHud hud)
 	{
-		Transform transform = ((UnityEngine.Object)hud.m_unlockMsgPrefab != (UnityEngine.Object)null) ? hud.m_unlockMsgPrefab.transform : null;
-		RectTransform rectTransform = (((UnityEngine.Object)transform != (UnityEngine.Object)null) ? (transform.Find("UnlockMessage") as RectTransform) : null);
-		RectTransform rectTransform2 = (((UnityEngine.Object)transform != (UnityEngine.Object)null) ? (transform.Find("UnlockMessage/icon_bkg") as RectTransform) : null);
-		RectTransform rectTransform3 = (((UnityEngine.Object)transform != (UnityEngine.Object)null) ? (transform.Find("UnlockMessage/UnlockDescription") as RectTransform) : null);
-		if (rectTransform == null || rectTransform2 == null || rectTransform3 == null)
+		Transform prefab = ((UnityEngine.Object)hud.m_unlockMsgPrefab != (UnityEngine.Object)null) ? hud.m_unlockMsgPrefab.transform : null;
+		RectTransform card = (((UnityEngine.Object)prefab != (UnityEngine.Object)null) ? (prefab.Find("UnlockMessage") as RectTransform) : null);
+		RectTransform icon = (((UnityEngine.Object)prefab != (UnityEngine.Object)null) ? (prefab.Find("UnlockMessage/icon_bkg") as RectTransform) : null);
+		RectTransform description = (((UnityEngine.Object)prefab != (UnityEngine.Object)null) ? (prefab.Find("UnlockMessage/UnlockDescription") as RectTransform) : null);
+		if (card == null || icon == null || description == null)
 		{
 			return false;
 		}
 		// The prefab card is measured from its left edge. Half the card width turns the
 		// centre-based anchoredPosition into a distance from the left. textFromLeft also subtracts
 		// the pivot share of the description width, which gives its left edge.
-		float num = rectTransform.sizeDelta.x * 0.5f;
-		cardWidth = rectTransform.sizeDelta.x;
-		iconFromLeft = num + rectTransform2.anchoredPosition.x;
-		textFromLeft = num + rectTransform3.anchoredPosition.x - rectTransform3.sizeDelta.x * rectTransform3.pivot.x;
+		float halfCard = card.sizeDelta.x * 0.5f;
+		cardWidth = card.sizeDelta.x;
+		iconFromLeft = halfCard + icon.anchoredPosition.x;
+		textFromLeft = halfCard + description.anchoredPosition.x - description.sizeDelta.x * description.pivot.x;
 		return true;
 	}
 
@@ -676,36 +676,36 @@ public static partial class KitNativeMenus
 		{
 			return false;
 		}
-		RectTransform rectTransform = hud.m_messageText.rectTransform;
-		RectTransform rectTransform2 = hud.m_messageIcon.rectTransform;
-		float x = rectTransform.lossyScale.x;
-		Vector3[] array = new Vector3[4];
-		rectTransform.GetWorldCorners(array);
-		float num = array[0].x;
-		float num2 = (array[0].y + array[1].y) * 0.5f;
-		rowText = rectTransform;
-		rowIcon = rectTransform2;
+		RectTransform text = hud.m_messageText.rectTransform;
+		RectTransform icon = hud.m_messageIcon.rectTransform;
+		float scaleX = text.lossyScale.x;
+		Vector3[] corners = new Vector3[4];
+		text.GetWorldCorners(corners);
+		float textLeft = corners[0].x;
+		float middle = (corners[0].y + corners[1].y) * 0.5f;
+		rowText = text;
+		rowIcon = icon;
 		rowFor = screen;
-		rowTextNative = rectTransform.anchoredPosition;
-		rowIconNative = rectTransform2.anchoredPosition;
+		rowTextNative = text.anchoredPosition;
+		rowIconNative = icon.anchoredPosition;
 		// The row's left edge is the text's left world corner minus the plate padding, scaled to
 		// world units.
-		rowLeft = num - PlatePadX * x;
+		rowLeft = textLeft - PlatePadX * scaleX;
 		// Half-height of the row is the larger of the icon and the text, and an 8-unit margin is
 		// added above and below before checking for blockers.
-		float num3 = Mathf.Max(rectTransform2.rect.height * rectTransform2.lossyScale.y, array[1].y - array[0].y) * 0.5f;
-		float num4 = 8f * rectTransform.lossyScale.y;
+		float halfHeight = Mathf.Max(icon.rect.height * icon.lossyScale.y, corners[1].y - corners[0].y) * 0.5f;
+		float margin = 8f * text.lossyScale.y;
 		// RowDrop returns zero or a downward world shift that moves the row under anything shown
 		// over it.
-		float num5 = RowDrop(rectTransform, rowLeft, rowLeft + cardWidth * x, num2 + num3 + num4, num2 - num3 - num4);
-		rectTransform.position += new Vector3(rowLeft + textFromLeft * x - num, num5, 0f);
-		num2 += num5;
-		rectTransform2.position = new Vector3(rowLeft + iconFromLeft * x, num2, rectTransform2.position.z);
-		rowBottom = num2 - num3 - num4;
-		rowTextIcon = rectTransform.anchoredPosition;
+		float drop = RowDrop(text, rowLeft, rowLeft + cardWidth * scaleX, middle + halfHeight + margin, middle - halfHeight - margin);
+		text.position += new Vector3(rowLeft + textFromLeft * scaleX - textLeft, drop, 0f);
+		middle += drop;
+		icon.position = new Vector3(rowLeft + iconFromLeft * scaleX, middle, icon.position.z);
+		rowBottom = middle - halfHeight - margin;
+		rowTextIcon = text.anchoredPosition;
 		// The text position used when there is no icon moves the text left by the icon column,
 		// keeping only the plate padding.
-		rowTextBare = rowTextIcon - new Vector2((textFromLeft - PlatePadX) * rectTransform.localScale.x, 0f);
+		rowTextBare = rowTextIcon - new Vector2((textFromLeft - PlatePadX) * text.localScale.x, 0f);
 		rowSeen = null;
 		rowBare = false;
 		return true;
@@ -714,41 +714,41 @@ public static partial class KitNativeMenus
 	private static void FollowIcon(MessageHud hud)
 	{
 		Image icon = hud.m_messageIcon;
-		bool flag = (UnityEngine.Object)icon != (UnityEngine.Object)null && (UnityEngine.Object)icon.sprite != (UnityEngine.Object)null && icon.gameObject.activeInHierarchy && icon.canvasRenderer.GetAlpha() > 0.01f;
+		bool iconShown = (UnityEngine.Object)icon != (UnityEngine.Object)null && (UnityEngine.Object)icon.sprite != (UnityEngine.Object)null && icon.gameObject.activeInHierarchy && icon.canvasRenderer.GetAlpha() > 0.01f;
 		string text = hud.m_messageText.text;
 		// The icon-less layout is chosen again only when the text changes. An icon that appears
 		// later switches the row back, but an icon that disappears alone does not.
-		if (text != rowSeen || (rowBare && flag))
+		if (text != rowSeen || (rowBare && iconShown))
 		{
 			rowSeen = text;
-			rowBare = !flag;
+			rowBare = !iconShown;
 		}
-		Vector2 vector = (rowBare ? rowTextBare : rowTextIcon);
-		if (rowText.anchoredPosition != vector)
+		Vector2 wanted = (rowBare ? rowTextBare : rowTextIcon);
+		if (rowText.anchoredPosition != wanted)
 		{
-			rowText.anchoredPosition = vector;
+			rowText.anchoredPosition = wanted;
 		}
 	}
 
 	private static float RowDrop(RectTransform text, float left, float right, float top, float bottom)
 	{
-		Canvas componentInParent = ((Component)text).GetComponentInParent<Canvas>();
-		Camera worldCamera = (((UnityEngine.Object)componentInParent != (UnityEngine.Object)null && componentInParent.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) ? componentInParent.rootCanvas.worldCamera : null);
-		Vector2 vector = RectTransformUtility.WorldToScreenPoint(worldCamera, new Vector3(left, top, text.position.z));
-		Vector2 vector2 = RectTransformUtility.WorldToScreenPoint(worldCamera, new Vector3(right, bottom, text.position.z));
-		Rect rectangle = Rect.MinMaxRect(Mathf.Min(vector.x, vector2.x), Mathf.Min(vector.y, vector2.y), Mathf.Max(vector.x, vector2.x), Mathf.Max(vector.y, vector2.y));
+		Canvas canvas = ((Component)text).GetComponentInParent<Canvas>();
+		Camera worldCamera = (((UnityEngine.Object)canvas != (UnityEngine.Object)null && canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) ? canvas.rootCanvas.worldCamera : null);
+		Vector2 topLeft = RectTransformUtility.WorldToScreenPoint(worldCamera, new Vector3(left, top, text.position.z));
+		Vector2 bottomRight = RectTransformUtility.WorldToScreenPoint(worldCamera, new Vector3(right, bottom, text.position.z));
+		Rect rectangle = Rect.MinMaxRect(Mathf.Min(topLeft.x, bottomRight.x), Mathf.Min(topLeft.y, bottomRight.y), Mathf.Max(topLeft.x, bottomRight.x), Mathf.Max(topLeft.y, bottomRight.y));
 		rowBlocks.Clear();
 		KitHudLayout.ShownScreenRects(rowBlocks);
 		if ((UnityEngine.Object)Hud.instance != (UnityEngine.Object)null)
 		{
 			HotkeyBar[] componentsInChildren = Hud.instance.GetComponentsInChildren<HotkeyBar>();
-			foreach (HotkeyBar hotkeyBar in componentsInChildren)
+			foreach (HotkeyBar bar in componentsInChildren)
 			{
-				foreach (Transform item in hotkeyBar.transform)
+				foreach (Transform item in bar.transform)
 				{
-					if (item.gameObject.activeInHierarchy && item is RectTransform rectTransform2 && KitHudLayout.ScreenRect(rectTransform2, out var rect2))
+					if (item.gameObject.activeInHierarchy && item is RectTransform slot && KitHudLayout.ScreenRect(slot, out var slotRect))
 					{
-						rowBlocks.Add(rect2);
+						rowBlocks.Add(slotRect);
 					}
 				}
 			}
@@ -776,43 +776,43 @@ public static partial class KitNativeMenus
 		{
 			return;
 		}
-		RectTransform rectTransform = root.Find("UnlockMessage") as RectTransform;
-		RectTransform rectTransform2 = root.Find("UnlockMessage/UnlockTitle") as RectTransform;
-		RectTransform rectTransform3 = root.Find("UnlockMessage/UnlockDescription") as RectTransform;
-		if (rectTransform == null || rectTransform2 == null || rectTransform3 == null)
+		RectTransform message = root.Find("UnlockMessage") as RectTransform;
+		RectTransform title = root.Find("UnlockMessage/UnlockTitle") as RectTransform;
+		RectTransform description = root.Find("UnlockMessage/UnlockDescription") as RectTransform;
+		if (message == null || title == null || description == null)
 		{
 			return;
 		}
-		float y = root.lossyScale.y;
-		float x = root.rect.xMin + Mathf.Lerp(0f, root.rect.width, rectTransform.anchorMin.x) + UnlockHoldX - rectTransform.rect.width * rectTransform.pivot.x;
-		float y2 = root.rect.yMin + Mathf.Lerp(0f, root.rect.height, rectTransform.anchorMin.y) + UnlockHoldY + rectTransform.rect.height * (1f - rectTransform.pivot.y);
-		Vector3 vector = root.TransformPoint(new Vector3(x, y2, 0f));
+		float scaleY = root.lossyScale.y;
+		float holdX = root.rect.xMin + Mathf.Lerp(0f, root.rect.width, message.anchorMin.x) + UnlockHoldX - message.rect.width * message.pivot.x;
+		float holdY = root.rect.yMin + Mathf.Lerp(0f, root.rect.height, message.anchorMin.y) + UnlockHoldY + message.rect.height * (1f - message.pivot.y);
+		Vector3 hold = root.TransformPoint(new Vector3(holdX, holdY, 0f));
 		// Each stacked unlock message sits one message space higher per slot, scaled to world
 		// units.
-		float y3 = vector.y + space * (float)slot * y;
+		float slotY = hold.y + space * (float)slot * scaleY;
 		// Moves the message to line up with the row's left edge, and moves it down only so that
 		// its top stays 6 px below the row. It never moves up.
-		Vector2 vector2 = new Vector2(rowLeft - vector.x, Mathf.Min(0f, rowBottom - 6f * y - y3));
+		Vector2 shift = new Vector2(rowLeft - hold.x, Mathf.Min(0f, rowBottom - 6f * scaleY - slotY));
 		Moved messageRow = new Moved
 		{
 			Rect = root,
-			Offset = new Vector3(vector2.x, vector2.y, 0f)
+			Offset = new Vector3(shift.x, shift.y, 0f)
 		};
-		TMP_Text component = rectTransform2.GetComponent<TMP_Text>();
+		TMP_Text titleText = title.GetComponent<TMP_Text>();
 		// The title is widened to end at the plate padding and made left-aligned only when it
 		// shares its horizontal anchors with the description. Its first state is stored in the
 		// Moved entry beforehand.
-		if ((UnityEngine.Object)component != (UnityEngine.Object)null && Mathf.Approximately(rectTransform2.anchorMin.x, rectTransform3.anchorMin.x) && Mathf.Approximately(rectTransform2.anchorMax.x, rectTransform3.anchorMax.x))
+		if ((UnityEngine.Object)titleText != (UnityEngine.Object)null && Mathf.Approximately(title.anchorMin.x, description.anchorMin.x) && Mathf.Approximately(title.anchorMax.x, description.anchorMax.x))
 		{
-			messageRow.Title = component;
-			messageRow.TitleAlignment = component.alignment;
-			messageRow.TitlePosition = rectTransform2.anchoredPosition;
-			messageRow.TitleSize = rectTransform2.sizeDelta;
-			float num = rectTransform3.anchoredPosition.x - rectTransform3.rect.width * rectTransform3.pivot.x;
-			float num2 = rectTransform.rect.width * (1f - rectTransform2.anchorMin.x) - PlatePadX - num;
-			rectTransform2.sizeDelta = new Vector2(num2 - rectTransform.rect.width * (rectTransform2.anchorMax.x - rectTransform2.anchorMin.x), rectTransform2.sizeDelta.y);
-			rectTransform2.anchoredPosition = new Vector2(num + num2 * rectTransform2.pivot.x, rectTransform2.anchoredPosition.y);
-			component.alignment = TextAlignmentOptions.MidlineLeft;
+			messageRow.Title = titleText;
+			messageRow.TitleAlignment = titleText.alignment;
+			messageRow.TitlePosition = title.anchoredPosition;
+			messageRow.TitleSize = title.sizeDelta;
+			float descriptionLeft = description.anchoredPosition.x - description.rect.width * description.pivot.x;
+			float titleWidth = message.rect.width * (1f - title.anchorMin.x) - PlatePadX - descriptionLeft;
+			title.sizeDelta = new Vector2(titleWidth - message.rect.width * (title.anchorMax.x - title.anchorMin.x), title.sizeDelta.y);
+			title.anchoredPosition = new Vector2(descriptionLeft + titleWidth * title.pivot.x, title.anchoredPosition.y);
+			titleText.alignment = TextAlignmentOptions.MidlineLeft;
 		}
 		Shift(messageRow, 1f);
 	}

@@ -149,12 +149,12 @@ public static partial class KitNativeMenus
 		Feedback feedback = NativeFeedback();
 		// The surface is disposed as soon as the native feedback object changes or goes away, so
 		// it never holds on to a stale host.
-		if (KitNativeMenus.feedback != null && (UnityEngine.Object)KitNativeMenus.feedback.Host != (UnityEngine.Object)feedback)
+		if (feedbackSurface != null && (UnityEngine.Object)feedbackSurface.Host != (UnityEngine.Object)feedback)
 		{
-			KitNativeMenus.feedback.Dispose();
-			KitNativeMenus.feedback = null;
+			feedbackSurface.Dispose();
+			feedbackSurface = null;
 		}
-		if (KitNativeMenus.feedback == null && (UnityEngine.Object)feedback != (UnityEngine.Object)null && feedback.gameObject.activeInHierarchy && FeedbackBindings(feedback))
+		if (feedbackSurface == null && (UnityEngine.Object)feedback != (UnityEngine.Object)null && feedback.gameObject.activeInHierarchy && FeedbackBindings(feedback))
 		{
 			Image image = FeedbackBody(feedback);
 			// The body is taken only when it is visibly drawn and not already claimed by this or
@@ -162,16 +162,16 @@ public static partial class KitNativeMenus
 			// passed.
 			if (image.enabled && image.gameObject.activeInHierarchy && (UnityEngine.Object)image.sprite != (UnityEngine.Object)null && image.fillCenter && image.color.a > 0f && image.canvasRenderer.GetAlpha() > 0f && !owned.Contains(image) && !KitSkin.Owns(image) && !KitNativeDialogs.Owns(image) && GamePanelTheme.TryRelease(image))
 			{
-				KitNativeMenus.feedback = new FeedbackSurface(feedback, image);
+				feedbackSurface = new FeedbackSurface(feedback, image);
 			}
 		}
-		KitNativeMenus.feedback?.Apply(On);
+		feedbackSurface?.Apply(On);
 	}
 
 	private static void ShutdownFeedback()
 	{
-		KitNativeMenus.feedback?.Dispose();
-		KitNativeMenus.feedback = null;
+		feedbackSurface?.Dispose();
+		feedbackSurface = null;
 	}
 
 	private static bool ReservesFeedback(Image image)
@@ -180,7 +180,7 @@ public static partial class KitNativeMenus
 		return (UnityEngine.Object)feedback != (UnityEngine.Object)null && (UnityEngine.Object)image != (UnityEngine.Object)null && Native(image.transform, feedback.gameObject);
 	}
 
-	internal static object FeedbackStatus => KitNativeMenus.feedback?.Status;
+	internal static object FeedbackStatus => feedbackSurface?.Status;
 
 	private static void TickInventory()
 	{

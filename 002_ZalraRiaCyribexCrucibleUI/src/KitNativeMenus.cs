@@ -22,7 +22,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         private static float next;
         private static bool dropdownHooked;
         private static int dropdownGeneration;
-        private static FeedbackSurface feedback;
+        private static FeedbackSurface feedbackSurface;
         private static InventoryGui inventoryHost;
         private static MapControls mapControls;
         private static int mapGeneration;

@@ -34,14 +34,14 @@ public static partial class KitNativeMenus
         // The tooltip layout must be exactly one child holding a sliced, filled background with
         // TMP Topic and Text children. Anything else returns null so the tooltip is left alone.
         if (root.transform.childCount != 1) return null;
-        var backY1 = root.transform.GetChild(0);
-        var background = backY1.GetComponent<Image>();
-        var topic = backY1.Find("Topic");
-        var text = backY1.Find("Text");
+        var panel = root.transform.GetChild(0);
+        var background = panel.GetComponent<Image>();
+        var topic = panel.Find("Topic");
+        var text = panel.Find("Text");
         // The scroll path for Text is only accepted when the root carries the Inscribe
         // TooltipScroll component, matched by both assembly name and full type name.
         if (text == null && allowScroll && TooltipScrollOwner(root))
-            text = backY1.Find("inscribe_tooltip_scroll/Text");
+            text = panel.Find("inscribe_tooltip_scroll/Text");
         return background != null && background.enabled && background.fillCenter &&
                background.sprite != null && topic != null && topic.GetComponent<TMP_Text>() != null &&
                text != null && text.GetComponent<TMP_Text>() != null ? background : null;

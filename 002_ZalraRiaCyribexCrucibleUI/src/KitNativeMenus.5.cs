@@ -233,7 +233,7 @@ namespace ZalraRia.Cyribex.Crucible.UI {
                     if (native) buttons.Add(new BookButton(button, root));
                 }
                 if (nativeRow) {
-                    Transform part2 = part.transform.Find("selected"); Image image = part2 != null && BookNative(part2, root) ? part2.GetComponent<Image>() : null;
+                    Transform selected = part.transform.Find("selected"); Image image = selected != null && BookNative(selected, root) ? selected.GetComponent<Image>() : null;
                     if (image != null && !owned.Contains(image) && !KitSkin.Owns(image)) images.Add(new ImageLook(image, KitSurfaceRole.ButtonHover));
                 }
                 foreach (var scroll in part.GetComponentsInChildren<Scrollbar>(true)) {
@@ -266,7 +266,7 @@ namespace ZalraRia.Cyribex.Crucible.UI {
             /// one text label. With no target graphic, the button is handled only when exactly one
             /// native text sits directly under it; two labels leave it unstyled.
             /// </summary>
-            internal BookButton(Button button, GameObject root) { this.button = button; graphic = button.targetGraphic; if (graphic != null && (!graphic.transform.IsChildOf(button.transform) || !BookNative(graphic.transform, root))) return; Image im = graphic as Image; if (im != null && !owned.Contains(im) && !KitSkin.Owns(im)) { image = new ButtonLook(button, im); } else if ((graphic == null || graphic is TMP_Text) && TextButtonLook.Supported) { TMP_Text t = graphic as TMP_Text; int count = t != null ? 1 : 0; if (t == null) foreach (var item in button.GetComponentsInChildren<TMP_Text>(true)) if (item.GetComponentInParent<Button>() == button && BookNative(item.transform, root)) { t = item; count++; } if (count == 1) text = new TextButtonLook(button, t); } }
+            internal BookButton(Button button, GameObject root) { this.button = button; graphic = button.targetGraphic; if (graphic != null && (!graphic.transform.IsChildOf(button.transform) || !BookNative(graphic.transform, root))) return; Image targetImage = graphic as Image; if (targetImage != null && !owned.Contains(targetImage) && !KitSkin.Owns(targetImage)) { image = new ButtonLook(button, targetImage); } else if ((graphic == null || graphic is TMP_Text) && TextButtonLook.Supported) { TMP_Text label = graphic as TMP_Text; int count = label != null ? 1 : 0; if (label == null) foreach (var item in button.GetComponentsInChildren<TMP_Text>(true)) if (item.GetComponentInParent<Button>() == button && BookNative(item.transform, root)) { label = item; count++; } if (count == 1) text = new TextButtonLook(button, label); } }
             /// <summary>
             /// If the button's target graphic has been swapped since capture, the look is restored
             /// once and this button then stays yielded for good. It is never repainted, even after

@@ -34,23 +34,23 @@ namespace ZalraRia.Cyribex.Crucible.UI
                     || !Native(panel, Root) || !Native(ok.transform, Root) || !Native(cancel.transform, Root) || !Native(slider.transform, Root)
                     || !ok.transform.IsChildOf(panel) || !cancel.transform.IsChildOf(panel) || !slider.transform.IsChildOf(panel))
                 { reason = "native-control-bindings-unverified"; return; }
-                Image native = VisibleSplitBacking(panel); Canvas hostCanvas = panel.GetComponentInParent<Canvas>();
-                RectTransform canvas = hostCanvas != null ? hostCanvas.transform as RectTransform : null;
+                Image backing = VisibleSplitBacking(panel); Canvas canvas = panel.GetComponentInParent<Canvas>();
+                RectTransform canvasRect = canvas != null ? canvas.transform as RectTransform : null;
                 // The backing must be a visible, sprited, enabled image distinct from the item
                 // icon, and the panel must have positive size smaller than its canvas in both
                 // axes, so a full-screen or hidden image is never taken for the window.
-                if (native == null || native == icon || native.sprite == null || !native.enabled || !native.gameObject.activeInHierarchy || native.color.a <= 0f
-                    || native.canvasRenderer.GetAlpha() <= 0f || canvas == null || panel.rect.width <= 0f || panel.rect.height <= 0f || panel.rect.width >= canvas.rect.width
-                    || panel.rect.height >= canvas.rect.height) { reason = "bounded-native-panel-image-unverified"; return; }
+                if (backing == null || backing == icon || backing.sprite == null || !backing.enabled || !backing.gameObject.activeInHierarchy || backing.color.a <= 0f
+                    || backing.canvasRenderer.GetAlpha() <= 0f || canvasRect == null || panel.rect.width <= 0f || panel.rect.height <= 0f || panel.rect.width >= canvasRect.rect.width
+                    || panel.rect.height >= canvasRect.rect.height) { reason = "bounded-native-panel-image-unverified"; return; }
                 // An image already claimed by this class, the skin or the dialog theme is refused,
                 // and the general panel theme must agree to release it before this surface
                 // repaints it.
-                if (KitNativeMenus.owned.Contains(native) || KitSkin.Owns(native) || KitNativeDialogs.Owns(native)
-                    || !GamePanelTheme.TryRelease(native)) { reason = "background-owned-or-handoff-refused"; return; }
+                if (KitNativeMenus.owned.Contains(backing) || KitSkin.Owns(backing) || KitNativeDialogs.Owns(backing)
+                    || !GamePanelTheme.TryRelease(backing)) { reason = "background-owned-or-handoff-refused"; return; }
                 // Only a centre-filled panel is accepted, since a frame-only sprite would not show
                 // the window colour.
-                if (!native.fillCenter) { reason = "native-panel-fill-unverified"; return; }
-                background = native; images.Add(new ImageLook(native, KitSurfaceRole.Window, true));
+                if (!backing.fillCenter) { reason = "native-panel-fill-unverified"; return; }
+                background = backing; images.Add(new ImageLook(backing, KitSurfaceRole.Window, true));
                 buttons.Add(new BookButton(ok, Root)); buttons.Add(new BookButton(cancel, Root));
                 AddFont(amount); AddFont(iconName);
                 // A button label is taken only when the button holds exactly one text, so
@@ -89,8 +89,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 // since the last paint; otherwise only button labels are re-synced, so unchanged
                 // frames do not rewrite every image and font.
                 if (generation != KitNativeMenus.splitGeneration || paintedOn != on) {
-                    foreach (ImageLook anchor in images) anchor.Apply(on);
-                    foreach (BookButton box in buttons) box.Apply(on);
+                    foreach (ImageLook image in images) image.Apply(on);
+                    foreach (BookButton button in buttons) button.Apply(on);
                     foreach (FontLook look in fonts.Values) look.Apply(on);
                     generation = KitNativeMenus.splitGeneration; paintedOn = on;
                 } else foreach (BookButton box in buttons) box.FollowText(on);
@@ -212,29 +212,29 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 // added components never get repainted.
                 foreach (MonoBehaviour behaviour in row.GetComponentsInChildren<MonoBehaviour>(true)) if (behaviour == null || !StoreNative(behaviour.transform, root)) return null;
                 Button own = row.GetComponent<Button>(); Button source = prefab.GetComponent<Button>();
-                Image background = row.transform.Find("icon")?.GetComponent<Image>(), look = own?.targetGraphic as Image, pattern = source?.targetGraphic as Image;
+                Image background = row.transform.Find("icon")?.GetComponent<Image>(), rowGraphic = own?.targetGraphic as Image, templateGraphic = source?.targetGraphic as Image;
                 if (own == null || source == null || background == null) return null;
                 // The row's button graphic must match the template's sprite, material, type,
                 // colour and pixel density; a row already restyled by someone else fails here.
-                if (look != null && look != background && (pattern == null || !StoreNative(look.transform, root) || look.sprite != pattern.sprite || look.material != pattern.material
-                    || look.type != pattern.type || look.color != pattern.color || !Mathf.Approximately(look.pixelsPerUnitMultiplier, pattern.pixelsPerUnitMultiplier))) return null;
-                Image selected = row.transform.Find("selected")?.GetComponent<Image>(), highlight = prefab.transform.Find("selected")?.GetComponent<Image>();
-                if (selected != null && selected != background && selected != look && (highlight == null || selected.sprite != highlight.sprite
-                    || selected.material != highlight.material || selected.type != highlight.type || selected.color != highlight.color || selected.fillCenter != highlight.fillCenter
-                    || !Mathf.Approximately(selected.pixelsPerUnitMultiplier, highlight.pixelsPerUnitMultiplier))) return null;
+                if (rowGraphic != null && rowGraphic != background && (templateGraphic == null || !StoreNative(rowGraphic.transform, root) || rowGraphic.sprite != templateGraphic.sprite || rowGraphic.material != templateGraphic.material
+                    || rowGraphic.type != templateGraphic.type || rowGraphic.color != templateGraphic.color || !Mathf.Approximately(rowGraphic.pixelsPerUnitMultiplier, templateGraphic.pixelsPerUnitMultiplier))) return null;
+                Image selected = row.transform.Find("selected")?.GetComponent<Image>(), templateSelected = prefab.transform.Find("selected")?.GetComponent<Image>();
+                if (selected != null && selected != background && selected != rowGraphic && (templateSelected == null || selected.sprite != templateSelected.sprite
+                    || selected.material != templateSelected.material || selected.type != templateSelected.type || selected.color != templateSelected.color || selected.fillCenter != templateSelected.fillCenter
+                    || !Mathf.Approximately(selected.pixelsPerUnitMultiplier, templateSelected.pixelsPerUnitMultiplier))) return null;
                 TMP_Text[] ownLabels = row.GetComponentsInChildren<TMP_Text>(true), sourceLabels = prefab.GetComponentsInChildren<TMP_Text>(true);
                 // Labels are compared pairwise by index, so the row and template must hold the
                 // same count with the same font and shared material in order.
                 if (ownLabels.Length != sourceLabels.Length) return null;
                 for (int index = 0; index < ownLabels.Length; index++)
                     if (ownLabels[index].font != sourceLabels[index].font || ownLabels[index].fontSharedMaterial != sourceLabels[index].fontSharedMaterial) return null;
-                if (look != null && look != background && (KitNativeMenus.owned.Contains(look) || KitSkin.Owns(look) || KitNativeDialogs.Owns(look)))
+                if (rowGraphic != null && rowGraphic != background && (KitNativeMenus.owned.Contains(rowGraphic) || KitSkin.Owns(rowGraphic) || KitNativeDialogs.Owns(rowGraphic)))
                     return null;
-                if (selected != null && selected != look && selected != background && (KitNativeMenus.owned.Contains(selected) || KitSkin.Owns(selected) || KitNativeDialogs.Owns(selected)))
+                if (selected != null && selected != rowGraphic && selected != background && (KitNativeMenus.owned.Contains(selected) || KitSkin.Owns(selected) || KitNativeDialogs.Owns(selected)))
                     return null;
                 StoreRow result = new StoreRow(own);
-                if (look != null && look != background && !KitNativeMenus.owned.Contains(look) && !KitSkin.Owns(look)) result.images.Add(new ImageLook(look, KitSurfaceRole.Row, false));
-                if (selected != null && selected != look && selected != background && StoreNative(selected.transform, root) && !KitNativeMenus.owned.Contains(selected) && !KitSkin.Owns(selected))
+                if (rowGraphic != null && rowGraphic != background && !KitNativeMenus.owned.Contains(rowGraphic) && !KitSkin.Owns(rowGraphic)) result.images.Add(new ImageLook(rowGraphic, KitSurfaceRole.Row, false));
+                if (selected != null && selected != rowGraphic && selected != background && StoreNative(selected.transform, root) && !KitNativeMenus.owned.Contains(selected) && !KitSkin.Owns(selected))
                     result.images.Add(new ImageLook(selected, KitSurfaceRole.ButtonHover, false));
                 foreach (TMP_Text label in row.GetComponentsInChildren<TMP_Text>(true)) if (StoreNative(label.transform, root)) result.fonts.Add(new FontLook(label));
                 return result;

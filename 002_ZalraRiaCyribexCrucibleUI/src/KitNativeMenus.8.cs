@@ -169,10 +169,10 @@ public static partial class KitNativeMenus
             var scroll = gui.m_trophyListScroll;
             // The scrollbar graphic is skipped when another backing or the skin already owns it.
             if (scroll && Native(scroll.transform, Root)
-                && scroll.targetGraphic is Image scrollTexture
-                && Native(scrollTexture.transform, Root)
-                && !owned.Contains(scrollTexture) && !KitSkin.Owns(scrollTexture))
-                controls.Add(new(scrollTexture, KitSurfaceRole.Card, false));
+                && scroll.targetGraphic is Image scrollGraphic
+                && Native(scrollGraphic.transform, Root)
+                && !owned.Contains(scrollGraphic) && !KitSkin.Owns(scrollGraphic))
+                controls.Add(new(scrollGraphic, KitSurfaceRole.Card, false));
         }
 
         internal void Rows(List<GameObject> live, int revision)
@@ -230,7 +230,7 @@ public static partial class KitNativeMenus
             foreach (var row in rows.Values)
                 foreach (var font in row) font.Apply(on);
             foreach (var button in buttons) button.Apply(on);
-            foreach (var texture in controls) texture.Apply(on);
+            foreach (var control in controls) control.Apply(on);
         }
 
         public void Dispose()

@@ -28,9 +28,9 @@ public static partial class KitNativeMenus {
             HashSet<Button> tabs = new HashSet<Button>();
             // Tab buttons are gathered first so they are claimed even when their click handlers
             // point outside the game assembly.
-            foreach (TabHandler tabs2 in root.GetComponentsInChildren<TabHandler>(true)) {
-                if (!SurfaceNative(tabs2.transform, root)) continue;
-                foreach (TabHandler.Tab tab in tabs2.m_tabs) if (tab.m_button != null) tabs.Add(tab.m_button);
+            foreach (TabHandler handler in root.GetComponentsInChildren<TabHandler>(true)) {
+                if (!SurfaceNative(handler.transform, root)) continue;
+                foreach (TabHandler.Tab tab in handler.m_tabs) if (tab.m_button != null) tabs.Add(tab.m_button);
             }
             foreach (Button button in root.GetComponentsInChildren<Button>(true)) {
                 if (capturedButtons.Contains(button) || !SurfaceNative(button.transform, root)) continue;

@@ -107,15 +107,15 @@ namespace ZalraRia.Cyribex.Crucible.UI
         private static Image AchievementBody(GameObject root, string panel, string backing)
         {
             if (root == null) return null;
-            Transform rightPanel = null, frame = null;
+            Transform panelChild = null, frame = null;
             foreach (Transform child in root.transform)
                 if (child.name == panel)
                 {
-                    if (rightPanel != null) return null;
-                    rightPanel = child;
+                    if (panelChild != null) return null;
+                    panelChild = child;
                 }
-            if (rightPanel == null) return null;
-            foreach (Transform child in rightPanel)
+            if (panelChild == null) return null;
+            foreach (Transform child in panelChild)
                 if (child.name == backing)
                 {
                     if (frame != null) return null;
@@ -227,10 +227,10 @@ namespace ZalraRia.Cyribex.Crucible.UI
             Component[] liveComponents = live.GetComponents<Component>(),
                 prefabComponents = prefab.GetComponents<Component>();
             if (liveComponents.Length != prefabComponents.Length) return false;
-            for (int component = 0; component < liveComponents.Length; component++)
+            for (int i = 0; i < liveComponents.Length; i++)
             {
-                if (liveComponents[component] == null || prefabComponents[component] == null ||
-                    liveComponents[component].GetType() != prefabComponents[component].GetType())
+                if (liveComponents[i] == null || prefabComponents[i] == null ||
+                    liveComponents[i].GetType() != prefabComponents[i].GetType())
                     return false;
             }
             int child = 0;
@@ -280,10 +280,10 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // Lifts the name by its own height plus NoticeGap. For example, a 40 px tall name ends
             // up 46 px higher.
             name.anchoredPosition = nativeName + new Vector2(0f, name.rect.height + NoticeGap);
-            RectTransform start_rt = (RectTransform)start.m_csStartButton.transform;
+            RectTransform startButton = (RectTransform)start.m_csStartButton.transform;
             // The widths are multiplied by lossyScale so they are in world units, matching the
             // world-space positions set below.
-            float startWidth = start_rt.rect.width * start_rt.lossyScale.x;
+            float startWidth = startButton.rect.width * startButton.lossyScale.x;
             float halfWidth = left.rect.width * left.lossyScale.x * 0.5f;
             Vector3 leftPos = left.position, rightPos = right.position;
             float center = (leftPos.x + rightPos.x) * 0.5f;

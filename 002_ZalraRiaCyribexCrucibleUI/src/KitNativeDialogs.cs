@@ -139,11 +139,11 @@ public static class KitNativeDialogs
                 }
                 foreach (ButtonLook look in buttons) look.Apply(forged);
                 TMP_FontAsset font = forged ? KitCanvas.Font : null;
-                foreach (System.Collections.Generic.KeyValuePair<TMP_Text, FontLook> text in fonts)
+                foreach (System.Collections.Generic.KeyValuePair<TMP_Text, FontLook> entry in fonts)
                 {
                     // With no kit font loaded, the originals are restored even while themed.
-                    if (forged && font != null && text.Key != null) text.Key.font = font;
-                    else text.Value.Restore();
+                    if (forged && font != null && entry.Key != null) entry.Key.font = font;
+                    else entry.Value.Restore();
                 }
                 fresh = false;
             }

@@ -141,9 +141,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
             internal void Apply(bool on)
             {
                 if (Text == null) return;
-                var role = on ? KitAppearance.Font(KitFontRole.Body) : null;
-                Text.font = role != null ? role : font;
-                Text.fontSharedMaterial = role != null ? role.material : material;
+                var themeFont = on ? KitAppearance.Font(KitFontRole.Body) : null;
+                Text.font = themeFont != null ? themeFont : font;
+                Text.fontSharedMaterial = themeFont != null ? themeFont.material : material;
                 var colour = on ? KitAppearance.Color(KitColorRole.Text) : color;
                 // Alpha is kept from the live text, because the game fades notices through it.
                 // Only the hue comes from the theme.
@@ -309,8 +309,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 if (!any) return;
                 var padding = new Vector2(12f, 8f);
                 // With a notice plate, the frame covers the text and the visible plate. Its left
-                // edge is moved to the reported centre line, and the padding is applied only once.
-                if (KitNativeMenus.NoticePlate(first.Text, out float nativeCentre, out var plate))
+                // edge is moved to the reported left edge, and the padding is applied only once.
+                if (KitNativeMenus.NoticePlate(first.Text, out float plateLeft, out var plate))
                 {
                     var plateImage = plate != null ? plate.GetComponent<UnityEngine.UI.Image>() : null;
                     if (plateImage != null && plateImage.sprite != null &&
@@ -331,7 +331,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                     min -= padding;
                     max += padding;
                     min.x = frame.parent.InverseTransformPoint(
-                        new Vector3(nativeCentre, first.Text.transform.position.y,
+                        new Vector3(plateLeft, first.Text.transform.position.y,
                             first.Text.transform.position.z)).x;
                     padding = Vector2.zero;
                 }
@@ -339,11 +339,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 {
                     // Source order, not a screen centre, is the contract for fallback
                     // messages. Keep Crucible immediately behind the notice it represents.
-                    int notice = first.Text.transform.GetSiblingIndex();
+                    int titleIndex = first.Text.transform.GetSiblingIndex();
                     int frameIndex = frame.GetSiblingIndex();
                     // Keeps the frame exactly one index before the title. When the frame sits
                     // after it, taking the title's index shifts the title up by one.
-                    if (frameIndex != notice - 1) frame.SetSiblingIndex(frameIndex < notice ? notice - 1 : notice);
+                    if (frameIndex != titleIndex - 1) frame.SetSiblingIndex(frameIndex < titleIndex ? titleIndex - 1 : titleIndex);
                 }
                 frame.localPosition = new Vector3((min.x + max.x) * 0.5f, (min.y + max.y) * 0.5f, first.Text.transform.localPosition.z);
                 // Padding is 12 × 8 on each side, so 24 × 16 is added in total.

@@ -680,12 +680,12 @@ public static class KitNoticePanel
 
         // Places a stack first at full card width; the width of the space the corner leaves
         // decides whether the cards must narrow.
-        KitRect first = PlaceHeights(scale, CardWidth, heights);
+        KitRect placed = PlaceHeights(scale, CardWidth, heights);
 
         /// <summary>
         /// A corner narrower than a card narrows the cards.
         /// </summary>
-        float fit = first.Width / scale;
+        float fit = placed.Width / scale;
         // A corner wider than a card, or a bad width, keeps the full card width; the width never
         // drops below one unit.
         if (float.IsNaN(fit) || float.IsInfinity(fit) || fit > CardWidth)
@@ -707,22 +707,22 @@ public static class KitNoticePanel
             // fitCards is counted from the heights the cards will draw at.
             Fill(wanted, fit, heights);
 
-            first = PlaceHeights(scale, fit, heights);
+            placed = PlaceHeights(scale, fit, heights);
         }
 
-        float[] raw = new float[wanted];
+        float[] pixelHeights = new float[wanted];
         for (int i = 0; i < wanted; i++)
         {
             // Heights are scaled to screen pixels to match the placed rect. At scale 1.5, a
             // 60-unit card counts as 90 pixels.
-            raw[i] = heights[i] * scale;
+            pixelHeights[i] = heights[i] * scale;
         }
 
         // fitCards is the number of leading cards, newest first, whose heights plus gaps fit in
         // the placed height.
-        fitCards = KitNoticePlacement.PrefixThatFits(first.Height, raw, Gap * scale);
+        fitCards = KitNoticePlacement.PrefixThatFits(placed.Height, pixelHeights, Gap * scale);
         // The slot is kept in canvas units, since Apply compares it with unscaled heights.
-        fitSlot = first.Height / scale;
+        fitSlot = placed.Height / scale;
         if (float.IsNaN(fitSlot) || fitSlot < 0f)
         {
             fitSlot = 0f;
@@ -739,14 +739,14 @@ public static class KitNoticePanel
     {
         // The stack height is the summed heights and gaps in canvas units, scaled to pixels for
         // the placement.
-        float bottom = KitNoticePlacement.StackHeight(heights, heights.Length, Gap) * scale;
+        float stackHeight = KitNoticePlacement.StackHeight(heights, heights.Length, Gap) * scale;
 
         return KitNoticePlacement.Place(
             Corner,
             Screen.width,
             Screen.height,
             width * scale,
-            bottom,
+            stackHeight,
             blocks,
             Margin);
     }
@@ -1175,12 +1175,12 @@ public static class KitNoticePanel
         string text,
         float width)
     {
-        int asked = CountLines(fontProbe, text, width);
+        int neededLines = CountLines(fontProbe, text, width);
 
         string value;
         int lines;
 
-        if (asked > MaximumLines)
+        if (neededLines > MaximumLines)
         {
             value = Ellipsize(fontProbe, text, width);
             // The cut text is counted again because the ellipsis itself can change the wrap; the
@@ -1195,11 +1195,11 @@ public static class KitNoticePanel
                 lines = MaximumLines;
             }
         }
-        else if (asked > 1)
+        else if (neededLines > 1)
         {
             // The probe still holds the text and mesh from the CountLines call above, and
             // JoinMeasured reads them; no other measure may run in between.
-            string joined = JoinMeasured(fontProbe, asked);
+            string joined = JoinMeasured(fontProbe, neededLines);
 
             // When the rejoin finds no break, the text is kept as given rather than a single
             // sliced line, so nothing is dropped.
@@ -1335,8 +1335,8 @@ public static class KitNoticePanel
         fontProbe.textWrappingMode = TextWrappingModes.NoWrap;
 
         float latin = fontProbe.GetPreferredValues("Ag").y;
-        float hangul = fontProbe.GetPreferredValues("木").y;
-        float height = latin > hangul ? latin : hangul;
+        float cjk = fontProbe.GetPreferredValues("木").y;
+        float height = latin > cjk ? latin : cjk;
 
         if (float.IsNaN(height) || float.IsInfinity(height) || height < 1f)
         {
@@ -1577,17 +1577,17 @@ public static class KitNoticePanel
 
         for (int i = 0; i < shown; i++)
         {
-            CardView perView = views[i];
-            if (perView == null || perView.Fade == null)
+            CardView view = views[i];
+            if (view == null || view.Fade == null)
             {
                 continue;
             }
 
             float opacity = stack.OpacityAt(i);
-            if (!Mathf.Approximately(perView.Alpha, opacity))
+            if (!Mathf.Approximately(view.Alpha, opacity))
             {
-                perView.Alpha = opacity;
-                perView.Fade.alpha = opacity;
+                view.Alpha = opacity;
+                view.Fade.alpha = opacity;
             }
         }
     }

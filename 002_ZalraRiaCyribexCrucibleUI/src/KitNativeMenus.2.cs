@@ -11,13 +11,13 @@ public static partial class KitNativeMenus
 {
 	private static bool ReservesDropdowns(Image image)
 	{
-		if ((UnityEngine.Object)image == (UnityEngine.Object)null)
+		if (image == null)
 		{
 			return false;
 		}
 		foreach (SettingsDropdown dropdown in settingsDropdowns.Values)
 		{
-			if (((UnityEngine.Object)dropdown.Template != (UnityEngine.Object)null && image.transform.IsChildOf(dropdown.Template) && Native(image.transform, dropdown.Root)) || ((UnityEngine.Object)dropdown.Popup != (UnityEngine.Object)null && image.transform.IsChildOf(dropdown.Popup.transform) && Native(image.transform, dropdown.Root)))
+			if ((dropdown.Template != null && image.transform.IsChildOf(dropdown.Template) && Native(image.transform, dropdown.Root)) || (dropdown.Popup != null && image.transform.IsChildOf(dropdown.Popup.transform) && Native(image.transform, dropdown.Root)))
 			{
 				return true;
 			}
@@ -42,7 +42,7 @@ public static partial class KitNativeMenus
 	{
 		font = null;
 		material = null;
-		if ((UnityEngine.Object)label == (UnityEngine.Object)null)
+		if (label == null)
 		{
 			return false;
 		}
@@ -60,7 +60,7 @@ public static partial class KitNativeMenus
 	{
 		Feedback feedback = (CyribexHeadless.AllowsUi ? (feedbackInstance?.GetValue(null) as Feedback) : null);
 		FejdStartup startup = FejdStartup.instance;
-		if ((UnityEngine.Object)feedback == (UnityEngine.Object)null || (UnityEngine.Object)startup == (UnityEngine.Object)null || (UnityEngine.Object)startup.m_feedbackPrefab == (UnityEngine.Object)null || (UnityEngine.Object)startup.m_feedbackPrefab.GetComponent<Feedback>() == (UnityEngine.Object)null || (UnityEngine.Object)feedback.transform.parent != (UnityEngine.Object)startup.transform || !Native(feedback.transform, feedback.gameObject))
+		if (feedback == null || startup == null || startup.m_feedbackPrefab == null || startup.m_feedbackPrefab.GetComponent<Feedback>() == null || feedback.transform.parent != startup.transform || !Native(feedback.transform, feedback.gameObject))
 		{
 			return null;
 		}
@@ -69,7 +69,7 @@ public static partial class KitNativeMenus
 
 	private static Image FeedbackBody(Feedback host)
 	{
-		if ((UnityEngine.Object)host == (UnityEngine.Object)null)
+		if (host == null)
 		{
 			return null;
 		}
@@ -80,14 +80,14 @@ public static partial class KitNativeMenus
 			// null is returned.
 			if (item.name == "panel")
 			{
-				if ((UnityEngine.Object)panel != (UnityEngine.Object)null)
+				if (panel != null)
 				{
 					return null;
 				}
 				panel = item;
 			}
 		}
-		if (!((UnityEngine.Object)panel != (UnityEngine.Object)null))
+		if (panel == null)
 		{
 			return null;
 		}
@@ -98,7 +98,7 @@ public static partial class KitNativeMenus
 	{
 		GameObject root = host.gameObject;
 		Image image = FeedbackBody(host);
-		if ((UnityEngine.Object)image == (UnityEngine.Object)null || !Native(image.transform, root) || (UnityEngine.Object)host.m_subject == (UnityEngine.Object)null || (UnityEngine.Object)host.m_text == (UnityEngine.Object)null || (UnityEngine.Object)host.m_sendButton == (UnityEngine.Object)null || (UnityEngine.Object)host.m_catBug == (UnityEngine.Object)null || (UnityEngine.Object)host.m_catFeedback == (UnityEngine.Object)null || (UnityEngine.Object)host.m_catIdea == (UnityEngine.Object)null)
+		if (image == null || !Native(image.transform, root) || host.m_subject == null || host.m_text == null || host.m_sendButton == null || host.m_catBug == null || host.m_catFeedback == null || host.m_catIdea == null)
 		{
 			return false;
 		}
@@ -114,10 +114,9 @@ public static partial class KitNativeMenus
 		}
 		Feedback prefab = FejdStartup.instance.m_feedbackPrefab.GetComponent<Feedback>();
 		Selectable[] prefabControls = new Selectable[6] { prefab.m_subject, prefab.m_text, prefab.m_sendButton, prefab.m_catBug, prefab.m_catFeedback, prefab.m_catIdea };
-		Selectable[] array3 = controls;
-		for (int j = 0; j < array3.Length; j++)
+		for (int j = 0; j < controls.Length; j++)
 		{
-			if ((UnityEngine.Object)prefabControls[j] == (UnityEngine.Object)null || array3[j].GetType() != prefabControls[j].GetType() || FeedbackPath(array3[j].transform, host.transform) != FeedbackPath(prefabControls[j].transform, prefab.transform))
+			if (prefabControls[j] == null || controls[j].GetType() != prefabControls[j].GetType() || FeedbackPath(controls[j].transform, host.transform) != FeedbackPath(prefabControls[j].transform, prefab.transform))
 			{
 				return false;
 			}
@@ -131,13 +130,13 @@ public static partial class KitNativeMenus
 		int depth = 0;
 		// Walks up at most 16 levels. Null is returned when the root is not reached, and an empty
 		// path means the transform is the root.
-		while ((UnityEngine.Object)at != (UnityEngine.Object)null && (UnityEngine.Object)at != (UnityEngine.Object)root && depth < 16)
+		while (at != null && at != root && depth < 16)
 		{
 			path = at.name + "/" + path;
 			at = at.parent;
 			depth++;
 		}
-		if (!((UnityEngine.Object)at == (UnityEngine.Object)root))
+		if (at != root)
 		{
 			return null;
 		}
@@ -149,18 +148,18 @@ public static partial class KitNativeMenus
 		Feedback feedback = NativeFeedback();
 		// The surface is disposed as soon as the native feedback object changes or goes away, so
 		// it never holds on to a stale host.
-		if (feedbackSurface != null && (UnityEngine.Object)feedbackSurface.Host != (UnityEngine.Object)feedback)
+		if (feedbackSurface != null && feedbackSurface.Host != feedback)
 		{
 			feedbackSurface.Dispose();
 			feedbackSurface = null;
 		}
-		if (feedbackSurface == null && (UnityEngine.Object)feedback != (UnityEngine.Object)null && feedback.gameObject.activeInHierarchy && FeedbackBindings(feedback))
+		if (feedbackSurface == null && feedback != null && feedback.gameObject.activeInHierarchy && FeedbackBindings(feedback))
 		{
 			Image image = FeedbackBody(feedback);
 			// The body is taken only when it is visibly drawn and not already claimed by this or
 			// another skin. TryRelease comes last, so it is only called once every other check has
 			// passed.
-			if (image.enabled && image.gameObject.activeInHierarchy && (UnityEngine.Object)image.sprite != (UnityEngine.Object)null && image.fillCenter && image.color.a > 0f && image.canvasRenderer.GetAlpha() > 0f && !owned.Contains(image) && !KitSkin.Owns(image) && !KitNativeDialogs.Owns(image) && GamePanelTheme.TryRelease(image))
+			if (image.enabled && image.gameObject.activeInHierarchy && image.sprite != null && image.fillCenter && image.color.a > 0f && image.canvasRenderer.GetAlpha() > 0f && !owned.Contains(image) && !KitSkin.Owns(image) && !KitNativeDialogs.Owns(image) && GamePanelTheme.TryRelease(image))
 			{
 				feedbackSurface = new FeedbackSurface(feedback, image);
 			}
@@ -177,7 +176,7 @@ public static partial class KitNativeMenus
 	private static bool ReservesFeedback(Image image)
 	{
 		Feedback feedback = NativeFeedback();
-		return (UnityEngine.Object)feedback != (UnityEngine.Object)null && (UnityEngine.Object)image != (UnityEngine.Object)null && Native(image.transform, feedback.gameObject);
+		return feedback != null && image != null && Native(image.transform, feedback.gameObject);
 	}
 
 	internal static object FeedbackStatus => feedbackSurface?.Status;
@@ -190,7 +189,7 @@ public static partial class KitNativeMenus
 			return;
 		}
 		InventoryGui gui = InventoryGui.instance;
-		if ((UnityEngine.Object)gui == (UnityEngine.Object)null)
+		if (gui == null)
 		{
 			ShutdownInventory();
 			return;
@@ -202,8 +201,7 @@ public static partial class KitNativeMenus
 			ShutdownInventory();
 			inventoryHost = gui;
 		}
-		InventoryAction[] array = inventoryActions;
-		foreach (InventoryAction action in array)
+		foreach (InventoryAction action in inventoryActions)
 		{
 			action.Refresh(gui, On);
 		}
@@ -211,8 +209,7 @@ public static partial class KitNativeMenus
 
 	private static void ShutdownInventory()
 	{
-		InventoryAction[] array = inventoryActions;
-		foreach (InventoryAction action in array)
+		foreach (InventoryAction action in inventoryActions)
 		{
 			action.Dispose();
 		}
@@ -230,7 +227,7 @@ public static partial class KitNativeMenus
 				rows[i] = new
 				{
 					Id = action.Id,
-					Button = ((UnityEngine.Object)action.Button != (UnityEngine.Object)null) ? action.Button.name : "",
+					Button = (action.Button != null) ? action.Button.name : "",
 					Captured = action.Captured,
 					Yielded = action.Yielded,
 					LabelCandidates = action.LabelCandidates
@@ -238,7 +235,7 @@ public static partial class KitNativeMenus
 			}
 			return new
 			{
-				Bound = ((UnityEngine.Object)inventoryHost != (UnityEngine.Object)null),
+				Bound = (inventoryHost != null),
 				On = On,
 				Rows = rows
 			};
@@ -255,8 +252,8 @@ public static partial class KitNativeMenus
 	private static bool ReservesMap(Image image)
 	{
 		Minimap map = Minimap.instance;
-		Toggle toggle = (((UnityEngine.Object)map != (UnityEngine.Object)null) ? map.m_publicPosition : null);
-		if ((UnityEngine.Object)image != (UnityEngine.Object)null && (UnityEngine.Object)toggle != (UnityEngine.Object)null && MapNative(toggle.transform, map.m_largeRoot) && ((UnityEngine.Object)image == (UnityEngine.Object)toggle.targetGraphic || (UnityEngine.Object)image == (UnityEngine.Object)toggle.graphic))
+		Toggle toggle = ((map != null) ? map.m_publicPosition : null);
+		if (image != null && toggle != null && MapNative(toggle.transform, map.m_largeRoot) && (image == toggle.targetGraphic || image == toggle.graphic))
 		{
 			return Native(image.transform, toggle.gameObject);
 		}
@@ -278,7 +275,7 @@ public static partial class KitNativeMenus
 			mapControls.Dispose();
 			mapControls = null;
 		}
-		if (mapControls == null && (UnityEngine.Object)map != (UnityEngine.Object)null && (((UnityEngine.Object)map.m_smallRoot != (UnityEngine.Object)null && map.m_smallRoot.activeInHierarchy) || ((UnityEngine.Object)map.m_largeRoot != (UnityEngine.Object)null && map.m_largeRoot.activeInHierarchy)))
+		if (mapControls == null && map != null && ((map.m_smallRoot != null && map.m_smallRoot.activeInHierarchy) || (map.m_largeRoot != null && map.m_largeRoot.activeInHierarchy)))
 		{
 			mapControls = new MapControls(map);
 		}
@@ -293,11 +290,11 @@ public static partial class KitNativeMenus
 
 	private static bool MapNative(Transform at, GameObject root)
 	{
-		if ((UnityEngine.Object)at == (UnityEngine.Object)null || (UnityEngine.Object)root == (UnityEngine.Object)null || !at.IsChildOf(root.transform))
+		if (at == null || root == null || !at.IsChildOf(root.transform))
 		{
 			return false;
 		}
-		for (Transform node = at; (UnityEngine.Object)node != (UnityEngine.Object)null; node = node.parent)
+		for (Transform node = at; node != null; node = node.parent)
 		{
 			// Any ancestor up to the root whose name starts with Cairn_ makes the transform count
 			// as not native.
@@ -305,7 +302,7 @@ public static partial class KitNativeMenus
 			{
 				return false;
 			}
-			if ((UnityEngine.Object)node == (UnityEngine.Object)root.transform)
+			if (node == root.transform)
 			{
 				return Native(at, root);
 			}
@@ -315,18 +312,18 @@ public static partial class KitNativeMenus
 
 	public static bool OwnsNoticeLayout(RectTransform rect)
 	{
-		if ((UnityEngine.Object)rect == (UnityEngine.Object)null)
+		if (rect == null)
 		{
 			return false;
 		}
 		// The row text and icon always belong to this layout while a row exists.
-		if ((UnityEngine.Object)rowText != (UnityEngine.Object)null && ((UnityEngine.Object)rect == (UnityEngine.Object)rowText || (UnityEngine.Object)rect == (UnityEngine.Object)rowIcon))
+		if (rowText != null && (rect == rowText || rect == rowIcon))
 		{
 			return true;
 		}
 		for (int i = 0; i < movedNotices.Count; i++)
 		{
-			if ((UnityEngine.Object)movedNotices[i].Rect == (UnityEngine.Object)rect)
+			if (movedNotices[i].Rect == rect)
 			{
 				return true;
 			}
@@ -338,11 +335,11 @@ public static partial class KitNativeMenus
 	{
 		left = rowLeft;
 		icon = rowIcon;
-		if ((UnityEngine.Object)rowText != (UnityEngine.Object)null && (UnityEngine.Object)text != (UnityEngine.Object)null)
+		if (rowText != null && text != null)
 		{
 			// The out values are filled even when false is returned, so callers must check the
 			// result first.
-			return (UnityEngine.Object)text.rectTransform == (UnityEngine.Object)rowText;
+			return text.rectTransform == rowText;
 		}
 		return false;
 	}
@@ -351,7 +348,7 @@ public static partial class KitNativeMenus
 	{
 		Live = livePopups.Count,
 		Moved = movedNotices.Count,
-		Row = ((UnityEngine.Object)rowText != (UnityEngine.Object)null),
+		Row = (rowText != null),
 		Held = heldPopups.Count
 	};
 
@@ -363,7 +360,7 @@ public static partial class KitNativeMenus
 	private static void ShowHeldPopup(AchievementUnlockPopup popup)
 	{
 		heldSince.Remove(popup);
-		if ((UnityEngine.Object)popup == (UnityEngine.Object)null)
+		if (popup == null)
 		{
 			return;
 		}
@@ -420,7 +417,7 @@ public static partial class KitNativeMenus
 	{
 		for (int i = 0; i < livePopups.Count; i++)
 		{
-			if ((UnityEngine.Object)livePopups[i] != (UnityEngine.Object)null && !heldPopups.Contains(livePopups[i]))
+			if (livePopups[i] != null && !heldPopups.Contains(livePopups[i]))
 			{
 				return true;
 			}
@@ -432,15 +429,15 @@ public static partial class KitNativeMenus
 	{
 		// Destroyed popups and notices are dropped before anything is placed, so that every later
 		// pass compares against live objects only.
-		livePopups.RemoveAll((AchievementUnlockPopup p) => (UnityEngine.Object)p == (UnityEngine.Object)null);
-		heldPopups.Prune((AchievementUnlockPopup p) => (UnityEngine.Object)p == (UnityEngine.Object)null);
+		livePopups.RemoveAll((AchievementUnlockPopup p) => p == null);
+		heldPopups.Prune((AchievementUnlockPopup p) => p == null);
 		if (popupPlaces.Count > 0 || heldSince.Count > 0)
 		{
 			PruneDead();
 		}
 		for (int i = movedNotices.Count - 1; i >= 0; i--)
 		{
-			if ((UnityEngine.Object)movedNotices[i].Rect == (UnityEngine.Object)null)
+			if (movedNotices[i].Rect == null)
 			{
 				movedNotices.RemoveAt(i);
 			}
@@ -468,18 +465,18 @@ public static partial class KitNativeMenus
 		bool wanted = On;
 		// The message row is rebuilt whenever the HUD instance, its text rect or the screen size
 		// has changed, because all row positions were measured in world space for one screen.
-		if (!wanted || ((UnityEngine.Object)rowText != (UnityEngine.Object)null && ((UnityEngine.Object)hud == (UnityEngine.Object)null || (UnityEngine.Object)rowText != (UnityEngine.Object)hud.m_messageText.rectTransform || screen != rowFor)))
+		if (!wanted || (rowText != null && (hud == null || rowText != hud.m_messageText.rectTransform || screen != rowFor)))
 		{
 			RestoreColumn();
 		}
 		// PlaceRow is only tried while no row exists. If it fails, nothing is placed this frame.
-		if (wanted && !((UnityEngine.Object)hud == (UnityEngine.Object)null) && !((UnityEngine.Object)rowText == (UnityEngine.Object)null && !PlaceRow(hud, screen)))
+		if (wanted && hud != null && (rowText != null || PlaceRow(hud, screen)))
 		{
 			FollowIcon(hud);
 			List<GameObject> roots = unlockRoots(hud);
 			for (int i = 0; i < roots.Count; i++)
 			{
-				if ((UnityEngine.Object)roots[i] != (UnityEngine.Object)null)
+				if (roots[i] != null)
 				{
 					PlaceUnlock(roots[i].transform as RectTransform, i, hud.m_maxUnlockMsgSpace);
 				}
@@ -490,7 +487,7 @@ public static partial class KitNativeMenus
 	private static void PlacePopup(AchievementUnlockPopup popup)
 	{
 		RectTransform root = popup.m_root as RectTransform;
-		if ((UnityEngine.Object)root == (UnityEngine.Object)null || OwnsNoticeLayout(root) || heldPopups.Contains(popup))
+		if (root == null || OwnsNoticeLayout(root) || heldPopups.Contains(popup))
 		{
 			return;
 		}
@@ -538,14 +535,14 @@ public static partial class KitNativeMenus
 		for (int i = 0; i < movedNotices.Count; i++)
 		{
 			AchievementUnlockPopup other = movedNotices[i].Popup;
-			if ((UnityEngine.Object)other != (UnityEngine.Object)null && (UnityEngine.Object)other != (UnityEngine.Object)popup && KitHudLayout.ScreenRect(movedNotices[i].Rect, out var rect))
+			if (other != null && other != popup && KitHudLayout.ScreenRect(movedNotices[i].Rect, out var rect))
 			{
 				popupBlocks.Add(rect);
 			}
 		}
 		foreach (KeyValuePair<AchievementUnlockPopup, Rect> place in popupPlaces)
 		{
-			if ((UnityEngine.Object)place.Key != (UnityEngine.Object)null && (UnityEngine.Object)place.Key != (UnityEngine.Object)popup)
+			if (place.Key != null && place.Key != popup)
 			{
 				popupBlocks.Add(place.Value);
 			}
@@ -564,12 +561,12 @@ public static partial class KitNativeMenus
 		for (int step = 0; at.width > 0f; step++)
 		{
 			int column = (step + 1) / 2 * ((step % 2 == 1) ? 1 : (-1));
-			Rect slot = new Rect(at.x + (float)column * (at.width + 6f), top - at.height, at.width, at.height);
+			Rect slot = new Rect(at.x + column * (at.width + 6f), top - at.height, at.width, at.height);
 			// A slot past the right edge (odd step) is skipped so the left side can still be
 			// tried, while a slot past the left edge (even step) stops the search. Odd steps
 			// always lie further right than the even step before them, so once the left side runs
 			// out nothing further is tried.
-			if (slot.xMin < 0f || slot.xMax > (float)Screen.width)
+			if (slot.xMin < 0f || slot.xMax > Screen.width)
 			{
 				if (step % 2 != 0)
 				{
@@ -606,14 +603,14 @@ public static partial class KitNativeMenus
 		deadPopups.Clear();
 		foreach (AchievementUnlockPopup popup in popupPlaces.Keys)
 		{
-			if ((UnityEngine.Object)popup == (UnityEngine.Object)null)
+			if (popup == null)
 			{
 				deadPopups.Add(popup);
 			}
 		}
 		foreach (AchievementUnlockPopup popup in heldSince.Keys)
 		{
-			if ((UnityEngine.Object)popup == (UnityEngine.Object)null)
+			if (popup == null)
 			{
 				deadPopups.Add(popup);
 			}
@@ -636,8 +633,8 @@ public static partial class KitNativeMenus
 		{
 			return Vector3.zero;
 		}
-		Canvas canvas = ((Component)rect).GetComponentInParent<Canvas>();
-		Camera worldCamera = (((UnityEngine.Object)canvas != (UnityEngine.Object)null && canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) ? canvas.rootCanvas.worldCamera : null);
+		Canvas canvas = rect.GetComponentInParent<Canvas>();
+		Camera worldCamera = ((canvas != null && canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) ? canvas.rootCanvas.worldCamera : null);
 		Vector2 screen = RectTransformUtility.WorldToScreenPoint(worldCamera, rect.position);
 		if (!RectTransformUtility.ScreenPointToWorldPointInRectangle(rect, screen, worldCamera, out var origin))
 		{
@@ -652,10 +649,10 @@ public static partial class KitNativeMenus
 
 	private static bool Columns(MessageHud hud)
 	{
-		Transform prefab = ((UnityEngine.Object)hud.m_unlockMsgPrefab != (UnityEngine.Object)null) ? hud.m_unlockMsgPrefab.transform : null;
-		RectTransform card = (((UnityEngine.Object)prefab != (UnityEngine.Object)null) ? (prefab.Find("UnlockMessage") as RectTransform) : null);
-		RectTransform icon = (((UnityEngine.Object)prefab != (UnityEngine.Object)null) ? (prefab.Find("UnlockMessage/icon_bkg") as RectTransform) : null);
-		RectTransform description = (((UnityEngine.Object)prefab != (UnityEngine.Object)null) ? (prefab.Find("UnlockMessage/UnlockDescription") as RectTransform) : null);
+		Transform prefab = (hud.m_unlockMsgPrefab != null) ? hud.m_unlockMsgPrefab.transform : null;
+		RectTransform card = ((prefab != null) ? (prefab.Find("UnlockMessage") as RectTransform) : null);
+		RectTransform icon = ((prefab != null) ? (prefab.Find("UnlockMessage/icon_bkg") as RectTransform) : null);
+		RectTransform description = ((prefab != null) ? (prefab.Find("UnlockMessage/UnlockDescription") as RectTransform) : null);
 		if (card == null || icon == null || description == null)
 		{
 			return false;
@@ -672,7 +669,7 @@ public static partial class KitNativeMenus
 
 	private static bool PlaceRow(MessageHud hud, Vector2Int screen)
 	{
-		if ((UnityEngine.Object)hud.m_messageText == (UnityEngine.Object)null || (UnityEngine.Object)hud.m_messageIcon == (UnityEngine.Object)null || !Columns(hud))
+		if (hud.m_messageText == null || hud.m_messageIcon == null || !Columns(hud))
 		{
 			return false;
 		}
@@ -714,7 +711,7 @@ public static partial class KitNativeMenus
 	private static void FollowIcon(MessageHud hud)
 	{
 		Image icon = hud.m_messageIcon;
-		bool iconShown = (UnityEngine.Object)icon != (UnityEngine.Object)null && (UnityEngine.Object)icon.sprite != (UnityEngine.Object)null && icon.gameObject.activeInHierarchy && icon.canvasRenderer.GetAlpha() > 0.01f;
+		bool iconShown = icon != null && icon.sprite != null && icon.gameObject.activeInHierarchy && icon.canvasRenderer.GetAlpha() > 0.01f;
 		string text = hud.m_messageText.text;
 		// The icon-less layout is chosen again only when the text changes. An icon that appears
 		// later switches the row back, but an icon that disappears alone does not.
@@ -732,17 +729,16 @@ public static partial class KitNativeMenus
 
 	private static float RowDrop(RectTransform text, float left, float right, float top, float bottom)
 	{
-		Canvas canvas = ((Component)text).GetComponentInParent<Canvas>();
-		Camera worldCamera = (((UnityEngine.Object)canvas != (UnityEngine.Object)null && canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) ? canvas.rootCanvas.worldCamera : null);
+		Canvas canvas = text.GetComponentInParent<Canvas>();
+		Camera worldCamera = ((canvas != null && canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) ? canvas.rootCanvas.worldCamera : null);
 		Vector2 topLeft = RectTransformUtility.WorldToScreenPoint(worldCamera, new Vector3(left, top, text.position.z));
 		Vector2 bottomRight = RectTransformUtility.WorldToScreenPoint(worldCamera, new Vector3(right, bottom, text.position.z));
 		Rect rectangle = Rect.MinMaxRect(Mathf.Min(topLeft.x, bottomRight.x), Mathf.Min(topLeft.y, bottomRight.y), Mathf.Max(topLeft.x, bottomRight.x), Mathf.Max(topLeft.y, bottomRight.y));
 		rowBlocks.Clear();
 		KitHudLayout.ShownScreenRects(rowBlocks);
-		if ((UnityEngine.Object)Hud.instance != (UnityEngine.Object)null)
+		if (Hud.instance != null)
 		{
-			HotkeyBar[] componentsInChildren = Hud.instance.GetComponentsInChildren<HotkeyBar>();
-			foreach (HotkeyBar bar in componentsInChildren)
+			foreach (HotkeyBar bar in Hud.instance.GetComponentsInChildren<HotkeyBar>())
 			{
 				foreach (Transform item in bar.transform)
 				{
@@ -772,7 +768,7 @@ public static partial class KitNativeMenus
 
 	private static void PlaceUnlock(RectTransform root, int slot, float space)
 	{
-		if ((UnityEngine.Object)root == (UnityEngine.Object)null || OwnsNoticeLayout(root))
+		if (root == null || OwnsNoticeLayout(root))
 		{
 			return;
 		}
@@ -789,7 +785,7 @@ public static partial class KitNativeMenus
 		Vector3 hold = root.TransformPoint(new Vector3(holdX, holdY, 0f));
 		// Each stacked unlock message sits one message space higher per slot, scaled to world
 		// units.
-		float slotY = hold.y + space * (float)slot * scaleY;
+		float slotY = hold.y + space * slot * scaleY;
 		// Moves the message to line up with the row's left edge, and moves it down only so that
 		// its top stays 6 px below the row. It never moves up.
 		Vector2 shift = new Vector2(rowLeft - hold.x, Mathf.Min(0f, rowBottom - 6f * scaleY - slotY));
@@ -802,7 +798,7 @@ public static partial class KitNativeMenus
 		// The title is widened to end at the plate padding and made left-aligned only when it
 		// shares its horizontal anchors with the description. Its first state is stored in the
 		// Moved entry beforehand.
-		if ((UnityEngine.Object)titleText != (UnityEngine.Object)null && Mathf.Approximately(title.anchorMin.x, description.anchorMin.x) && Mathf.Approximately(title.anchorMax.x, description.anchorMax.x))
+		if (titleText != null && Mathf.Approximately(title.anchorMin.x, description.anchorMin.x) && Mathf.Approximately(title.anchorMax.x, description.anchorMax.x))
 		{
 			messageRow.Title = titleText;
 			messageRow.TitleAlignment = titleText.alignment;

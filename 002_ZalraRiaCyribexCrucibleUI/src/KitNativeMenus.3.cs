@@ -15,7 +15,7 @@ public static partial class KitNativeMenus
     static void Shift(Moved moved, float sign)
     {
         Vector3 delta = moved.Offset * sign;
-        if (delta != Vector3.zero) { var rect = moved.Rect; rect.position += delta; }
+        if (delta != Vector3.zero) moved.Rect.position += delta;
         // The popup start is shifted only once it has been recorded; a zero value means it has not
         // been set yet and must stay zero.
         if (moved.Popup != null && popupStart(moved.Popup) != Vector3.zero) popupStart(moved.Popup) += delta;

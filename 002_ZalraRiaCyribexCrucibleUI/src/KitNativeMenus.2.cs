@@ -401,7 +401,7 @@ public static partial class KitNativeMenus
 		}
 		// The popup's top edge sits 6 px below the compass's lower edge. All gaps in this layout
 		// use the same 6 px.
-		float top = compass.yMin - 6f;
+		float top = compass.yMin - NoticeGap;
 		Rect slot = PopupSlot(popup, current, top, out var free);
 		if (!free && !force)
 		{
@@ -509,7 +509,7 @@ public static partial class KitNativeMenus
 		}
 		if (!placed)
 		{
-			slot = (compassShown ? PopupSlot(popup, current, compass.yMin - 6f, out _) : current);
+			slot = (compassShown ? PopupSlot(popup, current, compass.yMin - NoticeGap, out _) : current);
 		}
 		popupPlaces.Remove(popup);
 		// The shift is worked out in screen pixels and turned into a world offset on the popup's
@@ -552,7 +552,7 @@ public static partial class KitNativeMenus
 		Rect fallback = new Rect(at.x, top - at.height, at.width, at.height);
 		if (badgeShown && badge.Overlaps(fallback))
 		{
-			fallback.y = badge.yMin - 6f - at.height;
+			fallback.y = badge.yMin - NoticeGap - at.height;
 		}
 		// Searches columns outward from the popup's own x: step 0 gives column 0, then +1, -1, +2,
 		// -2 and so on. With a 300 px wide popup the slots start at x, x+306, x-306, x+612. The
@@ -561,7 +561,7 @@ public static partial class KitNativeMenus
 		for (int step = 0; at.width > 0f; step++)
 		{
 			int column = (step + 1) / 2 * ((step % 2 == 1) ? 1 : (-1));
-			Rect slot = new Rect(at.x + column * (at.width + 6f), top - at.height, at.width, at.height);
+			Rect slot = new Rect(at.x + column * (at.width + NoticeGap), top - at.height, at.width, at.height);
 			// A slot past the right edge (odd step) is skipped so the left side can still be
 			// tried, while a slot past the left edge (even step) stops the search. Odd steps
 			// always lie further right than the even step before them, so once the left side runs
@@ -576,7 +576,7 @@ public static partial class KitNativeMenus
 			}
 			if (badgeShown && badge.Overlaps(slot))
 			{
-				slot.y = badge.yMin - 6f - at.height;
+				slot.y = badge.yMin - NoticeGap - at.height;
 			}
 			// The slot counts as free only if it overlaps none of the blocks gathered above, which
 			// are the shown HUD rects, the other moved popups and the places already reserved this
@@ -691,7 +691,7 @@ public static partial class KitNativeMenus
 		// Half-height of the row is the larger of the icon and the text, and an 8-unit margin is
 		// added above and below before checking for blockers.
 		float halfHeight = Mathf.Max(icon.rect.height * icon.lossyScale.y, corners[1].y - corners[0].y) * 0.5f;
-		float margin = 8f * text.lossyScale.y;
+		float margin = PlatePadY * text.lossyScale.y;
 		// RowDrop returns zero or a downward world shift that moves the row under anything shown
 		// over it.
 		float drop = RowDrop(text, rowLeft, rowLeft + cardWidth * scaleX, middle + halfHeight + margin, middle - halfHeight - margin);
@@ -754,9 +754,9 @@ public static partial class KitNativeMenus
 		{
 			// Only blockers that overlap horizontally and have their centre above the row's centre
 			// count. The lowest such bottom, less 6 px, becomes the row's new top.
-			if (!(rowBlock.xMin >= rectangle.xMax) && !(rowBlock.xMax <= rectangle.xMin) && !(rowBlock.center.y <= rectangle.center.y) && !((rowBlock.yMin - 6f) >= yMax))
+			if (!(rowBlock.xMin >= rectangle.xMax) && !(rowBlock.xMax <= rectangle.xMin) && !(rowBlock.center.y <= rectangle.center.y) && !((rowBlock.yMin - NoticeGap) >= yMax))
 			{
-				yMax = rowBlock.yMin - 6f;
+				yMax = rowBlock.yMin - NoticeGap;
 			}
 		}
 		if (yMax >= rectangle.yMax)
@@ -788,7 +788,7 @@ public static partial class KitNativeMenus
 		float slotY = hold.y + space * slot * scaleY;
 		// Moves the message to line up with the row's left edge, and moves it down only so that
 		// its top stays 6 px below the row. It never moves up.
-		Vector2 shift = new Vector2(rowLeft - hold.x, Mathf.Min(0f, rowBottom - 6f * scaleY - slotY));
+		Vector2 shift = new Vector2(rowLeft - hold.x, Mathf.Min(0f, rowBottom - NoticeGap * scaleY - slotY));
 		Moved messageRow = new Moved
 		{
 			Rect = root,

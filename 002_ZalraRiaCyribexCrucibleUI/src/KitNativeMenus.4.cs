@@ -171,8 +171,8 @@ public static partial class KitNativeMenus
             // Alpha rises linearly until FadeInEnd, holds at 1 until 4 seconds, then falls to 0 at
             // FadeOutEnd. The falling part is clamped, so times past the end stay at 0 instead of
             // going negative.
-            state.Group.alpha = time < FadeInEnd ? time / FadeInEnd : time < 4f
-                ? 1f : Mathf.Clamp01(1f - (time - 4f) / (FadeOutEnd - 4f));
+            state.Group.alpha = time < FadeInEnd ? time / FadeInEnd : time < FadeOutStart
+                ? 1f : Mathf.Clamp01(1f - (time - FadeOutStart) / (FadeOutEnd - FadeOutStart));
             // The position is rewritten on every late tick, so the hold position wins over any
             // position the animator set earlier in the frame.
             bar.anchoredPosition = new Vector2(UnlockHoldX, UnlockHoldY);

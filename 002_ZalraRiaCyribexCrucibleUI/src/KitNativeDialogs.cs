@@ -233,7 +233,7 @@ public static class KitNativeDialogs
             image.Image.sprite = KitForgedArt.Button;
             image.Image.material = null;
             image.Image.type = Image.Type.Sliced;
-            KitNativeDialogs.Fit(image.Image, 2f);
+            KitNativeDialogs.Fit(image.Image, KitAppearanceRules.ForgedPixelsPerUnit);
             button.transition = Selectable.Transition.SpriteSwap;
             button.spriteState = new SpriteState
             {

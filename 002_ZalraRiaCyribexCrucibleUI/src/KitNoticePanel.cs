@@ -136,19 +136,19 @@ public static class KitNoticePanel
             config,
             Section,
             "Duration",
-            4f,
+            KitNoticeStack.DefaultDuration,
             new ConfigDescription(
                 "How long each CyriBex notice stays, in seconds. The same notice again restarts this time and raises its count. Local to this player. Applies to the next notice. Crucible.UI owns this local player setting.",
-                new AcceptableValueRange<float>(1f, 30f)));
+                new AcceptableValueRange<float>(KitNoticeStack.MinDuration, KitNoticeStack.MaxDuration)));
 
         MaximumVisible = CyribexConfig.Bind<int>(
             config,
             Section,
             "Maximum Visible",
-            5,
+            KitNoticeStack.DefaultMaxVisible,
             new ConfigDescription(
                 "How many CyriBex notices show at once. The newest sits at the top. Further notices wait until a space opens. Local to this player. Takes effect at once. Crucible.UI owns this local player setting.",
-                new AcceptableValueRange<int>(1, 8)));
+                new AcceptableValueRange<int>(KitNoticeStack.MinVisible, KitNoticeStack.MaxVisibleLimit)));
 
         StackedNotices.SettingChanged += SettingChanged;
         Position.SettingChanged += SettingChanged;
@@ -412,9 +412,9 @@ public static class KitNoticePanel
         return shown || (Hud.IsUserHidden() && !stack.ShownWhileHidden);
     }
 
-    private static float Duration => DurationSetting == null ? 4f : DurationSetting.Value;
+    private static float Duration => DurationSetting == null ? KitNoticeStack.DefaultDuration : DurationSetting.Value;
 
-    private static int Maximum => MaximumVisible == null ? 5 : MaximumVisible.Value;
+    private static int Maximum => MaximumVisible == null ? KitNoticeStack.DefaultMaxVisible : MaximumVisible.Value;
 
     private static KitNoticeCorner Corner => Position == null ? KitNoticeCorner.TopLeft : Position.Value;
 
@@ -901,7 +901,7 @@ public static class KitNoticePanel
 
             // The text box is the card less 7 units at top and bottom; a card too short for that
             // falls back to the standard box height.
-            float boxHeight = height - 14f;
+            float boxHeight = height - KitNoticeText.VerticalPad;
             if (boxHeight < 1f)
             {
                 boxHeight = KitNoticeText.TextBoxHeight(wantedLines);
@@ -978,7 +978,7 @@ public static class KitNoticePanel
             LaidNotice laid = Lay(line, TextWidth(width, hasIcon));
 
             // A card is its text box plus 14 units, 7 above and 7 below the text.
-            heights[i] = 14f + laid.Box;
+            heights[i] = KitNoticeText.VerticalPad + laid.Box;
 
             if (lines != null)
             {

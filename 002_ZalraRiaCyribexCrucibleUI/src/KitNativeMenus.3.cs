@@ -56,9 +56,10 @@ public static partial class KitNativeMenus
         heldPopups.Prune(popup => popup == null); heldPopups.ReleaseAll(ShowHeldPopup);
         heldSince.Clear(); RestorePopups(); RestoreColumn(); RestoreUnlockFade(); livePopups.Clear();
     }
-    // ---- Shared EPIC tooltip ------------------------------------------------------
-    // One registration, not three hosts. Only the cached native UITooltip instance and
-    // a wholly verified canonical shared template or scroll-lane panel are candidates.
+    // ---- Shared tooltip -----------------------------------------------------------
+    // One registration for the native UITooltip template. Only the cached native UITooltip
+    // instance and a wholly verified canonical shared template or scroll-lane panel are
+    // candidates.
     internal static object SharedTooltipStatus { get { return new { Root = sharedTooltipRoot != null ? sharedTooltipRoot.name : "",
         Owner = sharedTooltipOwner != null ? sharedTooltipOwner.name : "",
         Registered = sharedTooltipRegistered, Captured = sharedTooltipLook != null, Styled = sharedTooltipStyled, Yielded = sharedTooltipYielded,

@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 namespace ZalraRia.Cyribex.Crucible.UI {
-    /// <summary>Native-owned menu proofs that need Harmony, not a custom LineList.</summary>
+    /// <summary>Native menu surfaces whose row lists are refreshed from Harmony postfixes.</summary>
     public static partial class KitNativeMenus {
         [HarmonyPatch(typeof(SkillsDialog), "Setup")]
         private static class SkillsBookSetup {

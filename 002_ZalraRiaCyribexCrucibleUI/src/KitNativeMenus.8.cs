@@ -222,8 +222,7 @@ public static partial class KitNativeMenus
         {
             // Once yielded, the surface stays inert until a new one is built.
             if (yielded) return;
-            // Both the strict target and its origin are native `border (1)`
-            // components, but fail-open comparison is identity, never name.
+            // The backing (a native `border (1)` image) is compared by identity, not by name.
             if (TrophyBacking(Root) != background) { Dispose(); yielded = true; return; }
             backingApplied = backing.Apply(on);
             foreach (var label in labels) label.Apply(on);

@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 
 namespace ZalraRia.Cyribex.Crucible.UI
 {
-    /// <summary>The L3c Valheim notice and discovery messages, from L1 values.</summary>
+    /// <summary>Themes the game's notice and discovery messages.</summary>
     public static class KitNativeNotices
     {
         private static readonly List<Surface> surfaces = new();

@@ -231,10 +231,8 @@ public static class KitNoticePanel
             placeDue = PlaceDue();
         }
 
-        /// <summary>
-        /// The first frame the panel may draw again after a window closed or the
-        /// minimap was dismissed.
-        /// </summary>
+        // The first frame the panel may draw again after a window closed or the
+        // minimap was dismissed.
         bool released = false;
         if (held)
         {
@@ -247,9 +245,7 @@ public static class KitNoticePanel
             heldLast = false;
         }
 
-        /// <summary>
-        /// What the last measure returned, to tell whether this one changed it.
-        /// </summary>
+        // What the last measure returned, to tell whether this one changed it.
         int lastCards = fitCards;
         float lastWidth = fitWidth;
         float lastSlot = fitSlot;
@@ -284,11 +280,9 @@ public static class KitNoticePanel
         // notices.
         DropIcons();
 
-        /// <summary>
-        /// Nothing to draw, stacking switched off, held behind a window, or no
-        /// room for a single card: the container is hidden, not destroyed, so it
-        /// can come back with its cards.
-        /// </summary>
+        // Nothing to draw, stacking switched off, held behind a window, or no
+        // room for a single card: the container is hidden, not destroyed, so it
+        // can come back with its cards.
         if (stack.Idle || StackedNotices == null || !StackedNotices.Value || held || fitCards <= 0)
         {
             // When nothing fits and the frame is not held, the dirty flag is cleared so the same
@@ -467,10 +461,8 @@ public static class KitNoticePanel
         // since collecting HUD rects each frame costs more.
         nextPlace = Time.unscaledTime + PlaceInterval;
 
-        /// <summary>
-        /// A language change drops each card's cached body text, so the next
-        /// layout pushes the text again with the new word breaks.
-        /// </summary>
+        // A language change drops each card's cached body text, so the next
+        // layout pushes the text again with the new word breaks.
         string language = CrucibleUiPlugin.Language ?? "";
         bool languageChanged = language != languageSeen;
         if (languageChanged)
@@ -516,25 +508,19 @@ public static class KitNoticePanel
         root = (RectTransform)child.transform;
         root.SetParent(host, false);
 
-        /// <summary>
-        /// Anchored at the canvas' bottom-left with a top-left pivot; size and
-        /// screen position are applied in ``Apply``.
-        /// </summary>
+        // Anchored at the canvas' bottom-left with a top-left pivot; size and
+        // screen position are applied in ``Apply``.
         root.anchorMin = Vector2.zero;
         root.anchorMax = Vector2.zero;
         root.pivot = new Vector2(0f, 1f);
 
         CanvasGroup group = child.AddComponent<CanvasGroup>();
 
-        /// <summary>
-        /// A notice is information, not a control.
-        /// </summary>
+        // A notice is information, not a control.
         group.blocksRaycasts = false;
         group.interactable = false;
 
-        /// <summary>
-        /// Drawn above the HUD underneath.
-        /// </summary>
+        // Drawn above the HUD underneath.
         root.SetAsLastSibling();
 
         return true;
@@ -555,9 +541,7 @@ public static class KitNoticePanel
             return null;
         }
 
-        /// <summary>
-        /// Top-left anchored inside the stack, so cards stack downwards from its top.
-        /// </summary>
+        // Top-left anchored inside the stack, so cards stack downwards from its top.
         card.anchorMin = new Vector2(0f, 1f);
         card.anchorMax = new Vector2(0f, 1f);
         card.pivot = new Vector2(0f, 1f);
@@ -597,10 +581,8 @@ public static class KitNoticePanel
             TextAlignmentOptions.MidlineLeft,
             true);
 
-        /// <summary>
-        /// A notice wraps onto a second line; ``Apply`` sets the height each card
-        /// needs, so a notice too long even for two lines ellipsizes.
-        /// </summary>
+        // A notice wraps onto a second line; ``Apply`` sets the height each card
+        // needs, so a notice too long even for two lines ellipsizes.
         body.overflowMode = TextOverflowModes.Ellipsis;
         body.maxVisibleLines = MaximumLines;
 
@@ -615,9 +597,7 @@ public static class KitNoticePanel
 
         count.overflowMode = TextOverflowModes.Ellipsis;
 
-        /// <summary>
-        /// Hidden until its notice has an icon.
-        /// </summary>
+        // Hidden until its notice has an icon.
         iconChild.SetActive(false);
 
         views[index] = new CardView
@@ -651,9 +631,7 @@ public static class KitNoticePanel
         // counting zero room and hiding every card.
         if (Screen.width < 2 || Screen.height < 2)
         {
-            /// <summary>
-            /// The window is minimised; keep the full fit until it has a size.
-            /// </summary>
+            // The window is minimised; keep the full fit until it has a size.
             fitCards = maximum;
             fitWidth = CardWidth;
             fitSlot = 10000f;
@@ -682,9 +660,7 @@ public static class KitNoticePanel
         // decides whether the cards must narrow.
         KitRect placed = PlaceHeights(scale, CardWidth, heights);
 
-        /// <summary>
-        /// A corner narrower than a card narrows the cards.
-        /// </summary>
+        // A corner narrower than a card narrows the cards.
         float fit = placed.Width / scale;
         // A corner wider than a card, or a bad width, keeps the full card width; the width never
         // drops below one unit.
@@ -697,10 +673,8 @@ public static class KitNoticePanel
             fit = 1f;
         }
 
-        /// <summary>
-        /// A narrower width can change how the text wraps, so re-wrap and
-        /// re-place before the heights are final.
-        /// </summary>
+        // A narrower width can change how the text wraps, so re-wrap and
+        // re-place before the heights are final.
         if (fit < CardWidth - 0.5f)
         {
             // The heights are refilled at the narrower width and the stack placed again, so
@@ -789,9 +763,7 @@ public static class KitNoticePanel
 
         Fill(shown, width, heights, lines);
 
-        /// <summary>
-        /// Only as many cards as fit in the measured room are drawn.
-        /// </summary>
+        // Only as many cards as fit in the measured room are drawn.
         int drawCount = KitNoticePlacement.PrefixThatFits(
             fitSlot,
             heights,
@@ -801,9 +773,7 @@ public static class KitNoticePanel
 
         for (int i = 0; i < drawCount; i++)
         {
-            /// <summary>
-            /// Built on demand and cached (``View``).
-            /// </summary>
+            // Built on demand and cached (``View``).
             CardView view = View(i);
             // When a card cannot be built, drawing stops here and the root keeps its old size and
             // place.
@@ -836,10 +806,8 @@ public static class KitNoticePanel
                 view.Body.font = font;
             }
 
-            /// <summary>
-            /// Reassigned only when the text actually changed, so a frame
-            /// that only fades opacity does not rebuild the text mesh.
-            /// </summary>
+            // Reassigned only when the text actually changed, so a frame
+            // that only fades opacity does not rebuild the text mesh.
             string wrapped = lines[i] ?? "";
             if (view.BodyCache != wrapped)
             {
@@ -847,10 +815,8 @@ public static class KitNoticePanel
                 view.Body.text = wrapped;
             }
 
-            /// <summary>
-            /// A two-line card aligns its text to the top; a one-line card keeps
-            /// it in the middle.
-            /// </summary>
+            // A two-line card aligns its text to the top; a one-line card keeps
+            // it in the middle.
             int wantedLines =
                 height > CardHeight + 0.5f || wrapped.IndexOf('\n') >= 0
                     ? MaximumLines
@@ -866,9 +832,7 @@ public static class KitNoticePanel
                 view.Body.alignment = alignment;
             }
 
-            /// <summary>
-            /// A count of 1 reads as the plain notice; only a repeat shows it.
-            /// </summary>
+            // A count of 1 reads as the plain notice; only a repeat shows it.
             int badge = stack.BadgeAt(i);
             string countText =
                 badge > 1
@@ -894,9 +858,7 @@ public static class KitNoticePanel
                 view.Icon.gameObject.SetActive(hasIcon);
             }
 
-            /// <summary>
-            /// The text starts after the icon, or at a small indent without one.
-            /// </summary>
+            // The text starts after the icon, or at a small indent without one.
             float iconSpace = hasIcon ? CardHeight : 12f;
 
             // The text box is the card less 7 units at top and bottom; a card too short for that
@@ -935,9 +897,7 @@ public static class KitNoticePanel
             used += height + Gap;
         }
 
-        /// <summary>
-        /// Hides the cards past the ones drawn.
-        /// </summary>
+        // Hides the cards past the ones drawn.
         for (int i = drawCount; i < views.Length; i++)
         {
             if (views[i] != null && views[i].Root != null && views[i].Root.gameObject.activeSelf)
@@ -1109,9 +1069,7 @@ public static class KitNoticePanel
             {
                 probe.font = font;
 
-                /// <summary>
-                /// A new font has its own line height; measure it again.
-                /// </summary>
+                // A new font has its own line height; measure it again.
                 oneLineHeight = 0f;
             }
 
@@ -1187,9 +1145,7 @@ public static class KitNoticePanel
             // count is still capped at two below.
             lines = CountLines(fontProbe, value, width);
 
-            /// <summary>
-            /// Never more than two card lines.
-            /// </summary>
+            // Never more than two card lines.
             if (lines > MaximumLines)
             {
                 lines = MaximumLines;
@@ -1502,9 +1458,7 @@ public static class KitNoticePanel
 
         string first = Slice(info, full, 0);
 
-        /// <summary>
-        /// An empty slice never blanks the whole notice.
-        /// </summary>
+        // An empty slice never blanks the whole notice.
         if (count < MaximumLines)
         {
             return first.Length > 0 ? first : full;
@@ -1604,9 +1558,7 @@ public static class KitNoticePanel
             return;
         }
 
-        /// <summary>
-        /// The stack's size is in canvas units; the placement works in pixels.
-        /// </summary>
+        // The stack's size is in canvas units; the placement works in pixels.
         float scale = root.lossyScale.x;
         if (scale < 0.01f)
         {
@@ -1616,9 +1568,7 @@ public static class KitNoticePanel
         float rootWidth = root.rect.width * scale;
         float rootHeight = root.rect.height * scale;
 
-        /// <summary>
-        /// A stack with no size yet is placed as one card.
-        /// </summary>
+        // A stack with no size yet is placed as one card.
         if (rootWidth < 1f)
         {
             rootWidth = CardWidth * scale;
@@ -1640,11 +1590,9 @@ public static class KitNoticePanel
             blocks,
             Margin);
 
-        /// <summary>
-        /// The placed rect's top-left in screen pixels is converted into the
-        /// parent's local space, and measured from the parent's rect minimum,
-        /// the point the root's bottom-left anchors sit on.
-        /// </summary>
+        // The placed rect's top-left in screen pixels is converted into the
+        // parent's local space, and measured from the parent's rect minimum,
+        // the point the root's bottom-left anchors sit on.
         Canvas canvas = parent.GetComponentInParent<Canvas>();
 
         // An overlay canvas converts with no camera; other render modes use the root canvas'
@@ -1714,9 +1662,7 @@ public static class KitNoticePanel
         Hud hud = Hud.instance;
         RectTransform list = hud != null ? hud.m_statusEffectListRoot : null;
 
-        /// <summary>
-        /// The status effect list and each of its icons.
-        /// </summary>
+        // The status effect list and each of its icons.
         if (list != null && list.gameObject.activeInHierarchy)
         {
             if (KitHudLayout.ScreenRect(list, out Rect rect))
@@ -1739,9 +1685,7 @@ public static class KitNoticePanel
             }
         }
 
-        /// <summary>
-        /// The hotbar's slots; the hotbar is looked up once and kept.
-        /// </summary>
+        // The hotbar's slots; the hotbar is looked up once and kept.
         if (hotbar == null && hud != null)
         {
             // The lookup includes inactive objects, so a hotbar hidden at first is still found.

@@ -15,7 +15,7 @@ public static partial class KitNativeMenus
     static void Shift(Moved moved, float sign)
     {
         Vector3 delta = moved.Offset * sign;
-        if (delta != Vector3.zero) { var rect = moved.Rect; rect.position += delta; }
+        if (delta != Vector3.zero) moved.Rect.position += delta;
         // The popup start is shifted only once it has been recorded; a zero value means it has not
         // been set yet and must stay zero.
         if (moved.Popup != null && popupStart(moved.Popup) != Vector3.zero) popupStart(moved.Popup) += delta;
@@ -56,9 +56,10 @@ public static partial class KitNativeMenus
         heldPopups.Prune(popup => popup == null); heldPopups.ReleaseAll(ShowHeldPopup);
         heldSince.Clear(); RestorePopups(); RestoreColumn(); RestoreUnlockFade(); livePopups.Clear();
     }
-    // ---- Shared EPIC tooltip ------------------------------------------------------
-    // One registration, not three hosts. Only the cached native UITooltip instance and
-    // a wholly verified canonical shared template or scroll-lane panel are candidates.
+    // ---- Shared tooltip -----------------------------------------------------------
+    // One registration for the native UITooltip template. Only the cached native UITooltip
+    // instance and a wholly verified canonical shared template or scroll-lane panel are
+    // candidates.
     internal static object SharedTooltipStatus { get { return new { Root = sharedTooltipRoot != null ? sharedTooltipRoot.name : "",
         Owner = sharedTooltipOwner != null ? sharedTooltipOwner.name : "",
         Registered = sharedTooltipRegistered, Captured = sharedTooltipLook != null, Styled = sharedTooltipStyled, Yielded = sharedTooltipYielded,

@@ -34,14 +34,14 @@ public static partial class KitNativeMenus
         // The tooltip layout must be exactly one child holding a sliced, filled background with
         // TMP Topic and Text children. Anything else returns null so the tooltip is left alone.
         if (root.transform.childCount != 1) return null;
-        var backY1 = root.transform.GetChild(0);
-        var background = backY1.GetComponent<Image>();
-        var topic = backY1.Find("Topic");
-        var text = backY1.Find("Text");
+        var panel = root.transform.GetChild(0);
+        var background = panel.GetComponent<Image>();
+        var topic = panel.Find("Topic");
+        var text = panel.Find("Text");
         // The scroll path for Text is only accepted when the root carries the Inscribe
         // TooltipScroll component, matched by both assembly name and full type name.
         if (text == null && allowScroll && TooltipScrollOwner(root))
-            text = backY1.Find("inscribe_tooltip_scroll/Text");
+            text = panel.Find("inscribe_tooltip_scroll/Text");
         return background != null && background.enabled && background.fillCenter &&
                background.sprite != null && topic != null && topic.GetComponent<TMP_Text>() != null &&
                text != null && text.GetComponent<TMP_Text>() != null ? background : null;
@@ -171,8 +171,8 @@ public static partial class KitNativeMenus
             // Alpha rises linearly until FadeInEnd, holds at 1 until 4 seconds, then falls to 0 at
             // FadeOutEnd. The falling part is clamped, so times past the end stay at 0 instead of
             // going negative.
-            state.Group.alpha = time < FadeInEnd ? time / FadeInEnd : time < 4f
-                ? 1f : Mathf.Clamp01(1f - (time - 4f) / (FadeOutEnd - 4f));
+            state.Group.alpha = time < FadeInEnd ? time / FadeInEnd : time < FadeOutStart
+                ? 1f : Mathf.Clamp01(1f - (time - FadeOutStart) / (FadeOutEnd - FadeOutStart));
             // The position is rewritten on every late tick, so the hold position wins over any
             // position the animator set earlier in the frame.
             bar.anchoredPosition = new Vector2(UnlockHoldX, UnlockHoldY);

@@ -93,10 +93,10 @@ namespace ZalraRia.Cyribex.Crucible.UI
                     foreach (BookButton button in buttons) button.Apply(on);
                     foreach (FontLook look in fonts.Values) look.Apply(on);
                     generation = KitNativeMenus.splitGeneration; paintedOn = on;
-                } else foreach (BookButton box in buttons) box.FollowText(on);
+                } else foreach (BookButton button in buttons) button.FollowText(on);
             }
             public void Dispose()
-            { foreach (ImageLook anchor in images) anchor.Dispose(); foreach (BookButton box in buttons) box.Dispose();
+            { foreach (ImageLook image in images) image.Dispose(); foreach (BookButton button in buttons) button.Dispose();
               // Fonts are restored by applying the off state rather than disposed, so every
               // captured label returns to its recorded native look.
               foreach (FontLook look in fonts.Values) look.Apply(false); }
@@ -187,16 +187,16 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 // FillList get painted even if theme and state are unchanged.
                 if (paintedGeneration != KitNativeMenus.storeGeneration || paintedRevision != Revision || paintedOn != on)
                 {
-                    foreach (ImageLook anchor in images) anchor.Apply(on);
-                    foreach (BookButton box in buttons) box.Apply(on);
+                    foreach (ImageLook image in images) image.Apply(on);
+                    foreach (BookButton button in buttons) button.Apply(on);
                     foreach (FontLook look in fonts) look.Apply(on);
                     foreach (StoreRow row in rows.Values) row.Apply(on);
                     paintedGeneration = KitNativeMenus.storeGeneration; paintedRevision = Revision; paintedOn = on;
                 }
-                else foreach (BookButton box in buttons) box.FollowText(on);
+                else foreach (BookButton button in buttons) button.FollowText(on);
             }
             public void Dispose()
-            { foreach (ImageLook anchor in images) anchor.Dispose(); foreach (BookButton box in buttons) box.Dispose();
+            { foreach (ImageLook image in images) image.Dispose(); foreach (BookButton button in buttons) button.Dispose();
               foreach (FontLook look in fonts) look.Apply(false); foreach (StoreRow row in rows.Values) row.Dispose(); rows.Clear(); }
         }
         private sealed class StoreRow : IDisposable
@@ -245,11 +245,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 // A row whose button target graphic was replaced restores itself and stays yielded
                 // for good.
                 if (button.targetGraphic != graphic) { Dispose(); yielded = true; return; }
-                foreach (ImageLook anchor in images) anchor.Apply(on);
+                foreach (ImageLook image in images) image.Apply(on);
                 foreach (FontLook look in fonts) look.Apply(on);
             }
             public void Dispose()
-            { foreach (ImageLook anchor in images) anchor.Dispose(); foreach (FontLook look in fonts) look.Apply(false); }
+            { foreach (ImageLook image in images) image.Dispose(); foreach (FontLook look in fonts) look.Apply(false); }
         }
         private sealed partial class Surface : IDisposable
         {

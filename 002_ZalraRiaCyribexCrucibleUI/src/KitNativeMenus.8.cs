@@ -242,7 +242,7 @@ public static partial class KitNativeMenus
             foreach (var row in rows.Values)
                 foreach (var font in row) font.Apply(false);
             foreach (var button in buttons) button.Dispose();
-            foreach (var texture in controls) texture.Dispose();
+            foreach (var control in controls) control.Dispose();
             rows.Clear();
         }
 

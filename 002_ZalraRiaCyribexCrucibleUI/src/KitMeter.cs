@@ -61,9 +61,9 @@ public sealed class KitMeter : IDisposable
         // fraction.
         rect.anchorMax = new Vector2(0f, 1f);
         rect.offsetMax = rect.offsetMin = Vector2.zero;
-        Image color = bar.GetComponent<Image>();
-        color.color = KitUnity.Colour(KitPalette.SheetValue);
-        color.raycastTarget = false;
+        Image fillImage = bar.GetComponent<Image>();
+        fillImage.color = KitUnity.Colour(KitPalette.SheetValue);
+        fillImage.raycastTarget = false;
         TMP_Text text = KitCanvas.Text(root, "Label", "", 14f, KitUnity.Colour(KitPalette.SheetLabel),
             TextAlignmentOptions.Center, false);
         RectTransform label = (RectTransform)text.transform;
@@ -72,8 +72,8 @@ public sealed class KitMeter : IDisposable
         label.offsetMin = new Vector2(4f, 0f);
         label.offsetMax = new Vector2(-4f, 0f);
         // Hidden until Set gives a positive fraction, so a new meter shows as empty.
-        color.enabled = false;
-        return new KitMeter(root, color, text);
+        fillImage.enabled = false;
+        return new KitMeter(root, fillImage, text);
     }
 
     public void Set(float value, float maximum, string text = "", Color? colour = null)

@@ -57,8 +57,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
             fill.raycastTarget = false;
             if (KitForged.InWindow(parent)) KitForged.SheetFill(fill);
 
-            RectTransform view = SheetScroll.Make(sheet, 6f, 6f);
-            return new KitStatSheet(sheet, view);
+            RectTransform content = SheetScroll.Make(sheet, 6f, 6f);
+            return new KitStatSheet(sheet, content);
         }
 
         private float Width => area.sizeDelta.x - 12f;

@@ -45,7 +45,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 ? Jotunn.Managers.GUIManager.CustomGUIBack.transform : null;
             for (Transform at = transform; at != null; at = at.parent)
             {
-                bool valheim = false, meadInfra = false, missing = false;
+                bool valheim = false, hasCyribex = false, hasForeign = false;
                 buffer.Clear();
                 // Null entries come from components whose script could not load, and they are
                 // skipped below.
@@ -60,13 +60,13 @@ namespace ZalraRia.Cyribex.Crucible.UI
                     switch (Kind(behaviour.GetType().Assembly))
                     {
                         case Valheim: valheim = true; break;
-                        case Cyribex: meadInfra = true; break;
-                        case Foreign: missing = true; break;
+                        case Cyribex: hasCyribex = true; break;
+                        case Foreign: hasForeign = true; break;
                     }
                 }
                 buffer.Clear();
                 yield return new KitUiNode(
-                    at.name, valheim, meadInfra, missing,
+                    at.name, valheim, hasCyribex, hasForeign,
                     (front != null && at == front) || (back != null && at == back));
             }
         }

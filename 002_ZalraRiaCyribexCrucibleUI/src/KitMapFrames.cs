@@ -100,11 +100,11 @@ public static class KitMapFrames
         if (wood == null)
             return;
 
-        var obj = new GameObject(name, typeof(RectTransform), typeof(Image));
-        obj.transform.SetParent(root.transform, false);
-        var rect = (RectTransform)obj.transform;
+        var frameObject = new GameObject(name, typeof(RectTransform), typeof(Image));
+        frameObject.transform.SetParent(root.transform, false);
+        var rect = (RectTransform)frameObject.transform;
         rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0.5f, 0.5f);
-        var image = obj.GetComponent<Image>();
+        var image = frameObject.GetComponent<Image>();
         image.sprite = wood;
         image.type = Image.Type.Sliced;
         image.pixelsPerUnitMultiplier = KitMapFrameRules.PixelsPerUnitMultiplier(kind);
@@ -122,24 +122,24 @@ public static class KitMapFrames
     private static void Fit(Minimap map, KitMapFrameKind kind, RectTransform frame)
     {
         var image = kind == KitMapFrameKind.Small ? map.m_mapImageSmall : map.m_mapImageLarge;
-        var map_rect = (RectTransform)image.transform;
+        var mapRect = (RectTransform)image.transform;
         var panel = (RectTransform)frame.parent;
-        var scale = panel.lossyScale;
-        var ours = map_rect.lossyScale;
+        var parentScale = panel.lossyScale;
+        var mapScale = mapRect.lossyScale;
         // The map image may sit under a different scale than the frame's parent. This ratio turns
         // the map's local width into the parent's units. For example, a map scale of 2 under a
         // parent scale of 1 doubles the width. A zero parent scale falls back to 1.
-        float factor = scale.x != 0f ? ours.x / scale.x : 1f;
-        float factorY = scale.y != 0f ? ours.y / scale.y : 1f;
+        float factorX = parentScale.x != 0f ? mapScale.x / parentScale.x : 1f;
+        float factorY = parentScale.y != 0f ? mapScale.y / parentScale.y : 1f;
         float band = WoodThickness(frame);
         // Before the image has a sprite or scale, the fixed thickness for the kind is used
         // instead.
         if (band <= 0f)
             band = KitMapFrameRules.Thickness(kind);
-        frame.sizeDelta = new Vector2(map_rect.rect.width * factor + 2f * band,
-            map_rect.rect.height * factorY + 2f * band);
+        frame.sizeDelta = new Vector2(mapRect.rect.width * factorX + 2f * band,
+            mapRect.rect.height * factorY + 2f * band);
         // The frame is placed in world space at the map's centre, so its anchors do not matter.
-        frame.position = map_rect.TransformPoint(map_rect.rect.center);
+        frame.position = mapRect.TransformPoint(mapRect.rect.center);
         // Sorting to last again on every fit keeps the frame on top after the game adds siblings
         // of its own.
         frame.SetAsLastSibling();

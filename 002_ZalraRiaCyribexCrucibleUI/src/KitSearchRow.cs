@@ -75,22 +75,22 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 return null;
             }
 
-            KitSearchRow row2 = new KitSearchRow(row, list, field);
+            KitSearchRow searchRow = new KitSearchRow(row, list, field);
             for (int i = 0; i < count; i++)
             {
                 KitSearchButton entry = buttons[i];
-                KitIconButton b = KitIconButton.Create(row, name + "_" + entry.Id, entry.Glyph,
+                KitIconButton iconButton = KitIconButton.Create(row, name + "_" + entry.Id, entry.Glyph,
                     new Vector2(KitSearchLayout.ButtonX(row.sizeDelta.x, i), -2f),
                     26f, entry.Click);
                 // A button that failed to build is skipped, so Buttons may hold fewer entries than
                 // given.
-                if (b == null) continue;
-                if (!string.IsNullOrEmpty(entry.Tip)) b.Tooltip(entry.Topic, entry.Tip);
-                row2.buttons.Add(b);
+                if (iconButton == null) continue;
+                if (!string.IsNullOrEmpty(entry.Tip)) iconButton.Tooltip(entry.Topic, entry.Tip);
+                searchRow.buttons.Add(iconButton);
             }
             // Hidden until the first Tick with show true.
             rowObject.SetActive(false);
-            return row2;
+            return searchRow;
         }
 
         public void Tick(bool show)

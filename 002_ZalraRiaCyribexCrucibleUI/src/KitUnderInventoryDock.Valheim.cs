@@ -81,9 +81,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
             InventoryGui gui = InventoryGui.instance;
             RectTransform player = gui != null ? gui.m_player : null;
-            // The pattern match also binds parenthood, which becomes the dock root.
+            // The pattern match also binds dockRoot, which becomes the dock root.
             if (player == null || !InventoryGui.IsVisible() ||
-                !(player.parent is RectTransform parenthood) ||
+                !(player.parent is RectTransform dockRoot) ||
                 !player.gameObject.activeInHierarchy)
             {
                 if (open)
@@ -95,7 +95,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
             var now = new Watch
             {
-                RootSize = parenthood.rect.size,
+                RootSize = dockRoot.rect.size,
                 PlayerPosition = player.localPosition,
                 PlayerSize = player.rect.size,
                 PlayerScale = player.localScale,
@@ -111,13 +111,13 @@ namespace ZalraRia.Cyribex.Crucible.UI
             };
             // Skips the remeasure only when the same root is docked, the registry is clean, and
             // nothing in the watched snapshot changed.
-            if (open && ReferenceEquals(root, parenthood) && !registry.Dirty && Same(now, last))
+            if (open && ReferenceEquals(root, dockRoot) && !registry.Dirty && Same(now, last))
             {
                 return;
             }
 
             open = true;
-            root = parenthood;
+            root = dockRoot;
             last = now;
             // last is stored before Apply, so a change Apply makes by itself is not seen until a
             // later frame differs.

@@ -127,11 +127,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
         public static KitWheel Add(GameObject part, Action<int> step)
         {
             if (part == null || step == null) return null;
-            var w = part.GetComponent<KitWheel>();
-            if (w == null) w = part.AddComponent<KitWheel>();
+            var wheel = part.GetComponent<KitWheel>();
+            if (wheel == null) wheel = part.AddComponent<KitWheel>();
             // Adding again replaces the step, so each object has only one wheel handler.
-            w.step = step;
-            return w;
+            wheel.step = step;
+            return wheel;
         }
 
         public void OnScroll(PointerEventData data)
@@ -238,12 +238,12 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // Dividing by last frame's applied scale measures the player panel at its unscaled
             // size. The 0.01 floor avoids division by zero.
             float renderedScale = Mathf.Max(0.01f, appliedScale);
-            var left = ToRoot(center + (corners[0] - center) / renderedScale); var right = ToRoot(center + (corners[2] - center) / renderedScale);
+            var bottomLeft = ToRoot(center + (corners[0] - center) / renderedScale); var topRight = ToRoot(center + (corners[2] - center) / renderedScale);
             var registry = KitScreen.Registry;
             var input = registry.Input(root.rect.width, root.rect.height, new KitVector(Mathf.Max(1f, gui.m_player.rect.width), Mathf.Max(1f, gui.m_player.rect.height)));
             // The top margin is measured Y-down from the root's top edge using the top-right
             // corner.
-            input.LeftMargin = left.x; input.TopMargin = root.rect.height - right.y;
+            input.LeftMargin = bottomLeft.x; input.TopMargin = root.rect.height - topRight.y;
             KitVector reported = default;
             // A size reported through the registry takes precedence over the panel's own rect.
             if (!registry.TryReported(KitRegion.Crafting, out reported) && crafting != null) input.Crafting = new KitVector(crafting.rect.width, crafting.rect.height);

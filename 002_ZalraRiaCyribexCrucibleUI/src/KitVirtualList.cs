@@ -56,9 +56,9 @@ public sealed class KitVirtualList : IDisposable
 		// Bad arguments throw even when the plugin is inactive, but a missing parent or an
 		// inactive plugin yields null instead of a list.
 		if (!CrucibleUiPlugin.Active || parent == null) return null;
-		var object_ = new GameObject(name, typeof(RectTransform));
-		object_.layer = parent.gameObject.layer;
-		var root = (RectTransform) object_.transform;
+		var rootObject = new GameObject(name, typeof(RectTransform));
+		rootObject.layer = parent.gameObject.layer;
+		var root = (RectTransform) rootObject.transform;
 		root.SetParent(parent, false);
 		root.sizeDelta = size;
 		if (KitForged.InWindow(parent)) KitForged.Inset(root, 6);

@@ -37,12 +37,12 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             if (root == null || panel == null || !panel.gameObject.activeInHierarchy) return Hidden;
             panel.GetWorldCorners(corners);
-            var a = root.InverseTransformPoint(corners[0]); var b = root.InverseTransformPoint(corners[2]);
+            var bottomLeft = root.InverseTransformPoint(corners[0]); var topRight = root.InverseTransformPoint(corners[2]);
             // Offsets are taken from the root's left and top edges to give Y-down coordinates. For
             // example, with rect xMin -960 and yMax 540, the local point (-960, 540) maps to left
             // 0, top 0.
-            float left = Mathf.Min(a.x, b.x) - root.rect.xMin, right = Mathf.Max(a.x, b.x) - root.rect.xMin;
-            float top = root.rect.yMax - Mathf.Max(a.y, b.y), bottom = root.rect.yMax - Mathf.Min(a.y, b.y);
+            float left = Mathf.Min(bottomLeft.x, topRight.x) - root.rect.xMin, right = Mathf.Max(bottomLeft.x, topRight.x) - root.rect.xMin;
+            float top = root.rect.yMax - Mathf.Max(bottomLeft.y, topRight.y), bottom = root.rect.yMax - Mathf.Min(bottomLeft.y, topRight.y);
             // A zero-width or zero-height result counts as hidden, so callers never see an empty
             // visible rectangle.
             return right > left && bottom > top ? Tuple.Create(true, left, top, right - left, bottom - top) : Hidden;
@@ -117,15 +117,15 @@ namespace ZalraRia.Cyribex.Crucible.UI
             KitForged.SidePlate(root);
             // Pivot at top-left so the position reads as left/top.
             root.anchorMin = root.anchorMax = root.pivot = new Vector2(0f, 1f);
-            var sibling = hudRoot.GetComponentInParent<Canvas>();
-            Canvas inventory = InventoryGui.instance != null ? InventoryGui.instance.GetComponentInParent<Canvas>() : null;
+            var hudCanvas = hudRoot.GetComponentInParent<Canvas>();
+            Canvas inventoryCanvas = InventoryGui.instance != null ? InventoryGui.instance.GetComponentInParent<Canvas>() : null;
             var canvas = root.gameObject.AddComponent<Canvas>();
             // Sort above the inventory canvas so the panel stays visible over it.
             canvas.overrideSorting = true;
-            if (sibling != null) canvas.sortingLayerID = sibling.sortingLayerID;
+            if (hudCanvas != null) canvas.sortingLayerID = hudCanvas.sortingLayerID;
             // Uses 600 when there is no inventory canvas; the +50 keeps the panel above the
             // inventory either way.
-            canvas.sortingOrder = (inventory != null ? inventory.sortingOrder : 600) + 50;
+            canvas.sortingOrder = (inventoryCanvas != null ? inventoryCanvas.sortingOrder : 600) + 50;
             root.gameObject.AddComponent<GraphicRaycaster>();
             var panel = new KitHudPanel(root);
             panel.SetPosition(position);
@@ -164,8 +164,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // A hidden layout state wins over product visibility.
             Root.gameObject.SetActive(productVisible && !state.Hidden);
             group.blocksRaycasts = group.interactable = cursorFree || editing;
-            var bg = KitPanel.Background(Root);
-            if (bg != null) bg.raycastTarget = editing;
+            var background = KitPanel.Background(Root);
+            if (background != null) background.raycastTarget = editing;
             // A state scale above zero is a user override; otherwise the product's scale applies.
             Root.localScale = Vector3.one * (state.Scale > 0f ? state.Scale : productScale);
             // Automatic positions are Y-down, so y is negated for the top-left anchor; a placed
@@ -176,7 +176,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // Restyles only when the opacity actually changes, to avoid refreshing the panel every
             // update.
             if (!Mathf.Approximately(opacity, effective)) { opacity = effective; Restyle(); }
-            if (bg != null) { var f = bg.GetComponent<CanvasGroup>(); if (f != null) f.blocksRaycasts = editing; }
+            if (background != null) { var fade = background.GetComponent<CanvasGroup>(); if (fade != null) fade.blocksRaycasts = editing; }
         }
 
         void Restyle()

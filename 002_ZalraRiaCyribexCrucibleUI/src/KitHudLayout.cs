@@ -17,7 +17,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         static string selected = "";
         static TMP_Text detail;
         static TMP_Text feedback;
-        static KitToggle visible;
+        static KitToggle visibleSwitch;
         static Record dragRecord;
         static HudLayoutState dragBefore;
         static Vector2 dragStart;
@@ -232,8 +232,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 Vector2 point = Point(canvas,
                     parent.TransformPoint(new Vector3(parent.rect.xMin + natural.x, parent.rect.yMax - natural.y, 0)));
                 panel.Root.GetWorldCorners(corners);
-                Vector2 a = Point(canvas, corners[1]), b = Point(canvas, corners[3]);
-                float width = Mathf.Abs(b.x - a.x), height = Mathf.Abs(b.y - a.y);
+                Vector2 topLeft = Point(canvas, corners[1]), bottomRight = Point(canvas, corners[3]);
+                float width = Mathf.Abs(bottomRight.x - topLeft.x), height = Mathf.Abs(bottomRight.y - topLeft.y);
                 bool available = panel.ProductVisible && panel.Root.parent.gameObject.activeInHierarchy;
                 // Nodes for every live panel on this canvas are refreshed here, including
                 // automatic ones, because attached panels resolve against their targets' current
@@ -414,9 +414,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
             Button("Previous", T("hud_previous"), () => Select(-1), 20, 54, 190, 0, 0);
             Button("Next", T("hud_next"), () => Select(1), 220, 54, 190, 1, 0);
             Button("Close", T("close"), () => editor.Close(), 420, 54, 200, 2, 0);
-            visible = KitToggle.Create(editor.Panel, "Visible", true,
+            visibleSwitch = KitToggle.Create(editor.Panel, "Visible", true,
                 on => Change(s => s.Hidden = !on), new Vector2(20, -242), new Vector2(190, 32), T("hud_show"), T("hud_hide"));
-            editor.Focusable(visible.Button, 0, 1);
+            editor.Focusable(visibleSwitch.Button, 0, 1);
             Button("ScaleLess", T("hud_smaller"), () => Scale(-0.1f), 220, 242, 190, 1, 1);
             Button("ScaleMore", T("hud_larger"), () => Scale(0.1f), 420, 242, 200, 2, 1);
             Button("OpacityLess", T("hud_less_background"), () => Opacity(-0.1f), 20, 284, 190, 0, 2);
@@ -576,7 +576,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             if (shownRecord != record || shownState != state || shownProductVisible != record.Panel.ProductVisible || shownMessage != message)
             {
                 shownRecord = record; shownState = state; shownProductVisible = record.Panel.ProductVisible; shownMessage = message;
-                visible.SetValue(!state.Hidden);
+                visibleSwitch.SetValue(!state.Hidden);
                 string product = T("hud_product_value");
                 detail.text = PanelName(record) + "\n"
                     + T(record.Panel.ProductVisible ? "hud_visible" : "hud_hidden_by_mod") + "\n"
@@ -608,7 +608,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         {
             if (editor == null) return;
             editor.Close();
-            visible?.Dispose(); visible = null;
+            visibleSwitch?.Dispose(); visibleSwitch = null;
             editor.Destroy(); editor = null;
             feedback = null;
             detail = null;

@@ -103,10 +103,10 @@ public static class KitForged
             return;
         }
 
-        bool created = frames.TryGetValue(back, out FrameLook look);
+        bool recorded = frames.TryGetValue(back, out FrameLook look);
         // An entry whose overlay no longer matches what was last applied has been changed by
         // someone else; it is dropped and left alone rather than overwritten.
-        if (created && !look.Current)
+        if (recorded && !look.Current)
         {
             frames.Remove(back);
             return;
@@ -115,7 +115,7 @@ public static class KitForged
         Sprite sprite = on ? KitAppearance.Sprite(KitSurfaceRole.Frame) : null;
         if (sprite == null)
         {
-            if (created)
+            if (recorded)
             {
                 Show(look.Image, false);
                 // Remember runs after every change the kit makes to the overlay, otherwise the
@@ -127,7 +127,7 @@ public static class KitForged
         }
 
         Image image;
-        if (created)
+        if (recorded)
         {
             image = look.Image;
         }

@@ -23,16 +23,16 @@ namespace ZalraRia.Cyribex.Crucible.UI
         }
 
         private readonly RectTransform row;
-        private readonly Action selected;
+        private readonly Action onSelected;
         private readonly List<(Button Button, UnityAction Listener)> listeners = new List<(Button, UnityAction)>();
         private bool disposed, blocked;
         public Button Button { get; }
         public bool Selected { get; private set; }
 
-        internal KitGameTab(RectTransform row, Button template, string name, string caption, Action selected)
+        internal KitGameTab(RectTransform row, Button template, string name, string caption, Action onSelected)
         {
             this.row = row;
-            this.selected = selected;
+            this.onSelected = onSelected;
             GameObject tab = UnityEngine.Object.Instantiate(template.gameObject, row);
             // The click event is replaced with a new one, so the clone does not inherit the
             // template button's persistent listeners.
@@ -47,7 +47,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 // keeps the callback from firing twice.
                 if (disposed || blocked || Selected) return;
                 Select(true);
-                try { selected?.Invoke(); }
+                try { onSelected?.Invoke(); }
                 catch (Exception e) { CrucibleUiPlugin.Log?.Warning(
                     "The " + caption + " tab failed to open (" + e.GetType().Name + "). Report it with this log."); }
             });

@@ -132,7 +132,7 @@ public sealed class KitWindow
 				Close();
 				break;
 			case KitPadAction.Activate:
-				if (focus.HasValue && controls.TryGetValue(focus.Value, out var control) && Usable(control) && control is Button usable) usable.onClick.Invoke();
+				if (focus.HasValue && controls.TryGetValue(focus.Value, out var control) && Usable(control) && control is Button clickable) clickable.onClick.Invoke();
 				break;
 			case KitPadAction.Move:
 				var active = Navigator();

@@ -326,12 +326,12 @@ public sealed class KitTileList
         // An existing child is reused so repeated arranges and marks never stack duplicate frames
         // or marks.
         if (existing != null && existing.GetComponent<Image>() is { } found) return found;
-        var gameObject = new GameObject(name, typeof(RectTransform), typeof(Image));
-        gameObject.layer = row.gameObject.layer;
-        gameObject.transform.SetParent(row, false);
-        if (last) gameObject.transform.SetAsLastSibling();
-        else gameObject.transform.SetAsFirstSibling();
-        var image = gameObject.GetComponent<Image>();
+        var child = new GameObject(name, typeof(RectTransform), typeof(Image));
+        child.layer = row.gameObject.layer;
+        child.transform.SetParent(row, false);
+        if (last) child.transform.SetAsLastSibling();
+        else child.transform.SetAsFirstSibling();
+        var image = child.GetComponent<Image>();
         // Frame and mark are decorations and must not swallow clicks meant for the row.
         image.raycastTarget = false;
         return image;

@@ -135,9 +135,9 @@ public sealed class KitToggle : IDisposable
         if (disposed || Button == null) return;
         Button.interactable = usable;
         GameButtons.Tint(Button, Value && usable);
-        var parent = (RectTransform)Button.transform;
-        // An undersized track measured from its parent would give a negative knob.
-        var thumbSize = Mathf.Max(6f, parent.rect.height - 6f);
+        var track = (RectTransform)Button.transform;
+        // An undersized track would give a negative knob.
+        var thumbSize = Mathf.Max(6f, track.rect.height - 6f);
         thumb.sprite = KitArt.Button;
         thumb.color = usable ? Color.white : new Color(0.6f, 0.6f, 0.6f, 1f);
         var area = thumb.rectTransform;
@@ -146,7 +146,7 @@ public sealed class KitToggle : IDisposable
         var side = Value ? 1 : -1;
         // Half the track width less the knob and a margin puts the knob against the right end when
         // on and the left end when off.
-        area.anchoredPosition = new Vector2(side * (parent.rect.width - thumbSize - 6f) * 0.5f, 0f);
+        area.anchoredPosition = new Vector2(side * (track.rect.width - thumbSize - 6f) * 0.5f, 0f);
         if (caption != null)
         {
             caption.text = Value ? onText : offText;

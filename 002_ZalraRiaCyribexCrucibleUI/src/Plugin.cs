@@ -235,9 +235,9 @@ public sealed class KitAlmanacColor : MonoBehaviour, IPointerDownHandler, IDragH
         // top-level ancestor under the slider is moved after it so the handle draws on top.
         if (slider.handleRect != null)
         {
-            Transform t = slider.handleRect;
-            while (t.parent != null && t.parent != slider.transform) t = t.parent;
-            t.SetAsLastSibling();
+            Transform handleRoot = slider.handleRect;
+            while (handleRoot.parent != null && handleRoot.parent != slider.transform) handleRoot = handleRoot.parent;
+            handleRoot.SetAsLastSibling();
         }
     }
 

@@ -68,9 +68,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
         private static Rect InParent(RectTransform parent, RectTransform rect)
         {
             rect.GetWorldCorners(corners);
-            Vector3 a = parent.InverseTransformPoint(corners[0]);
-            Vector3 b = parent.InverseTransformPoint(corners[2]);
-            return Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
+            Vector3 bottomLeft = parent.InverseTransformPoint(corners[0]);
+            Vector3 topRight = parent.InverseTransformPoint(corners[2]);
+            return Rect.MinMaxRect(Mathf.Min(bottomLeft.x, topRight.x), Mathf.Min(bottomLeft.y, topRight.y), Mathf.Max(bottomLeft.x, topRight.x), Mathf.Max(bottomLeft.y, topRight.y));
         }
     }
 }

@@ -122,7 +122,7 @@ public static class KitMapFrames
     private static void Fit(Minimap map, KitMapFrameKind kind, RectTransform frame)
     {
         var image = kind == KitMapFrameKind.Small ? map.m_mapImageSmall : map.m_mapImageLarge;
-        var mapRect = (RectTransform)image.transform;
+        var mapRect = image.rectTransform;
         var panel = (RectTransform)frame.parent;
         var parentScale = panel.lossyScale;
         var mapScale = mapRect.lossyScale;

@@ -66,7 +66,7 @@ public sealed class KitMeter : IDisposable
         fillImage.raycastTarget = false;
         TMP_Text text = KitCanvas.Text(root, "Label", "", 14f, KitUnity.Colour(KitPalette.SheetLabel),
             TextAlignmentOptions.Center, false);
-        RectTransform label = (RectTransform)text.transform;
+        RectTransform label = text.rectTransform;
         label.anchorMin = Vector2.zero;
         label.anchorMax = Vector2.one;
         label.offsetMin = new Vector2(4f, 0f);
@@ -85,7 +85,7 @@ public sealed class KitMeter : IDisposable
                    float.IsInfinity(maximum) || maximum <= 0f ? 0f : Mathf.Clamp01(value / maximum);
         // A zero-width fill is disabled rather than drawn.
         fill.enabled = Fraction > 0f;
-        ((RectTransform)fill.transform).anchorMax = new Vector2(Fraction, 1f);
+        fill.rectTransform.anchorMax = new Vector2(Fraction, 1f);
         // A null colour resets to the palette value rather than keeping the last custom colour.
         fill.color = colour ?? KitUnity.Colour(KitPalette.SheetValue);
         Label.text = text ?? "";

@@ -244,10 +244,9 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // The top margin is measured Y-down from the root's top edge using the top-right
             // corner.
             input.LeftMargin = bottomLeft.x; input.TopMargin = root.rect.height - topRight.y;
-            KitVector reported = default;
             // A size reported through the registry takes precedence over the panel's own rect.
-            if (!registry.TryReported(KitRegion.Crafting, out reported) && crafting != null) input.Crafting = new KitVector(crafting.rect.width, crafting.rect.height);
-            if (!registry.TryReported(KitRegion.Header, out reported) && info != null) input.HeaderHeight = info.rect.height;
+            if (!registry.TryReported(KitRegion.Crafting, out _) && crafting != null) input.Crafting = new KitVector(crafting.rect.width, crafting.rect.height);
+            if (!registry.TryReported(KitRegion.Header, out _) && info != null) input.HeaderHeight = info.rect.height;
             return input;
         }
         static Vector2 ToRoot(Vector3 world)

@@ -290,8 +290,7 @@ public sealed class KitMapView : IDisposable
         // An exception from the host's handler is logged, so a failing callback cannot break the
         // input event, and the selection is kept.
         try { OnSelect?.Invoke(hit); } catch (Exception error) {
-            var log = CrucibleUiPlugin.Log;
-            log?.Error($"Crucible.UI: map selection on {Root.name} failed: {error}");
+            CrucibleUiPlugin.Log?.Error($"Crucible.UI: map selection on {Root.name} failed: {error}");
         }
     }
 

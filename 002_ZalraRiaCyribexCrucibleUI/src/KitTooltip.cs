@@ -330,8 +330,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
             // Any loaded tooltip with a framed prefab will do; failing that,
             // build the retained menu-safe box.
-            var gui = Resources.FindObjectsOfTypeAll<UITooltip>();
-            foreach (var candidate in gui)
+            foreach (var candidate in Resources.FindObjectsOfTypeAll<UITooltip>())
             {
                 if (candidate != null && Framed(candidate.m_tooltipPrefab))
                 {

@@ -138,7 +138,7 @@ public sealed class KitMapView : IDisposable
         fogImage.enabled = false;
 
         var pinLayer = Stretch(Child(root, "Pins"));
-        var ring = Outline(root, "Selection", 30f,
+        var ring = Outline(root, "Selection", KitMapLayout.SelectionSize,
             KitUnity.Colour(KitMapLayout.Selection), 2f);
         var cursor = Outline(root, "PadCursor", 12f,
             KitUnity.Colour(KitMapLayout.Cursor), 2f);
@@ -236,7 +236,7 @@ public sealed class KitMapView : IDisposable
         // Any pad input shows the cursor. Pointer drag, scroll and click hide it again.
         cursor.gameObject.SetActive(true);
         if (select)
-            Pick(Camera.Cursor, 28f);
+            Pick(Camera.Cursor, KitMapLayout.PadHitRadius);
         Refresh();
     }
 
@@ -305,7 +305,7 @@ public sealed class KitMapView : IDisposable
         var pin = pins[index];
         var view = Camera.MapToView(points[index]);
         // Zero or negative sizes fall back to 20.
-        float size = pin.Size > 0f ? pin.Size : 20f;
+        float size = pin.Size > 0f ? pin.Size : KitMapLayout.PinSize;
         // A pin is hidden both when the mask turns it down and when its box falls outside the
         // view, so off-screen pins cost no drawing.
         bool show = Shows(index) && Camera.InView(view, size);
@@ -322,7 +322,7 @@ public sealed class KitMapView : IDisposable
         // An empty or null label hides the text object as well as blanking it.
         label.gameObject.SetActive(labels && !string.IsNullOrEmpty(pin.Label));
         label.rectTransform.anchoredPosition = new Vector2(0f,
-            -(size / 2f + 2f));
+            -(size / 2f + KitMapLayout.LabelGap));
     }
 
     void PlaceRing()
@@ -424,7 +424,7 @@ public sealed class KitMapView : IDisposable
         image.preserveAspect = true;
         image.raycastTarget = false;
 
-        var label = KitCanvas.Text(pin, "Label", "", 13f, KitUnity.Colour(KitMapLayout.Label),
+        var label = KitCanvas.Text(pin, "Label", "", KitMapLayout.LabelSize, KitUnity.Colour(KitMapLayout.Label),
             TextAlignmentOptions.Top, false);
         var labelRect = label.rectTransform;
         labelRect.anchorMin = labelRect.anchorMax = new Vector2(0.5f, 0.5f);
@@ -493,7 +493,7 @@ public sealed class KitMapInput : MonoBehaviour, IBeginDragHandler, IDragHandler
             return;
         View.HidePadCursor();
         if (View.ToView(data.position, data.pressEventCamera, out var view))
-            View.Pick(view, 14f);
+            View.Pick(view, KitMapLayout.HitRadius);
     }
 
     /// <summary>

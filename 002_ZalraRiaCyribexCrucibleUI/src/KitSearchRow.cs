@@ -64,11 +64,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
             row.anchoredPosition = list.anchoredPosition;
             // Starts at the list's top with its width and a 30 high line; Tick moves and sizes it
             // afterwards.
-            row.sizeDelta = new Vector2(list.sizeDelta.x, 30f);
+            row.sizeDelta = new Vector2(list.sizeDelta.x, KitSearchLayout.Height);
 
             int count = buttons != null ? buttons.Count : 0;
             KitTextField field = KitTextField.Create(row, name + "_field", KitFieldMode.Search, Vector2.zero,
-                new Vector2(KitSearchLayout.FieldWidth(row.sizeDelta.x, count), 30f), placeholder);
+                new Vector2(KitSearchLayout.FieldWidth(row.sizeDelta.x, count), KitSearchLayout.Height), placeholder);
             if (field == null)
             {
                 KitUnity.Retire(rowObject);
@@ -80,8 +80,8 @@ namespace ZalraRia.Cyribex.Crucible.UI
             {
                 KitSearchButton entry = buttons[i];
                 KitIconButton iconButton = KitIconButton.Create(row, name + "_" + entry.Id, entry.Glyph,
-                    new Vector2(KitSearchLayout.ButtonX(row.sizeDelta.x, i), -2f),
-                    26f, entry.Click);
+                    new Vector2(KitSearchLayout.ButtonX(row.sizeDelta.x, i), KitSearchLayout.ButtonY),
+                    KitSearchLayout.Button, entry.Click);
                 // A button that failed to build is skipped, so Buttons may hold fewer entries than
                 // given.
                 if (iconButton == null) continue;
@@ -101,7 +101,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             // Asks for a 34 high slot with a 30 high row; the list is rewritten only when the
             // shrink says so, which keeps per-frame calls from writing every frame.
             KitShrinkResult grant = shrink.Apply(KitUnity.Vector(List.anchoredPosition), KitUnity.Vector(List.sizeDelta),
-                show, 34f, 30f);
+                show, KitSearchLayout.Lost, KitSearchLayout.Height);
             Row.anchoredPosition = KitUnity.Vector(grant.RowPosition);
             Row.sizeDelta = KitUnity.Vector(grant.RowSize);
             if (grant.Write)
@@ -140,12 +140,12 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
         private void Layout(float width)
         {
-            if (Field?.Rect != null) Field.Rect.sizeDelta = new Vector2(KitSearchLayout.FieldWidth(width, buttons.Count), 30f);
+            if (Field?.Rect != null) Field.Rect.sizeDelta = new Vector2(KitSearchLayout.FieldWidth(width, buttons.Count), KitSearchLayout.Height);
             for (int i = 0; i < buttons.Count; i++)
             {
                 if (buttons[i]?.Button == null) continue;
                 RectTransform holder = (RectTransform)buttons[i].Button.transform;
-                holder.anchoredPosition = new Vector2(KitSearchLayout.ButtonX(width, i), -2f);
+                holder.anchoredPosition = new Vector2(KitSearchLayout.ButtonX(width, i), KitSearchLayout.ButtonY);
             }
         }
 

@@ -57,7 +57,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             root.pivot = new Vector2(0f, 1f);
             root.anchorMax = root.anchorMin = new Vector2(0f, 1f);
             root.anchoredPosition = at;
-            root.sizeDelta = new Vector2(162f, height);
+            root.sizeDelta = new Vector2(KitStepperLayout.Width, height);
 
             KitAmount amount = new KitAmount(min, max);
             // Set after the buttons exist; the click lambdas read it, so clicks before then do
@@ -65,11 +65,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
             KitStepper made = null;
 
             Button less = KitButton.Create(root, "Crucible_step_less", "-", () => made?.Click(-1),
-                Vector2.zero, new Vector2(44f, height));
+                Vector2.zero, new Vector2(KitStepperLayout.ButtonWidth, height));
             Button more = KitButton.Create(root, "Crucible_step_more", "+", () => made?.Click(1),
-                new Vector2(118f, 0f), new Vector2(44f, height));
+                new Vector2(KitStepperLayout.PlusX, 0f), new Vector2(KitStepperLayout.ButtonWidth, height));
             KitTextField field = KitTextField.Create(root, "Crucible_step_amount", KitFieldMode.Numeric,
-                new Vector2(50f, 0f), new Vector2(62f, height));
+                new Vector2(KitStepperLayout.FieldX, 0f), new Vector2(KitStepperLayout.FieldWidth, height));
             // If any part failed, the whole holder is retired and nothing is registered.
             if (less == null || more == null || field == null)
             {

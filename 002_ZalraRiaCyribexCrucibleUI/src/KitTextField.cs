@@ -14,7 +14,7 @@ public sealed class KitTextField
     static readonly List<KitTextField> fields = new List<KitTextField>();
     static bool registered;
     static bool wasTyping;
-    readonly KitDebounce debounce = new KitDebounce(0.12f);
+    readonly KitDebounce debounce = new KitDebounce(KitInputLayout.Debounce);
     readonly TMP_InputField.OnValidateInput validate;
     readonly Image fill;
     readonly TMP_Text text;
@@ -78,13 +78,13 @@ public sealed class KitTextField
         RectTransform view = TextArea(rect);
         TextAlignmentOptions align = mode == KitFieldMode.Numeric
             ? TextAlignmentOptions.Center : TextAlignmentOptions.MidlineLeft;
-        TMP_Text text = KitCanvas.Text(view, "Text", "", 16, KitUnity.Colour(KitInputLayout.Text),
+        TMP_Text text = KitCanvas.Text(view, "Text", "", KitInputLayout.TextSize, KitUnity.Colour(KitInputLayout.Text),
             align, false);
         Stretch(text.rectTransform);
         text.richText = false;
         text.raycastTarget = false;
         string prompt = placeholder ?? (mode == KitFieldMode.Search ? KitText.Text("search", CrucibleUiPlugin.Language) : "");
-        TMP_Text hint = KitCanvas.Text(view, "Placeholder", KitLocalize.Text(prompt), 16,
+        TMP_Text hint = KitCanvas.Text(view, "Placeholder", KitLocalize.Text(prompt), KitInputLayout.TextSize,
             KitUnity.Colour(KitInputLayout.Placeholder), align, false);
         Stretch(hint.rectTransform);
         hint.fontStyle = FontStyles.Italic;
@@ -183,7 +183,7 @@ public sealed class KitTextField
         rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one;
         // Inset 8 px left and right and 2 px top and bottom, so text and caret stay inside the
         // rounded fill.
-        rect.offsetMin = new Vector2(8f, 2f); rect.offsetMax = new Vector2(-8f, -2f);
+        rect.offsetMin = new Vector2(KitInputLayout.InsetX, KitInputLayout.InsetY); rect.offsetMax = new Vector2(-KitInputLayout.InsetX, -KitInputLayout.InsetY);
         return rect;
     }
     static void Stretch(RectTransform rect)
@@ -206,7 +206,7 @@ public sealed class KitTextField
         Input.richText = false;
         Input.customCaretColor = true;
         Input.caretColor = KitUnity.Colour(KitInputLayout.Caret);
-        Input.caretWidth = 2;
+        Input.caretWidth = KitInputLayout.CaretWidth;
         Input.selectionColor = KitUnity.Colour(KitInputLayout.Selection);
         Input.transition = Selectable.Transition.None;
         Input.navigation = new Navigation { mode = Navigation.Mode.None };
@@ -314,7 +314,7 @@ public sealed class KitTextField
         // Name fields shrink and wrap to fit only while idle; while typing they keep one unwrapped
         // line at full size.
         text.enableAutoSizing = fit;
-        text.fontSizeMin = 9; text.fontSizeMax = 16; text.fontSize = 16;
+        text.fontSizeMin = 9; text.fontSizeMax = KitInputLayout.TextSize; text.fontSize = KitInputLayout.TextSize;
         text.textWrappingMode = fit ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
         text.overflowMode = TextOverflowModes.Overflow;
     }

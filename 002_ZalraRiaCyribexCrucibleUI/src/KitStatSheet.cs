@@ -57,11 +57,11 @@ namespace ZalraRia.Cyribex.Crucible.UI
             fill.raycastTarget = false;
             if (KitForged.InWindow(parent)) KitForged.SheetFill(fill);
 
-            RectTransform content = SheetScroll.Make(sheet, 6f, 6f);
+            RectTransform content = SheetScroll.Make(sheet, KitRowLayout.SheetPadding, KitRowLayout.SheetPadding);
             return new KitStatSheet(sheet, content);
         }
 
-        private float Width => area.sizeDelta.x - 12f;
+        private float Width => area.sizeDelta.x - 2f * KitRowLayout.SheetPadding;
 
         public void Show(Action<KitSheet> fill)
         {
@@ -81,10 +81,10 @@ namespace ZalraRia.Cyribex.Crucible.UI
             float now = Time.unscaledTime;
             // Hidden sheets do no work and keep their stamps.
             if (content == null || now < next || !content.gameObject.activeInHierarchy) return;
-            next = now + 0.25f;
+            next = now + KitRowLayout.RefreshSeconds;
             if (inputs == shownInputs && now < recheck) return;
             shownInputs = inputs;
-            recheck = now + 2f;
+            recheck = now + KitRowLayout.RecheckSeconds;
             Show(fill);
         }
 

@@ -61,7 +61,7 @@ public sealed class KitVirtualList : IDisposable
 		var root = (RectTransform) rootObject.transform;
 		root.SetParent(parent, false);
 		root.sizeDelta = size;
-		if (KitForged.InWindow(parent)) KitForged.Inset(root, 6);
+		if (KitForged.InWindow(parent)) KitForged.Inset(root, KitForged.InsetPad);
 		var content = SheetScroll.Make(root, 8, 0);
 		return new KitVirtualList(root, content, rowFactory);
 	}

@@ -58,7 +58,7 @@ public static class KitLook
     public static float Jaggedness => FrameJaggedness?.Value ?? 1.5f;
 
     /// <summary>The darkest a panel gets: the night shade slider's value.</summary>
-    public static float Night => NightShadeSetting?.Value ?? 0.65f;
+    public static float Night => NightShadeSetting?.Value ?? NightShadeCurve.Default;
 
     /// <summary>True when the game's own wood panels should merge with ours.</summary>
     public static bool ThemeGamePanels =>
@@ -119,14 +119,14 @@ public static class KitLook
         // No SettingChanged hook is attached to this entry, so readers pick up the value through
         // Night each time they ask.
         NightShadeSetting = CyribexConfig.Bind(config, Section, "Night Shade",
-                0.65f,
+                NightShadeCurve.Default,
             new ConfigDescription(
                 "How dark CyriBex panels get at night, as the game's own wooden " +
                 "panels darken with the light around you (dark weather shades them " +
                 "too). 1 keeps them as bright as day; 0.65 at midnight in clear " +
                 "weather. Gray only, never the weather's color. Cells never change. " +
                 "Crucible.UI owns this local player setting.",
-                new AcceptableValueRange<float>(0.3f, 1f)));
+                new AcceptableValueRange<float>(NightShadeCurve.Min, NightShadeCurve.Max)));
 
         GamePanels = CyribexConfig.Bind(config, Section, "Theme Game Panels", KitGamePanels.Auto,
             "Dress the game's own wood panels (crafting, character dialogs, settings) in the " +

@@ -23,7 +23,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             {
                 if (sprite != null) return sprite;
                 sprite = KitPaintUnity.Sprite(Name, KitPaint.RoundedAlpha(), KitPaint.RoundedSize,
-                    KitPaint.RoundedCorner, KitPaint.RoundedCorner * 100f / KitPaint.RoundedRadius);
+                    KitPaint.RoundedCorner, KitPaint.RoundedCorner * KitAppearanceRules.DefaultReferencePixelsPerUnit / KitPaint.RoundedRadius);
                 return sprite;
             }
         }

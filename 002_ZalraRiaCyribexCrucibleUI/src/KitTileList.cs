@@ -6,7 +6,7 @@ using UnityEngine.UI;
 
 namespace ZalraRia.Cyribex.Crucible.UI;
 
-/// <summary>Contract 12's tile strategy: the one owner that turns a virtual range into positioned name-free cells.</summary>
+/// <summary>The tile strategy: the one owner that turns a virtual range into positioned name-free cells.</summary>
 /// <remarks>
 /// Game rows carry their widgets positionally and the owning screen still fills
 /// them, so this class moves and scales but never replaces. The icon is recoloured

@@ -61,19 +61,19 @@ public sealed class KitMeter : IDisposable
         // fraction.
         rect.anchorMax = new Vector2(0f, 1f);
         rect.offsetMax = rect.offsetMin = Vector2.zero;
-        Image color = bar.GetComponent<Image>();
-        color.color = KitUnity.Colour(KitPalette.SheetValue);
-        color.raycastTarget = false;
+        Image fillImage = bar.GetComponent<Image>();
+        fillImage.color = KitUnity.Colour(KitPalette.SheetValue);
+        fillImage.raycastTarget = false;
         TMP_Text text = KitCanvas.Text(root, "Label", "", 14f, KitUnity.Colour(KitPalette.SheetLabel),
             TextAlignmentOptions.Center, false);
-        RectTransform label = (RectTransform)text.transform;
+        RectTransform label = text.rectTransform;
         label.anchorMin = Vector2.zero;
         label.anchorMax = Vector2.one;
         label.offsetMin = new Vector2(4f, 0f);
         label.offsetMax = new Vector2(-4f, 0f);
         // Hidden until Set gives a positive fraction, so a new meter shows as empty.
-        color.enabled = false;
-        return new KitMeter(root, color, text);
+        fillImage.enabled = false;
+        return new KitMeter(root, fillImage, text);
     }
 
     public void Set(float value, float maximum, string text = "", Color? colour = null)
@@ -85,7 +85,7 @@ public sealed class KitMeter : IDisposable
                    float.IsInfinity(maximum) || maximum <= 0f ? 0f : Mathf.Clamp01(value / maximum);
         // A zero-width fill is disabled rather than drawn.
         fill.enabled = Fraction > 0f;
-        ((RectTransform)fill.transform).anchorMax = new Vector2(Fraction, 1f);
+        fill.rectTransform.anchorMax = new Vector2(Fraction, 1f);
         // A null colour resets to the palette value rather than keeping the last custom colour.
         fill.color = colour ?? KitUnity.Colour(KitPalette.SheetValue);
         Label.text = text ?? "";

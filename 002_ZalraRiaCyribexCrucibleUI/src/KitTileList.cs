@@ -6,7 +6,7 @@ using UnityEngine.UI;
 
 namespace ZalraRia.Cyribex.Crucible.UI;
 
-/// <summary>Contract 12's tile strategy: the one owner that turns a virtual range into positioned name-free cells.</summary>
+/// <summary>The tile strategy: the one owner that turns a virtual range into positioned name-free cells.</summary>
 /// <remarks>
 /// Game rows carry their widgets positionally and the owning screen still fills
 /// them, so this class moves and scales but never replaces. The icon is recoloured
@@ -326,12 +326,12 @@ public sealed class KitTileList
         // An existing child is reused so repeated arranges and marks never stack duplicate frames
         // or marks.
         if (existing != null && existing.GetComponent<Image>() is { } found) return found;
-        var gameObject = new GameObject(name, typeof(RectTransform), typeof(Image));
-        gameObject.layer = row.gameObject.layer;
-        gameObject.transform.SetParent(row, false);
-        if (last) gameObject.transform.SetAsLastSibling();
-        else gameObject.transform.SetAsFirstSibling();
-        var image = gameObject.GetComponent<Image>();
+        var child = new GameObject(name, typeof(RectTransform), typeof(Image));
+        child.layer = row.gameObject.layer;
+        child.transform.SetParent(row, false);
+        if (last) child.transform.SetAsLastSibling();
+        else child.transform.SetAsFirstSibling();
+        var image = child.GetComponent<Image>();
         // Frame and mark are decorations and must not swallow clicks meant for the row.
         image.raycastTarget = false;
         return image;

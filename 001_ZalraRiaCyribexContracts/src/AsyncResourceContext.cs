@@ -13,9 +13,9 @@ public sealed class AsyncResourceContext
     /// </summary>
     public AsyncResourceContext(string actorId, long worldId, string sessionId, string requestId)
     {
-        Text(actorId);
-        Text(sessionId);
-        Text(requestId);
+        RequireValidIdentity(actorId);
+        RequireValidIdentity(sessionId);
+        RequireValidIdentity(requestId);
         if (worldId == 0)
             throw new ArgumentException("Missing world.");
         ActorId = actorId;
@@ -29,7 +29,7 @@ public sealed class AsyncResourceContext
     public string SessionId { get; }
     public string RequestId { get; }
 
-    private static void Text(string value)
+    private static void RequireValidIdentity(string value)
     {
         // NUL, CR and LF are refused so an identity cannot split or cut short a line-based record
         // that carries it.

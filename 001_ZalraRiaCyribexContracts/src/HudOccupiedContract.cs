@@ -20,7 +20,7 @@ public static class HudOccupiedContract
     /// <summary>
     /// Bounds each value to ±100000 so later arithmetic on a rectangle stays finite.
     /// </summary>
-    private static bool Finite(float v) => !float.IsNaN(v) && !float.IsInfinity(v) && v >= -MaximumExtent &&
+    private static bool FiniteWithinExtent(float v) => !float.IsNaN(v) && !float.IsInfinity(v) && v >= -MaximumExtent &&
         v <= MaximumExtent;
 
     public static bool TryRead(Func<Tuple<bool, float, float, float, float>>? provider, out bool shown,
@@ -43,7 +43,7 @@ public static class HudOccupiedContract
 
         // A shown rectangle needs finite values and strictly positive width and height; negative
         // left or top are allowed.
-        if (!Finite(raw.Item2) || !Finite(raw.Item3) || !Finite(raw.Item4) || !Finite(raw.Item5) ||
+        if (!FiniteWithinExtent(raw.Item2) || !FiniteWithinExtent(raw.Item3) || !FiniteWithinExtent(raw.Item4) || !FiniteWithinExtent(raw.Item5) ||
             raw.Item4 <= 0f || raw.Item5 <= 0f)
             return false;
         shown = true;

@@ -91,11 +91,11 @@ public readonly struct SeasonState : IEquatable<SeasonState>
     /// Example: day 12 of 30, year day 72 of 120 is valid; the season length may not exceed the
     /// year length, and a day may equal its length.
     /// </summary>
-    internal static bool Valid(int season, int day, int length, int dayOfYear, int year) =>
+    internal static bool Valid(int season, int dayInSeason, int daysInSeason, int dayOfYear, int yearLength) =>
         season is >= 0 and <= 3 &&
-        length >= 0 && year >= length &&
-        day >= 0 && day <= length &&
-        dayOfYear >= 0 && dayOfYear <= year;
+        daysInSeason >= 0 && yearLength >= daysInSeason &&
+        dayInSeason >= 0 && dayInSeason <= daysInSeason &&
+        dayOfYear >= 0 && dayOfYear <= yearLength;
 
     public bool Equals(SeasonState other) =>
         Season == other.Season && DayInSeason == other.DayInSeason && DaysInSeason == other.DaysInSeason &&

@@ -58,7 +58,7 @@ namespace ZalraRia.Cyribex.Crucible
 
             var file = entries[0].ConfigFile;
             var seen = new HashSet<ConfigEntryBase>();
-            var owned = new List<(ConfigEntryBase entry, object value, string text)>();
+            var originals = new List<(ConfigEntryBase entry, object value, string text)>();
             foreach (var entry in entries)
             {
                 // Each entry must be the instance the file currently maps its definition to, so a
@@ -70,7 +70,7 @@ namespace ZalraRia.Cyribex.Crucible
                         nameof(entries));
                 // Values and their text form are captured before any disk work, so the readbacks
                 // below compare against what the caller held at entry.
-                owned.Add((entry, entry.BoxedValue,
+                originals.Add((entry, entry.BoxedValue,
                     TomlTypeConverter.ConvertToString(entry.BoxedValue, entry.SettingType)));
             }
 
@@ -88,14 +88,14 @@ namespace ZalraRia.Cyribex.Crucible
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 // CreateNew fails instead of overwriting if the staging name already exists, so
                 // this call never deletes a file it did not create.
-                using (var pairParent = new FileStream(stagedPath,
+                using (var stagingStream = new FileStream(stagedPath,
                            FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
                     // Set only after the create succeeded, so cleanup never removes a file that
                     // belongs to someone else.
                     stagingCreated = true;
                     if (originalBytes != null)
-                        pairParent.Write(originalBytes, 0, originalBytes.Length);
+                        stagingStream.Write(originalBytes, 0, originalBytes.Length);
                 }
 
                 // Staging is opened through CreateOwnValueStaging so IsOwnValueStaging can tell
@@ -106,18 +106,18 @@ namespace ZalraRia.Cyribex.Crucible
                                       && method.GetParameters().Length == 3
                                       && method.GetParameters()[0].ParameterType == typeof(ConfigDefinition));
                 var expected = new List<(ConfigEntryBase entry, string text)>();
-                foreach (var owner in owned)
+                foreach (var original in originals)
                 {
                     // Binding on the staging file keeps the live entries and their change handlers
                     // untouched, so no product apply runs.
-                    var bound = (ConfigEntryBase)bind.MakeGenericMethod(owner.entry.SettingType).Invoke(stage,
-                        new[] { owner.entry.Definition, owner.entry.DefaultValue, owner.entry.Description });
-                    bound.BoxedValue = owner.value;
+                    var bound = (ConfigEntryBase)bind.MakeGenericMethod(original.entry.SettingType).Invoke(stage,
+                        new[] { original.entry.Definition, original.entry.DefaultValue, original.entry.Description });
+                    bound.BoxedValue = original.value;
                     // A value that does not round-trip through the TOML converter would be saved
                     // as something other than what the caller held.
-                    if (TomlTypeConverter.ConvertToString(bound.BoxedValue, bound.SettingType) != owner.text)
+                    if (TomlTypeConverter.ConvertToString(bound.BoxedValue, bound.SettingType) != original.text)
                         throw new IOException("The configuration serializer changed a preset value.");
-                    expected.Add((bound, owner.text));
+                    expected.Add((bound, original.text));
                 }
 
                 stage.Save();
@@ -127,9 +127,9 @@ namespace ZalraRia.Cyribex.Crucible
                 // Reloading parses the file again, so the check below compares what was actually
                 // written, not what is in memory.
                 stage.Reload();
-                foreach (var value in expected)
+                foreach (var staged in expected)
                 {
-                    if (TomlTypeConverter.ConvertToString(value.entry.BoxedValue, value.entry.SettingType) != value.text)
+                    if (TomlTypeConverter.ConvertToString(staged.entry.BoxedValue, staged.entry.SettingType) != staged.text)
                         throw new IOException("A saved preset value failed readback.");
                 }
 
@@ -181,11 +181,11 @@ namespace ZalraRia.Cyribex.Crucible
                     throw new ArgumentException("A batch needs distinct non-null entries.", nameof(entries));
                 // Every entry must belong to the same product as the batch; the ordinal match
                 // means case differences count as a mismatch.
-                if (!TryGetMetadata(entry, out var cyribex)
-                    || !string.Equals(cyribex.ProductId, productId, StringComparison.Ordinal))
+                if (!TryGetMetadata(entry, out var metadata)
+                    || !string.Equals(metadata.ProductId, productId, StringComparison.Ordinal))
                     throw new InvalidOperationException(
                         "The batch contains an entry without the exact registered product owner.");
-                decisions.Add(cyribex.Decision);
+                decisions.Add(metadata.Decision);
             }
 
             // Before the plugin is ready the session counts as offline.
@@ -277,9 +277,9 @@ namespace ZalraRia.Cyribex.Crucible
                                                                                              .ConfigFile) continue;
                     var assembly = information.Instance.GetType().Assembly;
                     var source = "ZalraRia." + product + ".Embedded.Charter";
-                    var graphType = assembly.GetType(source + ".GameHooks", false);
-                    if (graphType == null
-                        || !(ClauseMember(graphType, "charters") is IEnumerable registrations)) continue;
+                    var hooksType = assembly.GetType(source + ".GameHooks", false);
+                    if (hooksType == null
+                        || !(ClauseMember(hooksType, "charters") is IEnumerable registrations)) continue;
                     // The plugin's synced object must share the same file and expose the same sync
                     // object that appears in the registrations.
                     if (!(ClauseMember(information.Instance.GetType(), "Synced") is object synced)
@@ -341,10 +341,10 @@ namespace ZalraRia.Cyribex.Crucible
             // Local-scope clauses are always editable locally.
             if (owner.Scope == ConfigScope.Local) return true;
             if (!owner.MayAmend) return false;
-            var communication = ZNet.instance;
+            var net = ZNet.instance;
             // Without a network session, or on the server itself, the peer edits directly.
-            if (communication == null || communication.IsServer()) return true;
-            var serverRpc = communication.GetServerRPC();
+            if (net == null || net.IsServer()) return true;
+            var serverRpc = net.GetServerRPC();
             if (serverRpc == null || !serverRpc.IsConnected()) return false;
             var negotiated = ClauseMember(owner.System, "Receiver");
             // A receiver bound to the current server RPC that has already had a push counts as a
@@ -374,10 +374,10 @@ namespace ZalraRia.Cyribex.Crucible
                                                  || value == null || !entry.SettingType.IsInstanceOfType(value)
                                                  || entry.Description.AcceptableValues is { } acceptableValues
                                                  && !acceptableValues.IsValid(value)) return false;
-            var communication = ZNet.instance;
+            var net = ZNet.instance;
             // Server, offline, local-scope or unbound clauses are written locally; only a bound
             // remote clause is sent to the server.
-            if (communication == null || communication.IsServer() || owner.Scope == ConfigScope.Local || !owner.IsBound)
+            if (net == null || net.IsServer() || owner.Scope == ConfigScope.Local || !owner.IsBound)
             {
                 var original = entry.BoxedValue;
                 var saveOnSet = entry.ConfigFile.SaveOnConfigSet;
@@ -645,11 +645,11 @@ namespace ZalraRia.Cyribex.Crucible
         {
             // Metadata with a blank product counts as absent, and the lookup falls through to the
             // registered clause.
-            if (entry != null && managedEntries.TryGetValue(entry, out var cyribex)
-                              && !string.IsNullOrWhiteSpace(cyribex.Product))
+            if (entry != null && managedEntries.TryGetValue(entry, out var managed)
+                              && !string.IsNullOrWhiteSpace(managed.Product))
             {
-                metadata = new ConfigEntryMetadata(cyribex.Product, cyribex.Scope,
-                    cyribex.Safe, cyribex.ServerLocked, cyribex.Visibility);
+                metadata = new ConfigEntryMetadata(managed.Product, managed.Scope,
+                    managed.Safe, managed.ServerLocked, managed.Visibility);
                 return true;
             }
 
@@ -691,7 +691,7 @@ namespace ZalraRia.Cyribex.Crucible
         {
             using var timing = EditTiming.Begin(nameof(Amend));
             if (entry == null) throw new ArgumentNullException(nameof(entry));
-            if (!TryGetMetadata(entry, out var cyribex))
+            if (!TryGetMetadata(entry, out var metadata))
                 throw new InvalidOperationException("No registered Cyribex owner for this configuration entry.");
             var type = entry.SettingType;
             // The entry has to be exactly ConfigEntry of its setting type, because the typed Amend
@@ -709,7 +709,7 @@ namespace ZalraRia.Cyribex.Crucible
             try
             {
                 var result = (ConfigAmendResult)TypedAmend.MakeGenericMethod(type).Invoke(null,
-                    new[] { entry, cyribex.ProductId, cyribex.Scope, value, label, cyribex.ServerLocked });
+                    new[] { entry, metadata.ProductId, metadata.Scope, value, label, metadata.ServerLocked });
                 timing.Success();
                 return result;
             }
@@ -722,7 +722,7 @@ namespace ZalraRia.Cyribex.Crucible
             }
         }
 
-        private static void EnableEditTiming(ref bool enabled)
+        private static void IsEditTimingEnabled(ref bool enabled)
         {
             enabled = Plugin.Log != null && CyribexLogging.Enabled("Crucible", LogSeverity.Debug);
         }
@@ -763,12 +763,12 @@ namespace ZalraRia.Cyribex.Crucible
                 using (var span = timing.Step(EditStep.StageCopy))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    using (var pairParent = new FileStream(
+                    using (var stagingStream = new FileStream(
                                stagedPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
                         stagingCreated = true;
                         if (originalBytes != null)
-                            pairParent.Write(originalBytes, 0, originalBytes.Length);
+                            stagingStream.Write(originalBytes, 0, originalBytes.Length);
                     }
                 }
 
@@ -904,7 +904,7 @@ namespace ZalraRia.Cyribex.Crucible
                 // dispose logs and clears it.
                 if (activeEditTiming != null) return new EditTiming(activeEditTiming, false);
                 var enabled = false;
-                EnableEditTiming(ref enabled);
+                IsEditTimingEnabled(ref enabled);
                 // With debug logging off, default timing has null data and every call on it does
                 // nothing.
                 if (!enabled) return default;
@@ -1041,7 +1041,7 @@ namespace ZalraRia.Cyribex.Crucible
         public static object CurrentOwnValueStagingConstruction => ownValueStagingConstruction;
 
         public static bool IsOwnValueStagingConstructionPending(object construction)
-            => construction is OwnValueStagingConstruction construction2 && construction2.Pending;
+            => construction is OwnValueStagingConstruction staging && staging.Pending;
 
         private sealed class OwnValueStagingConstruction
         {
@@ -1153,9 +1153,9 @@ namespace ZalraRia.Cyribex.Crucible
 
         private static bool TryPresentationOwner(ConfigEntryBase entry, out string owner)
         {
-            if (TryGetMetadata(entry, out var cyribex))
+            if (TryGetMetadata(entry, out var metadata))
             {
-                owner = cyribex.ProductId;
+                owner = metadata.ProductId;
                 return true;
             }
             // With no metadata, the owner comes from the config file name, which must be

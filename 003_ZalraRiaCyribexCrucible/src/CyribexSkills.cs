@@ -172,7 +172,7 @@ namespace ZalraRia.Cyribex.Crucible
             if (TryGet(type, out CyribexSkill skill)) return skill.Of(player);
             // Other players' custom vanilla levels come from their published values. The local
             // player instead gets modifiers applied to the live level.
-            if (player != Player.m_localPlayer && TryPublishedGameLevel(player, type, out float cached)) return cached;
+            if (player != Player.m_localPlayer && TryPublishedGameLevel(player, type, out float published)) return published;
             return player == Player.m_localPlayer
                 ? Modifiers.EffectiveLevel(SkillId.FromRaw((int)type), player.GetSkillLevel(type))
                 : player.GetSkillLevel(type);
@@ -302,7 +302,7 @@ namespace ZalraRia.Cyribex.Crucible
             // Nothing is written to the ZDO when the publisher reports no values ready.
             if (ready.Count == 0) return;
             ZDO zdo = nview.GetZDO();
-            foreach (KeyValuePair<string, float> key in ready) zdo.Set(key.Key, key.Value);
+            foreach (KeyValuePair<string, float> level in ready) zdo.Set(level.Key, level.Value);
         }
 
         private static void ApplyTexts()
@@ -311,9 +311,9 @@ namespace ZalraRia.Cyribex.Crucible
             // The revision is the sum of every skill's text revision plus the registry's. An
             // unchanged sum skips the reflection work.
             if (revision == appliedTexts) return;
-            System.Type localType = CyribexTranslations.LocalizationType.Get();
-            object instance = localType == null ? null
-                : Traverse.Create(localType).Field("m_instance").GetValue();
+            System.Type localizationType = CyribexTranslations.LocalizationType.Get();
+            object instance = localizationType == null ? null
+                : Traverse.Create(localizationType).Field("m_instance").GetValue();
             // No localization instance exists yet, so appliedTexts is left alone and the next
             // timer tick retries.
             if (instance == null) return;
@@ -387,11 +387,11 @@ namespace ZalraRia.Cyribex.Crucible
 
         private static void AfterPlayerLoad(Player __instance)
         {
-            Skills applied = __instance.GetSkills();
+            Skills playerSkills = __instance.GetSkills();
             // This runs only if BeforeSkillsLoad stored a block for this Skills. The block is
             // removed before it is applied, so it is used once.
-            if (!applied || !pendingImports.TryGetValue(applied, out SavedBlock saved)) return;
-            pendingImports.Remove(applied);
+            if (!playerSkills || !pendingImports.TryGetValue(playerSkills, out SavedBlock saved)) return;
+            pendingImports.Remove(playerSkills);
             try
             {
                 foreach (SkillImportAction action in SkillImport.Plan(saved.Records,
@@ -399,7 +399,7 @@ namespace ZalraRia.Cyribex.Crucible
                 {
                     if (action.Applied)
                     {
-                        Skills.Skill skill = GetSkill(applied, (Skills.SkillType)action.Target.Id.Value);
+                        Skills.Skill skill = GetSkill(playerSkills, (Skills.SkillType)action.Target.Id.Value);
                         if (skill == null) continue;
                         // Level and accumulator move together.
                         skill.m_level = action.Imported.Level;

@@ -500,11 +500,11 @@ internal sealed class NativeSessionAdapter:IDisposable
         var connected=znet!=null&&(znet.IsServer()||serverRpc is not null&&serverRpc.IsConnected());
         var syncAvailable=znet!=null&&(znet.IsServer()||synchronized);
         // A listen host asks ZNet; everyone else uses Jotunn's synchronized admin flag.
-        var local=znet!=null&&(znet.IsServer()&&!znet.IsDedicated()?znet.LocalPlayerIsAdminOrHost()
+        var isAdmin=znet!=null&&(znet.IsServer()&&!znet.IsDedicated()?znet.LocalPlayerIsAdminOrHost()
             :Jotunn.Managers.SynchronizationManager.Instance.PlayerIsAdmin);
         var facts=new SessionFacts(sessionWorld!=0,connected,znet!=null&&znet.IsServer(),
             znet!=null&&znet.IsDedicated(),znet==null?0:znet.GetPeers().Count,sessionWorld,
-            syncAvailable,local,epoch,znet!=null&&znet.IsServer()&&ZNet.IsOpenServer());
+            syncAvailable,isAdmin,epoch,znet!=null&&znet.IsServer()&&ZNet.IsOpenServer());
         var snapshot=services.Sessions.Update(facts);
         // A new session generation resets the request service so requests from the previous
         // session cannot complete.

@@ -194,9 +194,9 @@ internal static class SyncedConfigGuard
             // Forgetting runs first in ZNet shutdown, so the ledger of server values is emptied on
             // leaving a server.
             HarmonyMethod forget = new(typeof(SyncedConfigGuard), nameof(ForgetPrefix)) { priority = Priority.First };
-            foreach (string following in new[] { nameof(ZNet.Shutdown), "OnDestroy" })
+            foreach (string methodName in new[] { nameof(ZNet.Shutdown), "OnDestroy" })
             {
-                MethodInfo? method = AccessTools.Method(typeof(ZNet), following);
+                MethodInfo? method = AccessTools.Method(typeof(ZNet), methodName);
                 if (method is not null) harmony.Patch(method, prefix: forget);
             }
             SynchronizationManager.OnConfigurationSynchronized += OnSynchronized;
@@ -287,7 +287,7 @@ internal static class SyncedConfigGuard
 
         if (Ledger.Observe(entry, entry.BoxedValue, writer, out object? restore) != SyncedChange.Restore) return;
         ConfigFile file = entry.ConfigFile;
-        bool write = file.SaveOnConfigSet;
+        bool saveOnSet = file.SaveOnConfigSet;
         restoring = true;
         // Saving is paused during the restore so the server value is not written to the player's
         // config file.
@@ -295,7 +295,7 @@ internal static class SyncedConfigGuard
         try { entry.BoxedValue = restore; }
         finally
         {
-            file.SaveOnConfigSet = write;
+            file.SaveOnConfigSet = saveOnSet;
             restoring = false;
         }
         // The restore is logged once per entry until the ledger is forgotten.

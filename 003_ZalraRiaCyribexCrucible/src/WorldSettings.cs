@@ -428,7 +428,7 @@ namespace ZalraRia.Cyribex.Crucible
                     WorldSettingWriteStatus.Unavailable,
                     decision);
             }
-            string? canonical, key;
+            string? canonical, encoded;
             if (value != null)
             {
                 canonical = binding.Canonical(value);
@@ -447,7 +447,7 @@ namespace ZalraRia.Cyribex.Crucible
             {
                 // The encoding is bound to the live world, so text encoded for one world does not
                 // decode for another.
-                key = canonical == null
+                encoded = canonical == null
                     ? null
                     : WorldSettingStorage.Encode(LiveWorld, canonical);
             }
@@ -460,7 +460,7 @@ namespace ZalraRia.Cyribex.Crucible
             }
             var zone = ZoneSystem.instance;
             string? observed;
-            if (key == null)
+            if (encoded == null)
             {
                 // Removal carries an encoded empty value, as the removal guard expects.
                 zone.RemoveGlobalKey(
@@ -468,13 +468,13 @@ namespace ZalraRia.Cyribex.Crucible
             }
             else
             {
-                zone.SetGlobalKey(binding.Key + " " + key);
+                zone.SetGlobalKey(binding.Key + " " + encoded);
             }
             // Success is verified by reading back: removal requires the key to be gone, a set
             // requires the exact encoded text.
-            bool applied = key == null
+            bool applied = encoded == null
                 ? !zone.GetGlobalKey(binding.Key)
-                : zone.GetGlobalKey(binding.Key, out observed) && observed == key;
+                : zone.GetGlobalKey(binding.Key, out observed) && observed == encoded;
             return new WorldSettingWriteResult(
                 applied ? WorldSettingWriteStatus.Applied : WorldSettingWriteStatus.Queued,
                 decision);

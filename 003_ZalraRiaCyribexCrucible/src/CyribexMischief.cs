@@ -285,14 +285,14 @@ namespace ZalraRia.Cyribex.Crucible {
         public static MischiefDecision DecideForPeer(ZRpc rpc, MischiefCategory category) {
             ZNet net = ZNet.instance;
             string platform = null;
-            bool server = false;
+            bool peerIsAdmin = false;
             // Only a server holding a live connection can name the peer; every other case falls to
             // the client-side decision below.
             if (net != null && net.IsServer() && rpc != null && rpc.IsConnected()) {
                 platform = rpc.GetSocket()?.GetHostName();
                 // Admin status is checked by host name, so an empty host name never counts as
                 // admin.
-                server = !string.IsNullOrEmpty(platform) && net.IsAdmin(platform);
+                peerIsAdmin = !string.IsNullOrEmpty(platform) && net.IsAdmin(platform);
             }
             // No identifiable peer: decide as an unknown client with no admin or listed standing.
             if (platform == null) {
@@ -301,7 +301,7 @@ namespace ZalraRia.Cyribex.Crucible {
                         ServerCrucible.Unknown, PeerClass.RequiredOnAllPeers, ServerProduct.Unknown),
                     Policy, null);
             }
-            return MischiefGate.DecideForPeer(category, Policy, server, platform);
+            return MischiefGate.DecideForPeer(category, Policy, peerIsAdmin, platform);
         }
 
         /// <summary>

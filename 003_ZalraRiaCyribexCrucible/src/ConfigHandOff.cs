@@ -120,13 +120,13 @@ public sealed class ConfigPresetPreview
               type == typeof(double) || type == typeof(string)) ||
             type.IsEnum && !Enum.IsDefined(type, value) ||
             value is float single && (float.IsNaN(single) || float.IsInfinity(single)) ||
-            value is double converted && (double.IsNaN(converted) || double.IsInfinity(converted)) ||
+            value is double doubleValue && (double.IsNaN(doubleValue) || double.IsInfinity(doubleValue)) ||
             entry.Description.AcceptableValues?.IsValid(value) == false)
             throw Fault(ConfigPresetFailure.Invalid, "Preset value has the wrong type or violates the current constraint.");
         // Write the value out and read it back; a value the serializer cannot reproduce exactly is
         // refused.
-        var converted2 = TomlTypeConverter.ConvertToValue(TomlTypeConverter.ConvertToString(value, type), type);
-        if (!Equals(value, converted2))
+        var roundTripped = TomlTypeConverter.ConvertToValue(TomlTypeConverter.ConvertToString(value, type), type);
+        if (!Equals(value, roundTripped))
             throw Fault(ConfigPresetFailure.Invalid, "Preset value does not round-trip through the configuration serializer.");
     }
 

@@ -16,8 +16,8 @@ internal static class AssemblyVersions
         string informational = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         if (!string.IsNullOrWhiteSpace(informational))
         {
-            int metadata = informational.IndexOf('+');
-            return (metadata >= 0 ? informational.Substring(0, metadata) : informational).Trim();
+            int metadataStart = informational.IndexOf('+');
+            return (metadataStart >= 0 ? informational.Substring(0, metadataStart) : informational).Trim();
         }
         Version version = assembly.GetName().Version;
         if (version == null) return "";

@@ -66,12 +66,12 @@ internal static class NativePeerJoin
         try
         {
             gateHarmony = new Harmony("com.cyribex.crucible.peerinfogate");
-            var jotunn = AccessTools.TypeByName("Jotunn.Utils.ModCompatibility");
+            var modCompatibility = AccessTools.TypeByName("Jotunn.Utils.ModCompatibility");
             // Without Jotunn, only Crucible's hello can mark a peer, and the mod-list prefix is
             // not installed.
-            if (jotunn != null)
+            if (modCompatibility != null)
             {
-                var receive = AccessTools.Method(jotunn, "RPC_Jotunn_ReceiveVersionData");
+                var receive = AccessTools.Method(modCompatibility, "RPC_Jotunn_ReceiveVersionData");
                 // Admission must depend on this exact shape: an instance handler would keep
                 // working with the rpc as its first argument, and a changed signature must not
                 // be admitted as though its first argument were the remote rpc.
@@ -97,7 +97,7 @@ internal static class NativePeerJoin
             // This is set only after every patch has applied, so PeerInfoGateActive never reports
             // a half-installed gate.
             peerInfoGate = true;
-            GateLine(LogLevel.Info, "Peer-info gate on: connections must send " + (jotunn != null ? "Jotunn's mod list or " : "") +
+            GateLine(LogLevel.Info, "Peer-info gate on: connections must send " + (modCompatibility != null ? "Jotunn's mod list or " : "") +
                 "Crucible's hello before their peer info; under Strict " +
                 "admission one that sent neither is refused before it spawns.");
         }

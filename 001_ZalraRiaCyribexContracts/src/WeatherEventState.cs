@@ -100,7 +100,7 @@ namespace ZalraRia.Cyribex.Contracts
 
         public override bool Equals(object obj)
         {
-            return obj is WeatherEventState && Equals((WeatherEventState)obj);
+            return obj is WeatherEventState other && Equals(other);
         }
 
         public override int GetHashCode()

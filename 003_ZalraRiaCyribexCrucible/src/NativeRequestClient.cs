@@ -526,7 +526,7 @@ internal sealed class NativeSessionAdapter:IDisposable
         // nonzero and match the id the peer reports.
         if(zdo is null||zdo.GetOwner()!=peer.m_uid)return null;
         var prefab=ZNetScene.instance?ZNetScene.instance.GetPrefab(zdo.GetPrefab()):null;
-        if((UnityEngine.Object?)prefab==null||(UnityEngine.Object?)prefab.GetComponent<Player>()==null)return null;
+        if(prefab==null||prefab.GetComponent<Player>()==null)return null;
         var actorId=zdo.GetLong(ZDOVars.s_playerID,0);
         if(actorId==0||(peer.m_playerID!=0&&peer.m_playerID!=actorId))return null;
         return actorId.ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -28,8 +28,7 @@ namespace ZalraRia.Cyribex.Crucible
             // The loaded fonts are searched only when the language can use the game font.
             if (FontResolver.UsesGameFont(language))
             {
-                Font[] fonts = Resources.FindObjectsOfTypeAll<Font>();
-                foreach (Font font in fonts)
+                foreach (Font font in Resources.FindObjectsOfTypeAll<Font>())
                 {
                     if (font && font.name.IndexOf(
                             "AveriaSerifLibre",
@@ -67,8 +66,7 @@ namespace ZalraRia.Cyribex.Crucible
                 case FontKind.Game:
                     // The game font is searched again here; if it has vanished since Choose, this
                     // falls through to the built-in font.
-                    Font[] fonts = Resources.FindObjectsOfTypeAll<Font>();
-                    foreach (Font font in fonts)
+                    foreach (Font font in Resources.FindObjectsOfTypeAll<Font>())
                     {
                         if (font && font.name.IndexOf(
                                 "AveriaSerifLibre",

@@ -192,7 +192,7 @@ namespace ZalraRia.Cyribex.Crucible
         {
             Dictionary<Skills.SkillType, Skills.Skill> data = player ? SkillData(player.GetSkills()) : null;
             return data != null && data.TryGetValue(type, out Skills.Skill skill)
-                ? new SkillProgress(skill.m_level, skill.m_accumulator) : (SkillProgress?)null;
+                ? new SkillProgress(skill.m_level, skill.m_accumulator) : null;
         }
 
         internal static bool Edit(CyribexSkill skill, Func<SkillProgress, SkillProgress> change, out string message)

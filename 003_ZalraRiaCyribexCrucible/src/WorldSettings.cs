@@ -377,12 +377,11 @@ namespace ZalraRia.Cyribex.Crucible
         {
             long world = LiveWorld;
             string stored, text;
-            ConfigBlockReason reason;
 
             // Each condition yields null: storage unavailable, product inactive, key missing, or
             // text not decodable for this world.
             if (!StorageReady
-                || !CyribexAuthority.ProductActive(binding.ProductId, out reason)
+                || !CyribexAuthority.ProductActive(binding.ProductId, out _)
                 || !ZoneSystem.instance.GetGlobalKey(binding.Key, out stored)
                 || !WorldSettingStorage.TryDecode(world, stored, out text, false))
             {
@@ -514,8 +513,7 @@ namespace ZalraRia.Cyribex.Crucible
             {
                 return false;
             }
-            ConfigBlockReason reason;
-            if (!CyribexAuthority.ProductActive(binding.ProductId, out reason))
+            if (!CyribexAuthority.ProductActive(binding.ProductId, out _))
             {
                 return false;
             }

@@ -67,7 +67,7 @@ namespace ZalraRia.Cyribex.Contracts
             if (float.IsNaN(secondsLeft) ||
                 float.IsInfinity(secondsLeft) ||
                 secondsLeft < 0f ||
-                secondsLeft > 3600f)
+                secondsLeft > WeatherEventsContract.MaximumSecondsLeft)
             {
                 return false;
             }

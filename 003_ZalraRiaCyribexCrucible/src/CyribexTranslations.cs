@@ -273,7 +273,7 @@ namespace ZalraRia.Cyribex.Crucible
                         Index = index,
                         Exists = exists,
                         Length = length,
-                        Bytes = exists && length <= 262144
+                        Bytes = exists && length <= TranslationJson.MaximumBytes
                             ? File.ReadAllBytes(paths[index])
                             : null,
                     });

@@ -208,7 +208,7 @@ internal static class NativePeerJoin
             rpc.Invoke("Error", new object[] { (int)ZNet.ConnectionStatus.ErrorVersion });
             var peer = __instance.GetPeers().FirstOrDefault(p => p.m_rpc == rpc);
             // The drop follows a second later, in Update, so the error can arrive first.
-            if (peer != null) leaving[peer] = clock.Elapsed.TotalSeconds + 1.0;
+            if (peer != null) leaving[peer] = clock.Elapsed.TotalSeconds + Grace;
             // Returning false skips the game's RPC_PeerInfo, so the refused peer is never spawned
             // and never sent the world.
             return false;
@@ -419,7 +419,7 @@ internal static class NativePeerJoin
             catch (Exception err) { Log.Warning("Sending the native refusal failed: " + err.GetType().Name); }
             // The connection is held for one more second so the notice and the error can arrive
             // before the drop.
-            leaving[peer] = now + 1.0; // the connection drops once this round trip is back
+            leaving[peer] = now + Grace; // the connection drops once this round trip is back
         }
     }
 
@@ -535,7 +535,7 @@ internal static class NativePeerJoin
             rpc.Invoke(RefuseRpc, new ZPackage(result.Notice.Encode()));
             // The refusal is followed by a one-second disconnect deadline, the same as the other
             // refusal paths.
-            leaving[peer] = clock.Elapsed.TotalSeconds + 1.0; // Give the message time to arrive first.
+            leaving[peer] = clock.Elapsed.TotalSeconds + Grace; // Give the message time to arrive first.
         }
         catch (Exception err) { Log.Error("Checking a peer's product list failed: " + err.GetType().Name); }
     }
@@ -575,7 +575,7 @@ internal static class NativePeerJoin
     private static readonly HashSet<ZRpc> modLists = new HashSet<ZRpc>();
     private static HarmonyLib.Harmony gateHarmony;
     /// <summary>
-    /// A monotonic Stopwatch clock drives every deadline here, so each "+ 1.0" means one real
+    /// A monotonic Stopwatch clock drives every deadline here, so each "+ Grace" means one real
     /// second.
     /// </summary>
     private static readonly Stopwatch clock = Stopwatch.StartNew();

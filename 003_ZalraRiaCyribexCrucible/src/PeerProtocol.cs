@@ -32,8 +32,8 @@ namespace ZalraRia.Cyribex.Crucible
                     writer.Write(product.Id);
                     // Each product is written with protocol 1.0 as two Int32 values, matching
                     // Version; ReadCapabilities rejects anything else.
-                    writer.Write(1);
-                    writer.Write(0);
+                    writer.Write(Version.Major);
+                    writer.Write(Version.Minor);
                 }
                 writer.Flush();
                 // ToArray runs after Flush and while the stream is still open, since the writer

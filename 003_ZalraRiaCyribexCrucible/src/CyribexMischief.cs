@@ -12,7 +12,7 @@ namespace ZalraRia.Cyribex.Crucible {
     /// who-may-cheat grant set at the configuration gateway. A denied category's
     /// individual cheat settings are suppressed - treated for enforcement as if
     /// they were at the game's non-cheat default - while never written, so a
-    /// re-grant needs no reconfiguration (MW-FR-12/-13). Levels let clients check
+    /// re-grant needs no reconfiguration. Levels let clients check
     /// locally and show named feedback; the server check is authoritative.
     /// </summary>
     public static class CyribexMischief {
@@ -40,7 +40,7 @@ namespace ZalraRia.Cyribex.Crucible {
         private static readonly Func<string> readPlatformId = LocalPlatformId;
         private static readonly MischiefMemo memo = new MischiefMemo();
 
-        /// <summary>The machine-readable cheats model (measured keys, no guesses) over the V1 mischief cheat set.</summary>
+        /// <summary>The machine-readable cheats model (measured keys, no guesses) over the mischief cheat set.</summary>
         public static MischiefCheats Cheats { get; } = new MischiefCheats();
 
         internal static void Bind(ConfigFile config, ManualLogSource logger) {
@@ -141,8 +141,8 @@ namespace ZalraRia.Cyribex.Crucible {
         }
 
         /// <summary>
-        /// Decides a mod's named category (MW-FR-13), memoized on the exact
-        /// inputs that determine it (MW-NFR-09), so hot paths cost a dictionary
+        /// Decides a mod's named category, memoized on the exact
+        /// inputs that determine it, so hot paths cost a dictionary
         /// read. The reason is the same named vocabulary the gateway uses.
         /// </summary>
         public static MischiefDecision Decide(string productId, MischiefCategory category)
@@ -243,18 +243,18 @@ namespace ZalraRia.Cyribex.Crucible {
         /// Per-option gate for a measured cheat's own reference: the option's play
         /// grant, OR the peer passing the cheat's category grant for the exact peer in
         /// hand. A player-granted option is allowed for the peers the server would let
-        /// it operate with anyway (spec 11: the same rule Effective applies client-side).
+        /// it operate with anyway (the same rule Effective applies client-side).
         /// </summary>
         public static bool AllowsCheatForPeer(ZRpc rpc, ConfigEntryBase entry, MischiefCategory category)
             => PlayersMay(entry) || DecideForPeer(rpc, category).Allowed;
 
         /// <summary>
-        /// The gate for a measured cheat reference (spec 11 incremental boundary):
+        /// The gate for a measured cheat reference:
         /// <paramref name="safe"/> while the option does not operate as a cheat for
         /// the evaluated principal - a non-cheat option is governed solely by its
         /// category grant, a measured cheat by either that grant or the host's
         /// play grant; otherwise the operator's value. One function drives the
-        /// live reference and its display/explanation (Constitution Article XII).
+        /// live reference and its display/explanation.
         /// </summary>
         public static T Effective<T>(ConfigEntry<T> entry, string productId, MischiefCategory category, T safe) {
             // Rejected up front, because AllowsCheat treats a null entry as never player-granted,
@@ -265,7 +265,7 @@ namespace ZalraRia.Cyribex.Crucible {
             return AllowsCheat(entry, productId, category) ? entry.Value : safe;
         }
 
-        /// <summary>The memoized named state of a cheat option (Constitution Article XII).</summary>
+        /// <summary>The memoized named state of a cheat option.</summary>
         public static BlockedOption Query(string productId, string cheat, MischiefCategory category)
             => memo.Query(productId, cheat, Decide(productId, category));
 
@@ -280,7 +280,7 @@ namespace ZalraRia.Cyribex.Crucible {
         /// The one named verdict (which rule decided and the operator's lane) for
         /// the exact peer triggering a sync or evaluating a check: the server is
         /// authoritative; a local read judges this machine; an arriving peer judges
-        /// the named peer (spec 11).
+        /// the named peer.
         /// </summary>
         public static MischiefDecision DecideForPeer(ZRpc rpc, MischiefCategory category) {
             ZNet net = ZNet.instance;

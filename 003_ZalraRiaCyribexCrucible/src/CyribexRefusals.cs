@@ -4,7 +4,7 @@ namespace ZalraRia.Cyribex.Crucible {
     public static class CyribexRefusals {
         private static RefusalNotice lastNotice;
 
-        /// <summary>Unacknowledged classified refusal evidence from the current session (MW-FR-16).</summary>
+        /// <summary>Unacknowledged classified refusal evidence from the current session.</summary>
         public static PeerClassVerdict Pending => Inbox.Pending;
 
         /// <summary>The latest named refusal this client has been told about.</summary>

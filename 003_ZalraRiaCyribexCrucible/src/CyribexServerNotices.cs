@@ -7,7 +7,7 @@ namespace ZalraRia.Cyribex.Crucible
     /// Sends one retained native notice through ZRoutedRPC so every CyriBex modpack
     /// shows the same vanilla MessageHud treatment. The server validates the source
     /// product and target peer at the transport boundary, then re-evaluates MessageHud's
-    /// native suppression gates on each receiving client (MW-FR-29/30).
+    /// native suppression gates on each receiving client.
     /// </summary>
     public static class CyribexServerNotices
     {

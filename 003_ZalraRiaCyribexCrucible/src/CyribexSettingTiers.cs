@@ -13,7 +13,7 @@ namespace ZalraRia.Cyribex.Crucible
     /// Reads each plugin's embedded <c>tiers.json</c> declaration when Crucible
     /// binds CyriBex configuration and installs the result for the whole
     /// process. Mods cross-reference each other's settings statically; the
-    /// embedded resource, not a file order, carries the contract (spec 19).
+    /// embedded resource, not a file order, carries the contract.
     /// </summary>
     internal static class CyribexSettingTiers
     {

@@ -67,7 +67,7 @@ namespace ZalraRia.Cyribex.Contracts
             if (float.IsNaN(secondsLeft) ||
                 float.IsInfinity(secondsLeft) ||
                 secondsLeft < 0f ||
-                secondsLeft > 3600f)
+                secondsLeft > WeatherEventsContract.MaximumSecondsLeft)
             {
                 return false;
             }
@@ -100,7 +100,7 @@ namespace ZalraRia.Cyribex.Contracts
 
         public override bool Equals(object obj)
         {
-            return obj is WeatherEventState && Equals((WeatherEventState)obj);
+            return obj is WeatherEventState other && Equals(other);
         }
 
         public override int GetHashCode()

@@ -66,12 +66,12 @@ internal static class NativePeerJoin
         try
         {
             gateHarmony = new Harmony("com.cyribex.crucible.peerinfogate");
-            var jotunn = AccessTools.TypeByName("Jotunn.Utils.ModCompatibility");
+            var modCompatibility = AccessTools.TypeByName("Jotunn.Utils.ModCompatibility");
             // Without Jotunn, only Crucible's hello can mark a peer, and the mod-list prefix is
             // not installed.
-            if (jotunn != null)
+            if (modCompatibility != null)
             {
-                var receive = AccessTools.Method(jotunn, "RPC_Jotunn_ReceiveVersionData");
+                var receive = AccessTools.Method(modCompatibility, "RPC_Jotunn_ReceiveVersionData");
                 // Admission must depend on this exact shape: an instance handler would keep
                 // working with the rpc as its first argument, and a changed signature must not
                 // be admitted as though its first argument were the remote rpc.
@@ -97,7 +97,7 @@ internal static class NativePeerJoin
             // This is set only after every patch has applied, so PeerInfoGateActive never reports
             // a half-installed gate.
             peerInfoGate = true;
-            GateLine(LogLevel.Info, "Peer-info gate on: connections must send " + (jotunn != null ? "Jotunn's mod list or " : "") +
+            GateLine(LogLevel.Info, "Peer-info gate on: connections must send " + (modCompatibility != null ? "Jotunn's mod list or " : "") +
                 "Crucible's hello before their peer info; under Strict " +
                 "admission one that sent neither is refused before it spawns.");
         }
@@ -208,7 +208,7 @@ internal static class NativePeerJoin
             rpc.Invoke("Error", new object[] { (int)ZNet.ConnectionStatus.ErrorVersion });
             var peer = __instance.GetPeers().FirstOrDefault(p => p.m_rpc == rpc);
             // The drop follows a second later, in Update, so the error can arrive first.
-            if (peer != null) leaving[peer] = clock.Elapsed.TotalSeconds + 1.0;
+            if (peer != null) leaving[peer] = clock.Elapsed.TotalSeconds + Grace;
             // Returning false skips the game's RPC_PeerInfo, so the refused peer is never spawned
             // and never sent the world.
             return false;
@@ -419,7 +419,7 @@ internal static class NativePeerJoin
             catch (Exception err) { Log.Warning("Sending the native refusal failed: " + err.GetType().Name); }
             // The connection is held for one more second so the notice and the error can arrive
             // before the drop.
-            leaving[peer] = now + 1.0; // the connection drops once this round trip is back
+            leaving[peer] = now + Grace; // the connection drops once this round trip is back
         }
     }
 
@@ -535,7 +535,7 @@ internal static class NativePeerJoin
             rpc.Invoke(RefuseRpc, new ZPackage(result.Notice.Encode()));
             // The refusal is followed by a one-second disconnect deadline, the same as the other
             // refusal paths.
-            leaving[peer] = clock.Elapsed.TotalSeconds + 1.0; // Give the message time to arrive first.
+            leaving[peer] = clock.Elapsed.TotalSeconds + Grace; // Give the message time to arrive first.
         }
         catch (Exception err) { Log.Error("Checking a peer's product list failed: " + err.GetType().Name); }
     }
@@ -575,7 +575,7 @@ internal static class NativePeerJoin
     private static readonly HashSet<ZRpc> modLists = new HashSet<ZRpc>();
     private static HarmonyLib.Harmony gateHarmony;
     /// <summary>
-    /// A monotonic Stopwatch clock drives every deadline here, so each "+ 1.0" means one real
+    /// A monotonic Stopwatch clock drives every deadline here, so each "+ Grace" means one real
     /// second.
     /// </summary>
     private static readonly Stopwatch clock = Stopwatch.StartNew();

@@ -500,11 +500,11 @@ internal sealed class NativeSessionAdapter:IDisposable
         var connected=znet!=null&&(znet.IsServer()||serverRpc is not null&&serverRpc.IsConnected());
         var syncAvailable=znet!=null&&(znet.IsServer()||synchronized);
         // A listen host asks ZNet; everyone else uses Jotunn's synchronized admin flag.
-        var local=znet!=null&&(znet.IsServer()&&!znet.IsDedicated()?znet.LocalPlayerIsAdminOrHost()
+        var isAdmin=znet!=null&&(znet.IsServer()&&!znet.IsDedicated()?znet.LocalPlayerIsAdminOrHost()
             :Jotunn.Managers.SynchronizationManager.Instance.PlayerIsAdmin);
         var facts=new SessionFacts(sessionWorld!=0,connected,znet!=null&&znet.IsServer(),
             znet!=null&&znet.IsDedicated(),znet==null?0:znet.GetPeers().Count,sessionWorld,
-            syncAvailable,local,epoch,znet!=null&&znet.IsServer()&&ZNet.IsOpenServer());
+            syncAvailable,isAdmin,epoch,znet!=null&&znet.IsServer()&&ZNet.IsOpenServer());
         var snapshot=services.Sessions.Update(facts);
         // A new session generation resets the request service so requests from the previous
         // session cannot complete.
@@ -526,7 +526,7 @@ internal sealed class NativeSessionAdapter:IDisposable
         // nonzero and match the id the peer reports.
         if(zdo is null||zdo.GetOwner()!=peer.m_uid)return null;
         var prefab=ZNetScene.instance?ZNetScene.instance.GetPrefab(zdo.GetPrefab()):null;
-        if((UnityEngine.Object?)prefab==null||(UnityEngine.Object?)prefab.GetComponent<Player>()==null)return null;
+        if(prefab==null||prefab.GetComponent<Player>()==null)return null;
         var actorId=zdo.GetLong(ZDOVars.s_playerID,0);
         if(actorId==0||(peer.m_playerID!=0&&peer.m_playerID!=actorId))return null;
         return actorId.ToString(System.Globalization.CultureInfo.InvariantCulture);

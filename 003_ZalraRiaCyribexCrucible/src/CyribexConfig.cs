@@ -722,7 +722,7 @@ namespace ZalraRia.Cyribex.Crucible
             }
         }
 
-        private static void IsEditTimingEnabled(ref bool enabled)
+        private static void ReadEditTimingEnabled(ref bool enabled)
         {
             enabled = Plugin.Log != null && CyribexLogging.Enabled("Crucible", LogSeverity.Debug);
         }
@@ -904,7 +904,7 @@ namespace ZalraRia.Cyribex.Crucible
                 // dispose logs and clears it.
                 if (activeEditTiming != null) return new EditTiming(activeEditTiming, false);
                 var enabled = false;
-                IsEditTimingEnabled(ref enabled);
+                ReadEditTimingEnabled(ref enabled);
                 // With debug logging off, default timing has null data and every call on it does
                 // nothing.
                 if (!enabled) return default;

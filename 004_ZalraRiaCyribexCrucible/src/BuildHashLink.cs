@@ -47,22 +47,22 @@ namespace ZalraRia.Cyribex.Crucible
 
         public static BuildComparison Compare(IEnumerable<BuildEntry> local, IEnumerable<BuildEntry> remote)
         {
-            var a = Index(local);
-            var b = Index(remote);
+            var localByName = Index(local);
+            var remoteByName = Index(remote);
             // Names are sorted ordinally so the lists and Summary are stable from run to run.
-            var names = a.Keys.Union(b.Keys, StringComparer.Ordinal).OrderBy(n => n, StringComparer.Ordinal).ToList();
+            var names = localByName.Keys.Union(remoteByName.Keys, StringComparer.Ordinal).OrderBy(n => n, StringComparer.Ordinal).ToList();
             var same = new List<string>();
             var different = new List<string>();
             var onlyLocal = new List<string>();
             var onlyRemote = new List<string>();
             foreach (string n in names)
             {
-                bool x = a.TryGetValue(n, out BuildEntry la);
-                bool y = b.TryGetValue(n, out BuildEntry rb);
-                if (x && !y) onlyLocal.Add(n);
-                else if (!x) onlyRemote.Add(n);
-                else if (la.Sha256 == rb.Sha256) same.Add(n);
-                else different.Add(n + " " + la.Version + "/" + rb.Version);
+                bool inLocal = localByName.TryGetValue(n, out BuildEntry localEntry);
+                bool inRemote = remoteByName.TryGetValue(n, out BuildEntry remoteEntry);
+                if (inLocal && !inRemote) onlyLocal.Add(n);
+                else if (!inLocal) onlyRemote.Add(n);
+                else if (localEntry.Sha256 == remoteEntry.Sha256) same.Add(n);
+                else different.Add(n + " " + localEntry.Version + "/" + remoteEntry.Version);
             }
             return new BuildComparison(same, different, onlyLocal, onlyRemote);
         }

@@ -26,12 +26,12 @@ namespace ZalraRia.Cyribex.Crucible
       // and the target is escaped so it cannot contain the separator.
       return string.Join("|",new[]{"1",state.Placed ? "1" : "0",state.X.ToString("R",Invariant),state.Y.ToString("R",Invariant),state.Scale.ToString("R",Invariant),state.Opacity.ToString("R",Invariant),state.Hidden ? "1" : "0",Uri.EscapeDataString(state.Target),((int)state.Side).ToString(Invariant),state.Gap.ToString("R",Invariant)}); }
     public static bool TryDecode(string text,out HudLayoutState state)
-    { state=new HudLayoutState(); if(string.IsNullOrEmpty(text)) return true; var p=text.Split('|');
+    { state=new HudLayoutState(); if(string.IsNullOrEmpty(text)) return true; var fields=text.Split('|');
       // Any wrong field count, version, flag or number rejects the whole string.
-      if(p.Length!=10 || p[0]!="1" || (p[1]!="0" && p[1]!="1") || (p[6]!="0" && p[6]!="1") || !float.TryParse(p[2],NumberStyles.Float,Invariant,out var x) || !float.TryParse(p[3],NumberStyles.Float,Invariant,out var y) || !float.TryParse(p[4],NumberStyles.Float,Invariant,out var s) || !float.TryParse(p[5],NumberStyles.Float,Invariant,out var o) || !int.TryParse(p[8],out var side) || !float.TryParse(p[9],NumberStyles.Float,Invariant,out var gap)) return false;
-      string target;try{target=Uri.UnescapeDataString(p[7]);}catch{return false;}
+      if(fields.Length!=10 || fields[0]!="1" || (fields[1]!="0" && fields[1]!="1") || (fields[6]!="0" && fields[6]!="1") || !float.TryParse(fields[2],NumberStyles.Float,Invariant,out var x) || !float.TryParse(fields[3],NumberStyles.Float,Invariant,out var y) || !float.TryParse(fields[4],NumberStyles.Float,Invariant,out var scale) || !float.TryParse(fields[5],NumberStyles.Float,Invariant,out var opacity) || !int.TryParse(fields[8],out var side) || !float.TryParse(fields[9],NumberStyles.Float,Invariant,out var gap)) return false;
+      string target;try{target=Uri.UnescapeDataString(fields[7]);}catch{return false;}
       // The out state stays default unless the decoded candidate also passes Valid.
-      var candidate=new HudLayoutState{Placed=p[1]=="1",X=x,Y=y,Scale=s,Opacity=o,Hidden=p[6]=="1",Target=target,Side=(HudAttachSide)side,Gap=gap}; if(!Valid(candidate)) return false; state=candidate; return true; }
+      var candidate=new HudLayoutState{Placed=fields[1]=="1",X=x,Y=y,Scale=scale,Opacity=opacity,Hidden=fields[6]=="1",Target=target,Side=(HudAttachSide)side,Gap=gap}; if(!Valid(candidate)) return false; state=candidate; return true; }
     public static bool CanAttach(string own,string target,IReadOnlyDictionary<string,HudLayoutNode> nodes)
     { var seen=new HashSet<string>(StringComparer.Ordinal){own}; for(int passes=0;!string.IsNullOrEmpty(target);passes++) { if(passes>=32 || !seen.Add(target) || !nodes.TryGetValue(target,out var node) || !Valid(node.State)) return false; target=node.State.Placed ? node.State.Target : ""; }
       return true; }

@@ -280,8 +280,8 @@ namespace ZalraRia.Cyribex.Crucible
             }
 
             // The ring has radius 3.5 to 6.5 around (16,25), which is the part above the column.
-            float dx = Distance(x, y, 16f, 25f);
-            return dx <= 6.5f && dx >= 3.5f;
+            float ringDistance = Distance(x, y, 16f, 25f);
+            return ringDistance <= 6.5f && ringDistance >= 3.5f;
         }
 
         private static bool Star(float x, float y)
@@ -345,10 +345,10 @@ namespace ZalraRia.Cyribex.Crucible
                 {
                     // Each branch leaves at 60 degrees to either side of its arm, is 4.5 long and
                     // 2.5 wide.
-                    float angle2 = angle + side * (float)Math.PI / 3f;
+                    float branchAngle = angle + side * (float)Math.PI / 3f;
                     if (Segment(x, y, bx, by,
-                        bx + 4.5f * KitMath.Cos(angle2),
-                        by + 4.5f * KitMath.Sin(angle2)) <= 1.25f)
+                        bx + 4.5f * KitMath.Cos(branchAngle),
+                        by + 4.5f * KitMath.Sin(branchAngle)) <= 1.25f)
                     {
                         return true;
                     }

@@ -44,17 +44,17 @@ namespace ZalraRia.Cyribex.Crucible
         {
             // Distance past the 2px flat centre on x, zero inside it: the flat band runs from 16
             // to 18, so x = 4 gives 12.
-            float a = KitMath.Max(
+            float pastX = KitMath.Max(
                 KitMath.Max(RoundedCorner - x, x - (RoundedCorner + 2f)),
                 0f);
 
-            float b = KitMath.Max(
+            float pastY = KitMath.Max(
                 KitMath.Max(RoundedCorner - y, y - (RoundedCorner + 2f)),
                 0f);
 
             // Coverage is full within the corner radius and fades over one pixel around it: a
             // point 16 from the arc centre gets 0.5.
-            return KitMath.Clamp01(RoundedCorner - KitMath.Sqrt(a * a + b * b) + 0.5f);
+            return KitMath.Clamp01(RoundedCorner - KitMath.Sqrt(pastX * pastX + pastY * pastY) + 0.5f);
         }
 
         /// <summary>The 34x34 rounded-rect mask, one alpha byte a pixel, y-down rows.</summary>
@@ -84,19 +84,19 @@ namespace ZalraRia.Cyribex.Crucible
         /// </remarks>
         public static float CrossCoverage(float x, float y)
         {
-            float m = CrossMargin;
+            float strokeStart = CrossMargin;
             // Both strokes run between 14 and 50 on each axis, stopping 14 short of every edge.
-            float l = CrossSize - CrossMargin;
+            float strokeEnd = CrossSize - CrossMargin;
 
-            KitVector p = new KitVector(x, y);
+            KitVector point = new KitVector(x, y);
 
-            float d = KitMath.Min(
-                Distance(p, new KitVector(m, m), new KitVector(l, l)),
-                Distance(p, new KitVector(m, l), new KitVector(l, m)));
+            float distance = KitMath.Min(
+                Distance(point, new KitVector(strokeStart, strokeStart), new KitVector(strokeEnd, strokeEnd)),
+                Distance(point, new KitVector(strokeStart, strokeEnd), new KitVector(strokeEnd, strokeStart)));
 
             // Full coverage within 2.5 of a stroke, fading to zero at 3.5; this makes strokes
             // about 5 px wide with a one-pixel feather.
-            return KitMath.Clamp01(CrossHalfWidth - d + 0.5f);
+            return KitMath.Clamp01(CrossHalfWidth - distance + 0.5f);
         }
 
         /// <summary>The 64x64 cross mask, one alpha byte a pixel, y-down rows.</summary>

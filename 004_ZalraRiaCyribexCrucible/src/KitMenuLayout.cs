@@ -123,12 +123,12 @@ namespace ZalraRia.Cyribex.Crucible
             if (!right) position = new KitVector(box.XMin - gap, centre);
 
             // Centred on its row; shift it back when it pokes over the top or bottom edge.
-            var height = position.Y - size.Y / 2f;
-            var depth = position.Y + size.Y / 2f;
+            var top = position.Y - size.Y / 2f;
+            var bottom = position.Y + size.Y / 2f;
             // A top poking above zero gives a positive (downward) shift, and a bottom past the
             // screen gives a negative one. With Y 10 and height 40 the top is -10, so the shift is
             // 10. A tip taller than the screen gets both terms summed.
-            var shift = KitMath.Max(0f, -height) - KitMath.Max(0f, depth - screenHeight);
+            var shift = KitMath.Max(0f, -top) - KitMath.Max(0f, bottom - screenHeight);
 
             return new KitTipPlace(right, position, shift);
         }

@@ -182,18 +182,18 @@ namespace ZalraRia.Cyribex.Crucible
 
     public sealed class KitStepRepeat
     {
-        float last = -10f;
+        float lastTime = -10f;
         int streak, lastDirection;
 
         public bool Next(int direction, float now, bool gamepad)
         {
-            // The starting last of -10 keeps the first press from counting as held. A change of
+            // The starting lastTime of -10 keeps the first press from counting as held. A change of
             // direction, a gap of RepeatWindow or more, or a non-gamepad press drops the streak to
             // 0.
-            var steady = gamepad && direction == lastDirection && now - last < KitStepRules.RepeatWindow;
+            var steady = gamepad && direction == lastDirection && now - lastTime < KitStepRules.RepeatWindow;
             streak = steady ? streak + 1 : 0;
             lastDirection = direction;
-            last = now;
+            lastTime = now;
             // The first press leaves the streak at 0, so fast begins on the ninth press of an
             // unbroken held run.
             return streak >= KitStepRules.FastAfter;
@@ -203,7 +203,7 @@ namespace ZalraRia.Cyribex.Crucible
         {
             streak = 0;
             lastDirection = 0;
-            last = -10f;
+            lastTime = -10f;
         }
     }
 

@@ -19,9 +19,9 @@ namespace ZalraRia.Cyribex.Crucible
         {
             // Exact source first, then the "*" rule, then All. So with no rules at all, everything
             // shows.
-            return source != null && rules.TryGetValue(source.Trim(), out ConsoleFilterLevel v)
-                ? v
-                : rules.TryGetValue(Wildcard, out ConsoleFilterLevel w) ? w : ConsoleFilterLevel.All;
+            return source != null && rules.TryGetValue(source.Trim(), out ConsoleFilterLevel exactLevel)
+                ? exactLevel
+                : rules.TryGetValue(Wildcard, out ConsoleFilterLevel wildcardLevel) ? wildcardLevel : ConsoleFilterLevel.All;
         }
 
         public bool Allows(string source, LogSeverity severity)
@@ -80,12 +80,12 @@ namespace ZalraRia.Cyribex.Crucible
                 int sep = entry.IndexOf('=');
                 string name = sep > 0 ? entry.Substring(0, sep).Trim() : "";
                 if (sep <= 0 || name.Length == 0 || name.Length > 128
-                    || !TryParseLevel(entry.Substring(sep + 1), out ConsoleFilterLevel v))
+                    || !TryParseLevel(entry.Substring(sep + 1), out ConsoleFilterLevel level))
                 {
                     bad.Add(entry);
                     continue;
                 }
-                parsed[name] = v;
+                parsed[name] = level;
             }
             // Replaces every rule, including "*", with what parsed. Enabled is left as it was.
             rules.Clear();

@@ -171,8 +171,8 @@ namespace ZalraRia.Cyribex.Crucible
             if (decision == null) throw new ArgumentNullException(nameof(decision));
             // With vanilla never admitted, the outcome depends only on whether the peer sent its
             // mod list. Without one, the peer is refused before spawn.
-            bool vanilla = !decision.AdmitsVanilla && !sentModList;
-            return vanilla ? HandshakePeerAction.RefuseBeforeSpawn : HandshakePeerAction.Continue;
+            bool refuse = !decision.AdmitsVanilla && !sentModList;
+            return refuse ? HandshakePeerAction.RefuseBeforeSpawn : HandshakePeerAction.Continue;
         }
 
         /// <summary>

@@ -207,11 +207,11 @@ namespace ZalraRia.Cyribex.Crucible
                     sortedAt = changes;
                 }
 
-                List<KitPanelRegistration> have = sorted[index];
+                List<KitPanelRegistration> cached = sorted[index];
 
-                if (have != null)
+                if (cached != null)
                 {
-                    return have;
+                    return cached;
                 }
 
                 // The cached list is handed back to the caller directly; Apply only reads it.
@@ -331,9 +331,9 @@ namespace ZalraRia.Cyribex.Crucible
             }
         }
 
-        private IReadOnlyList<KitDockSlot> Apply(KitScreenPlan plan, Work w)
+        private IReadOnlyList<KitDockSlot> Apply(KitScreenPlan plan, Work buffers)
         {
-            List<KitDockSlot> all = w.All;
+            List<KitDockSlot> all = buffers.All;
             all.Clear();
 
             for (int r = 0; r < Regions.Length; r++)
@@ -347,9 +347,9 @@ namespace ZalraRia.Cyribex.Crucible
                     continue;
                 }
 
-                List<KitDockItem> items = w.Items;
-                List<KitPanelRegistration> shownNow = w.Shown;
-                List<KitPanelRegistration> hiddenNow = w.Hidden;
+                List<KitDockItem> items = buffers.Items;
+                List<KitPanelRegistration> shownNow = buffers.Shown;
+                List<KitPanelRegistration> hiddenNow = buffers.Hidden;
 
                 items.Clear();
                 shownNow.Clear();
@@ -395,7 +395,7 @@ namespace ZalraRia.Cyribex.Crucible
                     shownNow.Add(panel);
                 }
 
-                List<KitDockSlot> slots = w.Slots;
+                List<KitDockSlot> slots = buffers.Slots;
 
                 // Items and shownNow are built in step, so slot i always belongs to shownNow[i].
                 KitDock.Flow(plan.Rect(region), items, KitScreenRules.DefaultGap, slots);

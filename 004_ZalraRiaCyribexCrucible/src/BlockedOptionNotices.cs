@@ -11,7 +11,7 @@ namespace ZalraRia.Cyribex.Crucible
         readonly int capacity;
         readonly object gate = new object();
         readonly Dictionary<(string Product, string Option), ConfigBlockReason> shown = new Dictionary<(string Product, string Option), ConfigBlockReason>();
-        long session;
+        long generation;
         bool started;
 
         // Line breaks and NUL: nothing a name may contain.
@@ -52,7 +52,7 @@ namespace ZalraRia.Cyribex.Crucible
             {
                 // The first call, a call after Reset, or a new generation wipes every remembered
                 // block before this observation counts.
-                if (!started || session != sessionGeneration) { shown.Clear(); session = sessionGeneration; started = true; }
+                if (!started || generation != sessionGeneration) { shown.Clear(); generation = sessionGeneration; started = true; }
                 var key = (product, option);
                 // None clears an option's record. It reports Cleared only when a block was
                 // remembered, so a clearance is announced once.

@@ -20,8 +20,8 @@ public static class CheatDefaults
 		if (EqualityComparer<T>.Default.Equals(defaultValue, safeValue)) return null;
 		// Invariant culture keeps the message identical regardless of the player's locale, e.g.
 		// 1.5 never prints as 1,5.
-		string value = Convert.ToString(safeValue, CultureInfo.InvariantCulture);
-		return $"{key} defaults to {Convert.ToString(defaultValue, CultureInfo.InvariantCulture)}; a cheat must default to its safe value {value}.";
+		string safeText = Convert.ToString(safeValue, CultureInfo.InvariantCulture);
+		return $"{key} defaults to {Convert.ToString(defaultValue, CultureInfo.InvariantCulture)}; a cheat must default to its safe value {safeText}.";
 	}
 
 	/// <summary>

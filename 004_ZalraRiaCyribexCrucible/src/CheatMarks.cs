@@ -112,7 +112,7 @@ public sealed class GuardScope : IDisposable
 	}
 
 	public override string ToString() =>
-		$"{Product} {Action}{(ConsumedMarked is { } x ? $" consumed-marked={x}" : "")}";
+		$"{Product} {Action}{(ConsumedMarked is { } marked ? $" consumed-marked={marked}" : "")}";
 }
 
 /// <summary>

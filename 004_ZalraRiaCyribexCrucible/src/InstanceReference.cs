@@ -54,7 +54,7 @@ namespace ZalraRia.Cyribex.Crucible
         public bool Equals(InstanceReference other) { return World == other.World && Token == other.Token; }
 
         /// <inheritdoc />
-        public override bool Equals(object obj) { return obj is InstanceReference && Equals((InstanceReference)obj); }
+        public override bool Equals(object obj) { return obj is InstanceReference other && Equals(other); }
 
         /// <inheritdoc />
         public override int GetHashCode() { unchecked { return (World.GetHashCode() * 397) ^ Token.GetHashCode(); } }

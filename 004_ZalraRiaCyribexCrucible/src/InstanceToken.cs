@@ -55,7 +55,7 @@ namespace ZalraRia.Cyribex.Crucible
         public bool Equals(InstanceToken other) { return string.Equals(Value, other.Value, StringComparison.Ordinal); }
 
         /// <inheritdoc />
-        public override bool Equals(object obj) { return obj is InstanceToken && Equals((InstanceToken)obj); }
+        public override bool Equals(object obj) { return obj is InstanceToken other && Equals(other); }
 
         /// <inheritdoc />
         public override int GetHashCode() { return Value == null ? 0 : StringComparer.Ordinal.GetHashCode(Value); }

@@ -113,9 +113,9 @@ namespace ZalraRia.Cyribex.Crucible
             {
                 return false;
             }
-            if (value is bool)
+            if (value is bool flag)
             {
-                return (bool)value;
+                return flag;
             }
             throw new FormatException(key + " must be true or false.");
         }

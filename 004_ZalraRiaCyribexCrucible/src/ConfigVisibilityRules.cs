@@ -8,8 +8,8 @@ namespace ZalraRia.Cyribex.Crucible
         /// Null means no override: only Hidden forces a value, hiding the setting and making it
         /// read-only.
         /// </summary>
-        public static bool? Browsable(ConfigVisibility visibility) => visibility == ConfigVisibility.Hidden ? false : (bool?)null;
-        public static bool? ReadOnly(ConfigVisibility visibility) => visibility == ConfigVisibility.Hidden ? true : (bool?)null;
+        public static bool? Browsable(ConfigVisibility visibility) => visibility == ConfigVisibility.Hidden ? false : null;
+        public static bool? ReadOnly(ConfigVisibility visibility) => visibility == ConfigVisibility.Hidden ? true : null;
         public static bool Allowed(ConfigScope scope, ConfigVisibility visibility)
         {
             // Undefined enum values are reported as not allowed rather than thrown. Require is the

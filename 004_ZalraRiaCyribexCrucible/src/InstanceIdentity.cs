@@ -37,7 +37,7 @@ namespace ZalraRia.Cyribex.Crucible
             if (store == null) throw new ArgumentNullException("store");
             RequireKey(key);
             InstanceToken token;
-            return InstanceToken.TryParse(store.Read(key), out token) ? (InstanceToken?)token : null;
+            return InstanceToken.TryParse(store.Read(key), out token) ? token : null;
         }
 
         /// <summary>

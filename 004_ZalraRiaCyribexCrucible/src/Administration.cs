@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System;
+using System.Linq;
 namespace ZalraRia.Cyribex.Crucible;
 public static class ConfigAuthority
 {
@@ -45,7 +46,7 @@ public static class ConfigMigration
         // untouched.
         for (int version = current; version < target; version++)
         {
-            var matches = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(steps, s => s.From == version && s.To == version + 1));
+            var matches = steps.Where(s => s.From == version && s.To == version + 1).ToArray();
             if (matches.Length != 1)
             {
                 throw new InvalidOperationException("Missing or ambiguous migration step.");

@@ -2,6 +2,7 @@ namespace ZalraRia.Cyribex.Crucible;
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 /// <summary>One Grindstone custom skill and where it moves.</summary>
 public sealed class GrindstoneSkillMapping
@@ -55,7 +56,7 @@ public static class GrindstoneSkillsMap
     public static bool TryMap(string source, out GrindstoneSkillMapping mapping)
     {
         // Matching is exact and case-sensitive; on no match the mapping comes back null.
-        mapping = System.Linq.Enumerable.FirstOrDefault(Mappings, m => m.Source == source);
+        mapping = Mappings.FirstOrDefault(m => m.Source == source);
         return mapping != null;
     }
 
@@ -63,7 +64,7 @@ public static class GrindstoneSkillsMap
     /// Returns null for a target that is not in the map.
     /// </summary>
     public static GrindstoneSkillMapping ForTarget(string target) =>
-        System.Linq.Enumerable.FirstOrDefault(Mappings, m => m.Target == target);
+        Mappings.FirstOrDefault(m => m.Target == target);
 
     /// <summary>
     /// The skill a product registers for a Grindstone skill: the new

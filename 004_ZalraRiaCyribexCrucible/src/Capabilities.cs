@@ -66,7 +66,7 @@ namespace ZalraRia.Cyribex.Crucible
     /// <summary>A decoded frame: which format it carried, and what it said.</summary>
     public sealed class CapabilitySet
     {
-        /// <summary>The leading format: 1 (the r9 format) or 2.</summary>
+        /// <summary>The leading format: 1 (the original format) or 2.</summary>
         public int FormatVersion { get; }
         public IReadOnlyList<PeerProduct> Products { get; }
 
@@ -78,8 +78,8 @@ namespace ZalraRia.Cyribex.Crucible
     }
 
     /// <summary>
-    /// The capability frame. Format 2 is new; format 1 is byte-for-byte the grammar
-    /// r9 shipped, and it is still what goes out to a peer that announced format 1.
+    /// The capability frame. Format 2 is new; format 1 is byte-for-byte the original
+    /// grammar, and it is still what goes out to a peer that announced format 1.
     ///
     /// <para><b>The leading int is the format, not a count</b>: format 1's first int is a
     /// product count, so it is non-negative. Format 2 writes <c>-2</c>, the negated format;
@@ -140,7 +140,7 @@ namespace ZalraRia.Cyribex.Crucible
         }
 
         /// <summary>
-        /// Byte-for-byte the r9 format - a leading count, then bare ids - for a peer that
+        /// Byte-for-byte format 1 - a leading count, then bare ids - for a peer that
         /// announced format 1. The version is written as <c>1.0</c>, the only value the
         /// old contract-version exchange could have told this peer.
         /// </summary>
@@ -211,7 +211,7 @@ namespace ZalraRia.Cyribex.Crucible
                 // Duplicate ids are compared ordinally, so ids differing only in case are
                 // distinct.
                 if (!seen.Add(id)) throw new InvalidDataException("Duplicate product.");
-                // Version null marks it legacy: a r9 peer never stated a version, so no
+                // Version null marks it legacy: a format-1 peer never stated a version, so no
                 // judgement is made from what it did not say.
                 result.Add(new PeerProduct(id, id, version: null, peerClass: PeerClass.RequiredOnAllPeers));
             }

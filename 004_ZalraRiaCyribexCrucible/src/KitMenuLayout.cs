@@ -123,12 +123,12 @@ namespace ZalraRia.Cyribex.Crucible
             if (!right) position = new KitVector(box.XMin - gap, centre);
 
             // Centred on its row; shift it back when it pokes over the top or bottom edge.
-            var height = position.Y - size.Y / 2f;
-            var depth = position.Y + size.Y / 2f;
+            var top = position.Y - size.Y / 2f;
+            var bottom = position.Y + size.Y / 2f;
             // A top poking above zero gives a positive (downward) shift, and a bottom past the
             // screen gives a negative one. With Y 10 and height 40 the top is -10, so the shift is
             // 10. A tip taller than the screen gets both terms summed.
-            var shift = KitMath.Max(0f, -height) - KitMath.Max(0f, depth - screenHeight);
+            var shift = KitMath.Max(0f, -top) - KitMath.Max(0f, bottom - screenHeight);
 
             return new KitTipPlace(right, position, shift);
         }
@@ -182,18 +182,18 @@ namespace ZalraRia.Cyribex.Crucible
 
     public sealed class KitStepRepeat
     {
-        float last = -10f;
+        float lastTime = -10f;
         int streak, lastDirection;
 
         public bool Next(int direction, float now, bool gamepad)
         {
-            // The starting last of -10 keeps the first press from counting as held. A change of
+            // The starting lastTime of -10 keeps the first press from counting as held. A change of
             // direction, a gap of RepeatWindow or more, or a non-gamepad press drops the streak to
             // 0.
-            var steady = gamepad && direction == lastDirection && now - last < KitStepRules.RepeatWindow;
+            var steady = gamepad && direction == lastDirection && now - lastTime < KitStepRules.RepeatWindow;
             streak = steady ? streak + 1 : 0;
             lastDirection = direction;
-            last = now;
+            lastTime = now;
             // The first press leaves the streak at 0, so fast begins on the ninth press of an
             // unbroken held run.
             return streak >= KitStepRules.FastAfter;
@@ -203,7 +203,7 @@ namespace ZalraRia.Cyribex.Crucible
         {
             streak = 0;
             lastDirection = 0;
-            last = -10f;
+            lastTime = -10f;
         }
     }
 

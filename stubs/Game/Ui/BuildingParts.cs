@@ -1,4 +1,4 @@
-// Stand-in for the building parts of the game's Player, Piece, ItemDrop and ObjectDB that 002 uses: the build tool's piece table, known pieces, the selected piece, placing and removing, controls; a character's default items, equipping from the hotbar (a hammer's piece table is the build tool) and the build menu button; piece categories and icons; item icons; the item database.
+// Stand-in for the building parts of the game's Player, Piece, ItemDrop and ObjectDB that Crucible UI uses: the build tool's piece table, known pieces, the selected piece, placing and removing, controls; a character's default items, equipping from the hotbar (a hammer's piece table is the build tool) and the build menu button; piece categories and icons; item icons; the item database.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,4 @@
-// Stand-in for the game's HUD parts 002 reads (Hud's build texts, status list and achievement popups, HotkeyBar, the Minimap panels, MessageHud's texts, unlock messages (removed once their bar is done), biome messages and log, EnvMan's sun) and UITooltip (a tooltip box made from its prefab while the pointer is over the control).
+// Stand-in for the game's HUD parts Crucible UI reads (Hud's build texts, status list and achievement popups, HotkeyBar, the Minimap panels, MessageHud's texts, unlock messages (removed once their bar is done), biome messages and log, EnvMan's sun) and UITooltip (a tooltip box made from its prefab while the pointer is over the control).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-/// <summary>The HUD: the parts 002 reads (the status effect list, the build menu's hovered-piece texts) and the achievement popups it shows.</summary>
+/// <summary>The HUD: the parts Crucible UI reads (the status effect list, the build menu's hovered-piece texts) and the achievement popups it shows.</summary>
 public partial class Hud : MonoBehaviour
 {
     public RectTransform m_statusEffectListRoot;
@@ -59,7 +59,7 @@ public partial class Minimap : MonoBehaviour
     public Toggle m_publicPosition;
 }
 
-/// <summary>The message HUD's parts 002 reads: the top-left message text and icon, the unlock messages, the biome banner and the message log.</summary>
+/// <summary>The message HUD's parts Crucible UI reads: the top-left message text and icon, the unlock messages, the biome banner and the message log.</summary>
 public partial class MessageHud : MonoBehaviour
 {
     public TMP_Text m_messageText;

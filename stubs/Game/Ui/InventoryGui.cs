@@ -1,4 +1,4 @@
-// Stand-in for the game's inventory screen and its dialogs (InventoryGui parts 002 reads, InventoryGrid, InventoryElement, SkillsDialog, TextsDialog, SplitDialog, VariantDialog, AchievementsGui, achievement popups, StoreGui, CraftingStation): panels, rows built from prefabs, and the list/refresh methods 002 patches.
+// Stand-in for the game's inventory screen and its dialogs (InventoryGui parts Crucible UI reads, InventoryGrid, InventoryElement, SkillsDialog, TextsDialog, SplitDialog, VariantDialog, AchievementsGui, achievement popups, StoreGui, CraftingStation): panels, rows built from prefabs, and the list/refresh methods Crucible UI patches.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

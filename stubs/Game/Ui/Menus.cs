@@ -1,4 +1,4 @@
-// Stand-in for the game's start and pause menus (FejdStartup, the Menu parts 002 reads, Settings, Feedback, EULA window) and the small UI helper components (UIGamePad, ButtonTextColor, ButtonImageColor, Localize, Utils.FindChild): panels and buttons as the menus hold them.
+// Stand-in for the game's start and pause menus (FejdStartup, the Menu parts Crucible UI reads, Settings, Feedback, EULA window) and the small UI helper components (UIGamePad, ButtonTextColor, ButtonImageColor, Localize, Utils.FindChild): panels and buttons as the menus hold them.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Stand-in for the game's popups (UnifiedPopup with YesNoPopup, WarningPopup and TextEntryPopup) and the text prompt parts 002 uses (TextInput's panel, field and receiver; TextReceiver): a stack of popups shown one at a time, buttons running the callbacks.
+// Stand-in for the game's popups (UnifiedPopup with YesNoPopup, WarningPopup and TextEntryPopup) and the text prompt parts Crucible UI uses (TextInput's panel, field and receiver; TextReceiver): a stack of popups shown one at a time, buttons running the callbacks.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -106,22 +106,11 @@ public partial class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     void UpdateTrophyList()
     {
-        foreach (GameObject row in m_trophyList)
-            if (row != null)
-                Destroy(row);
-        m_trophyList.Clear();
+        PrefabRows.Clear(m_trophyList);
         if (m_trophieElementPrefab == null || m_trophieListRoot == null)
             return;
         foreach (string trophy in m_trophies)
-        {
-            GameObject row = Instantiate(m_trophieElementPrefab, m_trophieListRoot, false);
-            row.SetActive(true);
-            Transform name = Utils.FindChild(row.transform, "name");
-            TMP_Text label = name != null ? name.GetComponent<TMP_Text>() : null;
-            if (label != null)
-                label.text = trophy;
-            m_trophyList.Add(row);
-        }
+            m_trophyList.Add(PrefabRows.Make(m_trophieElementPrefab, m_trophieListRoot, ("name", trophy)));
     }
 
     /// <summary>Rebuilds the achievement list through the achievements panel.</summary>
@@ -162,24 +151,11 @@ public partial class SkillsDialog : MonoBehaviour
     public void Setup(Player player)
     {
         gameObject.SetActive(true);
-        foreach (GameObject row in m_elements)
-            if (row != null)
-                Destroy(row);
-        m_elements.Clear();
+        PrefabRows.Clear(m_elements);
         if (m_elementPrefab == null || m_listRoot == null)
             return;
         foreach (KeyValuePair<string, float> skill in m_skills)
-        {
-            GameObject row = Instantiate(m_elementPrefab, m_listRoot, false);
-            row.SetActive(true);
-            Transform name = Utils.FindChild(row.transform, "name");
-            if (name != null && name.GetComponent<TMP_Text>() is TMP_Text label)
-                label.text = skill.Key;
-            Transform level = Utils.FindChild(row.transform, "leveltext");
-            if (level != null && level.GetComponent<TMP_Text>() is TMP_Text value)
-                value.text = ((int)skill.Value).ToString();
-            m_elements.Add(row);
-        }
+            m_elements.Add(PrefabRows.Make(m_elementPrefab, m_listRoot, ("name", skill.Key), ("leveltext", ((int)skill.Value).ToString())));
     }
 
     public void OnClose() => gameObject.SetActive(false);
@@ -224,11 +200,7 @@ public partial class TextsDialog : MonoBehaviour
             return;
         foreach (TextInfo info in m_texts)
         {
-            GameObject row = Instantiate(m_elementPrefab, m_listRoot, false);
-            row.SetActive(true);
-            Transform name = Utils.FindChild(row.transform, "name");
-            if (name != null && name.GetComponent<TMP_Text>() is TMP_Text label)
-                label.text = info.m_topic;
+            GameObject row = PrefabRows.Make(m_elementPrefab, m_listRoot, ("name", info.m_topic));
             info.m_listElement = row;
             TextInfo shown = info;
             Button button = row.GetComponent<Button>();
@@ -291,18 +263,11 @@ public partial class VariantDialog : MonoBehaviour
     public void Setup(int variants)
     {
         gameObject.SetActive(true);
-        foreach (GameObject row in m_elements)
-            if (row != null)
-                Destroy(row);
-        m_elements.Clear();
+        PrefabRows.Clear(m_elements);
         if (m_elementPrefab == null || m_listRoot == null)
             return;
         for (int i = 0; i < variants; i++)
-        {
-            GameObject row = Instantiate(m_elementPrefab, m_listRoot, false);
-            row.SetActive(true);
-            m_elements.Add(row);
-        }
+            m_elements.Add(PrefabRows.Make(m_elementPrefab, m_listRoot));
     }
 
     public void OnClose() => gameObject.SetActive(false);
@@ -332,21 +297,11 @@ public partial class AchievementsGui : MonoBehaviour
     /// <summary>Rebuilds the rows under the inventory's achievement list root from its row prefab.</summary>
     internal void Refresh(InventoryGui gui)
     {
-        foreach (GameObject row in m_achievementsList)
-            if (row != null)
-                Destroy(row);
-        m_achievementsList.Clear();
+        PrefabRows.Clear(m_achievementsList);
         if (gui == null || gui.m_achievementsElementPrefab == null || gui.m_achievementsListRoot == null)
             return;
         foreach (KeyValuePair<string, string[]> achievement in m_achievements)
-        {
-            GameObject row = Instantiate(gui.m_achievementsElementPrefab, gui.m_achievementsListRoot, false);
-            row.SetActive(true);
-            Transform name = row.transform.Find("name");
-            if (name != null && name.GetComponent<TMP_Text>() is TMP_Text label)
-                label.text = achievement.Key;
-            m_achievementsList.Add(row);
-        }
+            m_achievementsList.Add(PrefabRows.Make(gui.m_achievementsElementPrefab, gui.m_achievementsListRoot, ("name", achievement.Key)));
     }
 
     /// <summary>Adds a stat line to the open details page.</summary>
@@ -382,10 +337,7 @@ public partial class AchievementsGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     void CloseDetails()
     {
-        foreach (GameObject row in detailRows)
-            if (row != null)
-                Destroy(row);
-        detailRows.Clear();
+        PrefabRows.Clear(detailRows);
         if (m_details != null)
             m_details.SetActive(false);
     }
@@ -442,24 +394,11 @@ public partial class StoreGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     void FillList()
     {
-        foreach (GameObject row in m_itemList)
-            if (row != null)
-                Destroy(row);
-        m_itemList.Clear();
+        PrefabRows.Clear(m_itemList);
         if (m_listElement == null || m_listRoot == null)
             return;
         foreach (KeyValuePair<string, int> item in m_items)
-        {
-            GameObject row = Instantiate(m_listElement, m_listRoot, false);
-            row.SetActive(true);
-            Transform name = Utils.FindChild(row.transform, "name");
-            if (name != null && name.GetComponent<TMP_Text>() is TMP_Text label)
-                label.text = item.Key;
-            Transform price = Utils.FindChild(row.transform, "price");
-            if (price != null && price.GetComponent<TMP_Text>() is TMP_Text cost)
-                cost.text = item.Value.ToString();
-            m_itemList.Add(row);
-        }
+            m_itemList.Add(PrefabRows.Make(m_listElement, m_listRoot, ("name", item.Key), ("price", item.Value.ToString())));
     }
 
     [System.NonSerialized] bool m_shownOpen;
@@ -480,4 +419,29 @@ public partial class StoreGui : MonoBehaviour
 public partial class CraftingStation : MonoBehaviour
 {
     public bool m_upgrader;
+}
+
+/// <summary>How the game's list windows rebuild their rows: the old rows go, then each new row is a copy of the row prefab, shown, with its named texts set.</summary>
+static class PrefabRows
+{
+    internal static void Clear(List<GameObject> rows)
+    {
+        foreach (GameObject row in rows)
+            if (row != null)
+                UnityEngine.Object.Destroy(row);
+        rows.Clear();
+    }
+
+    internal static GameObject Make(GameObject prefab, Transform root, params (string child, string text)[] texts)
+    {
+        GameObject row = UnityEngine.Object.Instantiate(prefab, root, false);
+        row.SetActive(true);
+        foreach ((string child, string text) in texts)
+        {
+            Transform part = Utils.FindChild(row.transform, child);
+            if (part != null && part.GetComponent<TMP_Text>() is TMP_Text label)
+                label.text = text;
+        }
+        return row;
+    }
 }

@@ -62,8 +62,8 @@ public sealed class KitTileList
     }
 
     /// <summary>
-    /// Place items in order. Every item is reset to full size first, so a pooled
-    /// row switching part never stays shrunk, and a missing row is skipped rather
+    /// Place items in order. A row leaving the grid is reset to its game size first,
+    /// so a pooled row never stays a square tile, and a missing row is skipped rather
     /// than shifting its neighbour.
     /// </summary>
     public void Arrange(IList<RectTransform> items)
@@ -208,6 +208,14 @@ public sealed class KitTileList
         {
             Tile(row);
             return;
+        }
+        // A row leaving the grid still shows its frame: it gets back the game's size and the
+        // name the tile hid.
+        if (row.Find(FrameName) is { } frame && frame.gameObject.activeSelf)
+        {
+            row.sizeDelta = gameSizes[row];
+            var name = row.Find(Parts.Name);
+            if (name != null) name.gameObject.SetActive(true);
         }
         Frame(row, shown: false);
         if (View == KitTileView.CompactList) Compact(row);

@@ -1,6 +1,7 @@
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cyribex.Crucible.UI;
 using ZalraRia.Cyribex.Tests.Plugin;
 using static ZalraRia.Cyribex.Tests.UiApi.UiPlayer;
@@ -39,5 +40,30 @@ public sealed class WindowAndWidgetTests
         Assert.Equal(50, stepper.Value);
         Assert.Equal(50, reported);
         Assert.Equal("50", stepper.Field.Text);
+    }
+
+    [Fact]
+    public void TileList_ARowBackFromTheGrid_GetsTheGameSizeAndItsNameAgain()
+    {
+        using var host = new PluginHost();
+        var content = (RectTransform)new GameObject("Test_tiles", typeof(RectTransform)).transform;
+        content.SetParent(KitCanvas.Front, false);
+        content.sizeDelta = new Vector2(250f, 400f);
+        var row = (RectTransform)new GameObject("Test_row", typeof(RectTransform)).transform;
+        row.SetParent(content, false);
+        row.sizeDelta = new Vector2(250f, 40f);
+        var name = new GameObject("name", typeof(RectTransform));
+        name.transform.SetParent(row, false);
+        KitTileList tiles = KitTileList.For(content, 40f, 0f);
+
+        tiles.View = KitTileView.SmallGrid;
+        tiles.Arrange(new[] { row });
+        Assert.Equal(new Vector2(50f, 50f), row.sizeDelta);
+        tiles.View = KitTileView.List;
+        tiles.Arrange(new[] { row });
+
+        Assert.Equal(new Vector2(250f, 40f), row.sizeDelta);
+        Assert.True(name.activeSelf);
+        tiles.Forget();
     }
 }
